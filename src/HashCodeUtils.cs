@@ -1,0 +1,26 @@
+namespace Quantum {
+  using System.Runtime.CompilerServices;
+
+  public class HashCodeUtils {
+    //! Provides a good hash code combination https://stackoverflow.com/questions/263400/what-is-the-best-algorithm-for-an-overridden-system-object-gethashcode#263416
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static int CombineHashCodes(int a, int b) {
+      // (a << 5) + a is a * 33 without overflow checking, followed by an XOR with b.
+      return ((a << 5) + a) ^ b;
+    }
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static int CombineHashCodes(int a, int b, int c) {
+      var ab = ((a << 5) + a) ^ b;
+      return ((ab << 5) + ab) ^ c;
+    }
+
+    public static int Int64HashCode(long value) {
+      // Folds the upper 32 bits into the lower 32 bits so that both halves affect the hash.
+      return (int)value ^ (int)(value >> 32);
+    }
+
+    public static int UInt64HashCode(ulong value) {
+      return (int)value ^ (int)(value >> 32);
+    }
+  }
+}

@@ -1,0 +1,11 @@
+namespace Quantum {
+  using System;
+  
+  /// <summary>
+  /// The protected constructor lets only subclasses create instances.
+  /// </summary>
+  [Serializable]
+  public abstract class UnionPrototype : IPrototype {
+    protected UnionPrototype() {}
+  }
+}
