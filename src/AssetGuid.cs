@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 
 namespace Quantum {
 
-  using static Native;
+  using static Photon.Deterministic.Native;
 
   /// <summary>
   /// A type to reference asset objects of all different <see cref="AssetObject"/> types in a consise way inside quantum structs.

@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 using UnityEngine;
 
 namespace Quantum {
@@ -37,14 +37,14 @@ namespace Quantum {
     /// </summary>
     /// <param name="resourceManager">Resource manager used to load the asset.</param>
     /// <param name="allocator">Freeable native memory.</param>
-    public virtual void Loaded(IResourceManager resourceManager, Allocator allocator) { }
+    public virtual void Loaded(IResourceManager resourceManager, Photon.Deterministic.Native.Allocator allocator) { }
 
     /// <summary>
     /// Called when the <see cref="AssetObject"/> is being disposed.
     /// </summary>
     /// <param name="resourceManager">Resource manager used to loaded the asset.</param>
     /// <param name="allocator">Freeable native memory.</param>
-    public virtual void Disposed(IResourceManager resourceManager, Allocator allocator) { }
+    public virtual void Disposed(IResourceManager resourceManager, Photon.Deterministic.Native.Allocator allocator) { }
 
     /// <summary>
     /// Gets if this <see cref="AssetObject"/> has a file path.

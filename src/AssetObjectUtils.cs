@@ -7,10 +7,10 @@ namespace Quantum {
   /// </summary>
   internal static class AssetObjectUtils {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static bool IsNull(AssetObject obj) => (object)obj == null;
+    public static bool IsNull(this AssetObject obj) => (object)obj == null;
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static bool IsNotNull(AssetObject obj) => (object)obj != null;
+    public static bool IsNotNull(this AssetObject obj) => (object)obj != null;
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static bool AreSame(AssetObject a, AssetObject b) => (object)a == (object)b;

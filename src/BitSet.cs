@@ -1,7 +1,7 @@
 using Quantum;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 
 namespace Quantum {
 	/// <summary>

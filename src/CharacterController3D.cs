@@ -24,7 +24,7 @@ namespace Quantum {
   /// byte-identical across peers; every offset below must stay within SIZE.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct CharacterController3D : Quantum.IComponent {
+  public unsafe partial struct CharacterController3D : Quantum.IComponent {
     public const Int32 SIZE = 56;
     [FieldOffset(0)]
     private Byte _grounded;

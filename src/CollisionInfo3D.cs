@@ -33,8 +33,11 @@ namespace Quantum
     /// </summary>
     public TriangleCollisionIterator MeshTriangleCollisions;
 
-    internal CollisionInfo3D(CollisionManifold3D* manifold, Entry3D* entryA, Entry3D* entryB, TriangleMesh sceneMesh, Map map, Boolean isStatic, Boolean isInverse, Boolean isMesh, CollisionManifold3D* triManifolds)
+    internal CollisionInfo3D(CollisionManifold3D* manifold, Entry3D* entryA, Entry3D* entryB, TriangleMesh sceneMesh = null, Map map = null, Boolean isStatic = false, Boolean invertedEntries = false, Boolean isMesh = false, CollisionManifold3D* manifold2Ds = null)
     {
+      var isInverse    = invertedEntries;
+      var triManifolds = manifold2Ds;
+
       // Entry A and B must match the manifold's own order, because the inverse flag swaps roles
       // relative to that order.
       Assert.Check(entryA->Index == manifold->EntryIndexA, entryA->Index, manifold->EntryIndexA);

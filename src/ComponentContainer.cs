@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 namespace Quantum {
   [Flags]
   internal enum EntityFlags {
+    None           = 0,
     /// <summary>
     /// Flags can be combined on one entity.
     /// </summary>
@@ -31,7 +32,7 @@ namespace Quantum {
   }
 
   [StructLayout(LayoutKind.Explicit)]
-  public struct MapEntityLink : IComponent {
+  public partial struct MapEntityLink : IComponent {
     public const Int32 SIZE = 4;
 
     [FieldOffset(0)]
@@ -40,7 +41,7 @@ namespace Quantum {
 
   [Serializable]
   [StructLayout(LayoutKind.Explicit)]
-  public struct Transform2DVertical : IComponent {
+  public partial struct Transform2DVertical : IComponent {
     /// <summary>
     /// 16 bytes: two 8-byte FP values at offsets 0 and 8.
     /// </summary>

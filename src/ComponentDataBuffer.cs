@@ -75,7 +75,7 @@ namespace Quantum {
     /// </summary>
     /// <param name="allocator">Used to allocate the block list.</param>
     /// <param name="config">Provides the block capacity of the component type.</param>
-    internal static ComponentDataBuffer Create(Allocator allocator, Core.FrameBase.EntitiesConfig config, Type type, int dataStride, ComponentFlags flags) {
+    internal static ComponentDataBuffer Create(Native.Allocator allocator, Core.FrameBase.EntitiesConfig config, Type type, int dataStride, ComponentFlags flags) {
       var self = new ComponentDataBuffer();
       self._count = 1;
       self._pendingRemoval = 0;
@@ -184,7 +184,7 @@ namespace Quantum {
     }
     
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    internal T* Set<T>(Allocator allocator, EntityRef entityRef, T value) 
+    internal T* Set<T>(Native.Allocator allocator, EntityRef entityRef, T value) 
       where T : unmanaged, IComponent {
 
       var ptr = (T*)GetBufferEntry(allocator, entityRef);
@@ -194,7 +194,7 @@ namespace Quantum {
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    internal void* Set(Allocator allocator, EntityRef entityRef, void* value) {
+    internal void* Set(Native.Allocator allocator, EntityRef entityRef, void* value) {
       var ptr = GetBufferEntry(allocator, entityRef);
       // A null value zero-fills the component.
       if (value == null) {
@@ -205,7 +205,7 @@ namespace Quantum {
       return ptr;
     }
     
-    private void* GetBufferEntry(Allocator allocator, EntityRef entityRef) {
+    private void* GetBufferEntry(Native.Allocator allocator, EntityRef entityRef) {
       Assert.Check(entityRef.Index < _sparseCapacity);
       int block;
       int i;
@@ -253,7 +253,7 @@ namespace Quantum {
       return _blocksList[block].PackedData + _stride * i;
     }
 
-    private void ExpandBlockListCapacity(Allocator allocator, int newCapacity) {
+    private void ExpandBlockListCapacity(Native.Allocator allocator, int newCapacity) {
       // Never shrinks; an equal or smaller capacity does nothing.
       if (newCapacity <= _blocksListCapacity) {
         return;
@@ -262,7 +262,7 @@ namespace Quantum {
       _blocksListCapacity = newCapacity;
     }
 
-    internal Block AllocateBlock(Allocator allocator ) {
+    internal Block AllocateBlock(Native.Allocator allocator ) {
       // One zeroed, 8-byte-aligned allocation per block, holding the handles at the start and the
       // data at _blockDataOffset.
       var block = (byte*) allocator.AllocAndClear(_blockByteSize, 8);

@@ -6,7 +6,7 @@ namespace Quantum {
   /// <summary>
   /// Iterates over the entities matching a filter whose components are described by a struct.
   /// </summary>
-  public unsafe ref struct ComponentFilterStruct<T> where T : unmanaged 
+  public unsafe ref partial struct ComponentFilterStruct<T> where T : unmanaged 
   {
     private ComponentFilterState _state;
     private ComponentFilterStructMeta _meta;

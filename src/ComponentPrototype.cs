@@ -1,6 +1,7 @@
 namespace Quantum {
   using System;
   using System.Reflection;
+  using Quantum.Core;
   
   using static Quantum.ComponentTypeId;
   

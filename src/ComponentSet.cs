@@ -7,7 +7,7 @@ namespace Quantum {
   /// A set of up to 512 component types, stored as a fixed array of ulong bit masks.
   /// </summary>
   [Serializable, StructLayout(LayoutKind.Explicit)]
-  public partial unsafe struct ComponentSet {
+  public unsafe partial struct ComponentSet {
 
     /// <summary>
     /// The maximum number of components this ComponentSet type supports.

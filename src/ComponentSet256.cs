@@ -7,7 +7,7 @@ namespace Quantum {
   /// A set of up to 256 component types, stored as a fixed array of ulong bit masks.
   /// </summary>
   [Serializable, StructLayout(LayoutKind.Explicit)]
-  partial unsafe struct ComponentSet256 {
+  unsafe partial struct ComponentSet256 {
 
     /// <summary>
     /// The amount of ulong's used as a fixed array.

@@ -66,7 +66,7 @@ namespace Quantum {
   /// <summary>
   /// Filterstruct meta data.
   /// </summary>
-  public unsafe struct ComponentFilterStructMeta {
+  public unsafe partial struct ComponentFilterStructMeta {
     /// <summary>
     /// Fixed upper bound on components per filter struct; ComponentOffsets and ComponentTypes hold
     /// at most this many entries.

@@ -6,7 +6,7 @@ namespace Quantum {
   using System.Runtime.CompilerServices;
   using System.Threading;
   using Photon.Deterministic;
-  using Photon.Deterministic.Native;
+  using static Photon.Deterministic.Native;
   
   /// <summary>
   /// Stores dynamically created assets in two persistent maps held by one immutable Head. Writers
@@ -43,12 +43,12 @@ namespace Quantum {
     /// </summary>
     bool          _beingDisposed;
 
-    public readonly Allocator Allocator;
+    public readonly Native.Allocator Allocator;
     public readonly bool IsLegacyModeEnabled;
 
     const int FormatVersion = 1;
 
-    public DynamicAssetDB(Allocator allocator, bool isLegacyMode = false, AssetGuid? lastGuid = null) {
+    public DynamicAssetDB(Native.Allocator allocator, bool isLegacyMode = false, AssetGuid? lastGuid = null) {
       _head = new Head();
       // Restores the counter from a given guid so new ids continue after it. A guid that is not
       // dynamic throws in StripDynamicFlag.
@@ -268,7 +268,7 @@ namespace Quantum {
 
     [Obsolete("Use Deserialize(byte[], IAssetSerializer) instead")]
     [LastSupportedVersion("3.0")]
-    public void Deserialize(byte[] bytes, IAssetSerializer assetSerializer, Allocator allocator) {
+    public void Deserialize(byte[] bytes, IAssetSerializer assetSerializer, Native.Allocator allocator) {
       Deserialize(bytes, assetSerializer);
     }
     

@@ -7,7 +7,7 @@ namespace Quantum {
   using Quantum.Core;
   using Quantum.Physics3D;
   using Quantum.Collections;
-  using Photon.Deterministic.Native;
+  using static Photon.Deterministic.Native;
   
   /// <summary>
   /// WIP
@@ -25,7 +25,7 @@ namespace Quantum {
     private ByteStream _stream = new ByteStream();
 
     /// <inheritdoc/>
-    public override void Loaded(IResourceManager resourceManager, Allocator allocator )
+    public override void Loaded(IResourceManager resourceManager, Native.Allocator allocator )
     {
       // Only maps with a dynamic Guid may load as a DynamicMap.
       Assert.Check(Guid.IsDynamic, $"DynamicMap.Loaded() called on a non-dynamic map. Guid: {Guid}, Path: {Path}");
@@ -43,7 +43,7 @@ namespace Quantum {
     }
 
     // used by the dynamic map for the initial allocation of the runtime triangle data
-    protected override void InitializeStaticTriangles(IResourceManager resourceManager, Allocator allocator) {
+    protected override void InitializeStaticTriangles(IResourceManager resourceManager, Native.Allocator allocator) {
       // With no serialized data, the runtime triangle collections are left unchanged.
       var triSerializeData = DynamicTriangleData;
       if (triSerializeData is { Length: > 0 }) {
@@ -119,7 +119,7 @@ namespace Quantum {
     /// Frees the existing array and clears the dictionary before rebuilding. Every collider
     /// reference created here points into the new array.
     /// </summary>
-    protected virtual unsafe void ReadRuntimeTriangles(ByteStream stream, SortedDictionary<int, MeshUnmanagedTrianglesRef> dict, Allocator allocator, ref UnmanagedTriangleArray dest) {
+    protected virtual unsafe void ReadRuntimeTriangles(ByteStream stream, SortedDictionary<int, MeshUnmanagedTrianglesRef> dict, Native.Allocator allocator, ref UnmanagedTriangleArray dest) {
 
       dest?.Free(allocator);
       dict.Clear();

@@ -7,6 +7,13 @@ namespace Quantum {
   // converts it straight to an int.
   // Only use it for performance-critical scenarios.
   public static class EnumEqualityComparer {
+    /// <summary>
+    /// Empty marker parameter type that selects the enum-keyed overloads (ResolveDictionary,
+    /// TryResolveDictionary) over the IEquatable-keyed ones; its value is never read.
+    /// </summary>
+    public struct Tag {
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static unsafe bool Equals<T>(T x, T y) where T : unmanaged, Enum {
       switch (sizeof(T)) {

@@ -193,6 +193,23 @@ namespace Quantum {
       AddLine(String.Format(line, args));
     }
 
+    /// <summary>
+    /// Appends text to the current line, without indentation or line break.
+    /// </summary>
+    public void AddText(string text) {
+      _sb.Append(text ?? "NULL");
+    }
+
+    /// <summary>
+    /// Appends each value to the current line, each one preceded by separator.
+    /// </summary>
+    public void Add(string separator, params object[] values) {
+      for (var i = 0; i < values.Length; ++i) {
+        _sb.Append(separator);
+        _sb.Append(values[i] == null ? "NULL" : values[i].ToString());
+      }
+    }
+
     public unsafe void AddPointer<T>(string name, T * ptr) where T : unmanaged {
       AddPointer(name, ptr, typeof(T));
     }
@@ -286,7 +303,7 @@ namespace Quantum {
             AddLine((rfb.Label ?? rf.Name) + ": NULL");
           } else {
             AddLine((rfb.Label ?? rf.Name) + ": ");
-            byte* liveData = (byte*)this.Frame.Heap->Void(ptr) + dataOffset;
+            byte* liveData = (byte*)this.Frame.Heap.Void(ptr) + dataOffset;
 
             if (IsRawPrintEnabled) {
               AddLine(string.Format("  [Ptr]: {0}", ptr.Offset));

@@ -22,5 +22,18 @@ namespace Quantum {
     public static int UInt64HashCode(ulong value) {
       return (int)value ^ (int)(value >> 32);
     }
+
+    /// <summary>
+    /// Combines the hash codes of count elements starting at ptr, in order; zero elements give 0.
+    /// </summary>
+    public static unsafe int GetArrayHashCode<T>(T* ptr, int count) where T : unmanaged {
+      unchecked {
+        var hash = 0;
+        for (var i = 0; i < count; ++i) {
+          hash = hash * 31 + ptr[i].GetHashCode();
+        }
+        return hash;
+      }
+    }
   }
 }

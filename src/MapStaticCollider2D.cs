@@ -41,7 +41,7 @@ namespace Quantum {
     /// <summary>
     /// Creates runtime data only when none is valid, so repeated calls do not allocate again.
     /// </summary>
-    public void Loaded(Allocator allocator) {
+    public void Loaded(Photon.Deterministic.Native.Allocator allocator) {
       if (!RuntimeData.IsValid) {
         RuntimeData = PolygonColliderRuntimeData.Create(Vertices, Normals, allocator);
         Radius = FPVector2.CalculatePolygonRadius(Vertices);
@@ -51,7 +51,7 @@ namespace Quantum {
     /// <summary>
     /// Frees only valid data and stores the returned value, so a second call does nothing.
     /// </summary>
-    public void Disposed(Allocator allocator) {
+    public void Disposed(Photon.Deterministic.Native.Allocator allocator) {
       if (RuntimeData.IsValid) {
         RuntimeData = RuntimeData.Free(allocator);
       }

@@ -9,6 +9,21 @@ namespace Quantum {
   [Serializable]
   public unsafe partial struct Mask256 : IEquatable<Mask256> {
     [SerializeField] fixed Int64 values[4];
+
+    public Mask256(Int64 v0, Int64 v1, Int64 v2, Int64 v3) {
+      values[0] = v0;
+      values[1] = v1;
+      values[2] = v2;
+      values[3] = v3;
+    }
+
+    public Boolean Equals(Mask256 other) {
+      return values[0] == other.values[0] && values[1] == other.values[1] && values[2] == other.values[2] && values[3] == other.values[3];
+    }
+
+    public override Int32 GetHashCode() {
+      return HashCode.Combine(values[0], values[1], values[2], values[3]);
+    }
     
     /// <summary>
     /// Returns only the lowest 64-bit word, so bits 64 through 255 are dropped.

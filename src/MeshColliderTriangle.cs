@@ -4,7 +4,7 @@ namespace Quantum
     using System.Diagnostics;
     using System.Runtime.CompilerServices;
     using Photon.Deterministic;
-    using Photon.Deterministic.Native;
+    using static Photon.Deterministic.Native;
     using Quantum;
     using Quantum.Physics3D;
 

@@ -2,7 +2,7 @@ namespace Quantum
 {
     using System.Runtime.CompilerServices;
     using Photon.Deterministic;
-    using Photon.Deterministic.Native;
+    using static Photon.Deterministic.Native;
     using Quantum;
 
     public unsafe class UnmanagedTriangleArray
@@ -17,7 +17,7 @@ namespace Quantum
         /// <summary>
         /// A null allocator leaves the array with no buffer and zero capacity.
         /// </summary>
-        public UnmanagedTriangleArray() : this((Allocator)null, 0)
+        public UnmanagedTriangleArray() : this((Native.Allocator)null, 0)
         {
 
         }
@@ -34,7 +34,7 @@ namespace Quantum
             UsedCount = System.Math.Min(count, bufferCapacity);
         }
 
-        public UnmanagedTriangleArray(Allocator allocator, int initialCapacity)
+        public UnmanagedTriangleArray(Native.Allocator allocator, int initialCapacity)
         {
             if (allocator != null && initialCapacity > 0)
             {
@@ -52,7 +52,7 @@ namespace Quantum
         /// Never shrinks. Requests at or below the current capacity do nothing and do not touch the
         /// allocator.
         /// </summary>
-        public void ReserveCapacity(Allocator allocator, int capacity)
+        public void ReserveCapacity(Native.Allocator allocator, int capacity)
         {
             if (_bufferCapacity >= capacity)
                 return;
@@ -74,7 +74,7 @@ namespace Quantum
         /// <summary>
         /// Safe to call repeatedly. Afterwards the array is empty and can be reserved again.
         /// </summary>
-        public void Free(Allocator allocator)
+        public void Free(Native.Allocator allocator)
         {
             if (_buffer != null)
             {

@@ -7,21 +7,21 @@ namespace Quantum {
   /// </summary>
   [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
   [Obsolete("Use ComponentTypeRef instead")]
-  public sealed class ComponentTypeNameAttribute : Inspector.DrawerPropertyAttribute {
+  public sealed class ComponentTypeNameAttribute : DrawerPropertyAttribute {
   }
 
   /// <summary>
   /// Display a dictionary in the Unity Editor.
   /// </summary>
   [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
-  public sealed class DictionaryAttribute : Inspector.DecoratingPropertyAttribute {
+  public sealed class DictionaryAttribute : DecoratingPropertyAttribute {
   }
 
   /// <summary>
   /// Display DynamicCollection in the Unity Editor.
   /// </summary>
   [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
-  public sealed class DynamicCollectionAttribute : Inspector.DecoratingPropertyAttribute {
+  public sealed class DynamicCollectionAttribute : DecoratingPropertyAttribute {
   }
 
   /// <summary>
@@ -46,7 +46,7 @@ namespace Quantum {
   /// Add a checkbox before the object in the drawer.
   /// </summary>
   [AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
-  public class OptionalAttribute : Inspector.DecoratingPropertyAttribute {
+  public class OptionalAttribute : DecoratingPropertyAttribute {
     /// <param name="enabledPropertyPath">
     /// The path to a <see cref="Boolean"/> field in the same struct, which is used to determine whether the optional
     /// field is enabled. If omitted, the optional field is enabled by default.

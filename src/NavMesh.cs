@@ -1,7 +1,7 @@
 using Photon.Deterministic;
 using System;
 using System.Linq;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 using UnityEngine.Profiling;
 
 namespace Quantum
@@ -78,7 +78,7 @@ namespace Quantum
 
     public int BorderCount => Borders?.Length ?? 0;
 
-    public override void Loaded(IResourceManager assets, Allocator allocator)
+    public override void Loaded(IResourceManager assets, Native.Allocator allocator)
     {
       if (DataAsset.Id.IsValid) {
         var dataAsset = (BinaryData) assets.GetAsset(DataAsset.Id);
@@ -695,7 +695,7 @@ namespace Quantum
             v1.X.RawValue = v1Data.Point.X.RawValue;
             v1.Y.RawValue = v1Data.Point.Z.RawValue;
 
-            if (FPCollision.LineIntersectsLine(origin, end, v0, v1, ref hit, ref t))
+            if (FPCollision.LineIntersectsLine(origin, end, v0, v1, out hit, out t))
             {
               long distX = hit.X.RawValue - origin.X.RawValue;
               long distY = hit.Y.RawValue - origin.Y.RawValue;

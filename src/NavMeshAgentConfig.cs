@@ -3,7 +3,7 @@ using Photon.Deterministic;
 using UnityEngine;
 
 namespace Quantum {
-  using Navigation;
+  using static Navigation;
 
   /// <summary>
   /// A deterministic agent configuration asset.

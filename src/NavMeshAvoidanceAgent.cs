@@ -8,7 +8,7 @@ namespace Quantum {
   /// Represents the state of a Navigation Avoidance Agent.
   /// </summary>
   [StructLayout(LayoutKind.Explicit, Size = SIZE)]
-  public struct NavMeshAvoidanceAgent : IComponent {
+  public partial struct NavMeshAvoidanceAgent : IComponent {
     /// <summary>
     /// The explicit offsets below must stay within this size; _desiredSpeed at offset 32 is an
     /// 8-byte FP and ends exactly at 40.

@@ -9,7 +9,7 @@ namespace Quantum {
   /// An entity can not have a NavMeshAvoidanceAgent and at the same time an obstacle.
   /// </summary>
   [StructLayout(LayoutKind.Explicit, Size = SIZE)]
-  public unsafe struct NavMeshAvoidanceObstacle : IComponent {
+  public unsafe partial struct NavMeshAvoidanceObstacle : IComponent {
     /// <summary>
     /// The offsets below must fit in this size; _velocity at offset 16 is two 8-byte FPs and ends
     /// at 32.

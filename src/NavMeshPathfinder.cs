@@ -10,7 +10,7 @@ namespace Quantum {
   /// Represents the state of a pathfinder using a NavMesh.
   /// </summary>
   [StructLayout(LayoutKind.Explicit, Size = SIZE)]
-  public unsafe struct NavMeshPathfinder : IComponent {
+  public unsafe partial struct NavMeshPathfinder : IComponent {
     /// <summary>
     /// The offsets below must fit in this size; _internalTarget at offset 80 is a 24-byte FPVector3
     /// and ends at 104.
@@ -324,6 +324,14 @@ namespace Quantum {
     internal void ResetWaypoints(FrameBase f) {
       this._waypointIndex = 0;
       this._waypointCount = 0;
+    }
+
+    /// <summary>
+    /// Drops the path after a failed search; the pathfinder stays active, so the next pre-update
+    /// searches again unless the search-failed callback stops the agent.
+    /// </summary>
+    internal void Clear(FrameBase f, Navigation.Entry* e) {
+      ResetWaypoints(f);
     }
 
     internal void AddWaypoint(FrameBase f, FPVector3 position, Navigation.WaypointFlag flags = 0, int link = -1) {

@@ -9,7 +9,7 @@ namespace Quantum {
   /// Represents an agent that can steer towards a movement target and is subject to navmesh/world collisions.
   /// </summary>
   [StructLayout(LayoutKind.Explicit, Size = SIZE)]
-  public unsafe struct NavMeshSteeringAgent : IComponent {
+  public unsafe partial struct NavMeshSteeringAgent : IComponent {
     public const int SIZE = 40;
 
     /// <summary>

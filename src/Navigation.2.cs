@@ -2,7 +2,7 @@ using System;
 using Photon.Deterministic;
 using Quantum.Collections;
 using Quantum.Core;
-using Assert = Quantum.Core.Assert;
+using Assert = Quantum.Assert;
 
 namespace Quantum
 {
@@ -27,7 +27,17 @@ namespace Quantum
         /// <summary>
         /// Partial NavMesh native data used to for server bake data.
         /// </summary>
-        BakeDataOnly
+        BakeDataOnly,
+        /// <summary>
+        /// The full data asset, generated and hashed automatically; normals and centers are
+        /// recomputed on load. Same value as <see cref="Full"/>.
+        /// </summary>
+        AutomaticHashed = Full,
+        /// <summary>
+        /// The full data asset including the normals and centers. Same value as
+        /// <see cref="FullWithMetaData"/>.
+        /// </summary>
+        FullData = FullWithMetaData
     }
 
     /// <summary>

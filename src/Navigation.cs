@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Exception = System.Exception;
 using System.Runtime.CompilerServices;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 using Quantum.Core;
 using Quantum.Task;
 using UnityEngine;
@@ -1347,14 +1347,14 @@ namespace Quantum
             private int _heapLength;
             private ActiveVertex** _heap;
 
-            private Allocator _allocator;
+            private Native.Allocator _allocator;
             /// <summary>
             /// Slot 0 of the heap is left unused, so the count of stored items is one less than
             /// _size.
             /// </summary>
             public int Size => _size - 1;
 
-            public ActiveHeap(Allocator allocator, int capacity = 1024)
+            public ActiveHeap(Native.Allocator allocator, int capacity = 1024)
             {
                 _allocator = allocator;
                 _heapLength = capacity;
@@ -1506,6 +1506,11 @@ namespace Quantum
             /// Repath when the waypoint has been reached.
             /// </summary>
             RepathWhenReached = 8,
+            /// <summary>
+            /// The target changed while the agent was waiting on a link end; the path is searched
+            /// again once the link has been traversed.
+            /// </summary>
+            LinkRecalculate = 16,
         }
 
         internal partial struct Entry
@@ -1597,9 +1602,9 @@ namespace Quantum
             internal MailboxSet8 Mailbox;
             internal FPVector2 LineOfSightHit;
 
-            internal Allocator Allocator { get; private set; }
+            internal Native.Allocator Allocator { get; private set; }
 
-            public ThreadLocal(Allocator allocator, int rawPathSize, RawPathAllocationStrategy rawPathAllocationStrategy)
+            public ThreadLocal(Native.Allocator allocator, int rawPathSize, RawPathAllocationStrategy rawPathAllocationStrategy)
             {
                 Allocator = allocator;
                 PathFinder = new PathFinder(allocator, Constants.PathFinderSize, rawPathSize, rawPathAllocationStrategy);
@@ -2523,7 +2528,7 @@ namespace Quantum
             /// </summary>
             public PathVertex[] RawPath => _rawPath;
 
-            private Allocator _allocator;
+            private Native.Allocator _allocator;
 
 
             /// <summary>
@@ -2532,7 +2537,7 @@ namespace Quantum
             /// <param name="openNodesSize">The initial vertex array size.</param>
             /// <param name="rawPathSize">The initial raw path size.</param>
             /// <param name="rawPathAllocationStrategy">The raw path allocation strategy.</param>
-            public PathFinder(Allocator allocator,
+            public PathFinder(Native.Allocator allocator,
                 int openNodesSize,
                 int rawPathSize = 256,
                 RawPathAllocationStrategy rawPathAllocationStrategy = RawPathAllocationStrategy.Fixed)
@@ -2561,7 +2566,7 @@ namespace Quantum
             /// <param name="navMesh">Used to determine the initial arrays sizes</param>
             /// <param name="rawPathSize">The initial raw path size.</param>
             /// <param name="rawPathAllocationStrategy">The raw path allocation strategy.</param>
-            public PathFinder(Allocator allocator, NavMesh navmesh,
+            public PathFinder(Native.Allocator allocator, NavMesh navmesh,
               int rawPathSize = 256,
               RawPathAllocationStrategy rawPathAllocationStrategy = RawPathAllocationStrategy.Fixed)
                 : this(allocator, navmesh.Triangles.Length, rawPathSize, rawPathAllocationStrategy)
@@ -3142,7 +3147,12 @@ namespace Quantum
         public enum AvoidanceType : byte
         {
             None = 0,
-            Internal = 2
+            Internal = 2,
+            /// <summary>
+            /// Former name of <see cref="Internal"/> (the same value), still used by the agent
+            /// config inspector conditions.
+            /// </summary>
+            Rvo2 = Internal
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Quantum {
   /// start aligned at 16. The last FPVector2 ends at 104 + 16 = 120, which is SIZE.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public struct PhysicsBody2D : IComponent {
+  public partial struct PhysicsBody2D : IComponent {
     public const int SIZE = 120;
     private const int DRAG_PRECISION = 10;
 

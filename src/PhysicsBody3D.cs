@@ -11,7 +11,7 @@ namespace Quantum {
   /// means updating every offset after it and SIZE.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public struct PhysicsBody3D : IComponent {
+  public partial struct PhysicsBody3D : IComponent {
     /// <summary>
     /// Must match the last field end: 88 + 72 + 24 = 184.
     /// </summary>

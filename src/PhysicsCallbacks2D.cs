@@ -15,7 +15,7 @@ namespace Quantum {
   /// to adjust the initial allocation according to the expected worst-case.
   /// </remarks>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsCallbacks2D : IComponent {
+  public unsafe partial struct PhysicsCallbacks2D : IComponent {
     //-------------------Component-------------------------------------------
 
     public const int SIZE = 16; 
@@ -125,6 +125,35 @@ namespace Quantum {
       }
       var entries = (PhysicsCommon.CollisionCallbackInfo*)f.Heap.Void(_listBufferPtr);
       entries[entryIdx].IsActive = isActive;
+    }
+
+    /// <summary>
+    /// Records an ongoing collision or trigger overlap with another entity. The entry starts
+    /// active, because the pair was seen in the current frame.
+    /// </summary>
+    internal void AddCollision(FrameBase f, EntityRef other) {
+      var entries = EnsureListCapacity(f);
+      var info = default(PhysicsCommon.CollisionCallbackInfo);
+      info.IsActive = true;
+      info.Entity = other;
+      entries[_listCount++] = info;
+    }
+
+    /// <summary>
+    /// Records an ongoing collision or trigger overlap with the static collider of index
+    /// staticColliderIndex in the map mapGuid. The entry starts active.
+    /// </summary>
+    internal void AddCollision(FrameBase f, AssetGuid mapGuid, int staticColliderIndex, bool isTrigger) {
+      var entries = EnsureListCapacity(f);
+      var info = default(PhysicsCommon.CollisionCallbackInfo);
+      info.IsActive = true;
+      info.IsStatic = true;
+      if (isTrigger) {
+        info.IsStaticTrigger = true;
+      }
+      info.StaticColliderIndex = staticColliderIndex;
+      info.MapGuid = mapGuid;
+      entries[_listCount++] = info;
     }
 
     public int ListCount {

@@ -10,7 +10,7 @@ namespace Quantum {
   /// field offset plus its width, here 12 + 4.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsCallbacks3D : IComponent {
+  public unsafe partial struct PhysicsCallbacks3D : IComponent {
     public const int SIZE = 16;
 
     private const int DEFAULT_LIST_CAPACITY = 4;

@@ -8,7 +8,7 @@ namespace Quantum {
   /// This component is used to set up colliders for dynamic physics entities into the simulation.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsCollider2D : IComponent {
+  public unsafe partial struct PhysicsCollider2D : IComponent {
 
     //-------------------Component-------------------------------------------
 

@@ -9,7 +9,7 @@ namespace Quantum {
   /// Represents a 3D physics collider for simulating physical interactions.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsCollider3D : IComponent {
+  public unsafe partial struct PhysicsCollider3D : IComponent {
     /// <summary>
     /// Fixed 120-byte explicit layout; the shape starts at offset 16 after the flags, layer and
     /// material reference.

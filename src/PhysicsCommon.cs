@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 using Quantum.Allocator;
 using Quantum.Core;
 
@@ -12,6 +12,11 @@ namespace Quantum {
 
   public static unsafe class PhysicsCommon {
     internal const string CORIUM_DLL_NAME = "Quantum.Corium.Windows.x64.Debug";
+
+    // Byte sizes used by the explicit layouts of the 2D physics structs (FP is a 64-bit raw value).
+    internal const int SIZEOF_INT       = 4;
+    internal const int SIZEOF_FP        = 8;
+    internal const int SIZEOF_FPVECTOR2 = 2 * SIZEOF_FP;
 
     // Native Bindings ---------------------------------------------------------------------------
 
@@ -243,6 +248,14 @@ namespace Quantum {
         value |= value >> 16;
         return (value + 1);
       }
+
+      /// <summary>
+      /// Sets size bytes starting at ptr to zero.
+      /// </summary>
+      [MethodImpl(MethodImplOptions.AggressiveInlining)]
+      public static void Clear(void* ptr, int size) {
+        Photon.Deterministic.Native.Utils.Clear(ptr, size);
+      }
     }
 
     // ---------------------------------------------------------------------------------------------
@@ -470,6 +483,34 @@ namespace Quantum {
         Count = 0;
         EntriesCount = 0;
         EntriesPerList = 0;
+      }
+
+      /// <summary>
+      /// Makes room for at least listsCapacity lists, each able to hold entries with an Index below
+      /// entriesCapacity, and empties them all. The list array is only reallocated when it is too
+      /// small or missing; the inner lists regrow on their own. No list is claimed afterwards.
+      /// </summary>
+      public void ResetAndEnsureCapacity(Photon.Deterministic.Native.Allocator allocator, int listsCapacity, int entriesCapacity) {
+        Assert.Check(listsCapacity > 0);
+
+        if (Capacity < listsCapacity || _listsAddr == 0 || _stabbingNumbersAddr == 0) {
+          Free(allocator);
+
+          Capacity        = listsCapacity;
+          Lists           = (ActiveEntryList*)allocator.AllocAndClear(sizeof(ActiveEntryList) * Capacity);
+          StabbingNumbers = (int*)allocator.AllocAndClear(sizeof(int) * Capacity);
+        }
+
+        var lists = Lists;
+        for (int i = 0; i < Capacity; ++i) {
+          lists[i].ResetAndEnsureCapacity(allocator, entriesCapacity);
+        }
+
+        Photon.Deterministic.Native.Utils.Clear(StabbingNumbers, sizeof(int) * Capacity);
+
+        Count          = 0;
+        EntriesCount   = 0;
+        EntriesPerList = entriesCapacity;
       }
 
       /// <summary>
@@ -785,10 +826,12 @@ namespace Quantum {
       }
 
       /// <summary>
-      /// The parameterless default is a 2-unit world centred on the origin with a single bucket,
+      /// The default is a 2-unit world centred on the origin with a single bucket,
       /// which keeps IsValid true and avoids a division by zero in GetBucketForPoint.
       /// </summary>
-      public MapPhysicsData() {
+      public static MapPhysicsData Default => new MapPhysicsData(isDefault: true);
+
+      private MapPhysicsData(bool isDefault) {
         CurrentMap = default;
         BucketCount          = 1;
         BucketSubdivisions   = 1;
@@ -1151,12 +1194,6 @@ namespace Quantum {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         get => _stride;
       }
-
-      /// <summary>
-      /// A stride of 0 throws in the other constructor, so a parameterless new UnsafeBuffer()
-      /// always throws.
-      /// </summary>
-      public UnsafeBuffer() : this(0, null) { }
 
       public UnsafeBuffer(int stride, Photon.Deterministic.Native.Allocator allocator = null, int capacity = 0) {
         _padding = 0;
@@ -1626,10 +1663,16 @@ namespace Quantum {
         Assert.Check(_buffer._count <= _buffer._capacity, "Count '{0}' exceeds capacity '{1}'.", _buffer._count, _buffer._capacity);
       }
 
+      /// <summary>
+      /// With assertIterate false the buffer is not checked for being initialised first (used by
+      /// debug helpers that walk buffers of any state).
+      /// </summary>
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      public Iterator GetIterator(bool reverseOrder = false)
+      public Iterator GetIterator(bool reverseOrder = false, bool assertIterate = true)
       {
-        AssertBufferInitialized();
+        if (assertIterate) {
+          AssertBufferInitialized();
+        }
         return new Iterator(_buffer, reverseOrder);
       }
 

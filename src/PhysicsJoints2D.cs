@@ -18,7 +18,7 @@ namespace Quantum {
   /// to adjust the initial allocation according to the expected worst-case.
   /// </remarks>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsJoints2D : IComponent {
+  public unsafe partial struct PhysicsJoints2D : IComponent {
     /// <summary>
     /// A 4-byte Ptr plus two ushorts make 8 bytes, so Count and Capacity are capped at 65535.
     /// </summary>

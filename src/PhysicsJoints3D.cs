@@ -9,7 +9,7 @@ namespace Quantum {
   /// Manages a set of 3D physics joints.
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct PhysicsJoints3D : IComponent {
+  public unsafe partial struct PhysicsJoints3D : IComponent {
 
     /// <summary>
     /// The size of the PhysicsJoints3D component.

@@ -210,7 +210,7 @@ namespace Quantum {
       // Every branch returns false, so native tasks are never reported active for any library or
       // platform.
       switch (physicsNativeLib) {
-        case PhysicsCommon.PhysicsNativeLib.Native: {
+        case PhysicsCommon.PhysicsNativeLib.Auto: {
           return false;
         }
         default: {

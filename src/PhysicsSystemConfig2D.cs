@@ -92,7 +92,12 @@ namespace Quantum
         Mesh     = 1 << 2,
         Terrain  = 1 << 3,
         Compound = 1 << 4,
-        Capsule  = 1 << 5
+        Capsule  = 1 << 5,
+        /// <summary>
+        /// Static-only kinds that the editor rejects for dynamic colliders and entities.
+        /// </summary>
+        Array          = 1 << 6,
+        ReferenceTable = 1 << 7
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Quantum {
-  using static Native;
+  using static Photon.Deterministic.Native;
 
 
   /// <summary>

@@ -161,6 +161,37 @@ namespace Quantum
 				return false;
 			}
 
+			/// <summary>
+			/// Appends deep copies of the shapes of another compound shape. An empty compound takes
+			/// over the source's centroid, area and broad radius; otherwise they are recomputed.
+			/// Nested compounds are copied into new persistent compounds, so this compound never
+			/// shares a shapes buffer with the source and FreePersistent can release every copy.
+			/// </summary>
+			public void CopyFrom(FrameBase f, ref Shape2D shape) {
+				Assert.Check(shape._type == Shape2DType.Compound);
+
+				var wasEmpty = _count == 0;
+				if (shape.Compound.GetShapes(f, out var sourceShapes, out var sourceCount)) {
+					EnsureCapacity(f, _count + sourceCount);
+					for (int i = 0; i < sourceCount; i++) {
+						var copy = sourceShapes[i];
+						if (copy._type == Shape2DType.Compound) {
+							copy.Compound = new CompoundShape2D() { _isPersistent = 1 };
+							copy.Compound.CopyFrom(f, ref sourceShapes[i]);
+						}
+						AddShape(f, ref copy, false);
+					}
+				}
+
+				if (wasEmpty) {
+					_centroid    = shape.Compound._centroid;
+					_area        = shape.Compound._area;
+					_broadRadius = shape.Compound._broadRadius;
+				} else {
+					ResetCompoundMeta(f);
+				}
+			}
+
 			public void ResetCompoundMeta(FrameBase f) {
 				_centroid = FPVector2.Zero;
 				_area    = FP._0;

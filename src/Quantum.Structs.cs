@@ -5,8 +5,7 @@ namespace Quantum {
     using Quantum.Collections;
     using Quantum.Physics2D;
     using Quantum.Physics3D;
-    using Quantum.Commands;
-    using Photon.Deterministic.Native;
+    using static Photon.Deterministic.Native;
     
     
     public static partial class QStringUtf8 {

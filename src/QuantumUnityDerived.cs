@@ -142,9 +142,10 @@ namespace Quantum {
       /// The named field must be a byte, sbyte, short, ushort, int or uint, or an enum over one of
       /// these, in the same struct.
       /// </summary>
-      public PrintIfAttribute(string fieldName, int value, CompareOperator compare = CompareOperator.Equal) {
+      public PrintIfAttribute(string fieldName, object value, CompareOperator compare = CompareOperator.Equal) {
         this.Field = fieldName;
-        this.Value = value;
+        // Accepts any integer or enum constant, e.g. a Shape3DType or a long.
+        this.Value = Convert.ToInt32(value);
         this.Compare = compare;
       }
     }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 using Quantum.Inspector;
 using Quantum.Profiling;
 
@@ -14,7 +14,7 @@ namespace Quantum
 	/// </summary>
 	public class ResourceManagerStatic : IResourceManager, IDisposable
 	{
-		readonly Allocator                                  _allocator;
+		readonly Native.Allocator                                  _allocator;
 		readonly bool                                       _allowDisposals;
 		readonly Dictionary<AssetGuid, Entry>               _assets        = new Dictionary<AssetGuid, Entry>();
 		readonly Dictionary<string, AssetGuid>              _pathToGuid    = new Dictionary<string, AssetGuid>();
@@ -28,13 +28,13 @@ namespace Quantum
 		
 		public ResourceManagerStatic FallbackResourceManager { get; set; }
 
-		public ResourceManagerStatic(Allocator allocator, bool allowDisposals = true)
+		public ResourceManagerStatic(Native.Allocator allocator, bool allowDisposals = true)
 		{
 			_allocator = allocator;
 			_allowDisposals = allowDisposals;
 		}
 		
-		public ResourceManagerStatic(AssetObject[] assets, Allocator allocator, bool allowDisposals = true)
+		public ResourceManagerStatic(AssetObject[] assets, Native.Allocator allocator, bool allowDisposals = true)
 		{
 			_allocator = allocator;
 			_allowDisposals = allowDisposals;

@@ -2,13 +2,13 @@ using System;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using FramePrinter;
+using static Quantum.FramePrinter;
 using Photon.Deterministic;
 using Quantum.Core;
 
 namespace Quantum {
   [StructLayout(LayoutKind.Explicit)]
-  public unsafe struct Shape3D {
+  public unsafe partial struct Shape3D {
     /// <summary>
     /// The size a Shape3D instance in memory.
     /// </summary>
@@ -367,7 +367,7 @@ namespace Quantum {
     }
     
     [StructLayout(LayoutKind.Explicit)]
-    public struct CompoundShape3D {
+    public partial struct CompoundShape3D {
       public const int SIZE = 96;
 
       private const int DEFAULT_CAPACITY = 4;
@@ -632,6 +632,48 @@ namespace Quantum {
       /// <param name="f">Frame.</param>
       public void ReserveCapacity(FrameBase f, int capacity) {
         EnsureCapacity(f, capacity);
+      }
+
+      /// <summary>
+      /// Appends deep copies of the children of the compound <paramref name="other"/> to this
+      /// compound. Nested compounds are copied into new persistent compounds, so this compound
+      /// owns every buffer it refers to. The compound meta data (centroid, volume, broad radius)
+      /// is taken over from <paramref name="other"/> when this compound was empty, otherwise it is
+      /// recomputed.
+      /// </summary>
+      /// <param name="f">frame</param>
+      /// <param name="other">compound shape to copy the children from</param>
+      public void CopyFrom(FrameBase f, ref Shape3D other) {
+        Assert.Check(other._type == Shape3DType.Compound, "Can only copy from a compound shape, got {0}", other._type);
+
+        if (other.Compound.GetShapes(f, out var source, out int count) == false) {
+          return;
+        }
+
+        var wasEmpty = _count == 0;
+        EnsureCapacity(f, _count + count);
+
+        for (int i = 0; i < count; ++i) {
+          var child = source[i];
+          if (child._type == Shape3DType.Compound) {
+            var nested = CreatePersistentCompound();
+            nested.UserTag = child.UserTag;
+            nested.Compound.CopyFrom(f, ref child);
+            child = nested;
+          }
+
+          // the buffer can move while nested compounds allocate, so it is resolved per child
+          var buffer = (Shape3D*)f.Heap.Void(_shapesBuffer);
+          buffer[_count++] = child;
+        }
+
+        if (wasEmpty) {
+          _centroid    = other.Compound._centroid;
+          _volume      = other.Compound._volume;
+          _broadRadius = other.Compound._broadRadius;
+        } else {
+          ResetCompoundMeta(f);
+        }
       }
 
       private Shape3D* EnsureCapacity(FrameBase f, int? capacity = null) {

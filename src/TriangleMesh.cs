@@ -6,8 +6,7 @@ namespace Quantum {
   using Photon.Deterministic;
   using Core;
   using Physics3D;
-  using Assert = Quantum.Assert;
-  using PhysicsCommon;
+  using static PhysicsCommon;
   using Quantum.Collections;
 
   public partial class TriangleMesh {

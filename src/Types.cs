@@ -375,13 +375,13 @@ namespace Quantum {
     /// The struct stores raw pointers into physics data. They must remain valid for as long as any
     /// property is read.
     /// </summary>
-    internal unsafe TriggerInfo3D(Physics3D.ManifoldData3D* manifold, Physics3D.Entry3D* entryA, Physics3D.Entry3D* entryB, Map map, bool isStatic, bool isInverse) {
+    internal unsafe TriggerInfo3D(Physics3D.ManifoldData3D* manifold, Physics3D.Entry3D* entryA, Physics3D.Entry3D* entryB, Map map, bool isStatic, bool invertedEntries) {
       _map       = map;
       _manifold  = manifold;
       _entryA    = entryA;
       _entryB    = entryB;
       _isStatic  = isStatic;
-      _isInverse = isInverse;
+      _isInverse = invertedEntries;
     }
   }
 

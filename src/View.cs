@@ -9,7 +9,7 @@ namespace Quantum {
   /// game object representing this entity (such as GraphicsPrefab).
   /// </summary>
   [StructLayout(LayoutKind.Explicit)]
-  public struct View : IComponent {
+  public partial struct View : IComponent {
 
     /// <summary>
     /// The size (in bytes) of the component's struct.

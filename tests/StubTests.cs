@@ -2,6 +2,8 @@ using Photon.Deterministic;
 using Xunit;
 
 namespace Quantum.Tests {
+  using Assert = Xunit.Assert;
+
   public class StubTests {
     [Fact]
     public void FixedPointMultipliesInQ48_16() {

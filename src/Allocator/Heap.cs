@@ -205,7 +205,10 @@ namespace Quantum.Allocator {
 
       {
         void* ptr = AllocateSlow(bin, allocPage, size, binIndex, 0);
-        allocTracker.TrackAllocDebug(VoidUnchecked(ptr));
+        // A full heap gives null, which is not a heap offset and is not tracked.
+        if (ptr != null) {
+          allocTracker.TrackAllocDebug(VoidUnchecked(ptr));
+        }
         return ptr;
       }
     }
@@ -1115,7 +1118,7 @@ namespace Quantum.Allocator {
   }
 
   public unsafe partial struct Heap {
-    internal struct Group {
+    internal partial struct Group {
       private Heap* _heaps;
       private Int32 _heapsCount;
       private Config _config;

@@ -38,7 +38,7 @@ namespace Quantum.Collections {
     /// The result is strictly greater: GetNextPrime(7) returns 17, and a value of 1610612741 or
     /// more throws.
     /// </summary>
-    public static Int32 GetNextPrime(Int32 value) {
+    public static Int32 GetNextPrime(this Int32 value) {
       for (Int32 i = 0; i < _primeTableInt.Length; ++i) {
         if (_primeTableInt[i] > value) {
           return _primeTableInt[i];

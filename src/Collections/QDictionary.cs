@@ -7,7 +7,7 @@ namespace Quantum.Collections {
   /// 36 bytes: a 4-byte value offset followed by the 32-byte QHashCollection at offset 4.
   /// </summary>
   [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Explicit)]
-  unsafe struct QDictionaryInternal {
+  unsafe partial struct QDictionaryInternal {
     public const int SIZE = 36;
 
     [System.Runtime.InteropServices.FieldOffset(0)]

@@ -4,12 +4,13 @@ namespace Quantum.Core
   using System.Linq;
   using System.Runtime.CompilerServices;
   using Photon.Deterministic;
-  using Photon.Deterministic.Native;
+  using static Photon.Deterministic.Native;
   using Quantum.Allocator;
   using Quantum.Collections;
   using Quantum.Task;
   using Math = System.Math;
   using Quantum;
+  using Utils = Quantum.Utils;
   using System.Collections.Generic;
   using System.Diagnostics;
   using Quantum.Inspector;
@@ -235,7 +236,7 @@ namespace Quantum.Core
     // Stats
 
     public struct Stats {
-      public Allocator.Heap.Stats HeapStats;
+      public Quantum.Allocator.Heap.Stats HeapStats;
 
       public int EntityCount;
       public int EntityTotalMemory;
@@ -254,7 +255,7 @@ namespace Quantum.Core
       totalEntityMemory += RoundToCulledByteSize(_capacity);
 
       return new Stats {
-        HeapStats         = Allocator.Heap.GetStats(_frameHeap.HeapUnsafe),
+        HeapStats         = Quantum.Allocator.Heap.GetStats(_frameHeap.HeapUnsafe),
         EntityCount       = _usedCount - _freeCount,
         EntityTotalMemory = totalEntityMemory,
       };
@@ -1242,7 +1243,7 @@ namespace Quantum.Core
       var entityComponentMask = _componentMasks + (entityRef.Index << _componentMaskIndexShift);
 
       // Component mask check is superset of component bits
-      return ((*entityComponentMask & componentMask.Set.FixedElementField) == componentMask.Set.FixedElementField);
+      return ((*entityComponentMask & componentMask.Set[0]) == componentMask.Set[0]);
     }
 
     /// <summary> Indexes for the first 64 components are preserved for built-in ECS components. These quickly check for their existence. </summary>
@@ -2419,8 +2420,9 @@ namespace Quantum.Core
       if (Exists(entityRef)) {
         var info = _info + entityRef.Index;
         if ((info->Flags & EntityFlags.NotCullable) == 0) {
-          // Entities flagged NotCullable are never marked.
-          _culled[entityRef.Index / CULLED_WORD_BIT_SIZE] |= (long)(1L << (entityRef.Index % CULLED_WORD_BIT_SIZE));
+          // Entities flagged NotCullable are never marked. The culling tasks call this from several
+          // threads, so the word is updated atomically.
+          System.Threading.Interlocked.Or(ref _culled[entityRef.Index / CULLED_WORD_BIT_SIZE], (long)(1L << (entityRef.Index % CULLED_WORD_BIT_SIZE)));
         }
       }
     }

@@ -3,7 +3,6 @@ namespace Quantum.Core {
   using System.Collections.Generic;
   using System.Runtime.CompilerServices;
   using System.Runtime.InteropServices;
-  using Photon.Analyzer;
   using Photon.Deterministic;
   using Core;
   using Allocator;

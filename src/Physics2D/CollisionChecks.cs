@@ -1,6 +1,6 @@
 using System;
 using Photon.Deterministic;
-using static Quantum.Physics2D.Shape2D;
+using static Quantum.Shape2D;
 
 namespace Quantum.Physics2D {
 
@@ -14,6 +14,28 @@ namespace Quantum.Physics2D {
     /// Room for two FPVector2 points of two long components each, 32 bytes.
     /// </summary>
     private unsafe fixed byte _contactPoints[2 * 2 * sizeof(long)];
+
+    internal const Int32 MAX_CONTACT_POINTS = 2;
+
+    /// <summary>
+    /// The contact points as an array of ContactPointsCount FPVector2 values.
+    /// </summary>
+    internal static unsafe FPVector2* ContactPoints(CollisionResultInfo2D* result) {
+      return (FPVector2*)result->_contactPoints;
+    }
+
+    /// <summary>
+    /// Appends a contact point; points beyond MAX_CONTACT_POINTS are dropped.
+    /// </summary>
+    internal static unsafe void AddContactPoint(CollisionResultInfo2D* result, FPVector2 point) {
+      Assert.Check(result->_cpCount < MAX_CONTACT_POINTS, result->_cpCount);
+      if (result->_cpCount >= MAX_CONTACT_POINTS) {
+        return;
+      }
+
+      ContactPoints(result)[result->_cpCount++] = point;
+    }
+
     /// <summary>
     /// Averages the contact points; one point is returned as is. With a count of zero the division
     /// by ContactPointsCount is reached.
@@ -59,6 +81,226 @@ namespace Quantum.Physics2D {
           true, &info)
         : NarrowChecks.CircleCircle.Check(shapeB.Radius, positionB, shapeA.Radius, positionA, 
           true, &info);
+      result = info;
+      return collision;
+    }
+
+    // The overloads below follow the same convention as the circle-circle check: the reported
+    // normal points from the second shape towards the first. Every narrow routine reports its
+    // normal from its first shape (by routine name) towards its second, so a routine called in
+    // the caller's order has its normal negated.
+
+    private static unsafe NarrowData2D CreateNarrow(Transform2D* transform) {
+      var narrow = default(NarrowData2D);
+      narrow.Init(&transform->Position, transform->Rotation);
+      return narrow;
+    }
+
+    internal static unsafe bool Check(BoxShape boxShapeA, BoxShape boxShapeB,
+      Transform2D* transformA, Transform2D* transformB, out CollisionResultInfo2D result, bool isNative = false) {
+      var a = CreateNarrow(transformA);
+      var b = CreateNarrow(transformB);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DBoxBox(boxShapeB.Extents, &b, boxShapeA.Extents, &a, true, &info)
+        : NarrowChecks.BoxBox.Check(boxShapeB.Extents, &b, boxShapeA.Extents, &a, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(CircleShape circleShape, BoxShape boxShape,
+      FPVector2 circlePosition, Transform2D* boxTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var box = CreateNarrow(boxTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DBoxCircle(boxShape.Extents, &box, circleShape.Radius, circlePosition, true, &info)
+        : NarrowChecks.BoxCircle.Check(boxShape.Extents, circleShape.Radius, &box, circlePosition, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(BoxShape boxShape, CircleShape circleShape,
+      Transform2D* boxTransform, FPVector2 circlePosition, out CollisionResultInfo2D result, bool isNative = false) {
+      var box = CreateNarrow(boxTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DBoxCircle(boxShape.Extents, &box, circleShape.Radius, circlePosition, true, &info)
+        : NarrowChecks.BoxCircle.Check(boxShape.Extents, circleShape.Radius, &box, circlePosition, true, &info);
+      info.Normal = -info.Normal;
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(BoxShape boxShape, EdgeShape edgeShape,
+      Transform2D* boxTransform, Transform2D* edgeTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var box = CreateNarrow(boxTransform);
+      var edge = CreateNarrow(edgeTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DBoxEdge(boxShape.Extents, &box, edgeShape.Extent, &edge, true, &info)
+        : NarrowChecks.BoxEdge.Check(boxShape.Extents, edgeShape.Extent, &box, &edge, true, &info);
+      info.Normal = -info.Normal;
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(EdgeShape edgeShape, BoxShape boxShape,
+      Transform2D* edgeTransform, Transform2D* boxTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var box = CreateNarrow(boxTransform);
+      var edge = CreateNarrow(edgeTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DBoxEdge(boxShape.Extents, &box, edgeShape.Extent, &edge, true, &info)
+        : NarrowChecks.BoxEdge.Check(boxShape.Extents, edgeShape.Extent, &box, &edge, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(CapsuleShape capsuleShape, BoxShape boxShape,
+      Transform2D* capsuleTransform, Transform2D* boxTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var capsule = CreateNarrow(capsuleTransform);
+      var box = CreateNarrow(boxTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCapsuleBox(capsuleShape.Extent, capsuleShape.Radius, &capsule, boxShape.Extents, &box, true, &info)
+        : NarrowChecks.CapsuleBox.Check(capsuleShape.Radius, capsuleShape.Extent, boxShape.Extents, &capsule, &box, true, &info);
+      info.Normal = -info.Normal;
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(BoxShape boxShape, CapsuleShape capsuleShape,
+      Transform2D* boxTransform, Transform2D* capsuleTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var capsule = CreateNarrow(capsuleTransform);
+      var box = CreateNarrow(boxTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCapsuleBox(capsuleShape.Extent, capsuleShape.Radius, &capsule, boxShape.Extents, &box, true, &info)
+        : NarrowChecks.CapsuleBox.Check(capsuleShape.Radius, capsuleShape.Extent, boxShape.Extents, &capsule, &box, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(CapsuleShape capsuleShapeA, CapsuleShape capsuleShapeB,
+      Transform2D* capsuleTransformA, Transform2D* capsuleTransformB, out CollisionResultInfo2D result, bool isNative = false) {
+      var a = CreateNarrow(capsuleTransformA);
+      var b = CreateNarrow(capsuleTransformB);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCapsuleCapsule(capsuleShapeB.Radius, capsuleShapeB.Extent, &b, capsuleShapeA.Radius, capsuleShapeA.Extent, &a, true, &info)
+        : NarrowChecks.CapsuleCapsule.Check(capsuleShapeB.Radius, capsuleShapeB.Extent, &b, capsuleShapeA.Radius, capsuleShapeA.Extent, &a, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(CapsuleShape capsuleShape, CircleShape circleShape,
+      Transform2D* capsuleTransform, FPVector2 circlePosition, out CollisionResultInfo2D result, bool isNative = false) {
+      var capsule = CreateNarrow(capsuleTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCapsuleCircle(capsuleShape.Radius, capsuleShape.Extent, &capsule, circleShape.Radius, circlePosition, true, &info)
+        : NarrowChecks.CapsuleCircle.Check(capsuleShape.Radius, capsuleShape.Extent, &capsule, circleShape.Radius, circlePosition, true, &info);
+      info.Normal = -info.Normal;
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(CircleShape circleShape, CapsuleShape capsuleShape,
+      FPVector2 circlePosition, Transform2D* capsuleTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var capsule = CreateNarrow(capsuleTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCapsuleCircle(capsuleShape.Radius, capsuleShape.Extent, &capsule, circleShape.Radius, circlePosition, true, &info)
+        : NarrowChecks.CapsuleCircle.Check(capsuleShape.Radius, capsuleShape.Extent, &capsule, circleShape.Radius, circlePosition, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(CapsuleShape capsuleShape, EdgeShape edgeShape,
+      Transform2D* capsuleTransform, Transform2D* edgeTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var capsule = CreateNarrow(capsuleTransform);
+      var edge = CreateNarrow(edgeTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCapsuleEdge(capsuleShape.Radius, capsuleShape.Extent, &capsule, edgeShape.Extent, &edge, true, &info)
+        : NarrowChecks.CapsuleEdge.Check(capsuleShape.Radius, capsuleShape.Extent, &capsule, edgeShape.Extent, &edge, true, &info);
+      info.Normal = -info.Normal;
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(EdgeShape edgeShape, CapsuleShape capsuleShape,
+      Transform2D* edgeTransform, Transform2D* capsuleTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var capsule = CreateNarrow(capsuleTransform);
+      var edge = CreateNarrow(edgeTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCapsuleEdge(capsuleShape.Radius, capsuleShape.Extent, &capsule, edgeShape.Extent, &edge, true, &info)
+        : NarrowChecks.CapsuleEdge.Check(capsuleShape.Radius, capsuleShape.Extent, &capsule, edgeShape.Extent, &edge, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(CircleShape circleShape, EdgeShape edgeShape,
+      FPVector2 circlePosition, Transform2D* edgeTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var edge = CreateNarrow(edgeTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCircleEdge(circleShape.Radius, circlePosition, edgeShape.Extent, &edge, true, &info)
+        : NarrowChecks.CircleEdge.Check(circleShape.Radius, circlePosition, edgeShape.Extent, &edge, true, &info);
+      info.Normal = -info.Normal;
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(EdgeShape edgeShape, CircleShape circleShape,
+      Transform2D* edgeTransform, FPVector2 circlePosition, out CollisionResultInfo2D result, bool isNative = false) {
+      var edge = CreateNarrow(edgeTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCircleEdge(circleShape.Radius, circlePosition, edgeShape.Extent, &edge, true, &info)
+        : NarrowChecks.CircleEdge.Check(circleShape.Radius, circlePosition, edgeShape.Extent, &edge, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(EdgeShape edgeShapeA, EdgeShape edgeShapeB,
+      Transform2D* edgeTransformA, Transform2D* edgeTransformB, out CollisionResultInfo2D result, bool isNative = false) {
+      var a = CreateNarrow(edgeTransformA);
+      var b = CreateNarrow(edgeTransformB);
+      var info = default(CollisionResultInfo2D);
+      // B is the reference edge and A the incident one, as in the circle-circle order.
+      var collision = isNative
+        ? Scene2D.NativeCollision2DEdgeEdge(edgeShapeB.Extent, &b, edgeShapeA.Extent, &a, true, &info)
+        : NarrowChecks.EdgeEdge.Check(edgeShapeB.Extent, edgeShapeA.Extent, &b, &a, true, &info);
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(CapsuleShape capsuleShape, ref PolygonCollider polygonAsset,
+      Transform2D* capsuleTransform, Transform2D* polygonTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var capsule = CreateNarrow(capsuleTransform);
+      var p = default(NarrowChecks.PolygonPolygon.Polygon);
+      p.Set(ref polygonAsset, polygonTransform);
+      var info = default(CollisionResultInfo2D);
+      var collision = isNative
+        ? Scene2D.NativeCollision2DCapsulePolygon(capsuleShape.Radius, capsuleShape.Extent, &capsule, &p, true, &info)
+        : NarrowChecks.CapsulePolygon.Check(capsuleShape.Radius, capsuleShape.Extent, &capsule, &p, true, &info);
+      info.Normal = -info.Normal;
+      result = info;
+      return collision;
+    }
+
+    internal static unsafe bool Check(EdgeShape edgeShape, ref PolygonCollider polygonAsset,
+      Transform2D* edgeTransform, Transform2D* polygonTransform, out CollisionResultInfo2D result, bool isNative = false) {
+      var edge = CreateNarrow(edgeTransform);
+      var p = default(NarrowChecks.PolygonPolygon.Polygon);
+      p.Set(ref polygonAsset, polygonTransform);
+      var info = default(CollisionResultInfo2D);
+      // The polygon-edge routine reports its normal from the polygon towards the edge already.
+      var collision = isNative
+        ? Scene2D.NativeCollision2DPolygonEdge(edgeShape.Extent, &edge, &p, true, &info)
+        : NarrowChecks.PolygonEdge.Check(edgeShape.Extent, &edge, &p, true, &info);
       result = info;
       return collision;
     }

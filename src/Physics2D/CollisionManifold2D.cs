@@ -121,5 +121,47 @@ namespace Quantum.Physics2D {
 		public Boolean TryGetEntryB(Scene2D* scene, out Entry2D* entryB) {
 			return _m.TryGetEntryB(scene, out entryB);
 		}
+
+		// Contact points: the raw bytes hold up to MAX_CONTACT_POINTS FPVector2 values.
+
+		/// <summary>
+		/// Appends a contact point. A manifold holds at most MAX_CONTACT_POINTS; further points are
+		/// dropped.
+		/// </summary>
+		public static void AddContactPoint(CollisionManifold2D* m, ref FPVector2 point) {
+			Assert.Check(m->_contactPointsCount < MAX_CONTACT_POINTS, m->_contactPointsCount);
+			if (m->_contactPointsCount >= MAX_CONTACT_POINTS) {
+				return;
+			}
+
+			((FPVector2*)m->_contactPoints)[m->_contactPointsCount++] = point;
+		}
+
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		public static FPVector2 GetContactPoint(CollisionManifold2D* m, Int32 index) {
+			Assert.Check((UInt32)index < (UInt32)m->_contactPointsCount, index, m->_contactPointsCount);
+			return ((FPVector2*)m->_contactPoints)[index];
+		}
+
+		/// <summary>
+		/// The mean of the contact points, or zero when the manifold has none.
+		/// </summary>
+		public static FPVector2 GetAverageContactPoint(CollisionManifold2D* m) {
+			Int32 count = m->_contactPointsCount;
+			if (count == 0) {
+				return FPVector2.Zero;
+			}
+
+			FPVector2 sum = GetContactPoint(m, 0);
+			for (Int32 i = 1; i < count; i++) {
+				FPVector2 p = GetContactPoint(m, i);
+				sum.X.RawValue += p.X.RawValue;
+				sum.Y.RawValue += p.Y.RawValue;
+			}
+
+			sum.X.RawValue /= count;
+			sum.Y.RawValue /= count;
+			return sum;
+		}
 	}
 }

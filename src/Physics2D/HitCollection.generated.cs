@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Photon.Deterministic;
-using Photon.Deterministic.Native;
+using static Photon.Deterministic.Native;
 
 namespace Quantum.Physics2D {
   /// <summary>
@@ -95,7 +95,7 @@ namespace Quantum.Physics2D {
       }
     }
 
-    public unsafe void Free(Allocator allocator) {
+    public unsafe void Free(Photon.Deterministic.Native.Allocator allocator) {
       var isPersistent = _mode == Modes.Persistent;
       if (isPersistent) {
         var hitsNotNull = _hits != default;

@@ -5,6 +5,14 @@ namespace Quantum.Physics2D {
   using Photon.Deterministic;
 
   internal unsafe class NarrowChecks {
+    /// <summary>
+    /// Narrow-phase test of the two entries of a manifold, dispatched on their shape types. With
+    /// detailed set, the manifold's normal, penetration and contact points are filled in.
+    /// </summary>
+    internal static Boolean Check(FrameThreadSafe frame, Scene2D* scene, CollisionManifoldInfo2D* manifoldInfo, Boolean detailed) {
+      throw new NotImplementedException("issue 6");
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static bool LineBoxLocalSpace(ref FPVector2 localStart, ref FPVector2 localEnd, ref FPVector2 min, ref FPVector2 max, out FPVector2 contact, out FPVector2 normal, out FP normalizedDist, Boolean detectOverlapsAtCastOrigin) {
       var v = new FPVector2();

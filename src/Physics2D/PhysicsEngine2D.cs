@@ -3,9 +3,8 @@ namespace Quantum.Physics2D {
   using Photon.Deterministic;
   using System;
   using System.Runtime.CompilerServices;
-  using static Quantum.Collections.PhysicsCommon;
   using static Quantum.PhysicsCommon;
-  using Task = Task.Task;
+  using Task = Quantum.Task;
   /// <summary>
   /// The internal physics module for 2D physics.
   /// </summary>

@@ -4,7 +4,7 @@ namespace Quantum.Physics2D
 	using System.Runtime.CompilerServices;
 	using System.Runtime.InteropServices;
 	using Photon.Deterministic;
-	using PhysicsCommon;
+	using static PhysicsCommon;
 	using Quantum.Core;
 	using Quantum.Collections;
 	using Quantum.Task;
@@ -399,7 +399,7 @@ namespace Quantum.Physics2D
 			}
 			else
 			{
-				_mapPhysicsData = new PhysicsCommon.MapPhysicsData();
+				_mapPhysicsData = PhysicsCommon.MapPhysicsData.Default;
 			}
 			
 			// reallocate static colliders if needed
@@ -692,7 +692,7 @@ namespace Quantum.Physics2D
 
 			if (!_mapPhysicsData.IsValid)
             {
-                _mapPhysicsData = new MapPhysicsData();
+                _mapPhysicsData = MapPhysicsData.Default;
             }
 			
 			ResetScene(frame);
@@ -707,7 +707,7 @@ namespace Quantum.Physics2D
 
 			if (!_mapPhysicsData.IsValid)
 			{
-				_mapPhysicsData = new MapPhysicsData();
+				_mapPhysicsData = MapPhysicsData.Default;
 			}
 
 			Assert.Check(_mapPhysicsData.IsValid);
@@ -1512,7 +1512,7 @@ namespace Quantum.Physics2D
 							// map collider
 							else if ((cb->Flags & CallbackFlags.OnStaticCollisionExit) == CallbackFlags.OnStaticCollisionExit && 
 							         frame.TryGetPointer(callbacksEntries->Ref, out PhysicsBody2D* bodyA) &&
-							         bodyA->Status != PhysicsBody2D.Statuses.None && 
+							         bodyA->Status != PhysicsCommon.PhysicsBodyStatus.None && 
 							         (bodyA->Config & PhysicsBody2D.ConfigFlags.IsKinematic) == 0)
 							{
 								dispatcher.OnCollisionExit2D(frameUnsafe, new ExitInfo2D(map, callbacksEntries->Ref,
@@ -1544,9 +1544,9 @@ namespace Quantum.Physics2D
 								// dynamic collider
 								else if ((cb->Flags & CallbackFlags.OnDynamicCollisionExit) == CallbackFlags.OnDynamicCollisionExit)
 								{
-									if ((frame.TryGetPointer(info->Entity, out PhysicsBody2D* bodyB) && bodyB->Status != PhysicsBody2D.Statuses.None && 
+									if ((frame.TryGetPointer(info->Entity, out PhysicsBody2D* bodyB) && bodyB->Status != PhysicsCommon.PhysicsBodyStatus.None && 
 									     (bodyB->Config & PhysicsBody2D.ConfigFlags.IsKinematic) == 0) || 
-										(frame.TryGetPointer(callbacksEntries->Ref, out PhysicsBody2D* bodyA) && bodyA->Status != PhysicsBody2D.Statuses.None && 
+										(frame.TryGetPointer(callbacksEntries->Ref, out PhysicsBody2D* bodyA) && bodyA->Status != PhysicsCommon.PhysicsBodyStatus.None && 
 										 (bodyA->Config & PhysicsBody2D.ConfigFlags.IsKinematic) == 0))
 									{
 										// This keeps the info active instead of raising an exit,
@@ -1656,11 +1656,11 @@ namespace Quantum.Physics2D
 		entryB->Ignore |= invalidB;
 		
 		bool entryANotKinematicEmpty = refA.Raw != 0 && frame.TryGetPointer(refA, out PhysicsBody2D* bodyA) && 
-		                               bodyA->Status != PhysicsBody2D.Statuses.None && 
+		                               bodyA->Status != PhysicsCommon.PhysicsBodyStatus.None && 
 		                               (bodyA->Config & PhysicsBody2D.ConfigFlags.IsKinematic) !=
 		                               PhysicsBody2D.ConfigFlags.IsKinematic;
 		bool entryBNotKinematicEmpty = refB.Raw != 0 && frame.TryGetPointer(refB, out PhysicsBody2D* bodyB) &&
-		                               bodyB->Status != PhysicsBody2D.Statuses.None && 
+		                               bodyB->Status != PhysicsCommon.PhysicsBodyStatus.None && 
 		                               (bodyB->Config & PhysicsBody2D.ConfigFlags.IsKinematic) !=
 		                               PhysicsBody2D.ConfigFlags.IsKinematic;
 		

@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 using Photon.Deterministic;
 
 namespace Quantum.Physics2D {
-  using static QuantumUtils;
-
   [StructLayout(LayoutKind.Explicit)]
   public partial struct SpringJoint {
     /// <summary>
@@ -60,6 +58,30 @@ namespace Quantum.Physics2D {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public unsafe void SetStiffness(FP frequency, FP dampingRatio, PhysicsBody2D* jointBody, PhysicsBody2D* connectedBody = default) {
       ComputeStiffness(frequency, dampingRatio, jointBody, connectedBody, out Spring, out Damper);
+    }
+
+    /// <summary>
+    /// Converts an oscillation frequency (Hz) and a damping ratio into spring stiffness and damping
+    /// coefficients for the effective mass of the two bodies. A missing (null) or kinematic body
+    /// counts as infinitely heavy, so the other body's mass alone is used; with no movable body
+    /// both results are zero.
+    /// </summary>
+    public static unsafe void ComputeStiffness(FP frequency, FP dampingRatio, PhysicsBody2D* jointBody, PhysicsBody2D* connectedBody, out FP stiffness, out FP damping) {
+      FP massA = jointBody != null && jointBody->IsKinematic == false ? jointBody->Mass : FP._0;
+      FP massB = connectedBody != null && connectedBody->IsKinematic == false ? connectedBody->Mass : FP._0;
+
+      FP mass;
+      if (massA > FP._0 && massB > FP._0) {
+        mass = massA * massB / (massA + massB);
+      } else if (massA > FP._0) {
+        mass = massA;
+      } else {
+        mass = massB;
+      }
+
+      FP omega = FP.PiTimes2 * frequency;
+      stiffness = mass * omega * omega;
+      damping   = FP._2 * mass * dampingRatio * omega;
     }
     
     /// <summary>

@@ -161,20 +161,20 @@ namespace Quantum.Physics3D
       SetAxis(f, jointEntity, axis, true);
     }
 
-    public static Joint3D CreateJoint(FrameBase f,
-                                      EntityRef jointEntity,
-                                      FPVector3 axis, NullableFP lowerLimitRad, NullableFP upperLimitRad,
+    public static Joint3D CreateJoint(FrameBase frame,
+                                      EntityRef entityA,
+                                      FPVector3 axis, NullableFP lowerAngle, NullableFP upperAngle,
                                       NullableFP motorSpeed, NullableFP maxMotorTorque,
-                                      EntityRef connectedEntity = default,
-                                      FPVector3 anchor = default, FPVector3 connectedAnchor = default)
+                                      EntityRef entityB = default,
+                                      FPVector3 localAnchorA = default, FPVector3 localAnchorB = default)
     {
       return new Joint3D
       {
         _type = JointType3D.HingeJoint,
-        HingeJoint = new HingeJoint3D(f, jointEntity, axis,
-                                      lowerLimitRad, upperLimitRad,
+        HingeJoint = new HingeJoint3D(frame, entityA, axis,
+                                      lowerAngle, upperAngle,
                                       motorSpeed, maxMotorTorque,
-                                      connectedEntity, anchor, connectedAnchor)
+                                      entityB, localAnchorA, localAnchorB)
       };
     }
 

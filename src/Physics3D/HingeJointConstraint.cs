@@ -137,7 +137,7 @@ namespace Quantum.Physics3D {
     private FPVector3 GetOrthogonalAxisNormalized(FPVector3 v)
     {
       FPVector3 cross = FPVector3.Cross(a: v, b: FPVector3.Up);
-      cross = FPVector3.Normalize(a: cross, magnitude: out FP magnitude);
+      cross = FPVector3.Normalize(cross, out FP magnitude);
       // A zero magnitude means v is parallel to Up, or zero, so the cross product gives no
       // direction.
       if (magnitude.RawValue != 0) {

@@ -87,7 +87,7 @@ namespace Quantum.Physics3D
 
     public unsafe Hit3D[] ToArray()
     {
-      return Photon.Deterministic.UnmanagedUtils.ToManagedArray(_hits3D, _count);
+      return UnmanagedUtils.ToManagedArray(_hits3D, _count);
     }
 
     /// <summary>

@@ -2619,7 +2619,7 @@ namespace Quantum.Physics3D
                         // lengthRaw receives the segment length, so invDirection is unit length.
                         // HitBoundingBox's plane distances are then in world units and can be
                         // scaled by this length.
-                        var normDir = FPVector3.Normalize(dir, ref lengthRaw);
+                        var normDir = FPVector3.Normalize(dir, out lengthRaw);
 
                         var invDirection = new FPVector3();
 

@@ -1048,7 +1048,7 @@ namespace Quantum.Physics3D {
       /// <param name="options">Options for the hit generation. E.g.: whether the hit should be precise and/or double-sided.</param>
       /// <returns>Reference to the created query. Use this reference to read the hit result during the next simulation frame.</returns>
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      public Physics3D.PhysicsQueryRef AddShapeCastQuery(FPVector3 start, FPQuaternion rotation, Shape3D* shape, FPVector3 translation, Boolean firstHitOnly = false, Int32 layerMask = -1, QueryOptions options = QueryOptions.HitAll) {
+      public PhysicsQueryRef AddShapeCastQuery(FPVector3 start, FPQuaternion rotation, Shape3D* shape, FPVector3 translation, Boolean firstHitOnly = false, Int32 layerMask = -1, QueryOptions options = QueryOptions.HitAll) {
         return _mainThread.PhysicsEngine3D.AddShapeCastQuery(_mainThread.Frame, &start, &rotation, shape, &translation, firstHitOnly, layerMask, options);
       }
 
@@ -1065,7 +1065,7 @@ namespace Quantum.Physics3D {
       /// <param name="options">Options for the hit generation. E.g.: whether the hit should be precise and/or double-sided.</param>
       /// <returns>Reference to the created query. Use this reference to read the hit result during the next simulation frame.</returns>
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      public Physics3D.PhysicsQueryRef AddShapeCastQuery(FPVector3 start, FPQuaternion rotation, Shape3D shape, FPVector3 translation, Boolean firstHitOnly = false, Int32 layerMask = -1, QueryOptions options = QueryOptions.HitAll) {
+      public PhysicsQueryRef AddShapeCastQuery(FPVector3 start, FPQuaternion rotation, Shape3D shape, FPVector3 translation, Boolean firstHitOnly = false, Int32 layerMask = -1, QueryOptions options = QueryOptions.HitAll) {
         return _mainThread.PhysicsEngine3D.AddShapeCastQuery(_mainThread.Frame, &start, &rotation, &shape, &translation, firstHitOnly, layerMask, options);
       }
 
@@ -1193,7 +1193,7 @@ namespace Quantum.Physics3D {
       /// <param name="options">Options for the hit generation. E.g.: whether the hit should be precise and/or double-sided.</param>
       /// <returns>Reference to the created query. Use this reference to read the hit result during the next simulation frame.</returns>
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      public Physics3D.PhysicsQueryRef AddOverlapShapeQuery(Transform3D transform, Shape3D shape,
+      public PhysicsQueryRef AddOverlapShapeQuery(Transform3D transform, Shape3D shape,
         Int32 layerMask = -1, QueryOptions options = QueryOptions.HitAll) {
         return _mainThread.PhysicsEngine3D.AddOverlapShapeQuery(_mainThread.Frame,
           &transform.Position, &transform.Rotation, &shape, layerMask, options);
@@ -1211,7 +1211,7 @@ namespace Quantum.Physics3D {
       /// <param name="options">Options for the hit generation. E.g.: whether the hit should be precise and/or double-sided.</param>
       /// <returns>Reference to the created query. Use this reference to read the hit result during the next simulation frame.</returns>
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      public Physics3D.PhysicsQueryRef AddOverlapShapeQuery(FPVector3 position, FPQuaternion rotation, Shape3D shape,
+      public PhysicsQueryRef AddOverlapShapeQuery(FPVector3 position, FPQuaternion rotation, Shape3D shape,
         Int32 layerMask = -1, QueryOptions options = QueryOptions.HitAll) {
         return _mainThread.PhysicsEngine3D.AddOverlapShapeQuery(_mainThread.Frame,
           &position, &rotation, &shape, layerMask, options);
@@ -1351,7 +1351,7 @@ namespace Quantum.Physics3D {
         public HitCollection3D GetQueryHits(Int32 index) {
           // The reference is built with the frame's current version, so only the index range
           // decides validity for this overload.
-          return PhysicsEngine3D.GetQueryHits(Frame, new PhysicsQueryRef(index, Physics3D.Scene3D.GetPhysicsQueryVersion(Frame)));
+          return PhysicsEngine3D.GetQueryHits(Frame, new PhysicsQueryRef(index, Scene3D.GetPhysicsQueryVersion(Frame)));
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -1371,7 +1371,7 @@ namespace Quantum.Physics3D {
         public Boolean TryGetQueryHits(Int32 index, out HitCollection3D queryHits) {
           // As with the index-based getter, the current version is supplied, so only the index is
           // actually checked.
-          return PhysicsEngine3D.TryGetQueryHits(Frame, new PhysicsQueryRef(index, Physics3D.Scene3D.GetPhysicsQueryVersion(Frame)), out queryHits);
+          return PhysicsEngine3D.TryGetQueryHits(Frame, new PhysicsQueryRef(index, Scene3D.GetPhysicsQueryVersion(Frame)), out queryHits);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -5,7 +5,6 @@ namespace Quantum.Physics3D {
   using System.Runtime.InteropServices;
   using Photon.Deterministic;
   using Native = Photon.Deterministic.Native;
-  using ObjectPool = Quantum.ObjectPool;
 
   /// <summary>
   /// A physics simulation island in the 3D physics solver.
@@ -471,6 +470,38 @@ namespace Quantum.Physics3D {
       NormalInverted = (1 << 1),
     }
 
+    /// <summary>
+    /// Contact point <paramref name="index"/> (in [0, ContactPointsCount)) of the manifold.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static FPVector3 GetContactPoint(CollisionManifold3D* m, Int32 index) {
+      Assert.Check(index >= 0 && index < m->_contactPointsCount, index, m->_contactPointsCount);
+      return ((FPVector3*)m->_contactPoints)[index];
+    }
+
+    /// <summary>
+    /// Mean of the manifold's contact points; the zero vector for a manifold without points.
+    /// </summary>
+    public static FPVector3 GetAverageContactPoint(CollisionManifold3D* m) {
+      var count = m->_contactPointsCount;
+      if (count <= 0) {
+        return default;
+      }
+
+      var points = (FPVector3*)m->_contactPoints;
+      FPVector3 sum = default;
+      for (Int32 i = 0; i < count; ++i) {
+        sum.X.RawValue += points[i].X.RawValue;
+        sum.Y.RawValue += points[i].Y.RawValue;
+        sum.Z.RawValue += points[i].Z.RawValue;
+      }
+
+      sum.X.RawValue /= count;
+      sum.Y.RawValue /= count;
+      sum.Z.RawValue /= count;
+      return sum;
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void SetEntries(Scene3D* scene, Int32 entryIdxA, Int32 entryIdxB, Int32 triIdx, Boolean updateCachedState = true) {
       _m.SetEntries(scene, entryIdxA, entryIdxB, triIdx, updateCachedState);
@@ -540,7 +571,7 @@ namespace Quantum.Physics3D {
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static explicit operator FPVector3(FPVector3RawInt raw) {
+    public static implicit operator FPVector3(FPVector3RawInt raw) {
       FPVector3 fp = new FPVector3();
       // Widening from int to the 64-bit raw value is lossless, so every RawInt value maps back to
       // an FP.
@@ -551,7 +582,7 @@ namespace Quantum.Physics3D {
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static explicit operator FPVector3RawInt(FPVector3 fp) {
+    public static implicit operator FPVector3RawInt(FPVector3 fp) {
       // Narrowing is checked, so an FP whose raw value does not fit in 32 bits logs the values and
       // rethrows instead of wrapping. For example, a raw value of 2^31 throws.
       try {
@@ -589,7 +620,7 @@ namespace Quantum.Physics3D {
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static explicit operator FPQuaternion(FPQuaternionRawInt raw) {
+    public static implicit operator FPQuaternion(FPQuaternionRawInt raw) {
       FPQuaternion fp = new FPQuaternion();
       fp.X.RawValue = raw.RawIntX;
       fp.Y.RawValue = raw.RawIntY;
@@ -599,7 +630,7 @@ namespace Quantum.Physics3D {
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static explicit operator FPQuaternionRawInt(FPQuaternion fp) {
+    public static implicit operator FPQuaternionRawInt(FPQuaternion fp) {
       try {
         return new FPQuaternionRawInt {
           RawIntX = checked((int)fp.X.RawValue),

@@ -1,6 +1,6 @@
 namespace Quantum.Physics3D {
   using Photon.Deterministic;
-  using Photon.Deterministic.Native;
+  using static Photon.Deterministic.Native;
   using System;
   using System.Diagnostics;
   using System.Linq;
@@ -8,6 +8,7 @@ namespace Quantum.Physics3D {
   using System.Runtime.InteropServices;
   using System.Threading;
   using Quantum;
+  using Utils = Quantum.Utils;
   using Quantum.Core;
   using Quantum.Collections;
   using Quantum.Task;

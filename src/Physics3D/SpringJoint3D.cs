@@ -43,12 +43,12 @@ namespace Quantum.Physics3D
       Distance = distance;
     }
 
-    public static Joint3D CreateJoint(FP spring, FP damper, FP distance, EntityRef connectedEntity = default, FPVector3 anchor = default, FPVector3 connectedAnchor = default)
+    public static Joint3D CreateJoint(FP stiffness, FP damping, FP distance, EntityRef entityB = default, FPVector3 localAnchorA = default, FPVector3 localAnchorB = default)
     {
       return new Joint3D
       {
         _type = JointType3D.SpringJoint,
-        SpringJoint = new SpringJoint3D(spring, damper, distance, connectedEntity, anchor, connectedAnchor)
+        SpringJoint = new SpringJoint3D(stiffness, damping, distance, entityB, localAnchorA, localAnchorB)
       };
     }
     

@@ -79,6 +79,20 @@ namespace Quantum.Physics3D {
       private set => _radixCountAddr = (long)value;
     }
 
+    /// <summary>
+    /// Clears the thread storage and allocates its sort buffers: the radix prefix (256 ints) and
+    /// count (1024 ints) tables Radix.SortEndPoints needs, and room for
+    /// <paramref name="tempEndPointsCapacity"/> temporary end points. The entry lists and the
+    /// triangle mailboxes start empty and grow when the scene is reset.
+    /// </summary>
+    public static void Init(Tls* tls, NativeAllocator allocator, int tempEndPointsCapacity) {
+      Photon.Deterministic.Native.Utils.Clear(tls, sizeof(Tls));
+
+      tls->RadixPref  = (Int32*)allocator.AllocAndClear(sizeof(Int32) * (1 << R));
+      tls->RadixCount = (Int32*)allocator.AllocAndClear(sizeof(Int32) * (1 << 10));
+      tls->EnsureTempEndPointsCapacity(allocator, tempEndPointsCapacity);
+    }
+
     public void Free(NativeAllocator allocator) {
       QueryStaticTrigger.Free(allocator);
       QueryStatic.Free(allocator);

@@ -69,6 +69,14 @@ namespace Quantum.Prototypes {
     public FP MaxSpeed;
     public FP Acceleration;
 
+    public sealed override Boolean AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context) {
+      // Values not overridden stay unset, so OnAdded or the pathfinder config fills them.
+      var component = default(NavMeshSteeringAgent);
+      PostMaterialize(f, ref component);
+      var result = f.Set(entity, component);
+      return result == SetResult.ComponentAdded;
+    }
+
     /// <summary>
     /// Fields are overwritten only when their override flag is set; otherwise the existing values
     /// stay.

@@ -4,7 +4,7 @@ namespace Quantum.Prototypes {
   using UnityEngine;
 
   [global::System.Serializable]
-  [Prototype(typeof(Physics3D.Joint3D))]
+  [Prototype(typeof(Joint3D))]
   public class Joint3DConfig : StructPrototype, IJointConfig3D {
 
     [DisplayName("Type")]

@@ -4,7 +4,6 @@ namespace Quantum.Prototypes {
   using Quantum.Core;
   using Physics2D        = Quantum.Physics2D;
   using Physics3D        = Quantum.Physics3D;
-  using static Quantum.NumericConstants;
 
   /// <summary>
   /// Designer-facing hinge joint setup, turned into a runtime Joint3D when the prototype is

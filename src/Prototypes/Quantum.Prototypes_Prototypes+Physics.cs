@@ -2,7 +2,6 @@ namespace Quantum.Prototypes {
   using System;
   using Photon.Deterministic;
   using Quantum.Core;
-  using static Quantum.NumericConstants;
 
   /// <summary>
   /// Empty base class for prototype dictionary entries.

@@ -5,14 +5,14 @@ namespace Quantum.Task {
   using System.Threading;
   using Core;
   using Photon.Deterministic;
-  using Photon.Deterministic.Native;
+  using static Photon.Deterministic.Native;
   using Profiling;
 
   /// <summary>
   /// Fixed-size task record kept in unmanaged memory. The fixed buffers bound each task to 8
   /// parents, 8 children and 32 slices.
   /// </summary>
-  internal unsafe struct TaskStruct {
+  internal unsafe partial struct TaskStruct {
     public const int MAX_SLICES   = 32;
     public const int MAX_TASKS    = 1024;
     public const int MAX_CHILDREN = 8;

@@ -1,0 +1,17 @@
+namespace Quantum.Core {
+  public abstract unsafe partial class FrameBase {
+    /// <summary>
+    /// Resolves a frame heap pointer to its address (same as Heap.Void).
+    /// </summary>
+    public void* Void(Ptr ptr) {
+      return Heap.Void(ptr);
+    }
+
+    /// <summary>
+    /// Converts an address in the frame heap to a frame heap pointer (same as Heap.Void).
+    /// </summary>
+    public Ptr Void(void* ptr) {
+      return Heap.Void(ptr);
+    }
+  }
+}

@@ -1,0 +1,38 @@
+using Photon.Deterministic;
+
+namespace Quantum.Physics3D
+{
+  public unsafe partial struct SpringJoint3D
+  {
+    /// <summary>
+    /// Converts an oscillation frequency (Hz) and a damping ratio into spring stiffness and damping
+    /// coefficients for the effective mass of the two bodies: stiffness = m * w^2 and
+    /// damping = 2 * m * dampingRatio * w, with w = 2 * Pi * frequency. A missing (null) or
+    /// kinematic body counts as infinitely heavy, so the other body's mass alone is used; with no
+    /// movable body both results are zero.
+    /// </summary>
+    public static void ComputeStiffness(FP frequency, FP dampingRatio, PhysicsBody3D* jointBody, PhysicsBody3D* connectedBody, out FP stiffness, out FP damping)
+    {
+      FP massA = jointBody != null && jointBody->IsKinematic == false ? jointBody->Mass : FP._0;
+      FP massB = connectedBody != null && connectedBody->IsKinematic == false ? connectedBody->Mass : FP._0;
+
+      FP mass;
+      if (massA > FP._0 && massB > FP._0)
+      {
+        mass = massA * massB / (massA + massB);
+      }
+      else if (massA > FP._0)
+      {
+        mass = massA;
+      }
+      else
+      {
+        mass = massB;
+      }
+
+      FP omega = FP.PiTimes2 * frequency;
+      stiffness = mass * omega * omega;
+      damping   = FP._2 * mass * dampingRatio * omega;
+    }
+  }
+}
