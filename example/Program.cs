@@ -2,6 +2,7 @@ using System;
 using Photon.Deterministic;
 using Quantum.Allocator;
 using Quantum.Core;
+using Quantum.Task;
 
 namespace Quantum.Example {
   /// <summary>
@@ -38,12 +39,9 @@ namespace Quantum.Example {
       var tasks = context.TaskContext;
       tasks.BeginFrame(f);
       var root = tasks.AddRootTask();
-
-      var filter = f.Filter<Transform2D>();
-      while (filter.NextUnsafe(out var entity, out var transform)) {
-        transform->Position += FPVector2.Right * f.DeltaTime;
-      }
-
+      var moveTask = default(TaskDelegateHandle);
+      tasks.RegisterDelegate(MoveRight, ref moveTask);
+      tasks.AddMainThreadTask(moveTask, null, root);
       tasks.EndFrame();
       f.OnFrameSimulateEnd();
       context.OnFrameSimulationEnd();
@@ -55,6 +53,17 @@ namespace Quantum.Example {
       context.Dispose();
       resources.Dispose();
       allocator.Dispose();
+    }
+
+    /// <summary>
+    /// A system run as a task of the step: moves every 2D entity right by one unit per second.
+    /// </summary>
+    static void MoveRight(FrameThreadSafe frame, int start, int count, void* arg) {
+      FrameBase f = frame;
+      var filter = f.Filter<Transform2D>();
+      while (filter.NextUnsafe(out var entity, out var transform)) {
+        transform->Position += FPVector2.Right * f.DeltaTime;
+      }
     }
   }
 }
