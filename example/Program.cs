@@ -20,7 +20,11 @@ namespace Quantum.Example {
         ResourceManager = resources,
         HeapConfig      = Heap.Config.Default(2),
         IsLocalPlayer   = player => true,
+        AssetSerializer = new ExampleAssetSerializer(),
         PhysicsConfig   = new PhysicsCommon.Config { Layers = new[] { "Default" }, LayerMatrix = new[] { ~0 } },
+        UsePhysics2D     = true,
+        UseNavigation    = true,
+        NavigationConfig = new Navigation.Config(),
       });
 
       var f = new Frame(context, new FrameBase.EntitiesConfig());
@@ -48,6 +52,11 @@ namespace Quantum.Example {
       context.OnSimulationEnd();
 
       Console.WriteLine($"After one step of {f.DeltaTime}s the 2D entity is at {f.Get<Transform2D>(moving).Position}");
+
+      NavigationDemo.Run(context, f, resources);
+      Physics2DQueriesDemo.Run(context, f, resources);
+
+      AssetsDemo.Run(context, f, resources);
 
       f.Free();
       context.Dispose();

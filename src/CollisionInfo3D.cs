@@ -176,6 +176,40 @@ namespace Quantum
         _currentManifold = _rootManifold;
         _currentContactIndex = -1;
       }
+
+      /// <summary>
+      /// Moves to the next contact point (world position); false once every point was returned.
+      /// A mesh collision goes through the contact points of each triangle it touches.
+      /// </summary>
+      public Boolean Next(out FPVector3 contactPoint)
+      {
+        for (;;)
+        {
+          // the root manifold of a mesh collision has no points of its own
+          if (_isMesh && _currentManifold == _rootManifold)
+          {
+            _currentManifold     = _triManifolds + _rootManifold->NextInMesh;
+            _currentContactIndex = -1;
+          }
+
+          if (_currentContactIndex + 1 < _currentManifold->ContactPointsCount)
+          {
+            ++_currentContactIndex;
+            contactPoint = CollisionManifold3D.GetContactPoint(_currentManifold, _currentContactIndex);
+            return true;
+          }
+
+          if (_isMesh && _currentManifold->NextInMesh != 0)
+          {
+            _currentManifold     = _triManifolds + _currentManifold->NextInMesh;
+            _currentContactIndex = -1;
+            continue;
+          }
+
+          contactPoint = default;
+          return false;
+        }
+      }
     }
 
     /// <summary>

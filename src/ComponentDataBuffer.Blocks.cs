@@ -58,11 +58,10 @@ namespace Quantum {
 
       _sparse[entityRef.Index] = 0;
       _count -= 1;
-      // A component re-set after RemovalPending keeps its slot and is never removed, so the
-      // pending count can already be 0 here.
-      if (_pendingRemoval > 0) {
-        _pendingRemoval -= 1;
-      }
+      // Every committed removal was announced by RemovalPending (a component set again before
+      // the commit had its announcement taken back and is not removed).
+      Assert.Check(_pendingRemoval > 0);
+      _pendingRemoval -= 1;
       // Entries have moved: iterators over this buffer are now invalid.
       _version += 1;
     }

@@ -105,9 +105,13 @@ namespace Quantum {
       Assert.Check(_sparse != null);
       Assert.Check(_sparseCapacity == oldCapacity);
 
-      // Copies only the old entries. The tail of newBuffer is not cleared here, and the caller
-      // keeps ownership of oldBuffer.
+      // Copies only the old entries, and the caller keeps ownership of oldBuffer. A grown tail is
+      // cleared: when the table grows back inside its old allocation it still holds the sparse
+      // entries of another component type.
       Utils.Copy(newBuffer, oldBuffer, sizeof(ushort) * oldCapacity);
+      if (newCapacity > oldCapacity) {
+        Utils.Clear(newBuffer + oldCapacity, sizeof(ushort) * (newCapacity - oldCapacity));
+      }
       _sparse = newBuffer;
       _sparseCapacity = newCapacity;
     }

@@ -336,9 +336,22 @@ namespace Quantum {
       // example, removing index 1 out of 5 moves collider 4 to index 1. Earlier indices held for
       // the moved collider become stale.
       var last = StaticColliders3D.Length - 1;
+
+      // The triangles of a removed mesh collider leave the map (their block stays unused in
+      // AllRuntimeTriangles); a moved mesh collider takes its block along to the new index.
+      CollidersRuntimeTriangles.Remove(colliderId);
       if (colliderId != last) {
         StaticColliders3D[colliderId] = StaticColliders3D[last];
         StaticColliders3D[colliderId].StaticData.ColliderIndex = colliderId;
+
+        if (CollidersRuntimeTriangles.TryGetValue(last, out var moved)) {
+          CollidersRuntimeTriangles.Remove(last);
+          var head = moved.GetTriangles(out _);
+          for (int i = 0; head != null && i < moved.Capacity; ++i) {
+            head[i].StaticDataIndex = colliderId;
+          }
+          CollidersRuntimeTriangles.Add(colliderId, moved);
+        }
       }
 
       Array.Resize(ref StaticColliders3D, last);

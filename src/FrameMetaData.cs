@@ -114,11 +114,12 @@ namespace Quantum {
     }
 
     /// <summary>
-    /// A queue of unique keys made of up to a fixed number of hash collections that fill one
-    /// after the other. When the current collection is full the next one is used (and set up with
-    /// twice the capacity the first time), so queued keys are never rehashed; only the last
-    /// collection grows in place. Consumers walk <see cref="GetQHashCollections"/> in order, clear
-    /// each collection and then call <see cref="Reset"/>.
+    /// A queue of unique keys made of hash collections that fill one after the other. When the
+    /// current collection is full the next one is used (and set up with twice the capacity the
+    /// first time, at most <see cref="MAX_COLLECTION_CAPACITY"/>), so queued keys are never
+    /// rehashed; when every collection is in use the header array doubles. Consumers walk
+    /// <see cref="GetQHashCollections"/> in order, clear each collection and then call
+    /// <see cref="Reset"/>.
     /// </summary>
     /// <remarks>
     /// 16 bytes: the Ptr to the array of collection headers, the number of those set up, the
@@ -127,6 +128,12 @@ namespace Quantum {
     [StructLayout(LayoutKind.Explicit)]
     public struct QHashCollectionList {
       public const Int32 SIZE = 16;
+
+      /// <summary>
+      /// The slots of a collection are one heap block, which must fit a heap page: 256 slots of
+      /// the 32-byte ComponentReference layout fill a default 8 KB page.
+      /// </summary>
+      internal const Int32 MAX_COLLECTION_CAPACITY = 256;
 
       [FieldOffset(0)]
       private Ptr _collections;
@@ -141,8 +148,9 @@ namespace Quantum {
       private Int32 _maxCollections;
 
       /// <summary>
-      /// Sets up the list with one collection of <paramref name="capacity"/> keys of type K and
-      /// room for <paramref name="maxCollections"/> collections in total.
+      /// Sets up the list with one collection of <paramref name="capacity"/> keys of type K (at
+      /// most <see cref="MAX_COLLECTION_CAPACITY"/>) and room for <paramref name="maxCollections"/>
+      /// collection headers before the header array grows.
       /// </summary>
       public void Allocate<K, THeap>(THeap heap, Int32 capacity, Int32 maxCollections)
         where K : unmanaged
@@ -152,12 +160,12 @@ namespace Quantum {
         _maxCollections   = maxCollections;
         _current          = 0;
         _initializedCount = 1;
-        QHashCollection.Init<K, THeap>(heap, (QHashCollection*)heap.Void(_collections), Math.Max(1, capacity));
+        QHashCollection.Init<K, THeap>(heap, (QHashCollection*)heap.Void(_collections), Math.Max(1, Math.Min(capacity, MAX_COLLECTION_CAPACITY)));
       }
 
       /// <summary>
       /// The collection new keys go into. Moves on to the next collection when the current one is
-      /// full, setting it up on first use.
+      /// full, setting it up on first use and growing the header array when all are in use.
       /// </summary>
       public QHashCollection* GetCurrentQHashCollection<K, THeap>(THeap heap)
         where K : unmanaged
@@ -166,10 +174,16 @@ namespace Quantum {
         var collections = (QHashCollection*)heap.Void(_collections);
         var current     = collections + _current;
 
-        if (current->UsedCount >= current->Capacity && _current + 1 < _maxCollections) {
+        if (current->UsedCount >= current->Capacity) {
+          if (_current + 1 == _maxCollections) {
+            collections     = heap.ExpandArray(collections, _maxCollections, _maxCollections * 2);
+            _collections    = heap.Void(collections);
+            _maxCollections = _maxCollections * 2;
+            current         = collections + _current;
+          }
           _current += 1;
           if (_current == _initializedCount) {
-            QHashCollection.Init<K, THeap>(heap, collections + _current, current->Capacity * 2);
+            QHashCollection.Init<K, THeap>(heap, collections + _current, Math.Min(current->Capacity * 2, MAX_COLLECTION_CAPACITY));
             _initializedCount += 1;
           }
           current = collections + _current;

@@ -41,7 +41,11 @@ namespace Quantum {
   }
 
   public partial class MemoryLayoutVerifier {
-    public static MemoryLayoutVerifier.IPlatform Platform;
+    /// <summary>
+    /// The layout facts FramePrinter reads field offsets from. A host running on a platform with
+    /// another layout replaces it; the default reports the layout of the running process.
+    /// </summary>
+    public static MemoryLayoutVerifier.IPlatform Platform = new DefaultPlatform();
     Dictionary<Type, int> _validPrimitives;
     ReadOnlyDictionary<Type, int> _typeRegistryTypes;
     MemoryLayoutVerifier.IPlatform _platform;

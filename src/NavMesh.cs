@@ -268,8 +268,9 @@ namespace Quantum
       center_y = FPMath.Clamp(center_y, 0, GridSizeY - 1);
       // The ring count is radius divided by half a cell size, rounded. Example: radius 3 with
       // GridNodeSize 4 gives 3 / 2 = 1.5, which rounds to 2 rings. A radius of 0 searches only the
-      // centre cell.
-      int maxRings = FPMath.RoundToInt(radius / (GridNodeSize >> 1));
+      // centre cell. Computed as 2 * radius / GridNodeSize, so a node size of 1 (half of it is not
+      // an integer) works too.
+      int maxRings = FPMath.RoundToInt(FP.FromRaw((radius.RawValue << 1) / GridNodeSize));
 
       // Iterate search rings up to the maximum ring
       for (int ring = 0; ring <= maxRings; ++ring)

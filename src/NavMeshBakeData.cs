@@ -35,7 +35,9 @@ namespace Quantum {
     /// </summary>
     public Boolean LinkErrorCorrection;
     /// <summary>
-    /// Region ids referenced by triangles and links through their RegionIndex.
+    /// Region ids referenced by triangles and links through their RegionIndex. The region at index
+    /// k is bit k + 1 of a NavMeshRegionMask; bit 0 is the main area
+    /// (<see cref="NavMeshRegionMask.MainArea"/>).
     /// </summary>
     public String[] Regions;
     public FPVector3[] Vertices;
@@ -116,7 +118,7 @@ namespace Quantum {
     /// </summary>
     public Int32 RegionIndex;
     /// <summary>
-    /// Path cost multiplier of the triangle.
+    /// Path cost multiplier of the triangle; zero or less bakes as 1.
     /// </summary>
     public FP Cost;
 
@@ -152,19 +154,6 @@ namespace Quantum {
       CostOverride = stream.SerializeRaw(write, CostOverride);
       RegionIndex = stream.Serialize(write, RegionIndex, true);
       Name = stream.SerializeString(write, Name);
-    }
-  }
-
-  /// <summary>
-  /// Turns bake data into the runtime data of a NavMesh.
-  /// </summary>
-  public static class NavMeshBaker {
-    /// <summary>
-    /// Bakes data into the runtime arrays of navmesh, keeping the asset settings (grid size, node
-    /// size). progressBar may be null.
-    /// </summary>
-    public static void BakeIntoExistingNavMesh(NavMeshBakeData data, NavMesh navmesh, IProgressBar progressBar) {
-      throw new NotImplementedException("issue 8");
     }
   }
 }

@@ -39,6 +39,33 @@ namespace Quantum {
     }
 
     /// <summary>
+    /// Switches one region on or off, e.g. <c>f.NavMeshRegionMask->ToggleRegion(1, false)</c> closes
+    /// the triangles, links and borders of region 1 to queries and agents that use the frame mask.
+    /// </summary>
+    public void ToggleRegion(Int32 region, Boolean enabled) {
+      Assert.Check(region >= 0 && region < MAX_REGIONS, "Region {0} is out of range [0, {1})", region, MAX_REGIONS);
+      var bit = 1UL << (region % BITS_PER_BLOCK);
+      if (enabled) {
+        _regions[region / BITS_PER_BLOCK] |= bit;
+      } else {
+        _regions[region / BITS_PER_BLOCK] &= ~bit;
+      }
+    }
+
+    /// <summary>
+    /// The regions set in both masks: an agent walks only where its own mask and the frame mask
+    /// both allow it.
+    /// </summary>
+    public static NavMeshRegionMask operator &(NavMeshRegionMask a, NavMeshRegionMask b) {
+      var result = default(NavMeshRegionMask);
+      for (var i = 0; i < BLOCK_COUNT; ++i) {
+        result._regions[i] = a._regions[i] & b._regions[i];
+      }
+
+      return result;
+    }
+
+    /// <summary>
     /// True when every region of this mask is also set in other, so an empty mask is a subset of
     /// any mask. Used to skip triangles that lie in a region the query mask has switched off.
     /// </summary>

@@ -1389,6 +1389,106 @@ namespace Quantum
                     _heap = null;
                 }
             }
+
+            /// <summary>
+            /// Adds a vertex; its Slot records where it sits so that Update can find it. A Slot of
+            /// 0 means the vertex is not in the heap.
+            /// </summary>
+            public void Push(ActiveVertex* vertex)
+            {
+                if (_size == _heapLength)
+                {
+                    ExpandHeap();
+                }
+
+                vertex->Slot = _size;
+                _heap[_size] = vertex;
+                _size++;
+                SiftUp(vertex->Slot);
+            }
+
+            /// <summary>
+            /// Removes and returns the vertex with the lowest F (ties: lowest H), or null when
+            /// empty.
+            /// </summary>
+            public ActiveVertex* Pop()
+            {
+                if (_size <= 1)
+                {
+                    return null;
+                }
+
+                var top = _heap[1];
+                _size--;
+                if (_size > 1)
+                {
+                    _heap[1] = _heap[_size];
+                    _heap[1]->Slot = 1;
+                    SiftDown(1);
+                }
+
+                _heap[_size] = null;
+                top->Slot = 0;
+                return top;
+            }
+
+            /// <summary>
+            /// Restores the order after the F of a vertex in the heap changed.
+            /// </summary>
+            public void Update(ActiveVertex* vertex)
+            {
+                SiftUp(vertex->Slot);
+                SiftDown(vertex->Slot);
+            }
+
+            private static bool Less(ActiveVertex* a, ActiveVertex* b)
+            {
+                return a->F < b->F || (a->F == b->F && a->H < b->H);
+            }
+
+            private void SiftUp(int slot)
+            {
+                var vertex = _heap[slot];
+                while (slot > 1 && Less(vertex, _heap[slot >> 1]))
+                {
+                    _heap[slot] = _heap[slot >> 1];
+                    _heap[slot]->Slot = slot;
+                    slot >>= 1;
+                }
+
+                _heap[slot] = vertex;
+                vertex->Slot = slot;
+            }
+
+            private void SiftDown(int slot)
+            {
+                var vertex = _heap[slot];
+                while (true)
+                {
+                    int child = slot << 1;
+                    if (child >= _size)
+                    {
+                        break;
+                    }
+
+                    if (child + 1 < _size && Less(_heap[child + 1], _heap[child]))
+                    {
+                        child++;
+                    }
+
+                    if (!Less(_heap[child], vertex))
+                    {
+                        break;
+                    }
+
+                    _heap[slot] = _heap[child];
+                    _heap[slot]->Slot = slot;
+                    slot = child;
+                }
+
+                _heap[slot] = vertex;
+                vertex->Slot = slot;
+            }
         }
 
         /// <summary>
@@ -2371,8 +2471,8 @@ namespace Quantum
                 Slot = slot;
                 Index = index;
                 Link = -1;
-                PortalLeft = -1;
-                PortalRight = -1;
+                PortalLeft = portalLeft;
+                PortalRight = portalRight;
                 Pivot = pivot;
                 Parent = parent;
             }
@@ -2707,6 +2807,7 @@ namespace Quantum
                 var tls = Navigation.GetThreadLocal(frame);
 
                 _verticesCount = 0;
+                _regionMask = regionMask;
 
                 // Start and end are clamped to the navmesh grid minus one unit on each side. For
                 // example, a grid of 10 nodes of size 4 gives a range from -19 to 19 in X.
@@ -2765,6 +2866,7 @@ namespace Quantum
                 }
                 else
                 {
+                    ClearSearch();
                     CreateOrUpdateVertex(tri_start, vertex_start, quality, (FrameBase)frame, _navmesh);
 
                     find_done = false;

@@ -78,16 +78,10 @@ namespace Quantum
 		}
 
 		/// <summary>
-		/// Add and remove ignore their handlers, since this manager never raises the event.
+		/// Raised by ProcessDisposals for each asset it is about to unload, before Disposed runs, so
+		/// caches (the FrameContext's asset cache) drop the asset and the next query loads it again.
 		/// </summary>
-		event AssetObjectDisposingDelegate IResourceManager.AssetObjectDisposing
-		{
-			add
-			{
-				// Never triggered for ResourceManagerStatic.
-			}
-			remove { }
-		}
+		public event AssetObjectDisposingDelegate AssetObjectDisposing;
 		
 		/// <summary>
 		/// Returns true for any known GUID even when it is not Loaded; only a Loaded asset moves to
@@ -282,6 +276,7 @@ namespace Quantum
 					
 					_assetBeingUnloaded = entry.Asset.Guid;
 					try {
+						AssetObjectDisposing?.Invoke(entry.Asset.Guid);
 						entry.Asset.Disposed(this, _allocator);
 						entry.State.Exchange(AssetObjectState.NotLoaded);
 					} catch (Exception e) {

@@ -2,6 +2,7 @@ namespace Quantum {
   using System;
   using System.Collections.Generic;
   using System.Collections.ObjectModel;
+  using Photon.Deterministic;
   using Quantum.Core;
   using Physics3D;
   using Physics2D;
@@ -36,6 +37,20 @@ namespace Quantum {
     /// reports.
     /// </summary>
     void AddBuiltIns() {
+
+      // The fixed-point values, pointers, transforms and colliders the types below are made of.
+      Register(typeof(FP), FP.SIZE);
+      Register(typeof(FPVector2), FPVector2.SIZE);
+      Register(typeof(FPVector3), FPVector3.SIZE);
+      Register(typeof(FPQuaternion), FPQuaternion.SIZE);
+      Register(typeof(FPMatrix2x2), FPMatrix2x2.SIZE);
+      Register(typeof(FPMatrix3x3), FPMatrix3x3.SIZE);
+      Register(typeof(Ptr), Ptr.SIZE);
+      Register(typeof(AssetGuid), AssetGuid.SIZE);
+      Register(typeof(Transform2D), Transform2D.SIZE);
+      Register(typeof(Transform3D), Transform3D.SIZE);
+      Register(typeof(PhysicsCollider2D), PhysicsCollider2D.SIZE);
+      Register(typeof(PhysicsCollider3D), PhysicsCollider3D.SIZE);
 
       Register(typeof(EntityRef), 8);
       Register(typeof(ComponentReference), 16);

@@ -77,15 +77,16 @@ namespace Quantum.Allocator {
 
       // No free page is left. A block of a larger bin still fits the request; Free finds its page
       // by address, so such a block is released like any other.
+      void* larger = null;
       if (depth < ALLOC_BIN_EXPANSION && binIndex + 1 < PAGE_BIN_COUNT) {
-        return AllocateSlow(_bins + (binIndex + 1), null, size, binIndex + 1, depth + 1);
+        larger = AllocateSlow(_bins + (binIndex + 1), null, size, binIndex + 1, depth + 1);
       }
 
-      if (depth == 0) {
+      if (larger == null && depth == 0) {
         Log.Error($"Heap: out of memory, could not allocate {size} bytes (bin {binIndex}, block size {(*bin).BlockSize}, free pages {(*_data).PagesFreeCount})");
       }
 
-      return null;
+      return larger;
     }
 
     /// <summary>

@@ -449,6 +449,12 @@ namespace Quantum.Core
       ulong*  componentMask = _componentMasks + (entity.Index << _componentMaskIndexShift);
       var     added         = false;
 
+      // A component removed earlier this frame still has its slot; setting it again cancels the
+      // pending removal, which the commit then skips.
+      if ((*(componentMask + (typeId >> 6)) & (1uL << typeId)) == 0 && _componentBuffers[typeId]._sparse[entity.Index] != 0) {
+        _componentBuffers[typeId]._pendingRemoval--;
+      }
+
       // Data is written before the mask bit is set. The OnAdded callbacks below then see the new
       // value through GetDataPointer.
       _componentBuffers[typeId].Set(Context.Allocator, entity, value);
@@ -486,6 +492,10 @@ namespace Quantum.Core
       }
       ulong*  componentMask = _componentMasks + (entity.Index << _componentMaskIndexShift);
       var     added         = false;
+
+      if ((*(componentMask + (componentIndex >> 6)) & (1uL << componentIndex)) == 0 && _componentBuffers[componentIndex]._sparse[entity.Index] != 0) {
+        _componentBuffers[componentIndex]._pendingRemoval--;
+      }
 
       _componentBuffers[componentIndex].Set(Context.Allocator, entity, value);
 
@@ -1823,6 +1833,10 @@ namespace Quantum.Core
       to._usedCount = from._usedCount;
       to._freeCount = from._freeCount;
       to._freeHead  = from._freeHead;
+
+      // The dynamic assets travel with the frame: the copy shares the source's database state
+      // (reference counted, so each frame disposes its assets on its own).
+      to._dynamicAssetDB.CopyFrom(from._dynamicAssetDB);
     }
 
     public unsafe delegate void ComponentReactiveCallbackInvoker(EntityRef entity, void* componentData);

@@ -9,8 +9,219 @@ namespace Quantum.Physics2D {
     /// Narrow-phase test of the two entries of a manifold, dispatched on their shape types. With
     /// detailed set, the manifold's normal, penetration and contact points are filled in.
     /// </summary>
+    /// <remarks>
+    /// The manifold's normal points from entry A towards entry B. When the shapes do not overlap
+    /// and the manifold uses CCD, the two entries are moved along their velocities over the step:
+    /// the first overlapping one of MaxTimeOfImpactIterations samples is refined by bisection
+    /// (MaxRootFindingIterations), and the manifold's TimeOfImpact (a fraction of the step) and
+    /// contact are those of that moment.
+    /// </remarks>
     internal static Boolean Check(FrameThreadSafe frame, Scene2D* scene, CollisionManifoldInfo2D* manifoldInfo, Boolean detailed) {
-      throw new NotImplementedException("issue 6");
+      var manifold = manifoldInfo->Manifold;
+      var entryA = manifoldInfo->EntryA;
+      var entryB = manifoldInfo->EntryB;
+
+      var result = default(CollisionResultInfo2D);
+      manifold->TimeOfImpact = default;
+      if (CheckShapes(frame, entryA, &entryA->Narrow, entryB, &entryB->Narrow, detailed, &result)) {
+        if (detailed) {
+          CopyResult(manifold, &result);
+        }
+        return true;
+      }
+
+      if (manifold->UsesCcd == false) {
+        return false;
+      }
+
+      return CheckTimeOfImpact(frame, scene, manifold, entryA, entryB, detailed);
+    }
+
+    private static unsafe void CopyResult(CollisionManifold2D* manifold, CollisionResultInfo2D* result) {
+      manifold->Normal = result->Normal;
+      manifold->Penetration.RawValue = Math.Max(0, result->Penetration.RawValue);
+      var points = CollisionResultInfo2D.ContactPoints(result);
+      for (var i = 0; i < result->ContactPointsCount && manifold->ContactPointsCount < CollisionManifold2D.MAX_CONTACT_POINTS; ++i) {
+        CollisionManifold2D.AddContactPoint(manifold, ref points[i]);
+      }
+    }
+
+    private static unsafe Boolean CheckTimeOfImpact(FrameThreadSafe frame, Scene2D* scene, CollisionManifold2D* manifold, Entry2D* entryA, Entry2D* entryB, Boolean detailed) {
+      var ccd = &scene->CachedSettings.CCDSettings;
+      var dt = scene->DeltaTime;
+      var motionA = entryA->HasDynamicBody ? entryA->Body->Velocity * dt : FPVector2.Zero;
+      var motionB = entryB->HasDynamicBody ? entryB->Body->Velocity * dt : FPVector2.Zero;
+      if (motionA == motionB) {
+        return false;
+      }
+
+      var samples = Math.Max(1, ccd->MaxTimeOfImpactIterations);
+      var narrowA = entryA->Narrow;
+      var narrowB = entryB->Narrow;
+      var result = default(CollisionResultInfo2D);
+
+      // the first sample where the shapes overlap
+      var before = FP._0;
+      var after = FP._0;
+      var found = false;
+      for (var sample = 1; sample <= samples; ++sample) {
+        after = FP.FromRaw(((long) sample << 16) / samples);
+        narrowA.Position = entryA->Narrow.Position + motionA * after;
+        narrowB.Position = entryB->Narrow.Position + motionB * after;
+        result = default;
+        if (CheckShapes(frame, entryA, &narrowA, entryB, &narrowB, false, &result)) {
+          found = true;
+          break;
+        }
+        before = after;
+      }
+
+      if (found == false) {
+        return false;
+      }
+
+      // bisection down to the distance tolerance of the faster entry
+      var motionLength = FPMath.Max((motionA - motionB).Magnitude, FP.EN3);
+      for (var iteration = 0; iteration < ccd->MaxRootFindingIterations; ++iteration) {
+        if ((after - before) * motionLength <= ccd->CCDDistanceTolerance) {
+          break;
+        }
+
+        var middle = (before + after) * FP._0_50;
+        narrowA.Position = entryA->Narrow.Position + motionA * middle;
+        narrowB.Position = entryB->Narrow.Position + motionB * middle;
+        result = default;
+        if (CheckShapes(frame, entryA, &narrowA, entryB, &narrowB, false, &result)) {
+          after = middle;
+        } else {
+          before = middle;
+        }
+      }
+
+      narrowA.Position = entryA->Narrow.Position + motionA * after;
+      narrowB.Position = entryB->Narrow.Position + motionB * after;
+      result = default;
+      if (CheckShapes(frame, entryA, &narrowA, entryB, &narrowB, detailed, &result) == false) {
+        return false;
+      }
+
+      manifold->TimeOfImpact = after;
+      if (detailed) {
+        CopyResult(manifold, &result);
+      }
+      return true;
+    }
+
+    /// <summary>
+    /// Dispatches on the two shape types to the pair test; the result normal points from A to B.
+    /// Each pair test reports its normal from its first shape (by name) towards its second, so a
+    /// test called with B and A swapped has its normal negated.
+    /// </summary>
+    internal static unsafe Boolean CheckShapes(FrameThreadSafe frame, Entry2D* a, NarrowData2D* na, Entry2D* b, NarrowData2D* nb, Boolean detailed, CollisionResultInfo2D* r) {
+      var sa = a->Shape;
+      var sb = b->Shape;
+
+      switch (sa->_type) {
+        case Shape2DType.Circle:
+          switch (sb->_type) {
+            case Shape2DType.Circle:  return CircleCircle.Check(sa->Circle.Radius, na->Position, sb->Circle.Radius, nb->Position, detailed, r);
+            case Shape2DType.Box:     return Inverted(BoxCircle.Check(sb->Box.Extents, sa->Circle.Radius, nb, na->Position, detailed, r), r);
+            case Shape2DType.Capsule: return Inverted(CapsuleCircle.Check(sb->Capsule.Radius, sb->Capsule.Extent, nb, sa->Circle.Radius, na->Position, detailed, r), r);
+            case Shape2DType.Edge:    return CircleEdge.Check(sa->Circle.Radius, na->Position, sb->Edge.Extent, nb, detailed, r);
+            case Shape2DType.Polygon: {
+              var p = CreatePolygon(frame, b, nb);
+              return CirclePolygon.Check(sa->Circle.Radius, na->Position, &p, detailed, r);
+            }
+          }
+          break;
+
+        case Shape2DType.Box:
+          switch (sb->_type) {
+            case Shape2DType.Circle:  return BoxCircle.Check(sa->Box.Extents, sb->Circle.Radius, na, nb->Position, detailed, r);
+            case Shape2DType.Box:     return BoxBox.Check(sa->Box.Extents, na, sb->Box.Extents, nb, detailed, r);
+            case Shape2DType.Capsule: return Inverted(CapsuleBox.Check(sb->Capsule.Radius, sb->Capsule.Extent, sa->Box.Extents, nb, na, detailed, r), r);
+            case Shape2DType.Edge:    return BoxEdge.Check(sa->Box.Extents, sb->Edge.Extent, na, nb, detailed, r);
+            case Shape2DType.Polygon: {
+              var pa = CreatePolygon(frame, a, na);
+              var pb = CreatePolygon(frame, b, nb);
+              return PolygonPolygon.Check(&pa, &pb, detailed, r);
+            }
+          }
+          break;
+
+        case Shape2DType.Capsule:
+          switch (sb->_type) {
+            case Shape2DType.Circle:  return CapsuleCircle.Check(sa->Capsule.Radius, sa->Capsule.Extent, na, sb->Circle.Radius, nb->Position, detailed, r);
+            case Shape2DType.Box:     return CapsuleBox.Check(sa->Capsule.Radius, sa->Capsule.Extent, sb->Box.Extents, na, nb, detailed, r);
+            case Shape2DType.Capsule: return CapsuleCapsule.Check(sa->Capsule.Radius, sa->Capsule.Extent, na, sb->Capsule.Radius, sb->Capsule.Extent, nb, detailed, r);
+            case Shape2DType.Edge:    return CapsuleEdge.Check(sa->Capsule.Radius, sa->Capsule.Extent, na, sb->Edge.Extent, nb, detailed, r);
+            case Shape2DType.Polygon: {
+              var p = CreatePolygon(frame, b, nb);
+              return CapsulePolygon.Check(sa->Capsule.Radius, sa->Capsule.Extent, na, &p, detailed, r);
+            }
+          }
+          break;
+
+        case Shape2DType.Edge:
+          switch (sb->_type) {
+            case Shape2DType.Circle:  return Inverted(CircleEdge.Check(sb->Circle.Radius, nb->Position, sa->Edge.Extent, na, detailed, r), r);
+            case Shape2DType.Box:     return Inverted(BoxEdge.Check(sb->Box.Extents, sa->Edge.Extent, nb, na, detailed, r), r);
+            case Shape2DType.Capsule: return Inverted(CapsuleEdge.Check(sb->Capsule.Radius, sb->Capsule.Extent, nb, sa->Edge.Extent, na, detailed, r), r);
+            case Shape2DType.Edge:    return EdgeEdge.Check(sa->Edge.Extent, sb->Edge.Extent, na, nb, detailed, r);
+            case Shape2DType.Polygon: {
+              var p = CreatePolygon(frame, b, nb);
+              return Inverted(PolygonEdge.Check(sa->Edge.Extent, na, &p, detailed, r), r);
+            }
+          }
+          break;
+
+        case Shape2DType.Polygon:
+          switch (sb->_type) {
+            case Shape2DType.Circle: {
+              var p = CreatePolygon(frame, a, na);
+              return Inverted(CirclePolygon.Check(sb->Circle.Radius, nb->Position, &p, detailed, r), r);
+            }
+            case Shape2DType.Box:
+            case Shape2DType.Polygon: {
+              var pa = CreatePolygon(frame, a, na);
+              var pb = CreatePolygon(frame, b, nb);
+              return PolygonPolygon.Check(&pa, &pb, detailed, r);
+            }
+            case Shape2DType.Capsule: {
+              var p = CreatePolygon(frame, a, na);
+              return Inverted(CapsulePolygon.Check(sb->Capsule.Radius, sb->Capsule.Extent, nb, &p, detailed, r), r);
+            }
+            case Shape2DType.Edge: {
+              var p = CreatePolygon(frame, a, na);
+              return PolygonEdge.Check(sb->Edge.Extent, nb, &p, detailed, r);
+            }
+          }
+          break;
+      }
+
+      Assert.Check(false, "Shape types '{0}' and '{1}' do not have a narrow collision check.", sa->_type, sb->_type);
+      return false;
+    }
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    private static unsafe Boolean Inverted(Boolean hit, CollisionResultInfo2D* result) {
+      if (hit) {
+        result->Normal.X.RawValue = -result->Normal.X.RawValue;
+        result->Normal.Y.RawValue = -result->Normal.Y.RawValue;
+      }
+      return hit;
+    }
+
+    /// <summary>
+    /// The polygon (or box as a polygon) of an entry, placed at the given narrow data.
+    /// </summary>
+    private static unsafe PolygonPolygon.Polygon CreatePolygon(FrameThreadSafe frame, Entry2D* entry, NarrowData2D* narrow) {
+      var polygon = default(PolygonPolygon.Polygon);
+      polygon.Set(frame, entry);
+      polygon.Position = narrow->Position;
+      polygon.RotSin = narrow->RotSin;
+      polygon.RotCos = narrow->RotCos;
+      return polygon;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -1850,21 +2061,21 @@ namespace Quantum.Physics2D {
         incEnd.X.RawValue = ((incDir.X.RawValue * incEdgeExtent.RawValue + FP._0_50.RawValue) >> FP._16) + incidentEdge->Position.X.RawValue;
         incEnd.Y.RawValue = ((incDir.Y.RawValue * incEdgeExtent.RawValue + FP._0_50.RawValue) >> FP._16) + incidentEdge->Position.Y.RawValue;
 
-        // The position is added and then subtracted again, so the result is only the rotated end
-        // offset.
-        incEnd.X.RawValue -= incidentEdge->Position.X.RawValue;
-        incEnd.Y.RawValue -= incidentEdge->Position.Y.RawValue;
+        // The end point is taken relative to the reference edge and rotated into its frame, like
+        // the direction below.
+        incEnd.X.RawValue -= referenceEdge->Position.X.RawValue;
+        incEnd.Y.RawValue -= referenceEdge->Position.Y.RawValue;
 
         {
-          var x = ((incEnd.X.RawValue * incidentEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) + ((incEnd.Y.RawValue * incidentEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
-          var y = ((incEnd.Y.RawValue * incidentEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((incEnd.X.RawValue * incidentEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
+          var x = ((incEnd.X.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) + ((incEnd.Y.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
+          var y = ((incEnd.Y.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((incEnd.X.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
           incEnd.X.RawValue = x;
           incEnd.Y.RawValue = y;
         }
 
         {
-          var x = ((incDir.X.RawValue * incidentEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) + ((incDir.Y.RawValue * incidentEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
-          var y = ((incDir.Y.RawValue * incidentEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((incDir.X.RawValue * incidentEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
+          var x = ((incDir.X.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) + ((incDir.Y.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
+          var y = ((incDir.Y.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((incDir.X.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
           incDir.X.RawValue = x;
           incDir.Y.RawValue = y;
         }
@@ -1884,11 +2095,17 @@ namespace Quantum.Physics2D {
           mh.RawValue = incStart.X.RawValue;
         }
 
-        // check perpendicular
-        if (incEnd.Y.RawValue - incStart.Y.RawValue < FP.EN3.RawValue) {
+        // Parallel edges touch only when the incident edge lies on the reference line and their
+        // spans overlap; they are then pushed apart along the line.
+        if (Math.Abs(incEnd.Y.RawValue - incStart.Y.RawValue) < FP.EN3.RawValue) {
+          if (Math.Abs(incEnd.Y.RawValue) >= FP.EN3.RawValue || !(ml.RawValue <= refEdgeExtent.RawValue && mh.RawValue >= -refEdgeExtent.RawValue)) {
+            return false;
+          }
+
           if (detailed) {
             var dotP = incidentEdge->Position;
             dotP.X.RawValue -= referenceEdge->Position.X.RawValue;
+            dotP.Y.RawValue -= referenceEdge->Position.Y.RawValue;
             dotP.X.RawValue = ((dotP.X.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) + ((dotP.Y.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
 
             if (dotP.X > 0) {
@@ -1903,7 +2120,13 @@ namespace Quantum.Physics2D {
               result->Penetration = FPMath.Abs(-refEdgeExtent - incStart.X);
             }
 
-            var point = result->Normal * incEdgeExtent;
+            // The contact is the end of the reference edge on the side of the overlap, and it and
+            // the normal are taken back to world space.
+            var point = result->Normal * refEdgeExtent;
+            point = FPVector2.Rotate(point, referenceEdge->RotSin, referenceEdge->RotCos);
+            point.X.RawValue += referenceEdge->Position.X.RawValue;
+            point.Y.RawValue += referenceEdge->Position.Y.RawValue;
+            result->Normal = FPVector2.Rotate(result->Normal, referenceEdge->RotSin, referenceEdge->RotCos);
 
             CollisionResultInfo2D.AddContactPoint(result, point);
           }
@@ -1972,18 +2195,18 @@ namespace Quantum.Physics2D {
             }
           }
 
-          // The hit point and normal are rotated forward by the incident edge's rotation and
+          // The hit point and normal are rotated forward by the reference edge's rotation and
           // translated to world.
-          var x = ((hit.X.RawValue * incidentEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((hit.Y.RawValue * incidentEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
-          var y = ((hit.X.RawValue * incidentEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16) + ((hit.Y.RawValue * incidentEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16);
+          var x = ((hit.X.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((hit.Y.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
+          var y = ((hit.X.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16) + ((hit.Y.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16);
 
-          hit.X.RawValue = x + incidentEdge->Position.X.RawValue;
-          hit.Y.RawValue = y + incidentEdge->Position.Y.RawValue;
+          hit.X.RawValue = x + referenceEdge->Position.X.RawValue;
+          hit.Y.RawValue = y + referenceEdge->Position.Y.RawValue;
 
           CollisionResultInfo2D.AddContactPoint(result, hit);
 
-          x = ((result->Normal.X.RawValue * incidentEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((result->Normal.Y.RawValue * incidentEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
-          y = ((result->Normal.X.RawValue * incidentEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16) + ((result->Normal.Y.RawValue * incidentEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16);
+          x = ((result->Normal.X.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((result->Normal.Y.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
+          y = ((result->Normal.X.RawValue * referenceEdge->RotSin.RawValue + FP._0_50.RawValue) >> FP._16) + ((result->Normal.Y.RawValue * referenceEdge->RotCos.RawValue + FP._0_50.RawValue) >> FP._16);
 
           result->Normal.X.RawValue = x;
           result->Normal.Y.RawValue = y;

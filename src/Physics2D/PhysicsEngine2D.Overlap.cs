@@ -20,7 +20,7 @@ namespace Quantum.Physics2D {
     /// </summary>
     /// <returns>True if the shapes overlap.</returns>
     bool CheckOverlap(FrameThreadSafe frame, HitCollection* hits, Shape2D* shape, Transform2D* transform, Hit* hit) {
-      throw new NotImplementedException("issue 6");
+      return Scene2D.CheckOverlap(frame, _scene, hits, shape, transform, hit);
     }
   }
 }

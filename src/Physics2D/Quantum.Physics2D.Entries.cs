@@ -405,7 +405,7 @@ namespace Quantum.Physics2D {
 
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    static unsafe void ComputeEntryAabb(Shape2D* shape, NarrowData2D* narrow, IntAABB* aabb, in PolygonVertices polyCollider, Boolean optimizePolyAabb = false) {
+    internal static unsafe void ComputeEntryAabb(Shape2D* shape, NarrowData2D* narrow, IntAABB* aabb, in PolygonVertices polyCollider, Boolean optimizePolyAabb = false) {
 			var pos = narrow->Position;
       var rotSin = narrow->RotSin.RawValue;
       var rotCos = narrow->RotCos.RawValue;

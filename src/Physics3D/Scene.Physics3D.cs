@@ -502,6 +502,22 @@ namespace Quantum.Physics3D {
       return sum;
     }
 
+    /// <summary>
+    /// Takes the normal (flipped when the result says so), penetration and contact points (at most
+    /// MAX_CONTACT_POINTS) of a narrow check result.
+    /// </summary>
+    public static void SetContacts(CollisionManifold3D* m, CollisionResultInfo3D* result) {
+      m->Normal      = result->InvertNormal ? -result->Normal : result->Normal;
+      m->Penetration = result->Penetration;
+
+      var count  = Math.Min(result->ContactPointsCount, MAX_CONTACT_POINTS);
+      var points = CollisionResultInfo3D.ContactPoints(result);
+      for (Int32 i = 0; i < count; ++i) {
+        ((FPVector3*)m->_contactPoints)[i] = points[i];
+      }
+      m->_contactPointsCount = count;
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void SetEntries(Scene3D* scene, Int32 entryIdxA, Int32 entryIdxB, Int32 triIdx, Boolean updateCachedState = true) {
       _m.SetEntries(scene, entryIdxA, entryIdxB, triIdx, updateCachedState);

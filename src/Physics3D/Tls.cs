@@ -91,6 +91,7 @@ namespace Quantum.Physics3D {
       tls->RadixPref  = (Int32*)allocator.AllocAndClear(sizeof(Int32) * (1 << R));
       tls->RadixCount = (Int32*)allocator.AllocAndClear(sizeof(Int32) * (1 << 10));
       tls->EnsureTempEndPointsCapacity(allocator, tempEndPointsCapacity);
+      tls->TrianglesMailboxes = new UnsafeBuffer<UInt64>(allocator, 0);
     }
 
     public void Free(NativeAllocator allocator) {
