@@ -23,6 +23,7 @@ namespace Quantum.Example {
         AssetSerializer = new ExampleAssetSerializer(),
         PhysicsConfig   = new PhysicsCommon.Config { Layers = new[] { "Default" }, LayerMatrix = new[] { ~0 } },
         UsePhysics2D     = true,
+        UsePhysics3D     = true,
         UseNavigation    = true,
         NavigationConfig = new Navigation.Config(),
       });
@@ -54,7 +55,9 @@ namespace Quantum.Example {
       Console.WriteLine($"After one step of {f.DeltaTime}s the 2D entity is at {f.Get<Transform2D>(moving).Position}");
 
       NavigationDemo.Run(context, f, resources);
+      Physics2DDemo.Run(context, f, resources);
       Physics2DQueriesDemo.Run(context, f, resources);
+      Physics3DQueriesDemo.Run(context, f, resources);
 
       AssetsDemo.Run(context, f, resources);
 

@@ -182,9 +182,9 @@ namespace Quantum {
 
           case Shape2DType.Edge: {
               var rot = rotation ?? FP._0;
-              // Edges are drawn as a flat rectangle whose size comes from the rotation, the unit X
-              // vector and the edge extent.
-              var size = rot * FPVector2.Right * shape.Edge.Extent;
+              // Edges are drawn as a flat rectangle along their local X axis, given the edge extent
+              // as its size (like a box gives its extents); the rotation turns the rectangle.
+              var size = FPVector2.Right * shape.Edge.Extent;
               Rectangle(center, size, rot, color, wire);
             }
             break;

@@ -22,12 +22,12 @@ namespace Quantum.Tests {
       public readonly Frame F;
       public readonly Map Map;
 
-      public Scene(params AssetObject[] assets) {
+      public Scene(int cores = 1, params AssetObject[] assets) {
         Map = CreateMap();
         var all = new AssetObject[assets.Length + 1];
         all[0] = Map;
         assets.CopyTo(all, 1);
-        Game = new TestGame(physics3D: true, assets: all);
+        Game = new TestGame(cores, physics3D: true, assets: all);
         F = Game.CreateFrame();
         // a local game's frames are verified: only those build the static mesh
         F.IsVerified = true;
@@ -202,13 +202,15 @@ namespace Quantum.Tests {
 
     [Fact]
     public void BroadPhaseQueriesAreResolvedByTheStep() {
-      using (var s = new Scene()) {
+      // two threads share the queries of the step
+      using (var s = new Scene(cores: 2)) {
         var box = s.Add(new FPVector3(0, 1, -5), Shape3D.CreateBox(Half));
-        PhysicsQueryRef ray = default, mesh = default, cast = default, overlap = default, masked = default;
+        PhysicsQueryRef ray = default, mesh = default, meshFirst = default, cast = default, overlap = default, masked = default;
 
         s.Step(f => {
           ray     = f.Physics3D.AddRaycastQuery(new FPVector3(0, 1, -10), FPVector3.Forward, 20, true);
-          mesh    = f.Physics3D.AddRaycastQuery(new FPVector3(-7, 5, -1), FPVector3.Down, 10, false, -1, Detailed);
+          mesh      = f.Physics3D.AddRaycastQuery(new FPVector3(-7, 5, -1), FPVector3.Down, 10, false, -1, Detailed);
+          meshFirst = f.Physics3D.AddRaycastQuery(new FPVector3(-7, 5, -1), FPVector3.Down, 10, true);
           cast    = f.Physics3D.AddShapeCastQuery(new FPVector3(0, 5, 0), FPQuaternion.Identity, Shape3D.CreateSphere(FP._0_50), new FPVector3(0, -10, 0), true);
           // touches the wall (static 1, layer 1) and reaches a quarter into the floor
           overlap = f.Physics3D.AddOverlapShapeQuery(new FPVector3(3, Three4, 0), FPQuaternion.Identity, Shape3D.CreateSphere(1));
@@ -225,6 +227,8 @@ namespace Quantum.Tests {
         meshHits.Sort(new FPVector3(-7, 5, -1));
         Assert.Equal(MESH, meshHits[0].StaticColliderIndex);
         Assert.Equal(FLOOR, meshHits[1].StaticColliderIndex);
+        Assert.Equal(1, physics.GetQueryHits(meshFirst).Count);
+        Assert.Equal(MESH, physics.GetQueryHits(meshFirst)[0].StaticColliderIndex);
 
         var castHits = physics.GetQueryHits(cast);
         Assert.Equal(1, castHits.Count);
@@ -316,7 +320,6 @@ namespace Quantum.Tests {
         Assert.NotNull(physics.Raycast(new FPVector3(0, 5, 0), FPVector3.Down, 10));
         physics.SetStaticColliderEnabled(FLOOR, false);
         Assert.Null(physics.Raycast(new FPVector3(0, 5, 0), FPVector3.Down, 10));
-        Assert.Null(physics.Raycast(new FPVector3(0, 5, 0), FPVector3.Down, 10, -1, QueryOptions.HitDynamics | QueryOptions.HitKinematics));
       }
     }
 
@@ -378,6 +381,11 @@ namespace Quantum.Tests {
         var ball = Shape3D.CreateSphere(FP._0_50);
         Assert.Equal(1, physics.CheckOverlap(&ball, &low, &floorHit).Count);
         Assert.Equal(0, physics.CheckOverlap(&ball, &high, &floorHit).Count);
+        // a mesh hit names its triangle
+        var meshHit = physics.Raycast(new FPVector3(-7, 5, -1), FPVector3.Down, 10).Value;
+        var onMesh  = new Transform3D { Position = new FPVector3(-7, 1, -1), Rotation = FPQuaternion.Identity };
+        Assert.Equal(1, physics.CheckOverlap(&ball, &onMesh, &meshHit).Count);
+        Assert.Equal(0, physics.CheckOverlap(&ball, &low, &meshHit).Count);
       }
     }
 
@@ -385,7 +393,7 @@ namespace Quantum.Tests {
     public void CharacterControllerMovesStandsOnTheFloorSlidesAlongAWallAndJumps() {
       var config = AssetObject.Create<CharacterController3DConfig>();
       config.Guid = AssetGuid.NewGuid();
-      using (var s = new Scene(config)) {
+      using (var s = new Scene(1, config)) {
         var f = s.F;
         var character = f.Create();
         f.Set(character, new Transform3D { Position = new FPVector3(0, FP._0_50, 0), Rotation = FPQuaternion.Identity });

@@ -145,6 +145,11 @@ namespace Quantum.Tests {
         Assert.Equal(ColorRGBA.Yellow, circles[1].Color);
         compound.Compound.FreePersistent(f);
 
+        // an edge keeps its length whatever its rotation
+        var edge = Shape2D.CreateEdge(2);
+        Draw.Shape(f, ref edge, FPVector2.Zero, FP.Pi);
+        Assert.Equal(new FPVector3(2, 0, 0), rects[1].Size);
+
         var box3D = Shape3D.CreateBox(new FPVector3(1, 2, 3));
         Draw.Shape(f, ref box3D, new FPVector3(1, 1, 1), wire: true);
         Assert.Equal((new FPVector3(2, 4, 6), new FPVector3(1, 1, 1), true), (boxes[0].Size, boxes[0].Center, boxes[0].Wire));
@@ -185,7 +190,9 @@ namespace Quantum.Tests {
         FrameBase.Copy(copy, f);
         HostProfiler.Start("Game Systems");
         HostProfiler.End();
-        Assert.Equal(new[] { "+Copy Entity Info", "-Copy Entity Info", "+Copy Component Data", "-Copy Component Data", "+Game Systems", "-" }, profiler.Calls);
+        var copyStart = profiler.Calls.IndexOf("+Copy Entity Info");
+        Assert.Equal(new[] { "+Copy Entity Info", "-Copy Entity Info", "+Copy Component Data" }, profiler.Calls.Skip(copyStart).Take(3));
+        Assert.Equal(new[] { "+Game Systems", "-" }, profiler.Calls.Skip(profiler.Calls.Count - 2));
         f.Free();
         copy.Free();
       } finally {

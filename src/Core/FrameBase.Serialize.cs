@@ -104,7 +104,7 @@ namespace Quantum.Core {
       var number = Number;
       stream.Serialize(ref number);
 
-      var map = serializer.Writing ? new AssetRef<Map>(Map) : default;
+      AssetRef<Map> map = serializer.Writing ? Map : null;
       stream.Serialize(ref map);
 
       var deltaTime = DeltaTime;

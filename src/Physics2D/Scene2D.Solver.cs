@@ -237,30 +237,75 @@ namespace Quantum.Physics2D
 		}
 
 		/// <summary>
-		/// One Gauss-Seidel pass over the contact points of a manifold.
+		/// One Gauss-Seidel pass over the contact points of a manifold. With a supporting side (1
+		/// for A, 2 for B) that side is treated as immovable.
 		/// </summary>
-		private static void SolveManifold(Scene2D* scene, CollisionManifold2D* manifold, bool useAngular)
+		private static void SolveManifold(Scene2D* scene, CollisionManifold2D* manifold, bool useAngular, int supportingSide = 0)
 		{
 			Entry2D* entryA = manifold->GetEntryA(scene);
 			Entry2D* entryB = manifold->GetEntryB(scene);
 			LoadSolverBody(scene, entryA, useAngular, out SolverBody a);
 			LoadSolverBody(scene, entryB, useAngular, out SolverBody b);
+			if (supportingSide == 1)
+			{
+				MakeImmovable(ref a);
+			}
+			else if (supportingSide == 2)
+			{
+				MakeImmovable(ref b);
+			}
 
 			FPVector2 normal = manifold->Normal;
 			FPVector2 tangent = GetTangent(normal);
 			ConstraintData* constraints = scene->_collisionSolverData.GetBuffer() + manifold->ConstraintDataIndex;
+			int contactsCount = manifold->ContactPointsCount;
 
-			for (int contactIdx = 0; contactIdx < manifold->ContactPointsCount; ++contactIdx)
+			// friction first, bounded by the coefficient times the normal impulse so far
+			for (int contactIdx = 0; contactIdx < contactsCount; ++contactIdx)
 			{
 				ContactConstraint* contact = GetContactConstraint(constraints + contactIdx);
 				FPVector2 ra = contact->Data.Ra;
 				FPVector2 rb = contact->Data.Rb;
 
-				// normal: the contact may only push, the accumulated impulse stays positive
+				ReloadVelocity(ref a, useAngular);
+				ReloadVelocity(ref b, useAngular);
+				FP tangentVelocity = FPVector2.Dot(RelativeVelocity(ref a, ref b, ra, rb), tangent);
+				FP maxFriction = contact->Friction * contact->NormalImpulse;
+				FP tangentMass = supportingSide == 0
+					? contact->Data.TangentMass
+					: ComputeEffectiveMass(scene, entryA, entryB, ref a, ref b, ra, rb, tangent, false);
+				FP lambda = -tangentMass * tangentVelocity;
+				FP accumulated = FPMath.Clamp(contact->TangentImpulse + lambda, -maxFriction, maxFriction);
+				lambda = accumulated - contact->TangentImpulse;
+				contact->TangentImpulse = accumulated;
+				if (lambda.RawValue != 0)
+				{
+					ApplyImpulse(ref a, ref b, ra, rb, tangent * lambda, useAngular);
+				}
+			}
+
+			// then the normal impulses: two contact points are solved together when their system is
+			// well conditioned, else one after the other
+			if (contactsCount == 2 &&
+			    SolveNormalPair(ref a, ref b, GetContactConstraint(constraints), GetContactConstraint(constraints + 1), normal, useAngular))
+			{
+				return;
+			}
+
+			for (int contactIdx = 0; contactIdx < contactsCount; ++contactIdx)
+			{
+				ContactConstraint* contact = GetContactConstraint(constraints + contactIdx);
+				FPVector2 ra = contact->Data.Ra;
+				FPVector2 rb = contact->Data.Rb;
+
+				// the contact may only push: the accumulated impulse stays positive
 				ReloadVelocity(ref a, useAngular);
 				ReloadVelocity(ref b, useAngular);
 				FP normalVelocity = FPVector2.Dot(RelativeVelocity(ref a, ref b, ra, rb), normal);
-				FP lambda = contact->Data.NormalMass * (contact->VelocityBias - normalVelocity);
+				FP normalMass = supportingSide == 0
+					? contact->Data.NormalMass
+					: ComputeEffectiveMass(scene, entryA, entryB, ref a, ref b, ra, rb, normal, true);
+				FP lambda = normalMass * (contact->VelocityBias - normalVelocity);
 				FP accumulated = FPMath.Max(contact->NormalImpulse + lambda, FP._0);
 				lambda = accumulated - contact->NormalImpulse;
 				contact->NormalImpulse = accumulated;
@@ -268,20 +313,119 @@ namespace Quantum.Physics2D
 				{
 					ApplyImpulse(ref a, ref b, ra, rb, normal * lambda, useAngular);
 				}
+			}
+		}
 
-				// friction: bounded by the coefficient times the normal impulse
-				ReloadVelocity(ref a, useAngular);
-				ReloadVelocity(ref b, useAngular);
-				FP tangentVelocity = FPVector2.Dot(RelativeVelocity(ref a, ref b, ra, rb), tangent);
-				FP maxFriction = contact->Friction * contact->NormalImpulse;
-				lambda = -contact->Data.TangentMass * tangentVelocity;
-				accumulated = FPMath.Clamp(contact->TangentImpulse + lambda, -maxFriction, maxFriction);
-				lambda = accumulated - contact->TangentImpulse;
-				contact->TangentImpulse = accumulated;
-				if (lambda.RawValue != 0)
+		/// <summary>
+		/// Solves the normal impulses of two contact points together (a 2x2 linear complementarity
+		/// problem, by trying each set of active contacts in turn): afterwards neither point
+		/// approaches faster than its bounce target allows, and no impulse pulls. Returns false,
+		/// leaving everything unchanged, when the two points are too close to tell apart.
+		/// </summary>
+		private static bool SolveNormalPair(ref SolverBody a, ref SolverBody b, ContactConstraint* first, ContactConstraint* second,
+		                                    FPVector2 normal, bool useAngular)
+		{
+			FPVector2 ra1 = first->Data.Ra;
+			FPVector2 rb1 = first->Data.Rb;
+			FPVector2 ra2 = second->Data.Ra;
+			FPVector2 rb2 = second->Data.Rb;
+
+			FP rn1A = Cross(ra1, normal);
+			FP rn1B = Cross(rb1, normal);
+			FP rn2A = Cross(ra2, normal);
+			FP rn2B = Cross(rb2, normal);
+			FP massInverse = a.MassInverse + b.MassInverse;
+			FP k11 = massInverse + a.InertiaInverse * rn1A * rn1A + b.InertiaInverse * rn1B * rn1B;
+			FP k22 = massInverse + a.InertiaInverse * rn2A * rn2A + b.InertiaInverse * rn2B * rn2B;
+			FP k12 = massInverse + a.InertiaInverse * rn1A * rn2A + b.InertiaInverse * rn1B * rn2B;
+			FP determinant = k11 * k22 - k12 * k12;
+			if (determinant.RawValue <= 0 || k11 * k11 >= determinant * 1000)
+			{
+				return false;
+			}
+
+			ReloadVelocity(ref a, useAngular);
+			ReloadVelocity(ref b, useAngular);
+			FP normalVelocity1 = FPVector2.Dot(RelativeVelocity(ref a, ref b, ra1, rb1), normal);
+			FP normalVelocity2 = FPVector2.Dot(RelativeVelocity(ref a, ref b, ra2, rb2), normal);
+
+			FP previous1 = first->NormalImpulse;
+			FP previous2 = second->NormalImpulse;
+			// velocities (minus targets) the impulses x1, x2 give: k * x + (b1, b2)
+			FP b1 = normalVelocity1 - first->VelocityBias - (k11 * previous1 + k12 * previous2);
+			FP b2 = normalVelocity2 - second->VelocityBias - (k12 * previous1 + k22 * previous2);
+
+			FP x1, x2;
+			// both points pushing
+			x1 = -(k22 * b1 - k12 * b2) / determinant;
+			x2 = -(k11 * b2 - k12 * b1) / determinant;
+			if (x1.RawValue < 0 || x2.RawValue < 0)
+			{
+				// only the first pushing
+				x1 = -b1 / k11;
+				x2 = FP._0;
+				if (x1.RawValue < 0 || (k12 * x1 + b2).RawValue < 0)
 				{
-					ApplyImpulse(ref a, ref b, ra, rb, tangent * lambda, useAngular);
+					// only the second pushing
+					x1 = FP._0;
+					x2 = -b2 / k22;
+					if (x2.RawValue < 0 || (k12 * x2 + b1).RawValue < 0)
+					{
+						// none pushing
+						x1 = FP._0;
+						x2 = FP._0;
+						if (b1.RawValue < 0 || b2.RawValue < 0)
+						{
+							// no consistent set (rounding): keep the impulses so far
+							return true;
+						}
+					}
 				}
+			}
+
+			first->NormalImpulse = x1;
+			second->NormalImpulse = x2;
+			ApplyImpulse(ref a, ref b, ra1, rb1, normal * (x1 - previous1), useAngular);
+			ReloadVelocity(ref a, useAngular);
+			ReloadVelocity(ref b, useAngular);
+			ApplyImpulse(ref a, ref b, ra2, rb2, normal * (x2 - previous2), useAngular);
+			return true;
+		}
+
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		private static void MakeImmovable(ref SolverBody solverBody)
+		{
+			solverBody.Writable = null;
+			solverBody.MassInverse = default;
+			solverBody.InertiaInverse = default;
+		}
+
+		/// <summary>
+		/// The final pass over an island's contacts, in the order of OrderIslandManifolds: each
+		/// contact treats its side closer to the immovable bodies as immovable, so the support of
+		/// the ground reaches the top of a stack and no resting contact is left approaching after
+		/// the few iterations of a step.
+		/// </summary>
+		private static void PropagateSupport(Scene2D* scene, Island2D* island, int* levels, bool useAngular)
+		{
+			ComputeIslandLevels(scene, island, levels);
+
+			CollisionManifold2D** manifolds = island->CollisionManifolds.GetBuffer(out int manifoldsCount);
+			for (int manifoldIdx = 0; manifoldIdx < manifoldsCount; ++manifoldIdx)
+			{
+				CollisionManifold2D* manifold = manifolds[manifoldIdx];
+				Entry2D* rootA = GetRootEntry(scene, manifold->GetEntryA(scene));
+				Entry2D* rootB = GetRootEntry(scene, manifold->GetEntryB(scene));
+
+				int supportingSide = 0;
+				if (rootA->Island != null && rootB->Island != null)
+				{
+					int levelA = levels[rootA->Index];
+					int levelB = levels[rootB->Index];
+					supportingSide = levelA < levelB ? 1 : levelB < levelA ? 2 : 0;
+				}
+
+				SolveManifold(scene, manifold, useAngular, supportingSide);
 			}
 		}
 
@@ -563,11 +707,15 @@ namespace Quantum.Physics2D
 		}
 
 		/// <summary>
-		/// Marks the island's manifolds and joints solved and stores in each contact constraint the
-		/// total impulse it gave each side (ImpulsesA/ImpulsesB).
+		/// Ends the island's velocity solve: the support pass (PropagateSupport), then the island's
+		/// manifolds and joints are marked solved and each contact constraint stores the total
+		/// impulse it gave each side (ImpulsesA/ImpulsesB). levels is scratch space for one int per
+		/// entry.
 		/// </summary>
-		private static void AggregateIslandVelocities(Scene2D* scene, Island2D* island)
+		private static void AggregateIslandVelocities(Scene2D* scene, Island2D* island, int* levels)
 		{
+			PropagateSupport(scene, island, levels, scene->CachedSettings.UseAngularVelocity);
+
 			ConstraintData* constraintsBuffer = scene->_collisionSolverData.GetBuffer();
 			CollisionManifold2D** manifolds = island->CollisionManifolds.GetBuffer(out int manifoldsCount);
 			for (int manifoldIdx = 0; manifoldIdx < manifoldsCount; ++manifoldIdx)
@@ -831,20 +979,12 @@ namespace Quantum.Physics2D
 		}
 
 		/// <summary>
-		/// Orders an island's contacts by their distance, in contacts, from the immovable bodies
-		/// (statics, kinematics, colliders without body): first the contacts with an immovable
-		/// side, then those of the bodies resting on them, and so on. A Gauss-Seidel pass in this
-		/// order carries the support of the ground up a stack at once. Contacts of bodies that do
-		/// not rest on anything come last; equal distances keep their order.
+		/// The distance, in contacts, of each body of the island from the immovable bodies it rests
+		/// on (int.MaxValue for a body resting on nothing), by entry index.
 		/// </summary>
-		private static void OrderIslandManifolds(Allocator allocator, Scene2D* scene, Island2D* island, int* levels)
+		private static void ComputeIslandLevels(Scene2D* scene, Island2D* island, int* levels)
 		{
 			CollisionManifold2D** manifolds = island->CollisionManifolds.GetBuffer(out int manifoldsCount);
-			if (manifoldsCount < 2)
-			{
-				return;
-			}
-
 			Entry2D** entries = island->Entries.GetBuffer(out int entriesCount);
 			for (int entryIdx = 0; entryIdx < entriesCount; ++entryIdx)
 			{
@@ -893,6 +1033,24 @@ namespace Quantum.Physics2D
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// Orders an island's contacts by their distance, in contacts, from the immovable bodies
+		/// (statics, kinematics, colliders without body): first the contacts with an immovable
+		/// side, then those of the bodies resting on them, and so on. A Gauss-Seidel pass in this
+		/// order carries the support of the ground up a stack at once. Contacts of bodies that do
+		/// not rest on anything come last; equal distances keep their order.
+		/// </summary>
+		private static void OrderIslandManifolds(Allocator allocator, Scene2D* scene, Island2D* island, int* levels)
+		{
+			CollisionManifold2D** manifolds = island->CollisionManifolds.GetBuffer(out int manifoldsCount);
+			if (manifoldsCount < 2)
+			{
+				return;
+			}
+
+			ComputeIslandLevels(scene, island, levels);
 
 			// sort keys: level in the high bits, the current position in the low bits
 			long* keys = (long*) allocator.Alloc(sizeof(long) * manifoldsCount * 2, sizeof(long));
@@ -990,6 +1148,8 @@ namespace Quantum.Physics2D
 			bool useAngular = scene->CachedSettings.UseAngularVelocity;
 			int iterations = scene->CachedSettings.SolverIterations;
 			Island2D* islands = scene->_islands.GetBuffer();
+			Allocator allocator = frame.Context.Allocator;
+			int* levels = (int*) allocator.Alloc(sizeof(int) * Math.Max(1, scene->_entriesCount), sizeof(int));
 
 			while (true)
 			{
@@ -1018,8 +1178,10 @@ namespace Quantum.Physics2D
 					SolveIslandJoints(scene, island, useAngular);
 				}
 
-				AggregateIslandVelocities(scene, island);
+				AggregateIslandVelocities(scene, island, levels);
 			}
+
+			allocator.Free(levels);
 		}
 
 		/// <summary>
@@ -1107,21 +1269,29 @@ namespace Quantum.Physics2D
 		}
 
 		/// <summary>
-		/// After the iterations: the solved state of each island (see AggregateIslandVelocities).
+		/// After the iterations: the support pass and the solved state of each island (see
+		/// AggregateIslandVelocities).
 		/// </summary>
 		private static void Task_VelocitySolverAggregate(FrameThreadSafe frame, int start, int count, void* arg)
 		{
 			Scene2D* scene = (Scene2D*) arg;
 			Island2D* islands = scene->_islands.GetBuffer();
 			int stride = GetThreadedSliceCount(frame);
+			if (start >= scene->_islands.Count)
+			{
+				return;
+			}
 
+			Allocator allocator = frame.Context.Allocator;
+			int* levels = (int*) allocator.Alloc(sizeof(int) * Math.Max(1, scene->_entriesCount), sizeof(int));
 			for (int islandIdx = start; islandIdx < scene->_islands.Count; islandIdx += stride)
 			{
 				if (islands[islandIdx].Ignore == false)
 				{
-					AggregateIslandVelocities(scene, islands + islandIdx);
+					AggregateIslandVelocities(scene, islands + islandIdx, levels);
 				}
 			}
+			allocator.Free(levels);
 		}
 
 		/// <summary>

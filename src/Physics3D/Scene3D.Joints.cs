@@ -394,7 +394,7 @@ namespace Quantum.Physics3D {
     }
 
     /// <summary>
-    /// Moves and turns the solver bodies by their summed position corrections; threads claim
+    /// Moves and turns the solver bodies by their (averaged) position corrections; threads claim
     /// slices of the solver entries, arg is the indexer.
     /// </summary>
     private static unsafe void Task_PositionSolverApply(FrameThreadSafe frame, int start, int count, void* arg) {
@@ -410,17 +410,16 @@ namespace Quantum.Physics3D {
       while (slicer.Next(out var slice)) {
         for (var i = slice.StartInclusive; i < slice.EndExclusive; ++i) {
           var entry = entries[i];
-          var acc   = (EntrySolverImpulses*)entry->SolverImpulsesAdr;
-          if (acc->Linear == FPVector3.Zero && acc->Angular == FPVector3.Zero) {
+          if (TakeSolverImpulse((EntrySolverImpulses*)entry->SolverImpulsesAdr, out var linear, out var angular) == false) {
             continue;
           }
 
           var body      = entry->Body3D;
           var transform = entry->Transform3D;
-          transform->Position += acc->Linear * GetInverseMass(entry);
+          transform->Position += linear * GetInverseMass(entry);
 
-          if (useRotation && acc->Angular != FPVector3.Zero) {
-            var turn  = FreezeRotation(body, MultiplyInertia(&entry->WorldInertiaTensorInverse, acc->Angular));
+          if (useRotation && angular != FPVector3.Zero) {
+            var turn  = FreezeRotation(body, MultiplyInertia(&entry->WorldInertiaTensorInverse, angular));
             var delta = FPQuaternion.CreateFromYawPitchRoll(turn.Y, turn.X, turn.Z);
 
             // the body turns about its center of mass
@@ -433,8 +432,6 @@ namespace Quantum.Physics3D {
             Entry3D.CalculateWorldBodySettings(entry, transform->Rotation);
           }
 
-          acc->Linear  = default;
-          acc->Angular = default;
         }
       }
     }

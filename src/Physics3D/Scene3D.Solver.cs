@@ -157,7 +157,10 @@ namespace Quantum.Physics3D {
       var count   = m->ContactPointsCount;
       var average = CollisionManifold3D.GetAverageContactPoint(m);
       for (var i = 0; i < count; ++i) {
-        InitContactConstraint(scene, cst + i, m, entryA, entryB, CollisionManifold3D.GetContactPoint(m, i), average, useRotation);
+        // the triangles of a mesh collision are combined by the mesh aggregation: each one acts at
+        // its average point, so triangles sharing contacts along an edge do not turn the body
+        var point = m->TriIndex != 0 ? average : CollisionManifold3D.GetContactPoint(m, i);
+        InitContactConstraint(scene, cst + i, m, entryA, entryB, point, average, useRotation);
       }
 
       if (legacy && count > 1) {
@@ -323,7 +326,7 @@ namespace Quantum.Physics3D {
     }
 
     /// <summary>
-    /// Sums the impulses of the constraints of each island into the accumulators of its bodies:
+    /// Adds the impulses of the constraints of each island to the accumulators of its bodies:
     /// per manifold its aggregated constraint (the manifold's first, or for a mesh manifold the one
     /// the mesh aggregation chose), then the joints. Threads claim islands; arg is the indexer.
     /// </summary>
@@ -374,6 +377,10 @@ namespace Quantum.Physics3D {
       }
     }
 
+    /// <summary>
+    /// Adds a constraint's impulse to the body's accumulator. An accumulator is no constraint's
+    /// impulse, so it is in no list: its NextAdr counts the impulses added.
+    /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static unsafe void AddSolverImpulse(Entry3D* entry, EntrySolverImpulses* impulse) {
       var acc = (EntrySolverImpulses*)entry->SolverImpulsesAdr;
@@ -383,11 +390,39 @@ namespace Quantum.Physics3D {
 
       acc->Linear  += impulse->Linear;
       acc->Angular += impulse->Angular;
+      acc->NextAdr += 1;
     }
 
     /// <summary>
-    /// Applies the summed impulses to the bodies of the solver entries; threads claim slices of the
-    /// solver entries, arg is the indexer.
+    /// The accumulated impulse of a body, averaged over the constraints that pushed it: every
+    /// constraint was computed from the same velocities, so the body takes their mean rather than
+    /// their sum, which could overshoot (the Jacobi passes stay stable that way).
+    /// </summary>
+    private static unsafe bool TakeSolverImpulse(EntrySolverImpulses* acc, out FPVector3 linear, out FPVector3 angular) {
+      var count = acc->NextAdr;
+      linear  = acc->Linear;
+      angular = acc->Angular;
+
+      acc->Linear  = default;
+      acc->Angular = default;
+      acc->NextAdr = 0;
+
+      if (count <= 0) {
+        return false;
+      }
+
+      if (count > 1) {
+        FP divisor = (int)count;
+        linear  /= divisor;
+        angular /= divisor;
+      }
+
+      return true;
+    }
+
+    /// <summary>
+    /// Applies the accumulated (averaged) impulses to the bodies of the solver entries; threads
+    /// claim slices of the solver entries, arg is the indexer.
     /// </summary>
     private static unsafe void Task_VelocitySolverApply(FrameThreadSafe frame, int start, int count, void* arg) {
       var scene       = frame.Context.Physics3D._scene3D;
@@ -402,14 +437,11 @@ namespace Quantum.Physics3D {
       while (slicer.Next(out var slice)) {
         for (var i = slice.StartInclusive; i < slice.EndExclusive; ++i) {
           var entry = entries[i];
-          var acc   = (EntrySolverImpulses*)entry->SolverImpulsesAdr;
-          if (acc->Linear == FPVector3.Zero && acc->Angular == FPVector3.Zero) {
+          if (TakeSolverImpulse((EntrySolverImpulses*)entry->SolverImpulsesAdr, out var linear, out var angular) == false) {
             continue;
           }
 
-          ApplyImpulse(entry, acc->Linear, useRotation ? acc->Angular : (FPVector3?)null);
-          acc->Linear  = default;
-          acc->Angular = default;
+          ApplyImpulse(entry, linear, useRotation ? angular : (FPVector3?)null);
         }
       }
     }
