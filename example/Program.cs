@@ -57,6 +57,7 @@ namespace Quantum.Example {
       NavigationDemo.Run(context, f, resources);
       Physics2DDemo.Run(context, f, resources);
       Physics2DQueriesDemo.Run(context, f, resources);
+      Physics3DDemo.Run(context, f, resources);
       Physics3DQueriesDemo.Run(context, f, resources);
 
       AssetsDemo.Run(context, f, resources);

@@ -20,14 +20,20 @@ namespace Quantum.Tests {
       readonly List<string> _errors = new List<string>();
       readonly Action<LogLevel, string> _previousSink;
 
-      public PhysicsScene(params AssetObject[] assets) {
+      public PhysicsScene(params AssetObject[] assets) : this(2, assets) {
+      }
+
+      public PhysicsScene(int cores, params AssetObject[] assets) {
         var map = AssetObject.Create<Map>(m => {
           m.Guid                = AssetGuid.NewGuid();
           m.WorldSize           = 64;
           m.BucketsCount        = 4;
           m.BucketsSubdivisions = 2;
           m.StaticColliders2D   = new[] {
-            new MapStaticCollider2D { Position = new FPVector2(0, -1), ShapeType = Shape2DType.Box, BoxExtents = new FPVector2(10, 1) },
+            new MapStaticCollider2D {
+              Position = new FPVector2(0, -1), ShapeType = Shape2DType.Box, BoxExtents = new FPVector2(10, 1),
+              StaticData = new StaticColliderData { MutableMode = PhysicsCommon.StaticColliderMutableMode.ToggleableStartOn }
+            },
             new MapStaticCollider2D {
               Position = new FPVector2(20, 1), ShapeType = Shape2DType.Box, BoxExtents = new FPVector2(1, 1),
               StaticData = new StaticColliderData { IsTrigger = true, ColliderIndex = 1 }
@@ -46,7 +52,7 @@ namespace Quantum.Tests {
           }
         };
 
-        Game = new TestGame(cores: 2, physics2D: true, assets: all);
+        Game = new TestGame(cores: cores, physics2D: true, assets: all);
         F = Game.CreateFrame();
         F.Map = map;
         F.Physics2D.Init();
@@ -70,10 +76,10 @@ namespace Quantum.Tests {
         Assert.Empty(_errors);
       }
 
-      public EntityRef Add(FPVector2 position, Shape2D shape, PhysicsBody2D? body = null, PhysicsMaterial material = null) {
+      public EntityRef Add(FPVector2 position, Shape2D shape, PhysicsBody2D? body = null, PhysicsMaterial material = null, bool isTrigger = false, int layer = 0) {
         var entity = F.Create();
         F.Set(entity, new Transform2D { Position = position });
-        F.Set(entity, PhysicsCollider2D.Create(F, shape, material));
+        F.Set(entity, PhysicsCollider2D.Create(F, shape, material, isTrigger, layer));
         if (body.HasValue) {
           F.Set(entity, body.Value);
         }
@@ -97,8 +103,8 @@ namespace Quantum.Tests {
       public int EnterPoints;
 
       public void OnCollision2D(FrameBase f, CollisionInfo2D info) => Events.Add("collision");
+      public void OnTrigger2D(FrameBase f, TriggerInfo2D info) => Events.Add(info.IsStatic ? "trigger static" : "trigger");
       public void OnCollisionExit2D(FrameBase f, ExitInfo2D info) => Events.Add(info.IsStatic ? "collision exit static" : "collision exit");
-      public void OnTrigger2D(FrameBase f, TriggerInfo2D info) => Events.Add("trigger");
       public void OnTriggerEnter2D(FrameBase f, TriggerInfo2D info) => Events.Add(info.IsStatic ? "trigger enter static" : "trigger enter");
       public void OnTriggerExit2D(FrameBase f, ExitInfo2D info) => Events.Add(info.IsStatic ? "trigger exit static" : "trigger exit");
 
@@ -206,7 +212,7 @@ namespace Quantum.Tests {
         scene.Step(3);
         Assert.Equal(1, events.Count("collision exit static"));
         Assert.Equal(1, events.Count("trigger enter static"));
-        Assert.True(events.Count("trigger") >= 2, "the trigger stays");
+        Assert.True(events.Count("trigger static") >= 2, "the trigger stays");
 
         scene.Transform(ball)->Position = new FPVector2(25, 10);
         scene.Step(1);
@@ -287,6 +293,81 @@ namespace Quantum.Tests {
         AssertNear(restingAt.Y + F(0.75), scene.Transform(ball)->Position.Y, F(0.03));
         AssertNear(restingAt.Y, scene.Transform(box)->Position.Y, F(0.03));
       }
+    }
+    [Fact]
+    public void TriggerBetweenEntitiesFiresEnterStayAndExit() {
+      using (var scene = new PhysicsScene()) {
+        scene.Add(new FPVector2(0, 5), Shape2D.CreateBox(FPVector2.Up + FPVector2.Right), isTrigger: true);
+        var ball = scene.Add(new FPVector2(0, 8), Shape2D.CreateCircle(F(0.5)), PhysicsBody2D.CreateDynamic(1));
+        scene.F.Physics2D.SetCallbacks(ball, CallbackFlags.OnDynamicTrigger | CallbackFlags.OnDynamicTriggerEnter | CallbackFlags.OnDynamicTriggerExit);
+        var events = scene.Callbacks;
+
+        scene.Step(70);
+
+        // the ball fell through the zone without being stopped
+        Assert.True(scene.Transform(ball)->Position.Y < 3);
+        Assert.Equal(1, events.Count("trigger enter"));
+        Assert.True(events.Count("trigger") > 5, "the trigger stays");
+        Assert.Equal(1, events.Count("trigger exit"));
+      }
+    }
+
+    [Fact]
+    public void SwitchedOffStaticsAndLayersThatIgnoreEachOtherLetBodiesThrough() {
+      using (var scene = new PhysicsScene()) {
+        // layers 0 and 1 do not meet
+        scene.F.PhysicsSceneSettings->Layers[0] = ~(1 << 1);
+        scene.F.PhysicsSceneSettings->Layers[1] = ~(1 << 0);
+        var onLayer0 = scene.Add(new FPVector2(-3, 2), Shape2D.CreateCircle(F(0.5)), PhysicsBody2D.CreateDynamic(1));
+        var onLayer1 = scene.Add(new FPVector2(3, 2), Shape2D.CreateCircle(F(0.5)), PhysicsBody2D.CreateDynamic(1), layer: 1);
+
+        scene.Step(60);
+        AssertNear(F(0.5), scene.Transform(onLayer0)->Position.Y, F(0.02));
+        Assert.True(scene.Transform(onLayer1)->Position.Y < -2, "layer 1 fell through the ground");
+
+        scene.F.Physics2D.SetStaticColliderEnabled(0, false);
+        scene.Step(45);
+        Assert.True(scene.Transform(onLayer0)->Position.Y < -1, "the switched off ground let the body through");
+      }
+    }
+
+    [Fact]
+    public void StepIsTheSameOnOneAndFourThreads() {
+      string Run(int cores) {
+        using (var scene = new PhysicsScene(cores)) {
+          var bodies = new List<EntityRef>();
+          for (var level = 0; level < 4; ++level) {
+            var position = new FPVector2(-3 + level * F(0.02), F(0.55) + level * F(1.05));
+            bodies.Add(scene.Add(position, Shape2D.CreateBox(new FPVector2(F(0.5), F(0.5))), PhysicsBody2D.CreateDynamic(1)));
+          }
+
+          var dumbbell = Shape2D.CreatePersistentCompound();
+          var left = Shape2D.CreateCircle(F(0.25), new FPVector2(F(-0.5), 0));
+          var right = Shape2D.CreateCircle(F(0.25), new FPVector2(F(0.5), 0));
+          dumbbell.Compound.AddShape(scene.F, ref left);
+          dumbbell.Compound.AddShape(scene.F, ref right);
+          bodies.Add(scene.Add(new FPVector2(3, 3), dumbbell, PhysicsBody2D.CreateDynamic(1)));
+          dumbbell.Compound.FreePersistent(scene.F);
+
+          scene.Step(150);
+
+          // the stack stands, the dumbbell lies on both of its balls
+          var top = scene.Transform(bodies[3]);
+          AssertNear(F(3.46), top->Position.Y, F(0.05));
+          AssertNear(0, top->Rotation, F(0.02));
+          AssertNear(F(0.25), scene.Transform(bodies[4])->Position.Y, F(0.02));
+          AssertNear(0, scene.Transform(bodies[4])->Rotation, F(0.02));
+
+          var state = "";
+          foreach (var body in bodies) {
+            var transform = scene.Transform(body);
+            state += $"{transform->Position.X.RawValue} {transform->Position.Y.RawValue} {transform->Rotation.RawValue};";
+          }
+          return state;
+        }
+      }
+
+      Assert.Equal(Run(1), Run(4));
     }
   }
 }

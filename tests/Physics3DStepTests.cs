@@ -109,18 +109,168 @@ namespace Quantum.Tests {
     }
   }
 
+  /// <summary>
+  /// Records the 3D collision and trigger callbacks of a step.
+  /// </summary>
+  public sealed class RecordingCallbacks3D : ICollisionCallbacks3D {
+    public readonly List<string> Events = new List<string>();
+    public readonly List<FPVector3> ContactPoints = new List<FPVector3>();
+    public FPVector3 LastNormal;
+
+    public void OnCollision3D(FrameBase f, CollisionInfo3D info) => Record("Collision", info);
+    public void OnCollisionEnter3D(FrameBase f, CollisionInfo3D info) => Record("CollisionEnter", info);
+    public void OnCollisionExit3D(FrameBase f, ExitInfo3D info) => Events.Add("CollisionExit");
+    public void OnTrigger3D(FrameBase f, TriggerInfo3D info) => Events.Add("Trigger");
+    public void OnTriggerEnter3D(FrameBase f, TriggerInfo3D info) => Events.Add("TriggerEnter");
+    public void OnTriggerExit3D(FrameBase f, ExitInfo3D info) => Events.Add("TriggerExit");
+
+    void Record(string name, CollisionInfo3D info) {
+      Events.Add(name);
+      LastNormal = info.ContactNormal;
+      ContactPoints.Clear();
+      while (info.ContactPoints.Next(out var point)) {
+        ContactPoints.Add(point);
+      }
+    }
+  }
+
   public unsafe class Physics3DStepTests {
     static double D(FP value) => value.RawValue / 65536.0;
 
+    static FPVector3 HalfCube => new FPVector3(FP._0_50, FP._0_50, FP._0_50);
+
     [Fact]
-    public void SphereFallsOntoStaticBoxAndRests() {
+    public void BodiesFallOntoStaticBoxAndMeshColliderAndRest() {
       using (var scene = new Physics3DScene()) {
-        var ball = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(0, 3, 0), 1);
+        var box  = scene.CreateBody(Shape3D.CreateBox(HalfCube), new FPVector3(0, 3, 0), 1);
+        var ball = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(25, 3, 0), 1);
         scene.Step(180);
 
-        var position = scene.Position(ball);
-        Assert.InRange(D(position.Y), 0.45, 0.52);
-        Assert.InRange(D(scene.Body(ball)->Velocity.Magnitude), 0, 0.05);
+        // resting on the floor box (top at y = 0) and on the mesh floor (y = 0)
+        Assert.InRange(D(scene.Position(box).Y), 0.48, 0.50);
+        Assert.InRange(D(scene.Position(ball).Y), 0.48, 0.50);
+        Assert.InRange(D(scene.Body(box)->Velocity.Magnitude), 0, 0.01);
+        Assert.InRange(D(scene.Body(ball)->Velocity.Magnitude), 0, 0.01);
+        Assert.Equal(FPQuaternion.Identity, scene.F.Get<Transform3D>(box).Rotation);
+      }
+    }
+
+    [Fact]
+    public void TwoBodiesCollideAndShareTheirMomentum() {
+      using (var scene = new Physics3DScene()) {
+        scene.Settings->Gravity = FPVector3.Zero;
+        var a = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(-3, 5, 0), 1);
+        var b = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(0, 5, 0), 1);
+        scene.Body(a)->Velocity = new FPVector3(4, 0, 0);
+
+        scene.Step(60);
+
+        var va = scene.Body(a)->Velocity;
+        var vb = scene.Body(b)->Velocity;
+        Assert.True(vb.X > FP._1, $"b was pushed: {vb}");
+        Assert.InRange(D(va.X + vb.X), 3.95, 4.05);
+        Assert.True(scene.Position(b).X - scene.Position(a).X >= FP._1 - FP._0_02, "the spheres do not overlap");
+      }
+    }
+
+    [Fact]
+    public void CollisionAndTriggerCallbacksOnEnterStayAndExit() {
+      using (var scene = new Physics3DScene()) {
+        var callbacks = new RecordingCallbacks3D();
+        scene.Callbacks = callbacks;
+
+        var ball = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(0, FP._0_50 + FP._0_10, 0), 1);
+        scene.F.Physics3D.SetCallbacks(ball, CallbackFlags.OnStaticCollision | CallbackFlags.OnStaticCollisionEnter | CallbackFlags.OnStaticCollisionExit |
+                                             CallbackFlags.OnStaticTrigger | CallbackFlags.OnStaticTriggerEnter | CallbackFlags.OnStaticTriggerExit);
+
+        // falls onto the floor: enter once, then stay
+        scene.Step(30);
+        Assert.Equal("CollisionEnter", callbacks.Events[0]);
+        Assert.Equal(1, callbacks.Events.FindAll(e => e == "CollisionEnter").Count);
+        Assert.Equal("Collision", callbacks.Events[callbacks.Events.Count - 1]);
+        Assert.Single(callbacks.ContactPoints);
+        Assert.InRange(D(callbacks.ContactPoints[0].Y), -0.02, 0.01);
+        Assert.InRange(D(callbacks.ContactPoints[0].X), -0.01, 0.01);
+        Assert.Equal(FPVector3.Up, callbacks.LastNormal);
+
+        // lifted off the floor: exit
+        callbacks.Events.Clear();
+        scene.Settings->Gravity = FPVector3.Zero;
+        scene.F.Unsafe.GetPointer<Transform3D>(ball)->Position = new FPVector3(0, 2, 0);
+        scene.Step(2);
+        Assert.Equal(new[] { "CollisionExit" }, callbacks.Events);
+
+        // into the trigger box around (0, 5, 10): enter, stay, and out again: exit
+        callbacks.Events.Clear();
+        scene.F.Unsafe.GetPointer<Transform3D>(ball)->Position = new FPVector3(0, 5, 10);
+        scene.Step(3);
+        Assert.Equal(new[] { "TriggerEnter", "Trigger", "Trigger", "Trigger" }, callbacks.Events);
+
+        callbacks.Events.Clear();
+        scene.F.Unsafe.GetPointer<Transform3D>(ball)->Position = new FPVector3(0, 5, 20);
+        scene.Step(2);
+        Assert.Equal(new[] { "TriggerExit" }, callbacks.Events);
+      }
+    }
+
+    static void AddJoint(Physics3DScene scene, EntityRef entity, Joint3D joint) {
+      if (scene.F.Has<PhysicsJoints3D>(entity) == false) {
+        scene.F.Set(entity, new PhysicsJoints3D());
+      }
+      scene.F.Unsafe.GetPointer<PhysicsJoints3D>(entity)->AddJoint(scene.F, ref joint);
+    }
+
+    [Fact]
+    public void DistanceSpringAndHingeJointsHoldTheirBodies() {
+      using (var scene = new Physics3DScene()) {
+        // a pendulum on a 2 units rope, starting sideways
+        var pendulum = scene.CreateBody(Shape3D.CreateSphere(FP._0_25), new FPVector3(-2, 10, -5), 1);
+        AddJoint(scene, pendulum, DistanceJoint3D.CreateJoint(2, 2, connectedAnchor: new FPVector3(0, 10, -5)));
+
+        // hanging from a spring with a rest length of 1: it settles where the spring holds its weight
+        var hanging = scene.CreateBody(Shape3D.CreateSphere(FP._0_25), new FPVector3(0, 9, 5), 1);
+        AddJoint(scene, hanging, SpringJoint3D.CreateJoint(100, 20, 1, default(EntityRef), FPVector3.Zero, new FPVector3(0, 10, 5)));
+
+        // a door-like box hinged at its left edge around the Z axis
+        var door = scene.CreateBody(Shape3D.CreateBox(HalfCube), new FPVector3(5, 10, 0), 1);
+        AddJoint(scene, door, HingeJoint3D.CreateJoint(scene.F, door, FPVector3.Forward, null, null, null, null, localAnchorA: new FPVector3(-1, 0, 0), localAnchorB: new FPVector3(4, 10, 0)));
+
+        scene.Step(180);
+
+        var rope = scene.Position(pendulum) - new FPVector3(0, 10, -5);
+        Assert.InRange(D(rope.Magnitude), 1.95, 2.05);
+        Assert.True(scene.Position(pendulum).Y < 10 - FP._0_50, "the pendulum swung down");
+
+        var spring = scene.Position(hanging) - new FPVector3(0, 10, 5);
+        Assert.InRange(D(spring.Magnitude), 1.05, 1.15);
+
+        var doorTransform = scene.F.Get<Transform3D>(door);
+        var hinge = doorTransform.Position + doorTransform.Rotation * new FPVector3(-1, 0, 0);
+        Assert.InRange(D((hinge - new FPVector3(4, 10, 0)).Magnitude), 0, 0.05);
+        Assert.True(doorTransform.Position.Y < 10 - FP._0_50, "the door turned down around the hinge");
+        Assert.InRange(D(FPMath.Abs(doorTransform.Rotation.X) + FPMath.Abs(doorTransform.Rotation.Y)), 0, 0.01);
+      }
+    }
+
+    [Fact]
+    public void RestingBodySleepsAndAnotherBodyWakesIt() {
+      using (var scene = new Physics3DScene()) {
+        scene.Settings->AllowSleeping = true;
+        var ball = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(0, 1, 0), 1);
+
+        scene.Step(90);
+        Assert.True(scene.Body(ball)->IsSleeping);
+        var resting = scene.Position(ball);
+
+        // a sleeping body stays where it is
+        scene.Step(30);
+        Assert.True(scene.Body(ball)->IsSleeping);
+        Assert.Equal(resting, scene.Position(ball));
+
+        // a box dropped onto it wakes it up
+        scene.CreateBody(Shape3D.CreateBox(HalfCube), new FPVector3(0, 2, 0), 1);
+        scene.Step(20);
+        Assert.False(scene.Body(ball)->IsSleeping);
       }
     }
   }

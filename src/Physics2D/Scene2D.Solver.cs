@@ -1333,7 +1333,7 @@ namespace Quantum.Physics2D
 				for (int offset = slice.StartInclusive; offset < slice.EndExclusive; ++offset)
 				{
 					Entry2D* entry = entries + offset;
-					if (entry->HasCompoundRoot || entry->ShouldIntegrateVelocity == false || entry->Body == null ||
+					if (entry->HasCompoundRoot || entry->Ignore || entry->ShouldIntegrateVelocity == false || entry->Body == null ||
 					    entry->Body->Status != PhysicsBodyStatus.Active)
 					{
 						continue;

@@ -710,7 +710,7 @@ namespace Quantum.Physics2D
 				{
 					Entry2D* entry = entries + entryIdx;
 					PhysicsBody2D* body = entry->Body;
-					if (entry->HasCompoundRoot || body == null || body->Status == PhysicsBodyStatus.None)
+					if (entry->HasCompoundRoot || entry->Ignore || body == null || body->Status == PhysicsBodyStatus.None)
 					{
 						continue;
 					}
