@@ -124,22 +124,12 @@ namespace Quantum.Tests {
       Assert.Equal(2, asset.LoadedCount);
       f.DisposeAsset("Tests/Counting");
       Assert.Equal(AssetObjectState.Disposing, game.Resources.GetAssetState(asset.Guid));
-      f.Free();
-    }
 
-    [Fact]
-    public void AssetQueriedWhileDisposingIsRevivedWithoutReload() {
-      var asset = NewAsset(1);
-      using var game = new TestGame(assets: new AssetObject[] { asset });
-      var f = game.CreateFrame();
-      f.FindAsset<CountingAsset>(asset.Guid);
-      f.DisposeAsset(asset.Guid);
-
+      // Asked for while disposing: revived without a reload, and not disposed when pumped.
       Assert.Same(asset, game.Resources.GetAsset(asset.Guid));
       game.Context.OnSimulationEnd();
       Assert.Equal(AssetObjectState.Loaded, game.Resources.GetAssetState(asset.Guid));
-      Assert.Equal(1, asset.LoadedCount);
-      Assert.Equal(0, asset.DisposedCount);
+      Assert.Equal((2, 1), (asset.LoadedCount, asset.DisposedCount));
       f.Free();
     }
 

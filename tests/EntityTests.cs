@@ -197,7 +197,7 @@ namespace Quantum.Tests {
     }
 
     [Fact]
-    public void ComponentSignalsFireOnAddRemoveAndDestroy() {
+    public void ComponentSignalsAndCallbacksFireOnAddRemoveAndDestroy() {
       using var game = new TestGame();
       var f = new SignalFrame(game.Context);
       game.Context.OnGameStart(f);
@@ -218,12 +218,6 @@ namespace Quantum.Tests {
         $"added {b.Index} at 4", $"removed {a.Index} at 3", $"removed {b.Index} at 4",
       }, f.Calls);
       Assert.Equal(0, f.ComponentCount<Transform2D>(includePendingRemoval: true));
-    }
-
-    [Fact]
-    public void BuiltInComponentCallbacksRunOnAddRemoveAndDestroy() {
-      using var game = new TestGame();
-      var f = game.CreateFrame();
 
       // PhysicsBody2D.OnAdded takes the center of mass from the entity's collider.
       var body = f.Create();
@@ -449,7 +443,8 @@ namespace Quantum.Tests {
     [Fact]
     public void AFrameDestroysAndRemovesMoreThanAThousandAtOnce() {
       using var game = new TestGame();
-      var f = game.CreateFrame();
+      // A table of 4096 asks for pending lists of 1024 keys, more than a heap page holds: 256 it is.
+      var f = game.CreateFrame(entityCapacity: 4096);
       // More than the four 256-key collections each pending list starts with.
       var entities = CreateAt(f, 1100);
       entities.ForEach(e => f.Set(e, new View()));
@@ -464,14 +459,6 @@ namespace Quantum.Tests {
       Assert.Equal(0, f.ComponentCount<Transform2D>(includePendingRemoval: true));
       Assert.Equal(0, f.ComponentCount<View>(includePendingRemoval: true));
       Assert.Equal(1100, Enumerable.Range(0, 1100).Select(_ => f.Create()).Count(e => f.Exists(e)));
-    }
-
-    [Fact]
-    public void ALargerEntityTableStarts() {
-      using var game = new TestGame();
-      var f = game.CreateFrame(entityCapacity: 4096);
-      f.Set(f.Create(), At(1));
-      Assert.Equal(1, f.ComponentCount<Transform2D>());
     }
 
     [Fact]

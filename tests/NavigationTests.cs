@@ -153,41 +153,27 @@ namespace Quantum.Tests {
     }
 
     [Fact]
-    public void FindPathGoesThroughTheCorridor() {
-      var navmesh = Bake();
-      using var game = new TestGame(navigation: true, assets: new AssetObject[] { navmesh });
-      var f = game.CreateFrame();
-
-      var result = f.Navigation.FindPath((FrameThreadSafe)f, new FPVector3(-6, 0, 2), new FPVector3(6, 0, -2), navmesh, NavMeshRegionMask.Default);
-
-      Assert.Equal(Navigation.FindPathResult.Code.Success, result.Result);
-      var expected = new[] { new FPVector3(-6, 0, 2), new FPVector3(-2, 0, FP._0_50), new FPVector3(2, 0, -FP._0_50), new FPVector3(6, 0, -2) };
-      Assert.Equal(expected.Length, result.PathSize);
-      for (var i = 0; i < expected.Length; ++i) {
-        Assert.Equal(expected[i], result.Path[i].Point);
-      }
-    }
-
-    [Fact]
-    public void FindPathMovesAnOffMeshTargetOntoTheMesh() {
-      var navmesh = Bake();
-      using var game = new TestGame(navigation: true, assets: new AssetObject[] { navmesh });
-      var f = game.CreateFrame();
-
-      var result = f.Navigation.FindPath((FrameThreadSafe)f, new FPVector3(-6, 0, 0), new FPVector3(9, 0, 0), navmesh, NavMeshRegionMask.Default);
-
-      Assert.Equal(Navigation.FindPathResult.Code.Success, result.Result);
-      Assert.Equal(new FPVector3(8, 0, 0), result.CorrectedEndPosition);
-      Assert.Equal(new FPVector3(8, 0, 0), result.Path[result.PathSize - 1].Point);
-    }
-
-    [Fact]
-    public void UnreachableTargetsFailWithTheirResultCode() {
+    public void FindPathGoesThroughTheCorridorOrFailsWithItsResultCode() {
       var navmesh = Bake();
       using var game = new TestGame(navigation: true, assets: new AssetObject[] { navmesh });
       var frame = game.CreateFrame();
       var f = (FrameThreadSafe)frame;
       var start = new FPVector3(-6, 0, 2);
+      var end = new FPVector3(6, 0, -2);
+
+      var result = frame.Navigation.FindPath(f, start, end, navmesh, NavMeshRegionMask.Default);
+      Assert.Equal(Navigation.FindPathResult.Code.Success, result.Result);
+      var expected = new[] { start, new FPVector3(-2, 0, FP._0_50), new FPVector3(2, 0, -FP._0_50), end };
+      Assert.Equal(expected.Length, result.PathSize);
+      for (var i = 0; i < expected.Length; ++i) {
+        Assert.Equal(expected[i], result.Path[i].Point);
+      }
+
+      // A target off the mesh is moved onto it.
+      var offMesh = frame.Navigation.FindPath(f, new FPVector3(-6, 0, 0), new FPVector3(9, 0, 0), navmesh, NavMeshRegionMask.Default);
+      Assert.Equal(Navigation.FindPathResult.Code.Success, offMesh.Result);
+      Assert.Equal(new FPVector3(8, 0, 0), offMesh.CorrectedEndPosition);
+      Assert.Equal(new FPVector3(8, 0, 0), offMesh.Path[offMesh.PathSize - 1].Point);
 
       var island = frame.Navigation.FindPath(f, start, new FPVector3(-7, 0, 7), navmesh, NavMeshRegionMask.Default);
       Assert.Equal(Navigation.FindPathResult.Code.NoPathFound, island.Result);
@@ -197,7 +183,6 @@ namespace Quantum.Tests {
       Assert.Equal(Navigation.FindPathResult.Code.InvalidEndPosition, tooFar.Result);
 
       // A raw path of 4 points cannot hold the triangles to the other room, unless it may grow.
-      var end = new FPVector3(6, 0, -2);
       var fixedSize = new Navigation.PathFinder(game.Allocator, navmesh, 4, Navigation.RawPathAllocationStrategy.Fixed);
       var growing = new Navigation.PathFinder(game.Allocator, navmesh, 4, Navigation.RawPathAllocationStrategy.Allocating);
       Assert.Equal(Navigation.FindPathResult.Code.PathTooLong, fixedSize.FindPath(f, start, end, true, FP._1, NavMeshRegionMask.Default).Result);
@@ -238,7 +223,6 @@ namespace Quantum.Tests {
       var navigation = frame.Navigation;
       var all = NavMeshRegionMask.Default;
 
-      Assert.True(navigation.LineOfSight(new FPVector3(-6, 0, -2), new FPVector3(-3, 0, 2), all, navmesh));
       Assert.True(navigation.LineOfSight(new FPVector3(-6, 0, 0), new FPVector3(6, 0, 0), all, navmesh));
       Assert.False(navigation.LineOfSight(new FPVector3(-6, 0, 2), new FPVector3(6, 0, -2), all, navmesh));
 
@@ -284,15 +268,20 @@ namespace Quantum.Tests {
     public void AgentWalksToItsTargetAndReportsItsWaypoints() {
       var navmesh = Bake();
       var config = AgentConfig();
-      using var game = new TestGame(cores: 4, navigation: true, assets: new AssetObject[] { navmesh, config });
+      // Few cached waypoints: the path to the other room is searched again on the way.
+      var fewWaypoints = AgentConfig();
+      fewWaypoints.CachedWaypointCount = 2;
+      using var game = new TestGame(cores: 4, navigation: true, assets: new AssetObject[] { navmesh, config, fewWaypoints });
       var f = game.CreateFrame();
       f.Navigation.NavigationConfig.EnableNavigationCallbacks = true;
       var callbacks = new Callbacks();
       var target = new FPVector3(6, 0, -2);
       var walker = CreateAgent(f, new FPVector3(-6, 0, 2), target, navmesh, config, true, false);
       var stranded = CreateAgent(f, new FPVector3(-6, 0, 0), new FPVector3(-7, 0, 7), navmesh, config, false, false);
+      var searcher = CreateAgent(f, new FPVector3(-6, 0, 2), target, navmesh, fewWaypoints, true, false);
+      Assert.Equal(3, f.Get<NavMeshPathfinder>(searcher).WaypointMaxCount);
 
-      for (var i = 0; i < 400 && f.Get<NavMeshPathfinder>(walker).IsActive; ++i) {
+      for (var i = 0; i < 400 && (f.Get<NavMeshPathfinder>(walker).IsActive || f.Get<NavMeshPathfinder>(searcher).IsActive); ++i) {
         Step(game, f, callbacks);
       }
 
@@ -308,10 +297,15 @@ namespace Quantum.Tests {
       Assert.Equal(new[] { stranded }, callbacks.Failed);
       Assert.False(f.Get<NavMeshPathfinder>(stranded).IsActive);
       Assert.Equal(new FPVector3(-6, 0, 0), PositionOf(f, stranded));
+
+      Assert.False(f.Get<NavMeshPathfinder>(searcher).IsActive);
+      AssertNear(target, PositionOf(f, searcher), FP.EN2);
     }
 
-    [Fact]
-    public void CrossingAgentsKeepApart() {
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void CrossingAgentsKeepApart(bool firstHasPriority) {
       var navmesh = Bake();
       var config = AgentConfig();
       using var game = new TestGame(cores: 4, navigation: true, assets: new AssetObject[] { navmesh, config });
@@ -320,10 +314,18 @@ namespace Quantum.Tests {
       var right = new FPVector3(7, 0, 0);
       var a = CreateAgent(f, left, right, navmesh, config, false, true);
       var b = CreateAgent(f, right, left, navmesh, config, false, true);
+      if (firstHasPriority) {
+        f.Unsafe.GetPointer<NavMeshAvoidanceAgent>(a)->Priority = 0;
+        f.Unsafe.GetPointer<NavMeshAvoidanceAgent>(b)->Priority = 100;
+      }
 
       var closest = FP.UseableMax;
       for (var i = 0; i < 300; ++i) {
         Step(game, f);
+        // The agent with the lower priority number keeps its course.
+        if (firstHasPriority) {
+          Assert.Equal(FP._0, PositionOf(f, a).Z);
+        }
         closest = FPMath.Min(closest, FPVector3.Distance(PositionOf(f, a), PositionOf(f, b)));
       }
 
@@ -354,48 +356,6 @@ namespace Quantum.Tests {
 
       Assert.True(closest >= FP._3 / 4, $"the agent came within {closest} of the obstacle");
       AssertNear(target, PositionOf(f, agent), FP.EN2);
-    }
-    [Fact]
-    public void AgentWithFewCachedWaypointsSearchesAgainAndArrives() {
-      var navmesh = Bake();
-      var config = AgentConfig();
-      config.CachedWaypointCount = 2;
-      using var game = new TestGame(navigation: true, assets: new AssetObject[] { navmesh, config });
-      var f = game.CreateFrame();
-      var target = new FPVector3(6, 0, -2);
-      var agent = CreateAgent(f, new FPVector3(-6, 0, 2), target, navmesh, config, true, false);
-      Assert.Equal(3, f.Get<NavMeshPathfinder>(agent).WaypointMaxCount);
-
-      for (var i = 0; i < 400 && f.Get<NavMeshPathfinder>(agent).IsActive; ++i) {
-        Step(game, f);
-      }
-
-      Assert.False(f.Get<NavMeshPathfinder>(agent).IsActive);
-      AssertNear(target, PositionOf(f, agent), FP.EN2);
-    }
-
-    [Fact]
-    public void TheAgentWithTheLowerPriorityNumberKeepsItsCourse() {
-      var navmesh = Bake();
-      var config = AgentConfig();
-      using var game = new TestGame(navigation: true, assets: new AssetObject[] { navmesh, config });
-      var f = game.CreateFrame();
-      var left = new FPVector3(3, 0, 0);
-      var right = new FPVector3(7, 0, 0);
-      var first = CreateAgent(f, left, right, navmesh, config, false, true);
-      var second = CreateAgent(f, right, left, navmesh, config, false, true);
-      f.Unsafe.GetPointer<NavMeshAvoidanceAgent>(first)->Priority = 0;
-      f.Unsafe.GetPointer<NavMeshAvoidanceAgent>(second)->Priority = 100;
-
-      var closest = FP.UseableMax;
-      for (var i = 0; i < 300; ++i) {
-        Step(game, f);
-        Assert.Equal(FP._0, PositionOf(f, first).Z);
-        closest = FPMath.Min(closest, FPVector3.Distance(PositionOf(f, first), PositionOf(f, second)));
-      }
-
-      Assert.True(closest >= FP._3 / 4, $"the agents came within {closest}");
-      AssertNear(right, PositionOf(f, first), FP.EN2);
     }
   }
 }

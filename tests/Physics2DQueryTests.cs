@@ -113,9 +113,9 @@ namespace Quantum.Tests {
     // Immediate queries --------------------------------------------------------------------------
 
     [Fact]
-    public void RaycastHitsNearestColliderWithPointAndNormal() {
+    public void RaycastAndLinecastHonourLayerMaskAndDisabledStaticColliders() {
       using (var w = new World()) {
-        var box = w.Collider(new FPVector2(0, 3), Shape2D.CreateBox(new FPVector2(FP._0_50, FP._0_50)));
+        var box = w.Collider(new FPVector2(0, 3), Shape2D.CreateBox(new FPVector2(FP._0_50, FP._0_50)), layer: 1);
 
         var hit = w.F.Physics2D.Raycast(new FPVector2(0, 10), FPVector2.Down, 20, options: Detailed);
         Assert.True(hit.HasValue);
@@ -123,23 +123,13 @@ namespace Quantum.Tests {
         Near(new FPVector2(0, FP._3 + FP._0_50), hit.Value.Point);
         Near(FPVector2.Up, hit.Value.Normal);
 
-        var floor = w.F.Physics2D.Raycast(new FPVector2(3, 10), FPVector2.Down, 20, options: Detailed);
+        // Layer 0 only: the box is passed and the floor is hit.
+        var floor = w.F.Physics2D.Raycast(new FPVector2(0, 10), FPVector2.Down, 20, layerMask: 1 << 0, options: Detailed);
         Assert.True(floor.HasValue);
         Assert.True(floor.Value.IsStatic);
         Assert.Equal(0, floor.Value.StaticColliderIndex);
-        Near(new FPVector2(3, 0), floor.Value.Point);
+        Near(new FPVector2(0, 0), floor.Value.Point);
         Near(FPVector2.Up, floor.Value.Normal);
-      }
-    }
-
-    [Fact]
-    public void QueriesHonourLayerMaskAndDisabledStaticColliders() {
-      using (var w = new World()) {
-        w.Collider(new FPVector2(0, 3), Shape2D.CreateBox(new FPVector2(FP._0_50, FP._0_50)), layer: 1);
-
-        var hit = w.F.Physics2D.Raycast(new FPVector2(0, 10), FPVector2.Down, 20, layerMask: 1 << 0, options: Detailed);
-        Assert.True(hit.HasValue);
-        Assert.True(hit.Value.IsStatic);
 
         var wall = w.F.Physics2D.Linecast(new FPVector2(0, 5), new FPVector2(10, 5), options: Detailed);
         Assert.True(wall.HasValue);
@@ -282,13 +272,8 @@ namespace Quantum.Tests {
         // The next step starts with new queries: the old refs are no longer valid.
         w.Step();
         Assert.False(w.F.Physics2D.IsValidQueryRef(ray));
-      }
-    }
 
-    [Fact]
-    public void BroadPhaseQueriesSkipDisabledStaticColliders() {
-      using (var w = new World()) {
-        PhysicsQueryRef line = default;
+        // A static collider switched off before the step is skipped.
         w.Step(() => {
           w.F.Physics2D.SetStaticColliderEnabled(1, false);
           line = w.F.Physics2D.AddLinecastQuery(new FPVector2(0, 5), new FPVector2(10, 5));

@@ -287,24 +287,7 @@ namespace Quantum.Tests {
     }
 
     [Fact]
-    public void CastsStartingInsideAColliderHitItOnlyWhenAsked() {
-      using (var s = new Scene()) {
-        var physics = s.F.Physics3D;
-        var start   = new FPVector3(0, -FP._0_50, 0);
-
-        Assert.Null(physics.Raycast(start, FPVector3.Down, 10));
-        var inside = physics.Raycast(start, FPVector3.Down, 10, -1, QueryOptions.HitAll | QueryOptions.DetectOverlapsAtCastOrigin).Value;
-        Assert.Equal(FP._0, inside.CastDistanceNormalized);
-
-        Assert.Null(physics.ShapeCast(start, FPQuaternion.Identity, Shape3D.CreateSphere(FP._0_25), new FPVector3(0, 0, 1)));
-        var overlapping = physics.ShapeCast(start, FPQuaternion.Identity, Shape3D.CreateSphere(FP._0_25), new FPVector3(0, 0, 1), -1, QueryOptions.HitAll | QueryOptions.DetectOverlapsAtCastOrigin).Value;
-        Assert.Equal(FLOOR, overlapping.StaticColliderIndex);
-        Assert.Equal(FP._0, overlapping.CastDistanceNormalized);
-      }
-    }
-
-    [Fact]
-    public void TriggersDisabledStaticsAndExcludedKindsAreNotHit() {
+    public void QueryOptionsFilterTriggersKindsOriginOverlapsAndDisabledStatics() {
       using (var s = new Scene()) {
         var physics = s.F.Physics3D;
         var trigger = s.Add(new FPVector3(0, 1, 5), Shape3D.CreateSphere(FP._0_50), trigger: true);
@@ -316,6 +299,17 @@ namespace Quantum.Tests {
         Assert.Equal(body, physics.LinecastAll(from, to, -1, QueryOptions.HitDynamics | QueryOptions.HitKinematics)[0].Entity);
         Assert.Equal(trigger, physics.LinecastAll(from, to, -1, QueryOptions.HitTriggers)[0].Entity);
         Assert.Equal(0, physics.LinecastAll(from, to, -1, QueryOptions.HitKinematics | QueryOptions.HitStatics).Count);
+
+        // casts starting inside the floor hit it only when asked to
+        var start = new FPVector3(0, -FP._0_50, 0);
+        Assert.Null(physics.Raycast(start, FPVector3.Down, 10));
+        var inside = physics.Raycast(start, FPVector3.Down, 10, -1, QueryOptions.HitAll | QueryOptions.DetectOverlapsAtCastOrigin).Value;
+        Assert.Equal(FP._0, inside.CastDistanceNormalized);
+
+        Assert.Null(physics.ShapeCast(start, FPQuaternion.Identity, Shape3D.CreateSphere(FP._0_25), new FPVector3(0, 0, 1)));
+        var overlapping = physics.ShapeCast(start, FPQuaternion.Identity, Shape3D.CreateSphere(FP._0_25), new FPVector3(0, 0, 1), -1, QueryOptions.HitAll | QueryOptions.DetectOverlapsAtCastOrigin).Value;
+        Assert.Equal(FLOOR, overlapping.StaticColliderIndex);
+        Assert.Equal(FP._0, overlapping.CastDistanceNormalized);
 
         Assert.NotNull(physics.Raycast(new FPVector3(0, 5, 0), FPVector3.Down, 10));
         physics.SetStaticColliderEnabled(FLOOR, false);

@@ -20,7 +20,7 @@ namespace Quantum.Tests {
 
     /// <summary>
     /// A floor box (top at y = 0) at x in [-10, 10]; a mesh floor (two triangles, y = 0) at x in
-    /// [20, 40]; a trigger box around (0, 5, 10).
+    /// [20, 40]; a trigger box around (0, 5, 10); a thin plate (top at y = 0) at x in [-35, -25].
     /// </summary>
     public static Map CreateMap() {
       var map = AssetObject.Create<Map>();
@@ -47,6 +47,13 @@ namespace Quantum.Tests {
           BoxExtents = new FPVector3(2, 2, 2),
           StaticData = new StaticColliderData { ColliderIndex = 2, IsTrigger = true },
         },
+        new MapStaticCollider3D {
+          Position   = new FPVector3(-30, -FP._0_05, 0),
+          Rotation   = FPQuaternion.Identity,
+          ShapeType  = Shape3DType.Box,
+          BoxExtents = new FPVector3(5, FP._0_05, 5),
+          StaticData = new StaticColliderData { ColliderIndex = 3 },
+        },
       };
       // counter-clockwise seen from above, so the normals point up
       map.StaticColliders3DMeshTriangles = new[] {
@@ -59,9 +66,10 @@ namespace Quantum.Tests {
       return map;
     }
 
-    public Physics3DScene() {
+    public Physics3DScene(int cores = 1, Action<Map> setup = null) {
       Map  = CreateMap();
-      Game = new TestGame(physics3D: true, assets: Map);
+      setup?.Invoke(Map);
+      Game = new TestGame(cores, physics3D: true, assets: Map);
       F    = Game.CreateFrame();
       // a local game's frames are verified (the scene mesh only changes on verified frames)
       F.IsVerified = true;
@@ -271,6 +279,157 @@ namespace Quantum.Tests {
         scene.CreateBody(Shape3D.CreateBox(HalfCube), new FPVector3(0, 2, 0), 1);
         scene.Step(20);
         Assert.False(scene.Body(ball)->IsSleeping);
+      }
+    }
+
+    [Fact]
+    public void StepGivesTheSameResultOnAnyNumberOfThreads() {
+      FPVector3[] Run(int cores) {
+        using (var scene = new Physics3DScene(cores)) {
+          var bodies = new List<EntityRef>();
+          for (var i = 0; i < 12; ++i) {
+            var shape = i % 3 == 0 ? Shape3D.CreateSphere(FP._0_50) : i % 3 == 1 ? Shape3D.CreateBox(HalfCube) : Shape3D.CreateCapsule(FP._0_25, FP._0_25);
+            bodies.Add(scene.CreateBody(shape, new FPVector3(-8 + (i % 4) * FP._0_50 + 25 * (i / 6), 1 + i, (i % 3) * FP._0_50), 1));
+          }
+          scene.Step(120);
+
+          var result = new List<FPVector3>();
+          foreach (var body in bodies) {
+            result.Add(scene.Position(body));
+            result.Add(scene.Body(body)->AngularVelocity);
+          }
+          return result.ToArray();
+        }
+      }
+
+      Assert.Equal(Run(1), Run(4));
+    }
+
+    [Fact]
+    public void KinematicBodiesAreNotPushed() {
+      using (var scene = new Physics3DScene()) {
+        scene.Settings->Gravity = FPVector3.Zero;
+        var wall = scene.CreateBody(Shape3D.CreateBox(new FPVector3(FP._0_50, 2, 2)), new FPVector3(2, 5, 0), 0, kinematic: true);
+        var ball = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(-1, 5, 0), 1);
+        scene.Body(ball)->Velocity = new FPVector3(3, 0, 0);
+
+        scene.Step(60);
+
+        Assert.Equal(new FPVector3(2, 5, 0), scene.Position(wall));
+        Assert.Equal(FPVector3.Zero, scene.Body(wall)->Velocity);
+        Assert.True(scene.Position(ball).X <= 1 + FP._0_02, $"the ball stopped at the wall: {scene.Position(ball)}");
+        Assert.True(scene.Body(ball)->Velocity.X <= FP._0_01);
+      }
+    }
+
+    [Fact]
+    public void LayerMatrixLetsBodiesPassThrough() {
+      using (var scene = new Physics3DScene()) {
+        // layer 1 ("Other") does not collide with layer 0
+        scene.Settings->Layers[0] = ~(1 << 1);
+        scene.Settings->Layers[1] = ~(1 << 0);
+        var ghost = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(0, 1, 0), 1);
+        scene.F.Unsafe.GetPointer<PhysicsCollider3D>(ghost)->Layer = 1;
+        var ball = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(2, 1, 0), 1);
+
+        scene.Step(60);
+
+        Assert.True(scene.Position(ghost).Y < -2, "layer 1 falls through the floor");
+        Assert.InRange(D(scene.Position(ball).Y), 0.48, 0.50);
+      }
+    }
+
+    [Fact]
+    public void ToggleableStaticCollidersCanBeDisabledAndImmutableOnesNot() {
+      using (var scene = new Physics3DScene(setup: map => map.StaticColliders3D[1].StaticData.MutableMode = PhysicsCommon.StaticColliderMutableMode.ToggleableStartOn)) {
+        var physics = scene.F.Physics3D;
+
+        // the floor box is immutable
+        Assert.Throws<InvalidOperationException>(() => physics.SetStaticColliderEnabled(0, false));
+
+        // the scene mesh grid loses the mesh floor's triangles and gets them back
+        var mesh = scene.F.Context.Physics3D.SceneMesh;
+        int TrianglesInCells() {
+          var total = 0;
+          mesh.VisitCells((x, y, z, triangles, count) => total += count);
+          return total;
+        }
+        var inCells = TrianglesInCells();
+        Assert.True(inCells >= 2);
+
+        // without the mesh floor a body falls through; back on, a body rests on it again
+        physics.SetStaticColliderEnabled(1, false);
+        Assert.False(physics.IsStaticColliderEnabled(1));
+        Assert.Equal(0, TrianglesInCells());
+        var falling = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(25, 1, 0), 1);
+        scene.Step(60);
+        Assert.True(scene.Position(falling).Y < -2);
+
+        physics.SetStaticColliderEnabled(1, true);
+        Assert.Equal(inCells, TrianglesInCells());
+        var resting = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(30, 1, 0), 1);
+        scene.Step(60);
+        Assert.InRange(D(scene.Position(resting).Y), 0.48, 0.50);
+      }
+    }
+
+    [Fact]
+    public void ContinuousCollisionDetectionStopsFastBodiesAtThinColliders() {
+      FP Drop(bool ccd) {
+        using (var scene = new Physics3DScene()) {
+          scene.Settings->CCDSettings.AllowCCD = true;
+          var bullet = scene.CreateBody(Shape3D.CreateSphere(FP._0_10), new FPVector3(-30, 2 + FP._0_50, 0), 1);
+          scene.Body(bullet)->UseContinuousCollisionDetection = ccd;
+          scene.Body(bullet)->Velocity = new FPVector3(0, -60, 0);
+          scene.Step(10);
+          return scene.Position(bullet).Y;
+        }
+      }
+
+      // a step moves the bullet by one unit, ten times the plate's thickness
+      Assert.True(Drop(false) < -3, "without CCD the bullet passes through the plate");
+      Assert.InRange(D(Drop(true)), 0.05, 0.11);
+    }
+
+    [Fact]
+    public void LegacyGaussSeidelSolverStacksAndRestsBodies() {
+      using (var scene = new Physics3DScene()) {
+        scene.Settings->SolverType = PhysicsCommon.ConstraintsSolverType.LegacyGaussSeidel;
+        var bottom = scene.CreateBody(Shape3D.CreateBox(HalfCube), new FPVector3(0, FP._0_50, 0), 1);
+        var top    = scene.CreateBody(Shape3D.CreateBox(HalfCube), new FPVector3(0, 2, 0), 1);
+        var ball   = scene.CreateBody(Shape3D.CreateSphere(FP._0_50), new FPVector3(25, 2, 0), 1);
+
+        scene.Step(180);
+
+        Assert.InRange(D(scene.Position(bottom).Y), 0.48, 0.50);
+        Assert.InRange(D(scene.Position(top).Y), 1.46, 1.50);
+        Assert.InRange(D(scene.Position(ball).Y), 0.48, 0.50);
+        Assert.InRange(D(scene.Body(top)->Velocity.Magnitude), 0, 0.02);
+      }
+    }
+
+    [Fact]
+    public void CompoundAndCapsuleBodiesRestOnTheirSides() {
+      using (var scene = new Physics3DScene()) {
+        // a dumbbell: two spheres 2 units apart
+        var shape = Shape3D.CreatePersistentCompound();
+        var left  = Shape3D.CreateSphere(FP._0_50, new FPVector3(-1, 0, 0));
+        var right = Shape3D.CreateSphere(FP._0_50, new FPVector3(1, 0, 0));
+        shape.Compound.AddShape(scene.F, ref left);
+        shape.Compound.AddShape(scene.F, ref right);
+        var dumbbell = scene.CreateBody(shape, new FPVector3(0, 2, 0), 1);
+        shape.Compound.FreePersistent(scene.F);
+
+        // a capsule lying along X
+        var capsule = scene.CreateBody(Shape3D.CreateCapsule(FP._0_50, 1), new FPVector3(4, 2, 0), 1);
+        scene.F.Unsafe.GetPointer<Transform3D>(capsule)->Rotation = FPQuaternion.Euler(0, 0, 90);
+
+        scene.Step(180);
+
+        Assert.InRange(D(scene.Position(dumbbell).Y), 0.48, 0.50);
+        Assert.InRange(D(scene.Position(capsule).Y), 0.48, 0.50);
+        Assert.InRange(D(scene.Body(dumbbell)->Velocity.Magnitude), 0, 0.01);
+        Assert.InRange(D(scene.Body(capsule)->Velocity.Magnitude), 0, 0.01);
       }
     }
   }

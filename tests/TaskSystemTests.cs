@@ -31,9 +31,13 @@ namespace Quantum.Tests {
 
     /// <summary>
     /// root -> A (10 items, 4 slices) -> B (singleton) and C (threaded) -> D (main thread, after B
-    /// and C) -> E (no items) -> F; G has no parent and must not run.
+    /// and C) -> E (no items) -> F; G has no parent and must not run. On one core on the calling
+    /// thread, on several through the task runner.
     /// </summary>
-    void RunGraph(int cores, int frames) {
+    [Theory]
+    [InlineData(1, 1)]
+    [InlineData(3, 20)]
+    public void TaskGraphRunsSlicesInDependencyOrder(int cores, int frames) {
       using var game = new TestGame(cores);
       var f  = game.CreateFrame();
       var tc = game.Context.TaskContext;
@@ -101,16 +105,6 @@ namespace Quantum.Tests {
       }
 
       Assert.Equal(frames, errors.Count(x => x.Contains("Task G scheduled with no dependency")));
-    }
-
-    [Fact]
-    public void TaskGraphRunsSlicesInDependencyOrderOnOneCore() {
-      RunGraph(1, 1);
-    }
-
-    [Fact]
-    public void TaskGraphRunsSlicesInDependencyOrderOnSeveralCores() {
-      RunGraph(3, 20);
     }
 
     [Fact]

@@ -242,7 +242,8 @@ namespace Quantum.Physics3D {
     /// changed: one entry per static collider of the map (the collider index is the entry index),
     /// with its transform, collider and material kept in the static components, its end points in
     /// the buckets (sorted once here) and, for mesh and terrain colliders, its triangles in the
-    /// scene mesh.
+    /// scene mesh. The static entries come first, so a map change drops the broad-phase queries
+    /// added in the same frame.
     /// </summary>
     internal unsafe void UpdateMap(FrameBase frame, AssetRef<Map> map) {
       if (map == CurrentMap && (map.Id.IsValid == false || _mapPhysicsData.IsValid)) {
@@ -585,6 +586,18 @@ namespace Quantum.Physics3D {
           var entry     = entries + i;
           var transform = entry->Transform3D;
 
+          // a body uses CCD this step when it moves fast enough (a compound's leaves follow their
+          // root)
+          entry->UsesCcd = false;
+          entry->FirstTimeOfImpact = dt;
+          if (allowCcd && entry->HasDynamicBody) {
+            var body = entry->Body3D;
+            if (body->UseContinuousCollisionDetection && body->Status == PhysicsBodyStatus.Active &&
+                (body->Velocity.SqrMagnitude > settings->CCDSettings._linearVelocityThresholdSqr || body->AngularVelocity.SqrMagnitude > settings->CCDSettings._angularVelocityThresholdSqr)) {
+              entry->UsesCcd = true;
+            }
+          }
+
           if (entry->Shape->_type == Shape3DType.Compound) {
             // the root of a compound only carries the body; its leaves are in the broad phase
             continue;
@@ -594,16 +607,6 @@ namespace Quantum.Physics3D {
 
           if (entry->HasDynamicBody) {
             Entry3D.CalculateWorldBodySettings(entry, transform->Rotation);
-          }
-
-          entry->UsesCcd = false;
-          entry->FirstTimeOfImpact = dt;
-          if (allowCcd && entry->HasDynamicBody) {
-            var body = entry->Body3D;
-            if (body->UseContinuousCollisionDetection && body->Status == PhysicsBodyStatus.Active &&
-                (body->Velocity.SqrMagnitude > settings->CCDSettings._linearVelocityThresholdSqr || body->AngularVelocity.SqrMagnitude > settings->CCDSettings._angularVelocityThresholdSqr)) {
-              entry->UsesCcd = true;
-            }
           }
 
           Entry3D.ComputeAabb(entry, entry->UseCCD ? dt : default(FP));
