@@ -38,16 +38,7 @@ namespace Quantum.Example {
       f.Set(agent, pathfinder);
 
       for (var step = 0; step < 60; ++step) {
-        context.OnSimulationBegin();
-        context.OnFrameSimulationBegin(f);
-        f.OnFrameSimulateBegin();
-        var tasks = context.TaskContext;
-        tasks.BeginFrame(f);
-        f.Navigation.Update(f, f.DeltaTime, null, tasks.AddRootTask());
-        tasks.EndFrame();
-        f.OnFrameSimulateEnd();
-        context.OnFrameSimulationEnd();
-        context.OnSimulationEnd();
+        Program.Step(context, f, root => f.Navigation.Update(f, f.DeltaTime, null, root));
       }
 
       var moved = f.Get<NavMeshPathfinder>(agent);

@@ -4,8 +4,9 @@ using Quantum.Core;
 
 namespace Quantum.Example {
   /// <summary>
-  /// 2D physics step: a crate dropped from a height falls under gravity onto the static floor of
-  /// the map and comes to rest on it.
+  /// 2D physics: a crate dropped from a height falls under gravity onto the static floor of the
+  /// map and comes to rest; then a ray cast straight away and an overlap query added before a step
+  /// and read after it.
   /// </summary>
   internal static unsafe class Physics2DDemo {
     public static void Run(FrameContext context, Frame f, ResourceManagerStatic resources) {
@@ -25,20 +26,29 @@ namespace Quantum.Example {
 
       // two seconds of steps
       for (var step = 0; step < 120; ++step) {
-        context.OnSimulationBegin();
-        context.OnFrameSimulationBegin(f);
-        f.OnFrameSimulateBegin();
-        var tasks = context.TaskContext;
-        tasks.BeginFrame(f);
-        f.Physics2D.Update(null, f.DeltaTime, tasks.AddRootTask());
-        tasks.EndFrame();
-        f.OnFrameSimulateEnd();
-        context.OnFrameSimulationEnd();
-        context.OnSimulationEnd();
+        Program.Step(context, f, root => f.Physics2D.Update(null, f.DeltaTime, root));
       }
 
       var transform = f.Get<Transform2D>(crate);
       Console.WriteLine($"A crate dropped from (0, 5) came to rest at {transform.Position}, rotation {transform.Rotation}, velocity {f.Get<PhysicsBody2D>(crate).Velocity}");
+
+      var options = QueryOptions.HitAll | QueryOptions.ComputeDetailedInfo;
+      var ray = f.Physics2D.Raycast(new FPVector2(transform.Position.X, 10), FPVector2.Down, 20, options: options);
+      Console.WriteLine($"Ray down onto the crate hits entity {ray.Value.Entity} at {ray.Value.Point}, normal {ray.Value.Normal}");
+
+      // A query added before the physics step is resolved by it and read afterwards.
+      var query = default(PhysicsQueryRef);
+      Program.Step(context, f, root => {
+        query = f.Physics2D.AddOverlapShapeQuery(transform.Position, 0, Shape2D.CreateCircle(FP._0_50), options: options);
+        return f.Physics2D.Update(null, f.DeltaTime, root);
+      });
+
+      var hits = f.Physics2D.GetQueryHits(query);
+      Console.Write($"Overlap query of a circle at the crate has {hits.Count} hits:");
+      for (var i = 0; i < hits.Count; ++i) {
+        Console.Write(hits[i].IsStatic ? $" static collider {hits[i].StaticColliderIndex}" : $" entity {hits[i].Entity}");
+      }
+      Console.WriteLine();
       f.Destroy(crate);
     }
   }

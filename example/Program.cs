@@ -37,28 +37,15 @@ namespace Quantum.Example {
       f.Set(still, new Transform3D { Position = new FPVector3(1, 2, 3), Rotation = FPQuaternion.Identity });
       Console.WriteLine($"Created {f.ComponentCount<Transform2D>()} 2D and {f.ComponentCount<Transform3D>()} 3D entities");
 
-      // One simulation step, in the order a game session drives it.
-      context.OnSimulationBegin();
-      context.OnFrameSimulationBegin(f);
-      f.OnFrameSimulateBegin();
-      var tasks = context.TaskContext;
-      tasks.BeginFrame(f);
-      var root = tasks.AddRootTask();
       var moveTask = default(TaskDelegateHandle);
-      tasks.RegisterDelegate(MoveRight, ref moveTask);
-      tasks.AddMainThreadTask(moveTask, null, root);
-      tasks.EndFrame();
-      f.OnFrameSimulateEnd();
-      context.OnFrameSimulationEnd();
-      context.OnSimulationEnd();
+      context.TaskContext.RegisterDelegate(MoveRight, ref moveTask);
+      Step(context, f, root => context.TaskContext.AddMainThreadTask(moveTask, null, root));
 
       Console.WriteLine($"After one step of {f.DeltaTime}s the 2D entity is at {f.Get<Transform2D>(moving).Position}");
 
       NavigationDemo.Run(context, f, resources);
       Physics2DDemo.Run(context, f, resources);
-      Physics2DQueriesDemo.Run(context, f, resources);
       Physics3DDemo.Run(context, f, resources);
-      Physics3DQueriesDemo.Run(context, f, resources);
 
       AssetsDemo.Run(context, f, resources);
 
@@ -66,6 +53,23 @@ namespace Quantum.Example {
       context.Dispose();
       resources.Dispose();
       allocator.Dispose();
+    }
+
+    /// <summary>
+    /// One simulation step, in the order a game session drives it: <paramref name="systems"/> adds
+    /// the step's work under the frame's root task.
+    /// </summary>
+    internal static void Step(FrameContext context, Frame f, Func<TaskHandle, TaskHandle> systems) {
+      context.OnSimulationBegin();
+      context.OnFrameSimulationBegin(f);
+      f.OnFrameSimulateBegin();
+      var tasks = context.TaskContext;
+      tasks.BeginFrame(f);
+      systems(tasks.AddRootTask());
+      tasks.EndFrame();
+      f.OnFrameSimulateEnd();
+      context.OnFrameSimulationEnd();
+      context.OnSimulationEnd();
     }
 
     /// <summary>

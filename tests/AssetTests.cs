@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text.Json;
-using System.Text.Json.Serialization.Metadata;
 using Photon.Deterministic;
 using Quantum.Core;
+using Quantum.Example;
 using Quantum.Physics2D;
 using Quantum.Prototypes;
 using Xunit;
@@ -24,48 +21,6 @@ namespace Quantum.Tests {
 
     public override void Loaded(IResourceManager resourceManager, Native.Allocator allocator) => LoadedCount++;
     public override void Disposed(IResourceManager resourceManager, Native.Allocator allocator) => DisposedCount++;
-  }
-
-  /// <summary>
-  /// The game's side of asset serialization for the tests: each asset, config, player or result
-  /// as its type name and the JSON of its public fields.
-  /// </summary>
-  public sealed class JsonAssetSerializer : IAssetSerializer {
-    static readonly JsonSerializerOptions Options = new JsonSerializerOptions {
-      IncludeFields = true,
-      TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } },
-    };
-
-    static void FieldsOnly(JsonTypeInfo info) {
-      if (info.Kind != JsonTypeInfoKind.Object) {
-        return;
-      }
-
-      for (var i = info.Properties.Count - 1; i >= 0; --i) {
-        var field = info.Properties[i].AttributeProvider as FieldInfo;
-        if (field == null || field.IsDefined(typeof(NonSerializedAttribute))) {
-          info.Properties.RemoveAt(i);
-        }
-      }
-    }
-
-    sealed class Entry {
-      public string Type;
-      public string Json;
-    }
-
-    static Entry ToEntry(object value) => new Entry { Type = value.GetType().AssemblyQualifiedName, Json = JsonSerializer.Serialize(value, value.GetType(), Options) };
-    static object FromEntry(Entry entry) => JsonSerializer.Deserialize(entry.Json, Type.GetType(entry.Type, true), Options);
-
-    public string PrintObject(object obj) => JsonSerializer.Serialize(obj, obj.GetType(), Options);
-    public void SerializeConfig(Stream stream, IRuntimeConfig config) => JsonSerializer.Serialize(stream, ToEntry(config), Options);
-    public void SerializePlayer(Stream stream, IRuntimePlayer player) => JsonSerializer.Serialize(stream, ToEntry(player), Options);
-    public void SerializeResult(Stream stream, IGameResult result) => JsonSerializer.Serialize(stream, ToEntry(result), Options);
-    public void SerializeAssets(Stream stream, AssetObject[] assets) => JsonSerializer.Serialize(stream, assets.Select(ToEntry).ToArray(), Options);
-    public IRuntimeConfig DeserializeConfig(Stream stream) => (IRuntimeConfig)FromEntry(JsonSerializer.Deserialize<Entry>(stream, Options));
-    public IRuntimePlayer DeserializePlayer(Stream stream) => (IRuntimePlayer)FromEntry(JsonSerializer.Deserialize<Entry>(stream, Options));
-    public IGameResult DeserializeResult(Stream stream) => (IGameResult)FromEntry(JsonSerializer.Deserialize<Entry>(stream, Options));
-    public AssetObject[] DeserializeAssets(Stream stream) => JsonSerializer.Deserialize<Entry[]>(stream, Options).Select(e => (AssetObject)FromEntry(e)).ToArray();
   }
 
   public class TestConfig : IRuntimeConfig {
@@ -163,7 +118,7 @@ namespace Quantum.Tests {
 
     [Fact]
     public void DynamicAssetsSurviveFrameCopyAndSerialization() {
-      var serializer = new JsonAssetSerializer();
+      var serializer = new ExampleAssetSerializer();
       using var game = new TestGame();
       var f    = game.CreateFrame();
       var copy = game.CreateFrame();
@@ -214,7 +169,7 @@ namespace Quantum.Tests {
 
     [Fact]
     public void ConfigHelpersRoundTripThroughTheAssetSerializer() {
-      IAssetSerializer serializer = new JsonAssetSerializer();
+      IAssetSerializer serializer = new ExampleAssetSerializer();
       var config = new TestConfig { Seed = 42, Name = "arena" };
 
       foreach (var compress in new[] { false, true }) {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Photon.Deterministic;
 using Quantum.Core;
+using Quantum.Example;
 using Quantum.Physics2D;
 using Quantum.Physics3D;
 using Xunit;
@@ -106,7 +107,7 @@ namespace Quantum.Tests {
     [Fact]
     public void FrameSerializedIntoAnotherHasEqualStateAndChecksum() {
       var agentConfig = AgentConfig();
-      using var game = new TestGame(assetSerializer: new JsonAssetSerializer(), assets: new AssetObject[] { agentConfig });
+      using var game = new TestGame(assetSerializer: new ExampleAssetSerializer(), assets: new AssetObject[] { agentConfig });
       var f = BuildScene(game, agentConfig);
       for (var typeId = 1; typeId <= ComponentTypeId.BuiltInComponentCount; ++typeId) {
         Assert.True(f.ComponentCount(typeId) > 0, ComponentTypeId.Type[typeId].Name);
