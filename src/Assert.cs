@@ -42,12 +42,6 @@ namespace Quantum {
       }
     }
 
-    public static void Always(bool condition) {
-      if (!condition) {
-        Fail();
-      }
-    }
-
     public static void Always<T0>(bool condition, T0 arg0) {
       if (!condition) {
         Throw(BuildMessage(arg0, Array.Empty<object>()));

@@ -46,9 +46,7 @@ namespace Quantum {
     /// returns the number of bytes written.
     /// </summary>
     public static int WriteBytes(int value, byte[] buffer, int offset) {
-      if (!BitConverter.TryWriteBytes(new Span<byte>(buffer, offset, sizeof(int)), value)) {
-        throw new ArgumentException("Buffer too small", nameof(buffer));
-      }
+      BitConverter.TryWriteBytes(new Span<byte>(buffer, offset, sizeof(int)), value);
       return sizeof(int);
     }
 
@@ -57,9 +55,7 @@ namespace Quantum {
     /// returns the number of bytes written.
     /// </summary>
     public static int WriteBytes(long value, byte[] buffer, int offset) {
-      if (!BitConverter.TryWriteBytes(new Span<byte>(buffer, offset, sizeof(long)), value)) {
-        throw new ArgumentException("Buffer too small", nameof(buffer));
-      }
+      BitConverter.TryWriteBytes(new Span<byte>(buffer, offset, sizeof(long)), value);
       return sizeof(long);
     }
 

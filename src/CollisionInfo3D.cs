@@ -35,9 +35,6 @@ namespace Quantum
 
     internal CollisionInfo3D(CollisionManifold3D* manifold, Entry3D* entryA, Entry3D* entryB, TriangleMesh sceneMesh = null, Map map = null, Boolean isStatic = false, Boolean invertedEntries = false, Boolean isMesh = false, CollisionManifold3D* manifold2Ds = null)
     {
-      var isInverse    = invertedEntries;
-      var triManifolds = manifold2Ds;
-
       // Entry A and B must match the manifold's own order, because the inverse flag swaps roles
       // relative to that order.
       Assert.Check(entryA->Index == manifold->EntryIndexA, entryA->Index, manifold->EntryIndexA);
@@ -49,12 +46,12 @@ namespace Quantum
       _entryA = entryA;
       _entryB = entryB;
       _isStatic = isStatic;
-      _isInverse = isInverse;
+      _isInverse = invertedEntries;
       _isMesh = isMesh;
       // Both iterators share the root manifold; the triangle iterator is left default for non-mesh
       // collisions, so its members must not be used then.
-      ContactPoints = new ContactPointIterator3D(manifold, isInverse, isMesh, triManifolds);
-      MeshTriangleCollisions = isMesh ? new TriangleCollisionIterator(_sceneMesh, manifold, triManifolds) : default(TriangleCollisionIterator);
+      ContactPoints = new ContactPointIterator3D(manifold, invertedEntries, isMesh, manifold2Ds);
+      MeshTriangleCollisions = isMesh ? new TriangleCollisionIterator(_sceneMesh, manifold, manifold2Ds) : default(TriangleCollisionIterator);
     }
 
     /// <summary>

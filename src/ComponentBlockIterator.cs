@@ -171,17 +171,5 @@ namespace Quantum {
         _index = 0;
       }
     }
-
-    public void Reset() {
-      _blocks.Reset();
-      _index      = 0;
-      _blockCount = 0;
-    }
-
-    public void Reset(int offset, int count) {
-      _blocks.Reset(offset, count);
-      _index      = 0;
-      _blockCount = 0;
-    }
   }
 }

@@ -23,25 +23,18 @@ namespace Quantum {
     /// stay dense; the sparse entry of the moved entity is pointed at its new slot.
     /// </summary>
     internal void Remove(EntityRef entityRef) {
-      Assert.Check(entityRef.Index < _sparseCapacity);
+      // Throws when the entity does not have the component.
+      var data  = GetDataPointer(entityRef);
       var index = (int)_sparse[entityRef.Index];
-      if (index == 0) {
-        throw new InvalidOperationException($"{entityRef} does not have this component type : {ComponentTypeId.GetComponentType(_componentTypeID)}");
-      }
-      Assert.Check(index < _count);
-      AssertHandleVersion(entityRef);
 
-      var last      = _count - 1;
-      var lastBlock = last / _blockCapacity;
-      var lastSlot  = last % _blockCapacity;
+      var last       = _count - 1;
+      var lastData   = GetDataPointerByIndex(last);
+      var lastHandle = _blocksList[last / _blockCapacity].PackedHandles + last % _blockCapacity;
 
       if (index != last) {
-        var block = index / _blockCapacity;
-        var slot  = index % _blockCapacity;
-
-        var movedRef = _blocksList[lastBlock].PackedHandles[lastSlot];
-        _blocksList[block].PackedHandles[slot] = movedRef;
-        Utils.Copy(_blocksList[block].PackedData + _stride * slot, _blocksList[lastBlock].PackedData + _stride * lastSlot, _stride);
+        var movedRef = *lastHandle;
+        _blocksList[index / _blockCapacity].PackedHandles[index % _blockCapacity] = movedRef;
+        Utils.Copy(data, lastData, _stride);
         _sparse[movedRef.Index] = (ushort)index;
 
         // A singleton can have a second slot while its old instance awaits removal.
@@ -53,8 +46,8 @@ namespace Quantum {
       }
 
       // The vacated last slot is cleared, so it holds no stale handle or data.
-      _blocksList[lastBlock].PackedHandles[lastSlot] = default;
-      Utils.Clear(_blocksList[lastBlock].PackedData + _stride * lastSlot, _stride);
+      *lastHandle = default;
+      Utils.Clear(lastData, _stride);
 
       _sparse[entityRef.Index] = 0;
       _count -= 1;
@@ -116,15 +109,6 @@ namespace Quantum {
         }
         allocator.Free(buffer->_blocksList);
       }
-
-      buffer->_blocksList         = null;
-      buffer->_blocksListCount    = 0;
-      buffer->_blocksListCapacity = 0;
-      buffer->_count              = 1;
-      buffer->_pendingRemoval     = 0;
-      buffer->_singletonSparse    = 0;
-      buffer->_sparse             = null;
-      buffer->_sparseCapacity     = 0;
     }
   }
 }

@@ -38,15 +38,7 @@ namespace Quantum {
         return false;
       }
 
-      var bytes = (byte*)filter;
-      if (_meta.EntityOffset >= 0) {
-        *(EntityRef*)(bytes + _meta.EntityOffset) = entity;
-      }
-
-      for (var i = 0; i < _meta.ComponentCount; ++i) {
-        *(void**)(bytes + _meta.ComponentOffsets[i]) = _buffers[_meta.ComponentTypes[i]].GetDataPointerFastUnsafe(entity);
-      }
-
+      _meta.Fill(filter, entity, _buffers);
       return true;
     }
   }

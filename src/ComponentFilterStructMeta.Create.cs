@@ -65,5 +65,20 @@ namespace Quantum {
       meta.SetRank = meta.Set.Rank;
       return meta;
     }
+
+    /// <summary>
+    /// Writes <paramref name="entity"/> and pointers to its components into the fields of the
+    /// filter struct at <paramref name="target"/>. The entity must have every component of Set.
+    /// </summary>
+    internal void Fill(void* target, EntityRef entity, ComponentDataBuffer* buffers) {
+      var bytes = (byte*)target;
+      if (EntityOffset >= 0) {
+        *(EntityRef*)(bytes + EntityOffset) = entity;
+      }
+
+      for (var i = 0; i < ComponentCount; ++i) {
+        *(void**)(bytes + ComponentOffsets[i]) = buffers[ComponentTypes[i]].GetDataPointerFastUnsafe(entity);
+      }
+    }
   }
 }

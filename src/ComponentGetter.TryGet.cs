@@ -13,15 +13,7 @@ namespace Quantum {
         return false;
       }
 
-      var bytes = (byte*)result;
-      if (_meta.EntityOffset >= 0) {
-        *(EntityRef*)(bytes + _meta.EntityOffset) = entity;
-      }
-
-      for (var i = 0; i < _meta.ComponentCount; ++i) {
-        *(void**)(bytes + _meta.ComponentOffsets[i]) = f.Unsafe.GetPointer(entity, _meta.ComponentTypes[i]);
-      }
-
+      _meta.Fill(result, entity, f.GetDataBuffer(0));
       return true;
     }
   }

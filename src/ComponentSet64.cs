@@ -11,7 +11,6 @@ namespace Quantum {
   [Serializable, StructLayout(LayoutKind.Explicit)]
   public unsafe struct ComponentSet64 {
     public const int MAX_COMPONENTS = 64;
-    public const int SIZE           = 8;
 
     [FieldOffset(0)]
     public fixed ulong Set[1];

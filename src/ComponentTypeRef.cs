@@ -10,8 +10,6 @@ namespace Quantum {
   [Serializable]
   [StructLayout(LayoutKind.Explicit)]
   public struct ComponentTypeRef : IEquatable<ComponentTypeRef> {
-    public const int SIZE = 4;
-
     /// <summary>
     /// 0 means no type.
     /// </summary>
@@ -21,9 +19,6 @@ namespace Quantum {
     public bool IsValid => RawValue != 0;
 
     public static ComponentTypeRef FromType(Type type) {
-      if (type == null) {
-        throw new ArgumentNullException(nameof(type));
-      }
       return new ComponentTypeRef { RawValue = HashTypeName(type.FullName) };
     }
 

@@ -22,9 +22,23 @@ using FPQuaternionRawInt = Quantum.Physics3D.FPQuaternionRawInt;
 namespace Quantum {
 
   /// <summary>
-  /// Stream helpers for field types that have no serializer of their own.
+  /// Stream helpers for field types that have no serializer of their own, and the heap buffers of
+  /// the components.
   /// </summary>
   internal static unsafe class BitStreamExtensionsComponents {
+
+    /// <summary>
+    /// A buffer with room for capacity items, of which the first count are live, each written by
+    /// itemSerializer.
+    /// </summary>
+    public static void SerializeBuffer<T>(this FrameSerializer serializer, Ptr* buffer, int count, int capacity, FrameSerializer.Delegate itemSerializer) where T : unmanaged {
+      if (serializer.PointerSerialize(buffer, out var key)) {
+        var items = (T*)serializer.PointerResolve(key, sizeof(T) * capacity);
+        for (var i = 0; i < count; ++i) {
+          itemSerializer(items + i, serializer);
+        }
+      }
+    }
 
     /// <summary>
     /// Serializes an enum with the width of its underlying type.
@@ -275,7 +289,7 @@ namespace Quantum {
       serializer.Stream.SerializeEnum(&p->Flags);
       serializer.Stream.Serialize(ref p->_listCount);
       serializer.Stream.Serialize(ref p->_listCapacity);
-      PhysicsCallbacksSerializer.SerializeList(&p->_listBufferPtr, p->_listCount, p->_listCapacity, serializer);
+      serializer.SerializeBuffer<PhysicsCommon.CollisionCallbackInfo>(&p->_listBufferPtr, (int)p->_listCount, (int)p->_listCapacity, PhysicsCallbacksSerializer.SerializeEntry);
     }
 
     /// <summary>
@@ -311,7 +325,7 @@ namespace Quantum {
       serializer.Stream.SerializeEnum(&p->Flags);
       serializer.Stream.Serialize(ref p->_listCount);
       serializer.Stream.Serialize(ref p->_listCapacity);
-      PhysicsCallbacksSerializer.SerializeList(&p->_listBufferPtr, p->_listCount, p->_listCapacity, serializer);
+      serializer.SerializeBuffer<PhysicsCommon.CollisionCallbackInfo>(&p->_listBufferPtr, (int)p->_listCount, (int)p->_listCapacity, PhysicsCallbacksSerializer.SerializeEntry);
     }
 
     /// <summary>
@@ -340,26 +354,15 @@ namespace Quantum {
   }
 
   /// <summary>
-  /// The callback list shared by PhysicsCallbacks2D and PhysicsCallbacks3D.
+  /// The entries of the callback list shared by PhysicsCallbacks2D and PhysicsCallbacks3D.
   /// </summary>
   internal static unsafe class PhysicsCallbacksSerializer {
-    /// <summary>
-    /// The buffer has room for capacity entries, of which the first count are live.
-    /// </summary>
-    public static void SerializeList(Ptr* list, uint count, uint capacity, FrameSerializer serializer) {
-      if (serializer.PointerSerialize(list, out var key)) {
-        var entries = (PhysicsCommon.CollisionCallbackInfo*)serializer.PointerResolve(key, sizeof(PhysicsCommon.CollisionCallbackInfo) * (int)capacity);
-        for (var i = 0; i < count; ++i) {
-          SerializeEntry(entries + i, serializer);
-        }
-      }
-    }
-
     /// <summary>
     /// The flags come first because IsStatic selects which of the overlapping MapGuid and Entity
     /// is stored.
     /// </summary>
-    static void SerializeEntry(PhysicsCommon.CollisionCallbackInfo* info, FrameSerializer serializer) {
+    public static void SerializeEntry(void* ptr, FrameSerializer serializer) {
+      var info   = (PhysicsCommon.CollisionCallbackInfo*)ptr;
       var stream = serializer.Stream;
       // The private flags field sits at offset 0 of the explicit layout.
       stream.SerializeEnum((PhysicsCommon.CollisionCallbackInfo.Flags*)info);
@@ -446,12 +449,7 @@ namespace Quantum {
         stream.Serialize(&p->_count);
         stream.Serialize(&p->_capacity);
         stream.Serialize(ref p->_isPersistent);
-        if (serializer.PointerSerialize(&p->_shapesBuffer, out var key)) {
-          var shapes = (Shape2D*)serializer.PointerResolve(key, sizeof(Shape2D) * p->_capacity);
-          for (var i = 0; i < p->_count; ++i) {
-            Shape2D.Serialize(shapes + i, serializer);
-          }
-        }
+        serializer.SerializeBuffer<Shape2D>(&p->_shapesBuffer, p->_count, p->_capacity, Shape2D.Serialize);
       }
     }
   }
@@ -511,12 +509,7 @@ namespace Quantum {
         stream.Serialize(&p->_count);
         stream.Serialize(&p->_capacity);
         stream.Serialize(ref p->_isPersistent);
-        if (serializer.PointerSerialize(&p->_shapesBuffer, out var key)) {
-          var shapes = (Shape3D*)serializer.PointerResolve(key, sizeof(Shape3D) * p->_capacity);
-          for (var i = 0; i < p->_count; ++i) {
-            Shape3D.Serialize(shapes + i, serializer);
-          }
-        }
+        serializer.SerializeBuffer<Shape3D>(&p->_shapesBuffer, p->_count, p->_capacity, Shape3D.Serialize);
       }
     }
   }
@@ -529,18 +522,14 @@ namespace Quantum {
       var p = (PhysicsJoints2D*)ptr;
       serializer.Stream.Serialize(&p->_count);
       serializer.Stream.Serialize(&p->_capacity);
-      if (serializer.PointerSerialize(&p->_jointsBuffer, out var key)) {
-        var joints = (Joint*)serializer.PointerResolve(key, sizeof(Joint) * p->_capacity);
-        for (var i = 0; i < p->_count; ++i) {
-          SerializeJoint(joints + i, serializer);
-        }
-      }
+      serializer.SerializeBuffer<Joint>(&p->_jointsBuffer, p->_count, p->_capacity, SerializeJoint);
     }
 
     /// <summary>
     /// The header and the anchors shared by all joint types, then the fields of the joint type.
     /// </summary>
-    static void SerializeJoint(Joint* joint, FrameSerializer serializer) {
+    static void SerializeJoint(void* ptr, FrameSerializer serializer) {
+      var joint  = (Joint*)ptr;
       var stream = serializer.Stream;
       stream.Serialize(ref joint->UserTag);
       stream.SerializeEnum(&joint->_type);
@@ -583,18 +572,14 @@ namespace Quantum {
       var p = (PhysicsJoints3D*)ptr;
       serializer.Stream.Serialize(&p->_count);
       serializer.Stream.Serialize(&p->_capacity);
-      if (serializer.PointerSerialize(&p->_jointsBuffer, out var key)) {
-        var joints = (Joint3D*)serializer.PointerResolve(key, sizeof(Joint3D) * p->_capacity);
-        for (var i = 0; i < p->_count; ++i) {
-          SerializeJoint(joints + i, serializer);
-        }
-      }
+      serializer.SerializeBuffer<Joint3D>(&p->_jointsBuffer, p->_count, p->_capacity, SerializeJoint);
     }
 
     /// <summary>
     /// The header and the anchors shared by all joint types, then the fields of the joint type.
     /// </summary>
-    static void SerializeJoint(Joint3D* joint, FrameSerializer serializer) {
+    static void SerializeJoint(void* ptr, FrameSerializer serializer) {
+      var joint  = (Joint3D*)ptr;
       var stream = serializer.Stream;
       stream.Serialize(ref joint->UserTag);
       stream.SerializeEnum(&joint->_type);

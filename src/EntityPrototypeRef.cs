@@ -10,11 +10,7 @@ namespace Quantum {
   [Serializable]
   [StructLayout(LayoutKind.Explicit)]
   public struct EntityPrototypeRef : IEquatable<EntityPrototypeRef> {
-    /// <summary>
-    /// 8 bytes for Asset and 4 for InnerAssetId, the same leading layout as ComponentPrototypeRef.
-    /// </summary>
-    public const int SIZE = 8 + 4;
-
+    // 8 bytes for Asset and 4 for InnerAssetId, the same leading layout as ComponentPrototypeRef.
     [FieldOffset(0)]
     public AssetRef Asset;
     [FieldOffset(8)]
@@ -36,9 +32,6 @@ namespace Quantum {
       }
       return new EntityPrototypeRef { Asset = master, InnerAssetId = index };
     }
-
-    public static bool operator ==(EntityPrototypeRef a, EntityPrototypeRef b) => a.Equals(b);
-    public static bool operator !=(EntityPrototypeRef a, EntityPrototypeRef b) => !a.Equals(b);
 
     public bool Equals(EntityPrototypeRef other) => Asset == other.Asset && InnerAssetId == other.InnerAssetId;
     public override bool Equals(object obj) => obj is EntityPrototypeRef other && Equals(other);

@@ -9,27 +9,11 @@ namespace Quantum {
   public sealed class EventList {
     EventBase _head;
     EventBase _tail;
-    int       _count;
-
-    public int Count => _count;
-
-    /// <summary>
-    /// The oldest event, or null.
-    /// </summary>
-    public EventBase First => _head;
-
-    /// <summary>
-    /// The newest event, or null.
-    /// </summary>
-    public EventBase Last => _tail;
 
     /// <summary>
     /// Appends <paramref name="evnt"/> at the end (newest position).
     /// </summary>
     public void Add(EventBase evnt) {
-      if (evnt == null) {
-        throw new ArgumentNullException(nameof(evnt));
-      }
       if (evnt.List != null) {
         throw new InvalidOperationException("The event is already in an event list.");
       }
@@ -43,7 +27,6 @@ namespace Quantum {
         _head = evnt;
       }
       _tail = evnt;
-      _count += 1;
     }
 
     /// <summary>
@@ -51,7 +34,7 @@ namespace Quantum {
     /// pool. Returns false if it is not in this list.
     /// </summary>
     public bool Remove(EventBase evnt) {
-      if (evnt == null || evnt.List != this) {
+      if (evnt.List != this) {
         return false;
       }
 
@@ -70,7 +53,6 @@ namespace Quantum {
       evnt.Prev = null;
       evnt.Next = null;
       evnt.List = null;
-      _count -= 1;
       return true;
     }
 

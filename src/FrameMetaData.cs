@@ -19,9 +19,6 @@ namespace Quantum {
   /// </remarks>
   [StructLayout(LayoutKind.Explicit)]
   public unsafe struct FrameMetaData {
-    public const Int32 SIZE = 40;
-    public const Int32 ALIGNMENT = 4;
-
     /// <summary>
     /// Smallest capacity of the deferred-free list once it is allocated.
     /// </summary>
@@ -92,14 +89,7 @@ namespace Quantum {
     }
 
     private static Int32 TrackedCapacity(Int32 count) {
-      if (count == 0) {
-        return 0;
-      }
-      var capacity = TRACKED_MIN_CAPACITY;
-      while (capacity < count) {
-        capacity *= 2;
-      }
-      return capacity;
+      return count == 0 ? 0 : Math.Max(TRACKED_MIN_CAPACITY, Utils.GetNextPowerOfTwo(count));
     }
 
     public override Int32 GetHashCode() {
@@ -127,8 +117,6 @@ namespace Quantum {
     /// </remarks>
     [StructLayout(LayoutKind.Explicit)]
     public struct QHashCollectionList {
-      public const Int32 SIZE = 16;
-
       /// <summary>
       /// The slots of a collection are one heap block, which must fit a heap page: 256 slots of
       /// the 32-byte ComponentReference layout fill a default 8 KB page.
@@ -213,7 +201,7 @@ namespace Quantum {
         }
 
         var collections = (QHashCollection*)heap.Void(_collections);
-        for (var i = 0; i <= _current && i < _initializedCount; ++i) {
+        for (var i = 0; i <= _current; ++i) {
           var entry = QHashCollection.Find(heap, collections + i, key, hash);
           if (entry != null) {
             return entry;
@@ -225,19 +213,9 @@ namespace Quantum {
 
       /// <summary>
       /// Makes the first collection current again. The caller has already cleared the
-      /// collections it consumed; any that still hold keys are cleared here.
+      /// collections it consumed, and the ones after them were never filled.
       /// </summary>
       public void Reset<THeap>(THeap heap) where THeap : IFrameHeap {
-        if (_collections == Ptr.Null) {
-          return;
-        }
-
-        var collections = (QHashCollection*)heap.Void(_collections);
-        for (var i = 0; i < _initializedCount; ++i) {
-          if (collections[i].UsedCount != 0) {
-            QHashCollection.Clear(heap, collections + i);
-          }
-        }
         _current = 0;
       }
 

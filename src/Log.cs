@@ -35,23 +35,13 @@ namespace Quantum {
     /// </summary>
     public static Action<LogLevel, string> Sink;
 
-    public static bool IsEnabled(LogLevel level) => level >= MinLevel;
-
     public static void Trace(string message) => Write(LogLevel.Trace, message);
-    public static void Trace(string format, params object[] args) => WriteFormat(LogLevel.Trace, format, args);
 
     public static void Debug(string message) => Write(LogLevel.Debug, message);
-    public static void Debug(string format, params object[] args) => WriteFormat(LogLevel.Debug, format, args);
-
-    public static void Info(string message) => Write(LogLevel.Info, message);
-    public static void Info(string format, params object[] args) => WriteFormat(LogLevel.Info, format, args);
 
     public static void Warn(string message) => Write(LogLevel.Warn, message);
-    public static void Warn(string format, params object[] args) => WriteFormat(LogLevel.Warn, format, args);
 
     public static void Error(string message) => Write(LogLevel.Error, message);
-    public static void Error(string format, params object[] args) => WriteFormat(LogLevel.Error, format, args);
-    public static void Error(Exception exception) => Write(LogLevel.Error, exception?.ToString());
     public static void Error(object value) => Write(LogLevel.Error, value?.ToString());
 
     /// <summary>
@@ -73,13 +63,6 @@ namespace Quantum {
 
     public static void ErrorNavigation(string message) => Write(LogLevel.Error, "[Navigation] " + message);
     public static void WarnNavigation(string message) => Write(LogLevel.Warn, "[Navigation] " + message);
-
-    static void WriteFormat(LogLevel level, string format, object[] args) {
-      if (level < MinLevel) {
-        return;
-      }
-      Write(level, args == null || args.Length == 0 ? format : string.Format(format, args));
-    }
 
     static void Write(LogLevel level, string message) {
       if (level < MinLevel) {

@@ -1,7 +1,6 @@
 namespace Quantum {
   using System;
   using System.Collections.Generic;
-  using Photon.Deterministic;
   using NativeAllocator = Photon.Deterministic.Native.Allocator;
 
   /// <summary>
@@ -116,13 +115,13 @@ namespace Quantum {
     public NavMeshLink[] NavMeshLinks = Array.Empty<NavMeshLink>();
 
     /// <summary>
-    /// The navmesh region ids of the map; the index of an id is its bit in a NavMeshRegionMask.
+    /// The navmesh region ids of the map; region index k is bit k + 1 of a NavMeshRegionMask (bit 0
+    /// is the main area).
     /// </summary>
     public String[] Regions = Array.Empty<String>();
 
     /// <summary>
-    /// Region id to index in <see cref="Regions"/>. Built from <see cref="Regions"/> when the map
-    /// is loaded and it is not set yet.
+    /// Region id to index in <see cref="Regions"/>.
     /// </summary>
     public Dictionary<String, Int32> RegionMap;
 
@@ -190,15 +189,6 @@ namespace Quantum {
 
         polygon.Loaded(allocator);
         (_ownedPolygonData ??= new List<MapStaticCollider2DPolygonData>()).Add(polygon);
-      }
-
-      if (RegionMap == null && Regions != null) {
-        RegionMap = new Dictionary<String, Int32>(Regions.Length);
-        for (Int32 i = 0; i < Regions.Length; ++i) {
-          if (Regions[i] != null && RegionMap.ContainsKey(Regions[i]) == false) {
-            RegionMap.Add(Regions[i], i);
-          }
-        }
       }
 
       InitializeStaticTriangles(resourceManager, allocator);

@@ -10,15 +10,11 @@ namespace Quantum {
   [Serializable]
   [StructLayout(LayoutKind.Explicit)]
   public struct MapEntityId : IEquatable<MapEntityId> {
-    public const int SIZE = 4;
-
     /// <summary>
     /// The scene index plus one; 0 means no entity.
     /// </summary>
     [FieldOffset(0)]
     public int Value;
-
-    public static MapEntityId Invalid => default;
 
     public bool IsValid => Value > 0;
 
@@ -30,8 +26,6 @@ namespace Quantum {
     public bool Equals(MapEntityId other) => Value == other.Value;
     public override bool Equals(object obj) => obj is MapEntityId other && Equals(other);
     public override int GetHashCode() => Value;
-    public static bool operator ==(MapEntityId a, MapEntityId b) => a.Value == b.Value;
-    public static bool operator !=(MapEntityId a, MapEntityId b) => a.Value != b.Value;
 
     public override string ToString() {
       return IsValid ? $"[MapEntityId {SceneIndex}]" : "[MapEntityId Invalid]";

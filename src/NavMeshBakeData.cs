@@ -15,10 +15,6 @@ namespace Quantum {
     /// </summary>
     public String Name;
     /// <summary>
-    /// World position of the mesh origin.
-    /// </summary>
-    public FPVector3 Position;
-    /// <summary>
     /// The agent radius the mesh was shrunk by.
     /// </summary>
     public FP AgentRadius;
@@ -34,12 +30,6 @@ namespace Quantum {
     /// Moves link end points that lie off the mesh onto the closest triangle.
     /// </summary>
     public Boolean LinkErrorCorrection;
-    /// <summary>
-    /// Region ids referenced by triangles and links through their RegionIndex. The region at index
-    /// k is bit k + 1 of a NavMeshRegionMask; bit 0 is the main area
-    /// (<see cref="NavMeshRegionMask.MainArea"/>).
-    /// </summary>
-    public String[] Regions;
     public FPVector3[] Vertices;
     public NavMeshBakeDataTriangle[] Triangles;
     public NavMeshBakeDataLink[] Links;
@@ -49,18 +39,10 @@ namespace Quantum {
     /// </summary>
     public void Serialize(ByteStream stream, Boolean write) {
       Name = stream.SerializeString(write, Name);
-      Position = SerializeVector(stream, write, Position);
       AgentRadius = stream.SerializeRaw(write, AgentRadius);
       ClosestTriangleCalculation = (NavMeshBakeDataFindClosestTriangle)stream.Serialize(write, (Int32)ClosestTriangleCalculation, true);
       ClosestTriangleCalculationDepth = stream.Serialize(write, ClosestTriangleCalculationDepth, true);
       LinkErrorCorrection = SerializeBool(stream, write, LinkErrorCorrection);
-
-      Regions = stream.SerializeArrayLength(write, Regions);
-      if (Regions != null) {
-        for (var i = 0; i < Regions.Length; ++i) {
-          Regions[i] = stream.SerializeString(write, Regions[i]);
-        }
-      }
 
       Vertices = stream.SerializeArrayLength(write, Vertices);
       if (Vertices != null) {
@@ -114,7 +96,8 @@ namespace Quantum {
     /// </summary>
     public Int32[] VertexIds;
     /// <summary>
-    /// Index into <see cref="NavMeshBakeData.Regions"/>, or -1 for the main area.
+    /// The region: index k is bit k + 1 of the NavMeshRegionMask, -1 the main area (bit 0,
+    /// <see cref="NavMeshRegionMask.MainArea"/>).
     /// </summary>
     public Int32 RegionIndex;
     /// <summary>
@@ -142,7 +125,7 @@ namespace Quantum {
     public Boolean Bidirectional;
     public FP CostOverride;
     /// <summary>
-    /// Index into <see cref="NavMeshBakeData.Regions"/>, or -1 for no region.
+    /// The region like <see cref="NavMeshBakeDataTriangle.RegionIndex"/>, or -1 for no region.
     /// </summary>
     public Int32 RegionIndex;
     public String Name;

@@ -326,14 +326,6 @@ namespace Quantum {
       this._waypointCount = 0;
     }
 
-    /// <summary>
-    /// Drops the path after a failed search; the pathfinder stays active, so the next pre-update
-    /// searches again unless the search-failed callback stops the agent.
-    /// </summary>
-    internal void Clear(FrameBase f, Navigation.Entry* e) {
-      ResetWaypoints(f);
-    }
-
     internal void AddWaypoint(FrameBase f, FPVector3 position, Navigation.WaypointFlag flags = 0, int link = -1) {
       var waypoints = this.GetWaypoints(f);
       // The caller must keep the count below capacity, since writes go straight into the fixed

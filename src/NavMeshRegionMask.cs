@@ -39,20 +39,6 @@ namespace Quantum {
     }
 
     /// <summary>
-    /// Switches one region on or off, e.g. <c>f.NavMeshRegionMask->ToggleRegion(1, false)</c> closes
-    /// the triangles, links and borders of region 1 to queries and agents that use the frame mask.
-    /// </summary>
-    public void ToggleRegion(Int32 region, Boolean enabled) {
-      Assert.Check(region >= 0 && region < MAX_REGIONS, "Region {0} is out of range [0, {1})", region, MAX_REGIONS);
-      var bit = 1UL << (region % BITS_PER_BLOCK);
-      if (enabled) {
-        _regions[region / BITS_PER_BLOCK] |= bit;
-      } else {
-        _regions[region / BITS_PER_BLOCK] &= ~bit;
-      }
-    }
-
-    /// <summary>
     /// The regions set in both masks: an agent walks only where its own mask and the frame mask
     /// both allow it.
     /// </summary>

@@ -177,7 +177,7 @@ namespace Quantum
                 var agents = f.Unsafe.GetComponentBlockIterator<NavMeshPathfinder>();
                 while (agents.Next(out var entity, out var pathfinder))
                 {
-                    var agentConfig = FindAgentConfig(f, pathfinder);
+                    var agentConfig = FindAgentConfig((FrameThreadSafe)f, pathfinder);
                     if (agentConfig == null)
                     {
                         continue;
@@ -292,12 +292,6 @@ namespace Quantum
 
                 return config;
             }
-
-            private static NavMeshAgentConfig FindAgentConfig(FrameBase f, NavMeshPathfinder* pathfinder)
-            {
-                return FindAgentConfig((FrameThreadSafe)f, pathfinder);
-            }
-
             /// <summary>
             /// Reads position and heading: a Transform3D is used as is (heading = yaw, 0 facing +Z);
             /// a Transform2D is lifted onto the XZ plane with the height of its Transform2DVertical,

@@ -502,7 +502,7 @@ namespace Quantum
             {
                 if (!SearchPath(f, tls.PathFinder, pathfinderAgent, entry, config, navmesh))
                 {
-                    pathfinderAgent->Clear((FrameBase)f, entry);
+                    pathfinderAgent->ResetWaypoints((FrameBase)f);
                     entry->Flags |= Entry.AgentFlags.SearchFailed;
                     return false;
                 }
@@ -3251,8 +3251,7 @@ namespace Quantum
             None = 0,
             Internal = 2,
             /// <summary>
-            /// Former name of <see cref="Internal"/> (the same value), still used by the agent
-            /// config inspector conditions.
+            /// The name NavMeshAgentConfig uses for the avoidance that Internal runs.
             /// </summary>
             Rvo2 = Internal
         }

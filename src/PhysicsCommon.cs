@@ -248,13 +248,86 @@ namespace Quantum {
         value |= value >> 16;
         return (value + 1);
       }
+    }
 
-      /// <summary>
-      /// Sets size bytes starting at ptr to zero.
-      /// </summary>
-      [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      public static void Clear(void* ptr, int size) {
-        Photon.Deterministic.Native.Utils.Clear(ptr, size);
+    // ---------------------------------------------------------------------------------------------
+    // Shared by the 2D and 3D steps
+
+    /// <summary>
+    /// Combines a value of two materials. When their combine functions differ, Max wins over
+    /// Multiply, over Min, over Average.
+    /// </summary>
+    internal static FP CombineMaterial(FP a, FP b, PhysicsCombineFunction functionA, PhysicsCombineFunction functionB) {
+      var function = GetCombinePriority(functionA) >= GetCombinePriority(functionB) ? functionA : functionB;
+      switch (function) {
+        case PhysicsCombineFunction.Max:      return FPMath.Max(a, b);
+        case PhysicsCombineFunction.Min:      return FPMath.Min(a, b);
+        case PhysicsCombineFunction.Multiply: return a * b;
+        default:                              return (a + b) / 2;
+      }
+    }
+
+    private static int GetCombinePriority(PhysicsCombineFunction function) {
+      switch (function) {
+        case PhysicsCombineFunction.Max:      return 3;
+        case PhysicsCombineFunction.Multiply: return 2;
+        case PhysicsCombineFunction.Min:      return 1;
+        default:                              return 0;
+      }
+    }
+
+    /// <summary>
+    /// Converts an oscillation frequency (Hz) and a damping ratio into spring stiffness and damping
+    /// coefficients for the effective mass of two bodies: stiffness = m * w^2 and
+    /// damping = 2 * m * dampingRatio * w, with w = 2 * Pi * frequency. A zero mass (no movable
+    /// body) counts as infinitely heavy, so the other mass alone is used; with two zero masses both
+    /// results are zero.
+    /// </summary>
+    internal static void ComputeSpringStiffness(FP frequency, FP dampingRatio, FP massA, FP massB, out FP stiffness, out FP damping) {
+      FP mass;
+      if (massA > FP._0 && massB > FP._0) {
+        mass = massA * massB / (massA + massB);
+      } else if (massA > FP._0) {
+        mass = massA;
+      } else {
+        mass = massB;
+      }
+
+      FP omega = FP.PiTimes2 * frequency;
+      stiffness = mass * omega * omega;
+      damping   = FP._2 * mass * dampingRatio * omega;
+    }
+
+    /// <summary>
+    /// The root of a node in a union-find forest of island nodes (parents[root] == root).
+    /// </summary>
+    internal static int FindIslandRoot(int* parents, int node) {
+      while (parents[node] != node) {
+        parents[node] = parents[parents[node]];
+        node = parents[node];
+      }
+      return node;
+    }
+
+    /// <summary>
+    /// Joins the islands of two nodes; a negative node (no simulated body) joins nothing.
+    /// </summary>
+    internal static void UniteIslandNodes(int* parents, int a, int b) {
+      if (a < 0 || b < 0) {
+        return;
+      }
+
+      a = FindIslandRoot(parents, a);
+      b = FindIslandRoot(parents, b);
+      if (a == b) {
+        return;
+      }
+
+      // the lower node is the root, so the result does not depend on the order of the unions
+      if (a < b) {
+        parents[b] = a;
+      } else {
+        parents[a] = b;
       }
     }
 

@@ -635,23 +635,22 @@ namespace Quantum {
       }
 
       /// <summary>
-      /// Appends deep copies of the children of the compound <paramref name="other"/> to this
-      /// compound. Nested compounds are copied into new persistent compounds, so this compound
-      /// owns every buffer it refers to. The compound meta data (centroid, volume, broad radius)
-      /// is taken over from <paramref name="other"/> when this compound was empty, otherwise it is
-      /// recomputed.
+      /// Fills this empty compound with deep copies of the children of the compound
+      /// <paramref name="other"/> and takes over its meta data (centroid, volume, broad radius).
+      /// Nested compounds are copied into new persistent compounds, so this compound owns every
+      /// buffer it refers to.
       /// </summary>
       /// <param name="f">frame</param>
       /// <param name="other">compound shape to copy the children from</param>
       public void CopyFrom(FrameBase f, ref Shape3D other) {
         Assert.Check(other._type == Shape3DType.Compound, "Can only copy from a compound shape, got {0}", other._type);
+        Assert.Check(_count == 0, "Can only copy into an empty compound shape, it has {0} shapes", _count);
 
         if (other.Compound.GetShapes(f, out var source, out int count) == false) {
           return;
         }
 
-        var wasEmpty = _count == 0;
-        EnsureCapacity(f, _count + count);
+        EnsureCapacity(f, count);
 
         for (int i = 0; i < count; ++i) {
           var child = source[i];
@@ -662,18 +661,12 @@ namespace Quantum {
             child = nested;
           }
 
-          // the buffer can move while nested compounds allocate, so it is resolved per child
-          var buffer = (Shape3D*)f.Heap.Void(_shapesBuffer);
-          buffer[_count++] = child;
+          AddShape(f, ref child, updateCompoundMeta: false);
         }
 
-        if (wasEmpty) {
-          _centroid    = other.Compound._centroid;
-          _volume      = other.Compound._volume;
-          _broadRadius = other.Compound._broadRadius;
-        } else {
-          ResetCompoundMeta(f);
-        }
+        _centroid    = other.Compound._centroid;
+        _volume      = other.Compound._volume;
+        _broadRadius = other.Compound._broadRadius;
       }
 
       private Shape3D* EnsureCapacity(FrameBase f, int? capacity = null) {

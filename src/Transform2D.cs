@@ -14,7 +14,6 @@ namespace Quantum {
     /// at offset 8 in front of its shape data at 40, so it must not grow past 32 bytes.
     /// </summary>
     public const Int32 SIZE = 24;
-    public const Int32 ALIGNMENT = 8;
 
     [FieldOffset(0)]
     public FPVector2 Position;

@@ -15,7 +15,6 @@ namespace Quantum {
     /// for it.
     /// </summary>
     public const Int32 SIZE = 56;
-    public const Int32 ALIGNMENT = 8;
 
     [FieldOffset(0)]
     public FPVector3 Position;

@@ -1,5 +1,4 @@
 namespace Quantum {
-  using System;
   using System.Runtime.CompilerServices;
 
   /// <summary>
@@ -11,7 +10,7 @@ namespace Quantum {
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Clear(void* dst, int size) {
-      Unsafe.InitBlockUnaligned(dst, 0, (uint)size);
+      Photon.Deterministic.Native.Utils.Clear(dst, size);
     }
 
     /// <summary>
@@ -19,21 +18,14 @@ namespace Quantum {
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Copy(void* dst, void* src, int size) {
-      Buffer.MemoryCopy(src, dst, size, size);
+      Photon.Deterministic.Native.Utils.Move(dst, src, size);
     }
 
     /// <summary>
     /// The smallest power of two that is at least value: 17 gives 32, 32 stays 32, 1 gives 1.
-    /// Zero and negative values give 0, and values above 2^30 overflow.
     /// </summary>
     public static int GetNextPowerOfTwo(int value) {
-      value--;
-      value |= value >> 1;
-      value |= value >> 2;
-      value |= value >> 4;
-      value |= value >> 8;
-      value |= value >> 16;
-      return value + 1;
+      return PhysicsCommon.Utils.GetNextPowerOfTwo(value);
     }
   }
 }

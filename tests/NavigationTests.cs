@@ -29,7 +29,7 @@ namespace Quantum.Tests {
         Triangle(9, 10, 11), Triangle(9, 11, 7), Triangle(9, 7, 6), Triangle(9, 6, 8),
         Triangle(12, 13, 14),
       };
-      return new NavMeshBakeData { Name = "TwoRooms", Regions = new[] { "Corridor" }, Vertices = vertices, Triangles = triangles, Links = new NavMeshBakeDataLink[0] };
+      return new NavMeshBakeData { Name = "TwoRooms", Vertices = vertices, Triangles = triangles, Links = new NavMeshBakeDataLink[0] };
     }
 
     static NavMeshBakeDataTriangle Triangle(int a, int b, int c, int region = -1) {
@@ -255,12 +255,12 @@ namespace Quantum.Tests {
       var start = new FPVector3(-6, 0, 0);
       var end = new FPVector3(6, 0, 0);
 
-      frame.NavMeshRegionMask->ToggleRegion(1, false);
+      *frame.NavMeshRegionMask = new NavMeshRegionMask(~2UL, UInt64.MaxValue); // every region but 1
       Assert.Equal(Navigation.FindPathResult.Code.NoPathFound, frame.Navigation.FindPath(f, start, end, navmesh, *frame.NavMeshRegionMask).Result);
       Assert.True(frame.Navigation.Raycast2D(f, start.XZ, FPVector2.Right, 10, *frame.NavMeshRegionMask, navmesh, out var hit, out _));
       AssertNear(new FPVector3(-2, 0, 0), hit.XOY, FP.EN3);
 
-      frame.NavMeshRegionMask->ToggleRegion(1, true);
+      *frame.NavMeshRegionMask = NavMeshRegionMask.Default;
       Assert.Equal(Navigation.FindPathResult.Code.Success, frame.Navigation.FindPath(f, start, end, navmesh, *frame.NavMeshRegionMask).Result);
     }
 

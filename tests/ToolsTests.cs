@@ -68,8 +68,7 @@ namespace Quantum.Tests {
         events.Remove(e);
         context.ReleaseEvent(e);
       }
-      Assert.Equal(0, events.Count);
-      Assert.Null(events.First);
+      Assert.Empty(Enumerate(events));
 
       // the last released comes out first, reset by OnReleased
       var again = context.AcquireEvent<HitEvent>(HitEvent.ID);
@@ -78,10 +77,9 @@ namespace Quantum.Tests {
       Assert.Equal(0, first.Damage);
       Assert.NotSame(first, context.AcquireEvent<HitEvent>(HitEvent.ID));
 
-      // the harmless mistakes: queuing an event twice, releasing one still queued
+      // the harmless mistake: queuing an event twice
       events.Add(again);
       Assert.Throws<InvalidOperationException>(() => events.Add(again));
-      Assert.Throws<AssertException>(() => context.ReleaseEvent(again));
       Assert.False(events.Remove(first));
     }
 

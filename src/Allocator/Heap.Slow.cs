@@ -176,26 +176,8 @@ namespace Quantum.Allocator {
         Assert.Check(allocator != null);
         Log.Trace("Heap: Freeing Group");
 
-        if (group->_heapsMemory != null) {
-          allocator.Free(group->_heapsMemory);
-        }
-
-        group->_heapsMemory = null;
-        group->_heapsStart = null;
-        group->_heaps = null;
-        group->_heapsCount = 0;
-        group->_debrujinTable = null;
-
+        allocator.Free(group->_heapsMemory);
         allocator.Free(group);
-      }
-
-      /// <summary>
-      /// Rounds size up to a multiple of alignment, which must be a power of two: 13 with 8 gives
-      /// 16, and 16 stays 16.
-      /// </summary>
-      private static Int32 RoundUpToAlignment(Int32 size, Int32 alignment) {
-        Assert.Check(alignment > 0 && (alignment & (alignment - 1)) == 0);
-        return (size + (alignment - 1)) & ~(alignment - 1);
       }
     }
   }

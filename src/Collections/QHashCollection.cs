@@ -47,11 +47,6 @@ namespace Quantum.Collections {
     [FieldOffset(28)]
     internal Int32 KeyOffset;
 
-    public Int32 Count {
-      [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      get { return UsedCount - FreeCount; }
-    }
-
     public Int32 Capacity {
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
       get { return Entries.Length; }
@@ -67,8 +62,6 @@ namespace Quantum.Collections {
     /// </summary>
     [StructLayout(LayoutKind.Explicit)]
     public struct Entry {
-      public const int SIZE = 12;
-
       /// <summary>
       /// Next slot plus one: in the bucket chain while Used, in the free list while Free.
       /// </summary>
@@ -186,7 +179,7 @@ namespace Quantum.Collections {
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static K GetKey<K>(QHashCollection* collection, Entry* entry) where K : unmanaged {
-      return *(K*)(((Byte*)entry) + collection->KeyOffset);
+      return *(K*)GetKeyPointer(collection, entry);
     }
 
     /// <summary>
@@ -205,7 +198,7 @@ namespace Quantum.Collections {
         var entry = (Entry*)(entries + (next - 1) * stride);
         Assert.Check(entry->State == EntryState.Used);
 
-        if (entry->Hash == hash && EqualityComparer<K>.Default.Equals(*(K*)(((Byte*)entry) + collection->KeyOffset), key)) {
+        if (entry->Hash == hash && EqualityComparer<K>.Default.Equals(GetKey<K>(collection, entry), key)) {
           return entry;
         }
 
@@ -233,7 +226,7 @@ namespace Quantum.Collections {
       if (collection->FreeList != 0) {
         Assert.Check(collection->FreeCount > 0);
         index = collection->FreeList - 1;
-        entry = (Entry*)QBuffer.Element(heap.Void(collection->Entries.Ptr), index, collection->Entries.Stride);
+        entry = GetEntry(heap, collection, index);
         Assert.Check(entry->State == EntryState.Free);
         collection->FreeList = entry->Next;
         collection->FreeCount--;
@@ -243,7 +236,7 @@ namespace Quantum.Collections {
         }
 
         index = collection->UsedCount++;
-        entry = (Entry*)QBuffer.Element(heap.Void(collection->Entries.Ptr), index, collection->Entries.Stride);
+        entry = GetEntry(heap, collection, index);
       }
 
       var buckets = (Int32*)heap.Void(collection->Buckets);
@@ -254,7 +247,7 @@ namespace Quantum.Collections {
       entry->Next     = buckets[bucket];
       buckets[bucket] = index + 1;
 
-      *(K*)(((Byte*)entry) + collection->KeyOffset) = key;
+      *(K*)GetKeyPointer(collection, entry) = key;
       return entry;
     }
 
@@ -285,7 +278,7 @@ namespace Quantum.Collections {
         var index = *link - 1;
         var entry = (Entry*)(entries + index * stride);
 
-        if (entry->Hash == hash && EqualityComparer<K>.Default.Equals(*(K*)(((Byte*)entry) + collection->KeyOffset), key)) {
+        if (entry->Hash == hash && EqualityComparer<K>.Default.Equals(GetKey<K>(collection, entry), key)) {
           *link = entry->Next;
 
           Native.Utils.Clear(entry, stride);

@@ -58,12 +58,6 @@ namespace Quantum.Collections {
       get { return _set->UsedCount - _set->FreeCount; }
     }
 
-    public Int32 Capacity {
-      // The number of slots in the table, not the number of items stored.
-      [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      get { return _set->Entries.Length; }
-    }
-
     /// <summary>
     /// Returns false when the item is already in the set.
     /// </summary>
@@ -77,14 +71,6 @@ namespace Quantum.Collections {
 
     public bool Contains(T item) {
       return QHashCollection.Find(_heap, _set, item, (UInt32)item.GetHashCode()) != null;
-    }
-
-    public void Clear() {
-      QHashCollection.Clear(_heap, _set);
-    }
-
-    public Enumerator GetEnumerator() {
-      return new Enumerator(_heap, _set);
     }
 
     /// <summary>
@@ -108,35 +94,6 @@ namespace Quantum.Collections {
       }
 
       return new QHashSetPtr<T>(set._heap.Void(set._set));
-    }
-
-    /// <summary>
-    /// Visits the items in slot order, skipping removed slots.
-    /// </summary>
-    public struct Enumerator {
-      FrameHeap        _heap;
-      QHashCollection* _set;
-      Int32            _index;
-
-      internal Enumerator(FrameHeap heap, QHashCollection* set) {
-        _heap  = heap;
-        _set   = set;
-        _index = -1;
-      }
-
-      public T Current {
-        get { return QHashCollection.GetKey<T>(_set, QHashCollection.GetEntry(_heap, _set, _index)); }
-      }
-
-      public bool MoveNext() {
-        while (++_index < _set->UsedCount) {
-          if (QHashCollection.GetEntry(_heap, _set, _index)->State == QHashCollection.EntryState.Used) {
-            return true;
-          }
-        }
-
-        return false;
-      }
     }
   }
 }

@@ -126,11 +126,6 @@ namespace Quantum.Collections {
       get { return _list->Count; }
     }
 
-    public Int32 Capacity {
-      [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      get { return _list->Capacity; }
-    }
-
     public T this[Int32 index] {
       get { return *GetPointer(index); }
       set { *GetPointer(index) = value; }
@@ -179,33 +174,14 @@ namespace Quantum.Collections {
     /// Later elements move down by one; the freed last slot is zeroed.
     /// </summary>
     public void RemoveAt(Int32 index) {
-      if ((UInt32)index >= (UInt32)_list->Count) {
-        throw new IndexOutOfRangeException($"Index {index} is outside of the list (count {_list->Count}).");
-      }
-
-      var items = Items;
-      var tail  = _list->Count - index - 1;
+      var item = GetPointer(index);
+      var tail = _list->Count - index - 1;
       if (tail > 0) {
-        Native.Utils.Move(items + index, items + index + 1, tail * sizeof(T));
+        Native.Utils.Move(item, item + 1, tail * sizeof(T));
       }
 
       _list->Count--;
-      items[_list->Count] = default;
-    }
-
-    /// <summary>
-    /// Zeroes the used elements; the capacity stays.
-    /// </summary>
-    public void Clear() {
-      if (_list->Count > 0) {
-        Native.Utils.Clear(Items, _list->Count * sizeof(T));
-      }
-
-      _list->Count = 0;
-    }
-
-    public bool Contains(T item) {
-      return IndexOf(item) >= 0;
+      Items[_list->Count] = default;
     }
 
     public Int32 IndexOf(T item) {
@@ -218,10 +194,6 @@ namespace Quantum.Collections {
       }
 
       return -1;
-    }
-
-    public Enumerator GetEnumerator() {
-      return new Enumerator(this);
     }
 
     /// <summary>
@@ -244,27 +216,6 @@ namespace Quantum.Collections {
       }
 
       return new QListPtr<T>(list._heap.Void(list._list));
-    }
-
-    /// <summary>
-    /// Reads the list as it is at each step; adding or removing while enumerating is not detected.
-    /// </summary>
-    public struct Enumerator {
-      QList<T> _list;
-      Int32    _index;
-
-      internal Enumerator(QList<T> list) {
-        _list  = list;
-        _index = -1;
-      }
-
-      public T Current {
-        get { return *_list.GetPointer(_index); }
-      }
-
-      public bool MoveNext() {
-        return ++_index < _list.Count;
-      }
     }
   }
 }

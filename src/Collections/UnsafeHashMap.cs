@@ -14,8 +14,6 @@ namespace Quantum.Collections {
   public unsafe struct UnsafeHashMap {
     Int32  _capacity;
     Int32  _usedCount;
-    Int32  _freeCount;
-    Int32  _freeList;       // first free slot plus one
     Int32  _keyOffset;
     Int32  _valueOffset;
     Int32  _stride;
@@ -24,16 +22,6 @@ namespace Quantum.Collections {
     Int32  _fixedCapacity;
     Int32* _buckets;        // _capacity ints, first slot of each chain plus one
     Byte*  _entries;        // _capacity slots of _stride bytes
-
-    public Int32 Count {
-      [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      get { return _usedCount - _freeCount; }
-    }
-
-    public Int32 Capacity {
-      [MethodImpl(MethodImplOptions.AggressiveInlining)]
-      get { return _capacity; }
-    }
 
     /// <summary>
     /// The capacity is raised to the next table prime. A fixed-capacity map throws when an add
@@ -44,10 +32,11 @@ namespace Quantum.Collections {
       where V : unmanaged {
       var map = (UnsafeHashMap*)allocator.AllocAndClear(sizeof(UnsafeHashMap));
 
-      var alignment = Math.Max(sizeof(Int32), Math.Max(Native.GetAlignmentForArrayElement(sizeof(K)), Native.GetAlignmentForArrayElement(sizeof(V))));
-      map->_keyOffset     = Native.RoundUpToAlignment(sizeof(QHashCollection.Entry), alignment);
-      map->_valueOffset   = map->_keyOffset + Native.RoundUpToAlignment(sizeof(K), alignment);
-      map->_stride        = map->_valueOffset + Native.RoundUpToAlignment(sizeof(V), alignment);
+      var keyStride = sizeof(K);
+      var valStride = sizeof(V);
+      QDictionaryInternal.CalculateStrides(out map->_keyOffset, ref keyStride, ref valStride);
+      map->_valueOffset   = map->_keyOffset + keyStride;
+      map->_stride        = map->_valueOffset + valStride;
       map->_keySize       = sizeof(K);
       map->_valueSize     = sizeof(V);
       map->_fixedCapacity = fixedCapacity ? 1 : 0;
@@ -79,8 +68,6 @@ namespace Quantum.Collections {
       Native.Utils.Clear(map->_buckets, sizeof(Int32) * map->_capacity);
       Native.Utils.Clear(map->_entries, map->_stride * map->_usedCount);
       map->_usedCount = 0;
-      map->_freeCount = 0;
-      map->_freeList  = 0;
     }
 
     /// <summary>
@@ -101,10 +88,6 @@ namespace Quantum.Collections {
       return false;
     }
 
-    public static Boolean ContainsKey<K>(UnsafeHashMap* map, K key) where K : unmanaged, IEquatable<K> {
-      return map != null && FindEntry(map, key, (UInt32)key.GetHashCode()) != null;
-    }
-
     /// <summary>
     /// Returns false, and leaves the stored value alone, when the key is already present.
     /// </summary>
@@ -119,63 +102,25 @@ namespace Quantum.Collections {
         return false;
       }
 
-      Int32 index;
-      if (map->_freeList != 0) {
-        index          = map->_freeList - 1;
-        map->_freeList = GetEntry(map, index)->Next;
-        map->_freeCount--;
-      } else {
-        if (map->_usedCount == map->_capacity) {
-          if (map->_fixedCapacity != 0) {
-            throw new InvalidOperationException($"UnsafeHashMap is full (capacity {map->_capacity}).");
-          }
-
-          Grow(allocator, map);
+      if (map->_usedCount == map->_capacity) {
+        if (map->_fixedCapacity != 0) {
+          throw new InvalidOperationException($"UnsafeHashMap is full (capacity {map->_capacity}).");
         }
 
-        index = map->_usedCount++;
+        Grow(allocator, map);
       }
 
+      var index  = map->_usedCount++;
       var entry  = GetEntry(map, index);
       var bucket = hash % (UInt32)map->_capacity;
 
-      entry->Hash  = hash;
-      entry->State = QHashCollection.EntryState.Used;
-      entry->Next  = map->_buckets[bucket];
+      entry->Hash = hash;
+      entry->Next = map->_buckets[bucket];
       map->_buckets[bucket] = index + 1;
 
       *(K*)(((Byte*)entry) + map->_keyOffset)   = key;
       *(V*)(((Byte*)entry) + map->_valueOffset) = value;
       return true;
-    }
-
-    /// <summary>
-    /// Returns false when the key is not present.
-    /// </summary>
-    public static Boolean Remove<K>(UnsafeHashMap* map, K key) where K : unmanaged, IEquatable<K> {
-      Assert.Check(map != null);
-
-      var hash = (UInt32)key.GetHashCode();
-      var link = map->_buckets + (hash % (UInt32)map->_capacity);
-      while (*link != 0) {
-        var index = *link - 1;
-        var entry = GetEntry(map, index);
-
-        if (entry->Hash == hash && (*(K*)(((Byte*)entry) + map->_keyOffset)).Equals(key)) {
-          *link = entry->Next;
-
-          Native.Utils.Clear(entry, map->_stride);
-          entry->State   = QHashCollection.EntryState.Free;
-          entry->Next    = map->_freeList;
-          map->_freeList = index + 1;
-          map->_freeCount++;
-          return true;
-        }
-
-        link = &entry->Next;
-      }
-
-      return false;
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -197,11 +142,9 @@ namespace Quantum.Collections {
     }
 
     /// <summary>
-    /// Only called when no slot is free; slots keep their index and the chains are rebuilt.
+    /// Only called when every slot is in use; slots keep their index and the chains are rebuilt.
     /// </summary>
     static void Grow(Native.Allocator allocator, UnsafeHashMap* map) {
-      Assert.Check(map->_freeCount == 0);
-
       var capacity = QCollectionsUtils.GetNextPrime(map->_capacity);
       map->_entries = (Byte*)allocator.Expand(map->_entries, map->_stride * map->_capacity, map->_stride * capacity);
 

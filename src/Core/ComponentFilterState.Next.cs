@@ -15,7 +15,7 @@ namespace Quantum.Core
         private Boolean NextUnsafeSingle256<TSet>(out EntityRef entity) where TSet : unmanaged
         {
             Assert.Check(sizeof(TSet) == _registry._componentMaskSize);
-            return NextSingle(out entity, ComponentSet256.BLOCK_COUNT);
+            return NextMatch(out entity, ComponentSet256.BLOCK_COUNT, true);
         }
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace Quantum.Core
         private Boolean NextUnsafeSingle512<TSet>(out EntityRef entity) where TSet : unmanaged
         {
             Assert.Check(sizeof(TSet) == _registry._componentMaskSize);
-            return NextSingle(out entity, sizeof(TSet) / sizeof(UInt64));
+            return NextMatch(out entity, sizeof(TSet) / sizeof(UInt64), true);
         }
 
         /// <summary>
@@ -39,36 +39,16 @@ namespace Quantum.Core
         private Boolean NextUnsafeMany256<TSet>(out EntityRef entity) where TSet : unmanaged
         {
             Assert.Check(sizeof(TSet) == _registry._componentMaskSize);
-            var blocks = _use256Path ? ComponentSet256.BLOCK_COUNT : sizeof(TSet) / sizeof(UInt64);
-            for (;;)
-            {
-                while (_blockIndex < _blockCount)
-                {
-                    var candidate = _blockEntityHandles[_blockIndex++];
-                    ulong* mask;
-                    if (!IsAlive(candidate, out mask))
-                    {
-                        continue;
-                    }
-
-                    if (!HasAll(mask, _with, blocks) || !PassesAnyAndWithout(mask, blocks) || IsCulled(candidate))
-                    {
-                        continue;
-                    }
-
-                    entity = candidate;
-                    return true;
-                }
-
-                if (!NextBlock())
-                {
-                    entity = default;
-                    return false;
-                }
-            }
+            return NextMatch(out entity, _use256Path ? ComponentSet256.BLOCK_COUNT : sizeof(TSet) / sizeof(UInt64), false);
         }
 
-        private Boolean NextSingle(out EntityRef entity, Int32 blocks)
+        /// <summary>
+        /// Walks the entries until an entity of this frame has the component (single) or the with
+        /// set, passes the any/without sets and is not culled. Handles of entities destroyed this
+        /// frame fail Exists: Destroy changes the version at once, while the entries stay in the
+        /// buffers until the destroy is committed.
+        /// </summary>
+        private Boolean NextMatch(out EntityRef entity, Int32 blocks, Boolean single)
         {
             var bit = 1UL << _t0BitIndex;
             for (;;)
@@ -76,15 +56,16 @@ namespace Quantum.Core
                 while (_blockIndex < _blockCount)
                 {
                     var candidate = _blockEntityHandles[_blockIndex++];
-                    ulong* mask;
-                    if (!IsAlive(candidate, out mask))
+                    if (!_registry.Exists(candidate))
                     {
                         continue;
                     }
 
                     // The mask bit is cleared as soon as the component is removed, while its entry
                     // stays in the buffer until the removal is committed.
-                    if ((mask[_t0BlockIndex] & bit) == 0 || !PassesAnyAndWithout(mask, blocks) || IsCulled(candidate))
+                    var mask = _registry._componentMasks + (candidate.Index << _registry._componentMaskIndexShift);
+                    var has  = single ? (mask[_t0BlockIndex] & bit) != 0 : HasAll(mask, _with, blocks);
+                    if (!has || !PassesAnyAndWithout(mask, blocks) || IsCulled(candidate))
                     {
                         continue;
                     }
@@ -109,23 +90,6 @@ namespace Quantum.Core
         {
             _blockIndex = 0;
             return _blockIterator.NextBlock(out _blockEntityHandles, out _blockComponentData, out _blockCount);
-        }
-
-        /// <summary>
-        /// False for the handles of entities destroyed this frame: Destroy changes the version at
-        /// once, while the entries stay in the buffers until the destroy is committed.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private Boolean IsAlive(EntityRef candidate, out ulong* mask)
-        {
-            if ((uint)candidate.Index >= (uint)_registry._capacity || _registry._info[candidate.Index].Ref.Version != candidate.Version)
-            {
-                mask = null;
-                return false;
-            }
-
-            mask = _registry._componentMasks + (candidate.Index << _registry._componentMaskIndexShift);
-            return true;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

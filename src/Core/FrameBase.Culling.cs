@@ -30,14 +30,21 @@ namespace Quantum.Core {
       }
 
       private static void Task_CullTransform2D(FrameThreadSafe frame, int start, int count, void* arg) {
-        var f       = (FrameBase)frame;
+        CullOutsidePredictionArea((FrameBase)frame, (AtomicInt*)arg, false);
+      }
+
+      private static void Task_CullTransform3D(FrameThreadSafe frame, int start, int count, void* arg) {
+        CullOutsidePredictionArea((FrameBase)frame, (AtomicInt*)arg, true);
+      }
+
+      private static void CullOutsidePredictionArea(FrameBase f, AtomicInt* sliceIndexer, bool is3D) {
         var context = f.Context;
-        var buffer  = f.GetDataBuffer<Transform2D>();
+        var buffer  = is3D ? f.GetDataBuffer<Transform3D>() : f.GetDataBuffer<Transform2D>();
 
         // Every thread claims slices of the component buffer through the shared indexer until
         // none is left. Dense index 0 is reserved, so item i is dense index i + 1.
         TaskSlice* slices = stackalloc TaskSlice[context.TaskContext.SlicePerThreadMaxCount];
-        var slicer = context.TaskContext.SlicePerThread((AtomicInt*)arg, buffer->Count, slices);
+        var slicer = context.TaskContext.SlicePerThread(sliceIndexer, buffer->Count, slices);
         while (slicer.Next(out var slice)) {
           for (var i = slice.StartInclusive; i < slice.EndExclusive; ++i) {
             var entity = buffer->GetEntityRefByIndex(i + 1);
@@ -45,30 +52,9 @@ namespace Quantum.Core {
               continue;
             }
 
-            var transform = (Transform2D*)buffer->GetDataPointerByIndex(i + 1);
-            if (context.InPredictionArea(f, transform->Position) == false) {
-              f.Cull(entity);
-            }
-          }
-        }
-      }
-
-      private static void Task_CullTransform3D(FrameThreadSafe frame, int start, int count, void* arg) {
-        var f       = (FrameBase)frame;
-        var context = f.Context;
-        var buffer  = f.GetDataBuffer<Transform3D>();
-
-        TaskSlice* slices = stackalloc TaskSlice[context.TaskContext.SlicePerThreadMaxCount];
-        var slicer = context.TaskContext.SlicePerThread((AtomicInt*)arg, buffer->Count, slices);
-        while (slicer.Next(out var slice)) {
-          for (var i = slice.StartInclusive; i < slice.EndExclusive; ++i) {
-            var entity = buffer->GetEntityRefByIndex(i + 1);
-            if (f.IsCullable(entity) == false) {
-              continue;
-            }
-
-            var transform = (Transform3D*)buffer->GetDataPointerByIndex(i + 1);
-            if (context.InPredictionArea(f, transform->Position) == false) {
+            var transform = buffer->GetDataPointerByIndex(i + 1);
+            var inArea    = is3D ? context.InPredictionArea(f, ((Transform3D*)transform)->Position) : context.InPredictionArea(f, ((Transform2D*)transform)->Position);
+            if (inArea == false) {
               f.Cull(entity);
             }
           }

@@ -6,12 +6,5 @@ namespace Quantum.Core {
     public void* Void(Ptr ptr) {
       return Heap.Void(ptr);
     }
-
-    /// <summary>
-    /// Converts an address in the frame heap to a frame heap pointer (same as Heap.Void).
-    /// </summary>
-    public Ptr Void(void* ptr) {
-      return Heap.Void(ptr);
-    }
   }
 }

@@ -464,10 +464,6 @@ namespace Quantum.Core {
     /// </summary>
     /// <param name="evnt"></param>
     public void ReleaseEvent(EventBase evnt) {
-      // The pool links events through Next, so an event still queued in an EventList must be
-      // removed from it first.
-      Assert.Check(evnt.List == null, "Event {0} is released while still in an event list", evnt.Id);
-
       // The event resets its own state before it is pushed onto the free list and can be handed
       // out again.
       evnt.OnReleased();

@@ -25,14 +25,10 @@ namespace Quantum.Physics2D {
     }
 
     /// <summary>
-    /// Appends a contact point; points beyond MAX_CONTACT_POINTS are dropped.
+    /// Appends a contact point; a result holds at most MAX_CONTACT_POINTS.
     /// </summary>
     internal static unsafe void AddContactPoint(CollisionResultInfo2D* result, FPVector2 point) {
       Assert.Check(result->_cpCount < MAX_CONTACT_POINTS, result->_cpCount);
-      if (result->_cpCount >= MAX_CONTACT_POINTS) {
-        return;
-      }
-
       ContactPoints(result)[result->_cpCount++] = point;
     }
 
@@ -88,7 +84,8 @@ namespace Quantum.Physics2D {
     // The overloads below follow the same convention as the circle-circle check: the reported
     // normal points from the second shape towards the first. Every narrow routine reports its
     // normal from its first shape (by routine name) towards its second, so a routine called in
-    // the caller's order has its normal negated.
+    // the caller's order has its normal negated; an overload with the shapes swapped negates the
+    // result of its twin.
 
     private static unsafe NarrowData2D CreateNarrow(Transform2D* transform) {
       var narrow = default(NarrowData2D);
@@ -121,26 +118,15 @@ namespace Quantum.Physics2D {
 
     internal static unsafe bool Check(BoxShape boxShape, CircleShape circleShape,
       Transform2D* boxTransform, FPVector2 circlePosition, out CollisionResultInfo2D result, bool isNative = false) {
-      var box = CreateNarrow(boxTransform);
-      var info = default(CollisionResultInfo2D);
-      var collision = isNative
-        ? Scene2D.NativeCollision2DBoxCircle(boxShape.Extents, &box, circleShape.Radius, circlePosition, true, &info)
-        : NarrowChecks.BoxCircle.Check(boxShape.Extents, circleShape.Radius, &box, circlePosition, true, &info);
-      info.Normal = -info.Normal;
-      result = info;
+      var collision = Check(circleShape, boxShape, circlePosition, boxTransform, out result, isNative);
+      result.Normal = -result.Normal;
       return collision;
     }
 
     internal static unsafe bool Check(BoxShape boxShape, EdgeShape edgeShape,
       Transform2D* boxTransform, Transform2D* edgeTransform, out CollisionResultInfo2D result, bool isNative = false) {
-      var box = CreateNarrow(boxTransform);
-      var edge = CreateNarrow(edgeTransform);
-      var info = default(CollisionResultInfo2D);
-      var collision = isNative
-        ? Scene2D.NativeCollision2DBoxEdge(boxShape.Extents, &box, edgeShape.Extent, &edge, true, &info)
-        : NarrowChecks.BoxEdge.Check(boxShape.Extents, edgeShape.Extent, &box, &edge, true, &info);
-      info.Normal = -info.Normal;
-      result = info;
+      var collision = Check(edgeShape, boxShape, edgeTransform, boxTransform, out result, isNative);
+      result.Normal = -result.Normal;
       return collision;
     }
 
@@ -158,14 +144,8 @@ namespace Quantum.Physics2D {
 
     internal static unsafe bool Check(CapsuleShape capsuleShape, BoxShape boxShape,
       Transform2D* capsuleTransform, Transform2D* boxTransform, out CollisionResultInfo2D result, bool isNative = false) {
-      var capsule = CreateNarrow(capsuleTransform);
-      var box = CreateNarrow(boxTransform);
-      var info = default(CollisionResultInfo2D);
-      var collision = isNative
-        ? Scene2D.NativeCollision2DCapsuleBox(capsuleShape.Extent, capsuleShape.Radius, &capsule, boxShape.Extents, &box, true, &info)
-        : NarrowChecks.CapsuleBox.Check(capsuleShape.Radius, capsuleShape.Extent, boxShape.Extents, &capsule, &box, true, &info);
-      info.Normal = -info.Normal;
-      result = info;
+      var collision = Check(boxShape, capsuleShape, boxTransform, capsuleTransform, out result, isNative);
+      result.Normal = -result.Normal;
       return collision;
     }
 
@@ -195,13 +175,8 @@ namespace Quantum.Physics2D {
 
     internal static unsafe bool Check(CapsuleShape capsuleShape, CircleShape circleShape,
       Transform2D* capsuleTransform, FPVector2 circlePosition, out CollisionResultInfo2D result, bool isNative = false) {
-      var capsule = CreateNarrow(capsuleTransform);
-      var info = default(CollisionResultInfo2D);
-      var collision = isNative
-        ? Scene2D.NativeCollision2DCapsuleCircle(capsuleShape.Radius, capsuleShape.Extent, &capsule, circleShape.Radius, circlePosition, true, &info)
-        : NarrowChecks.CapsuleCircle.Check(capsuleShape.Radius, capsuleShape.Extent, &capsule, circleShape.Radius, circlePosition, true, &info);
-      info.Normal = -info.Normal;
-      result = info;
+      var collision = Check(circleShape, capsuleShape, circlePosition, capsuleTransform, out result, isNative);
+      result.Normal = -result.Normal;
       return collision;
     }
 
@@ -218,14 +193,8 @@ namespace Quantum.Physics2D {
 
     internal static unsafe bool Check(CapsuleShape capsuleShape, EdgeShape edgeShape,
       Transform2D* capsuleTransform, Transform2D* edgeTransform, out CollisionResultInfo2D result, bool isNative = false) {
-      var capsule = CreateNarrow(capsuleTransform);
-      var edge = CreateNarrow(edgeTransform);
-      var info = default(CollisionResultInfo2D);
-      var collision = isNative
-        ? Scene2D.NativeCollision2DCapsuleEdge(capsuleShape.Radius, capsuleShape.Extent, &capsule, edgeShape.Extent, &edge, true, &info)
-        : NarrowChecks.CapsuleEdge.Check(capsuleShape.Radius, capsuleShape.Extent, &capsule, edgeShape.Extent, &edge, true, &info);
-      info.Normal = -info.Normal;
-      result = info;
+      var collision = Check(edgeShape, capsuleShape, edgeTransform, capsuleTransform, out result, isNative);
+      result.Normal = -result.Normal;
       return collision;
     }
 
@@ -243,13 +212,8 @@ namespace Quantum.Physics2D {
 
     internal static unsafe bool Check(CircleShape circleShape, EdgeShape edgeShape,
       FPVector2 circlePosition, Transform2D* edgeTransform, out CollisionResultInfo2D result, bool isNative = false) {
-      var edge = CreateNarrow(edgeTransform);
-      var info = default(CollisionResultInfo2D);
-      var collision = isNative
-        ? Scene2D.NativeCollision2DCircleEdge(circleShape.Radius, circlePosition, edgeShape.Extent, &edge, true, &info)
-        : NarrowChecks.CircleEdge.Check(circleShape.Radius, circlePosition, edgeShape.Extent, &edge, true, &info);
-      info.Normal = -info.Normal;
-      result = info;
+      var collision = Check(edgeShape, circleShape, edgeTransform, circlePosition, out result, isNative);
+      result.Normal = -result.Normal;
       return collision;
     }
 

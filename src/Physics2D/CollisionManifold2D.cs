@@ -125,15 +125,10 @@ namespace Quantum.Physics2D {
 		// Contact points: the raw bytes hold up to MAX_CONTACT_POINTS FPVector2 values.
 
 		/// <summary>
-		/// Appends a contact point. A manifold holds at most MAX_CONTACT_POINTS; further points are
-		/// dropped.
+		/// Appends a contact point. A manifold holds at most MAX_CONTACT_POINTS.
 		/// </summary>
 		public static void AddContactPoint(CollisionManifold2D* m, ref FPVector2 point) {
 			Assert.Check(m->_contactPointsCount < MAX_CONTACT_POINTS, m->_contactPointsCount);
-			if (m->_contactPointsCount >= MAX_CONTACT_POINTS) {
-				return;
-			}
-
 			((FPVector2*)m->_contactPoints)[m->_contactPointsCount++] = point;
 		}
 

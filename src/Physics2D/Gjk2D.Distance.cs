@@ -25,12 +25,11 @@ namespace Quantum.Physics2D {
     /// <param name="ptrs">Simplex storage of the calling thread.</param>
     /// <param name="bitShift">Left shift applied to the Minkowski points for precision (see
     /// <see cref="GetSimplexBitShift"/>).</param>
-    /// <param name="pointA">Closest point on the core of A.</param>
     /// <param name="pointB">Closest point on the core of B.</param>
     /// <param name="normal">Unit direction from B to A.</param>
     /// <returns>False if the cores overlap; the distance and the normal are then zero.</returns>
     public static Boolean ComputeDistance(Entry2D* entryA, Entry2D* entryB, SimplexDataPointers2D* ptrs, Int32 bitShift,
-                                          out FP distance, out FPVector2 pointA, out FPVector2 pointB, out FPVector2 normal) {
+                                          out FP distance, out FPVector2 pointB, out FPVector2 normal) {
       // The first search direction points from A towards B, so the first support point of A - B
       // lies on the side facing the origin.
       FPVector2 dir;
@@ -91,7 +90,6 @@ namespace Quantum.Physics2D {
         ptrs->UsedCount++;
       }
 
-      GetWitnessPointA(ptrs, out pointA);
       GetWitnessPointB(ptrs, out pointB);
 
       if (overlapping) {
@@ -151,8 +149,8 @@ namespace Quantum.Physics2D {
     public static Boolean ShapeCast(Entry2D* castEntry, FPVector2 translation, Entry2D* entry, GJKSettings* settings, SimplexDataPointers2D* ptrs,
                                     out FP fraction, out FPVector2 point, out FPVector2 normal, out Boolean overlapsAtOrigin) {
       var start = castEntry->Narrow.Position;
-      var totalRadius = GetCoreRadius(castEntry->Shape).RawValue + GetCoreRadius(entry->Shape).RawValue;
       var radiusB = GetCoreRadius(entry->Shape).RawValue;
+      var totalRadius = GetCoreRadius(castEntry->Shape).RawValue + radiusB;
 
       FP t = default;
       FP separation = default;
@@ -172,7 +170,7 @@ namespace Quantum.Physics2D {
         castEntry->Narrow.Position.Y.RawValue = start.Y.RawValue + ((translation.Y.RawValue * t.RawValue + 32768L) >> 16);
 
         var bitShift = GetSimplexBitShift(castEntry, entry, settings);
-        var separated = ComputeDistance(castEntry, entry, ptrs, bitShift, out var distance, out _, out pointB, out var direction);
+        var separated = ComputeDistance(castEntry, entry, ptrs, bitShift, out var distance, out pointB, out var direction);
         separation.RawValue = distance.RawValue - totalRadius;
 
         if (iteration == 0 && (separated == false || separation.RawValue <= 0)) {
@@ -403,26 +401,6 @@ namespace Quantum.Physics2D {
       }
 
       return result;
-    }
-
-    /// <summary>
-    /// The closest point on shape A: the support points of A of the used simplex vertices, weighted
-    /// by their barycentric coordinates.
-    /// </summary>
-    private static void GetWitnessPointA(SimplexDataPointers2D* ptrs, out FPVector2 pointA) {
-      var count = ptrs->UsedCount;
-      if (count == 1) {
-        pointA = SimplexDataPointers2D.GetVertex(ptrs, 0)->SupportA;
-        return;
-      }
-
-      pointA = default;
-      for (var i = 0; i < count; i++) {
-        var vertex = SimplexDataPointers2D.GetVertex(ptrs, i);
-        var lambda = ptrs->Lambdas[i].RawValue;
-        pointA.X.RawValue += (vertex->SupportA.X.RawValue * lambda + 32768L) >> 16;
-        pointA.Y.RawValue += (vertex->SupportA.Y.RawValue * lambda + 32768L) >> 16;
-      }
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

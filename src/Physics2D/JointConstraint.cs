@@ -31,16 +31,15 @@ namespace Quantum.Physics2D {
 
   /// <summary>
   /// Header shared by every 2D joint constraint (distance, spring and hinge constraints embed it at
-  /// offset 0). It holds the two solver entries, the joint, the anchors and the cached mass
-  /// properties of both bodies: 8 + 3 * 8 + 4 * 16 + 4 * 8 = 128 bytes.
+  /// offset 0). It holds the two solver entries, the joint, the anchors and the inverse masses of
+  /// both bodies in 8 + 3 * 8 + 4 * 16 + 2 * 8 bytes, padded to 128.
   /// </summary>
-  [StructLayout(LayoutKind.Explicit)]
+  [StructLayout(LayoutKind.Explicit, Size = SIZE)]
   internal unsafe struct JointConstraint : IJointConstraint {
     public const Int32 SIZE = 128;
 
     [FieldOffset(0)]   public JointType Type;
     [FieldOffset(2)]   private Int16    _padding0;
-    [FieldOffset(4)]   public Int32     UserTag;
 
     /// <summary>
     /// Address of the Entry2D that owns the joint.
@@ -68,7 +67,5 @@ namespace Quantum.Physics2D {
 
     [FieldOffset(96)]  public FP        MassInverseA;
     [FieldOffset(104)] public FP        MassInverseB;
-    [FieldOffset(112)] public FP        InertiaInverseA;
-    [FieldOffset(120)] public FP        InertiaInverseB;
   }
 }

@@ -41,7 +41,7 @@ namespace Quantum.Physics2D {
       manifold->Normal = result->Normal;
       manifold->Penetration.RawValue = Math.Max(0, result->Penetration.RawValue);
       var points = CollisionResultInfo2D.ContactPoints(result);
-      for (var i = 0; i < result->ContactPointsCount && manifold->ContactPointsCount < CollisionManifold2D.MAX_CONTACT_POINTS; ++i) {
+      for (var i = 0; i < result->ContactPointsCount; ++i) {
         CollisionManifold2D.AddContactPoint(manifold, ref points[i]);
       }
     }

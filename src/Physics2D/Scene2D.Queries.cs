@@ -185,6 +185,12 @@ namespace Quantum.Physics2D
 			qEntry->AABB.MaxY = ClampRaw(Math.Max(start.Y.RawValue, end.Y.RawValue));
 		}
 
+		[MethodImpl(MethodImplOptions.AggressiveInlining)]
+		private static int ClampRaw(long raw)
+		{
+			return (int) Math.Clamp(raw, Int32.MinValue, Int32.MaxValue);
+		}
+
 		/// <summary>
 		/// Sets the entry of a shape cast up at the start pose of the cast; its bounds enclose the
 		/// shape at the start and at the end of the translation.
@@ -196,15 +202,9 @@ namespace Quantum.Physics2D
 			ResetQueryEntry(qEntry);
 			qEntry->Shape = shape;
 			qEntry->Transform2D = &query->Parameters.ShapeCast.Transform;
-			InitShapeData(frame, qEntry, &query->Parameters.ShapeCast.Transform, shape);
-
-			FPVector2 translation = query->Parameters.ShapeCast.Translation;
-			long radius = GetBoundingRadiusRaw(qEntry);
-			FPVector2 start = qEntry->Narrow.Position;
-			qEntry->AABB.MinX = ClampRaw(start.X.RawValue + Math.Min(0, translation.X.RawValue) - radius);
-			qEntry->AABB.MaxX = ClampRaw(start.X.RawValue + Math.Max(0, translation.X.RawValue) + radius);
-			qEntry->AABB.MinY = ClampRaw(start.Y.RawValue + Math.Min(0, translation.Y.RawValue) - radius);
-			qEntry->AABB.MaxY = ClampRaw(start.Y.RawValue + Math.Max(0, translation.Y.RawValue) + radius);
+			InitShapeData(frame, qEntry);
+			ComputeAabb(qEntry, &qEntry->AABB);
+			ExtendAabb(&qEntry->AABB, query->Parameters.ShapeCast.Translation);
 		}
 
 		/// <summary>
@@ -217,29 +217,19 @@ namespace Quantum.Physics2D
 			ResetQueryEntry(qEntry);
 			qEntry->Shape = shape;
 			qEntry->Transform2D = &query->Parameters.ShapeOverlap.Transform;
-			InitShapeData(frame, qEntry, &query->Parameters.ShapeOverlap.Transform, shape);
-			ComputeBoundingAabb(qEntry, &qEntry->AABB);
+			InitShapeData(frame, qEntry);
+			ComputeAabb(qEntry, &qEntry->AABB);
 		}
 
 		/// <summary>
-		/// Narrow data (the transform combined with the local transform of the shape) and, for a
-		/// polygon, the vertices and normals of its asset.
+		/// Narrow data of the entry's shape at its transform and, for a polygon, the vertices and
+		/// normals of its asset.
 		/// </summary>
-		private static void InitShapeData(FrameThreadSafe frame, Entry2D* entry, Transform2D* transform, Shape2D* shape)
+		private static void InitShapeData(FrameThreadSafe frame, Entry2D* entry)
 		{
-			FPVector2 position = transform->Position;
-			FP rotation = transform->Rotation;
+			UpdateNarrow(entry);
 
-			Transform2D local = shape->LocalTransform;
-			if (local.Position.X.RawValue != 0 || local.Position.Y.RawValue != 0)
-			{
-				FPMath.SinCos(rotation, out FP sin, out FP cos);
-				position += FPVector2.Rotate(local.Position, sin, cos);
-			}
-			rotation.RawValue += local.Rotation.RawValue;
-
-			entry->Narrow.Init(&position, rotation);
-
+			Shape2D* shape = entry->Shape;
 			if (shape->_type == Shape2DType.Polygon)
 			{
 				PolygonCollider polygon = frame.FindAsset<PolygonCollider>(shape->Polygon.AssetRef.Id);
@@ -262,7 +252,7 @@ namespace Quantum.Physics2D
 			entry->Transform2DVertical = transformVertical;
 			entry->Collider = collider;
 			entry->Body = body;
-			entry->HasDynamicBody = IsDynamicBody(body);
+			entry->HasDynamicBody = IsSolverBody(body);
 			entry->Shape = shape;
 
 			// A leaf of a compound sits offsetInCompound entries after its root.
@@ -276,7 +266,7 @@ namespace Quantum.Physics2D
 				entry->CompoundRootIndex = -1;
 			}
 
-			InitShapeData(frame, entry, transform, shape);
+			InitShapeData(frame, entry);
 		}
 
 		// Resolution --------------------------------------------------------------------------------
@@ -319,7 +309,7 @@ namespace Quantum.Physics2D
 
 				frame.TryGetPointer(entity, out PhysicsBody2D* body);
 				frame.TryGetPointer(entity, out Transform2DVertical* transformVertical);
-				if (AcceptsCollider(scene, query, collider, IsDynamicBody(body), transformVertical) == false)
+				if (AcceptsCollider(scene, query, collider, IsSolverBody(body), transformVertical) == false)
 				{
 					continue;
 				}
@@ -379,7 +369,7 @@ namespace Quantum.Physics2D
 		                                     Entry2D* entry, int hitsStart)
 		{
 			IntAABB bounds;
-			ComputeBoundingAabb(entry, &bounds);
+			ComputeAabb(entry, &bounds);
 			if (bounds.MaxX < qEntry->AABB.MinX || qEntry->AABB.MaxX < bounds.MinX ||
 			    bounds.MaxY < qEntry->AABB.MinY || qEntry->AABB.MaxY < bounds.MinY)
 			{
@@ -569,12 +559,6 @@ namespace Quantum.Physics2D
 
 		// Filters -----------------------------------------------------------------------------------
 
-		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		private static bool IsDynamicBody(PhysicsBody2D* body)
-		{
-			return body != null && body->Enabled && body->IsKinematic == false;
-		}
-
 		/// <summary>
 		/// A static entry passes when its collider is enabled in the frame's static collider state,
 		/// is in the layer mask, is not a trigger unless triggers are asked for, and overlaps the
@@ -642,55 +626,6 @@ namespace Quantum.Physics2D
 			}
 
 			return state->IsStaticColliderEnabled(((FrameBase) frame).Heap, staticColliderIndex);
-		}
-
-		// Bounds ------------------------------------------------------------------------------------
-
-		/// <summary>
-		/// Radius around the narrow position that encloses the shape of an entry.
-		/// </summary>
-		private static long GetBoundingRadiusRaw(Entry2D* entry)
-		{
-			Shape2D* shape = entry->Shape;
-			switch (shape->_type)
-			{
-				case Shape2DType.Circle:
-					return shape->Circle.Radius.RawValue;
-				case Shape2DType.Box:
-					return shape->Box._extents.Magnitude.RawValue;
-				case Shape2DType.Capsule:
-					return shape->Capsule.Radius.RawValue + shape->Capsule.Extent.RawValue;
-				case Shape2DType.Edge:
-					return shape->Edge.Extent.RawValue;
-				case Shape2DType.Polygon:
-				{
-					long radius = shape->Polygon._broadRadius.RawValue;
-					FPVector2* vertices = entry->Polygon.Vertices;
-					for (int i = 0; vertices != null && i < entry->Polygon.VerticesCount; i++)
-					{
-						radius = Math.Max(radius, vertices[i].Magnitude.RawValue);
-					}
-					return radius;
-				}
-				default:
-					return shape->BroadRadius.RawValue;
-			}
-		}
-
-		private static void ComputeBoundingAabb(Entry2D* entry, IntAABB* aabb)
-		{
-			long radius = GetBoundingRadiusRaw(entry);
-			FPVector2 position = entry->Narrow.Position;
-			aabb->MinX = ClampRaw(position.X.RawValue - radius);
-			aabb->MaxX = ClampRaw(position.X.RawValue + radius);
-			aabb->MinY = ClampRaw(position.Y.RawValue - radius);
-			aabb->MaxY = ClampRaw(position.Y.RawValue + radius);
-		}
-
-		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		private static int ClampRaw(long raw)
-		{
-			return (int) Math.Clamp(raw, Int32.MinValue, Int32.MaxValue);
 		}
 
 		// Broad-phase queries ------------------------------------------------------------------------
@@ -817,10 +752,7 @@ namespace Quantum.Physics2D
 
 				// Query end points carry the query index, flagged so the broad phase tells them from
 				// entries.
-				InsertEndPoints(qEntry->AABB, queryIdx | Radix.EndPoint.QUERY_FLAG, ref scene->_mapPhysicsData, buckets, out int minBucket, out int maxBucket);
-				qEntry->BucketStart = minBucket;
-				qEntry->BucketEnd = maxBucket + 1;
-				qEntry->BucketIncrement = 1;
+				InsertEndPoints(qEntry->AABB, queryIdx | Radix.EndPoint.QUERY_FLAG, ref scene->_mapPhysicsData, buckets, out qEntry->BucketStart, out _);
 			}
 		}
 
@@ -932,7 +864,7 @@ namespace Quantum.Physics2D
 					{
 						if (entry->Ignore || entry->Shape == null || entry->Shape->_type == Shape2DType.Compound || entry->Collider == null ||
 						    entry->Collider->Enabled == false ||
-						    AcceptsCollider(scene, query, entry->Collider, IsDynamicBody(entry->Body), entry->Transform2DVertical) == false) continue;
+						    AcceptsCollider(scene, query, entry->Collider, IsSolverBody(entry->Body), entry->Transform2DVertical) == false) continue;
 					}
 
 					ResolveCandidate(frame, scene, hits, query, qEntry, entry, hitsStart);

@@ -104,12 +104,6 @@ namespace Quantum.Physics2D
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		private static FP Cross(FPVector2 a, FPVector2 b)
-		{
-			return a.X * b.Y - a.Y * b.X;
-		}
-
-		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		private static FPVector2 Cross(FP w, FPVector2 r)
 		{
 			return new FPVector2(-w * r.Y, w * r.X);
@@ -135,7 +129,7 @@ namespace Quantum.Physics2D
 				a.Writable->Velocity -= impulse * a.MassInverse;
 				if (useAngular)
 				{
-					a.Writable->AngularVelocity -= a.InertiaInverse * Cross(ra, impulse);
+					a.Writable->AngularVelocity -= a.InertiaInverse * FPVector2.Determinant(ra, impulse);
 				}
 			}
 
@@ -144,7 +138,7 @@ namespace Quantum.Physics2D
 				b.Writable->Velocity += impulse * b.MassInverse;
 				if (useAngular)
 				{
-					b.Writable->AngularVelocity += b.InertiaInverse * Cross(rb, impulse);
+					b.Writable->AngularVelocity += b.InertiaInverse * FPVector2.Determinant(rb, impulse);
 				}
 			}
 		}
@@ -156,8 +150,8 @@ namespace Quantum.Physics2D
 		private static FP ComputeMassInverse(Scene2D* scene, Entry2D* entryA, Entry2D* entryB, ref SolverBody a, ref SolverBody b,
 		                                     FPVector2 ra, FPVector2 rb, FPVector2 direction, bool isNormalMass)
 		{
-			FP rnA = Cross(ra, direction);
-			FP rnB = Cross(rb, direction);
+			FP rnA = FPVector2.Determinant(ra, direction);
+			FP rnB = FPVector2.Determinant(rb, direction);
 			FP massInverse = a.MassInverse + b.MassInverse + a.InertiaInverse * rnA * rnA + b.InertiaInverse * rnB * rnB;
 			if (massInverse.RawValue <= 0)
 			{
@@ -219,7 +213,6 @@ namespace Quantum.Physics2D
 
 				ContactConstraint* contact = GetContactConstraint(constraint);
 				FPVector2 point = CollisionManifold2D.GetContactPoint(manifold, contactIdx);
-				contact->Data.ManifoldAdr = (long) manifold;
 				contact->Data.Ra = point - a.CenterOfMass;
 				contact->Data.Rb = point - b.CenterOfMass;
 				contact->Data.NormalMass = ComputeEffectiveMass(scene, entryA, entryB, ref a, ref b, contact->Data.Ra, contact->Data.Rb, normal, true);
@@ -330,10 +323,10 @@ namespace Quantum.Physics2D
 			FPVector2 ra2 = second->Data.Ra;
 			FPVector2 rb2 = second->Data.Rb;
 
-			FP rn1A = Cross(ra1, normal);
-			FP rn1B = Cross(rb1, normal);
-			FP rn2A = Cross(ra2, normal);
-			FP rn2B = Cross(rb2, normal);
+			FP rn1A = FPVector2.Determinant(ra1, normal);
+			FP rn1B = FPVector2.Determinant(rb1, normal);
+			FP rn2A = FPVector2.Determinant(ra2, normal);
+			FP rn2B = FPVector2.Determinant(rb2, normal);
 			FP massInverse = a.MassInverse + b.MassInverse;
 			FP k11 = massInverse + a.InertiaInverse * rn1A * rn1A + b.InertiaInverse * rn1B * rn1B;
 			FP k22 = massInverse + a.InertiaInverse * rn2A * rn2A + b.InertiaInverse * rn2B * rn2B;
@@ -510,8 +503,6 @@ namespace Quantum.Physics2D
 			joint->Rb = GetJointEntryB(joint) != null ? anchorB - b.CenterOfMass : default;
 			joint->MassInverseA = a.MassInverse;
 			joint->MassInverseB = b.MassInverse;
-			joint->InertiaInverseA = a.InertiaInverse;
-			joint->InertiaInverseB = b.InertiaInverse;
 
 			if ((a.MassInverse + b.MassInverse + a.InertiaInverse + b.InertiaInverse).RawValue == 0)
 			{
@@ -708,43 +699,17 @@ namespace Quantum.Physics2D
 
 		/// <summary>
 		/// Ends the island's velocity solve: the support pass (PropagateSupport), then the island's
-		/// manifolds and joints are marked solved and each contact constraint stores the total
-		/// impulse it gave each side (ImpulsesA/ImpulsesB). levels is scratch space for one int per
-		/// entry.
+		/// manifolds are marked solved. levels is scratch space for one int per entry.
 		/// </summary>
 		private static void AggregateIslandVelocities(Scene2D* scene, Island2D* island, int* levels)
 		{
 			PropagateSupport(scene, island, levels, scene->CachedSettings.UseAngularVelocity);
 
-			ConstraintData* constraintsBuffer = scene->_collisionSolverData.GetBuffer();
 			CollisionManifold2D** manifolds = island->CollisionManifolds.GetBuffer(out int manifoldsCount);
 			for (int manifoldIdx = 0; manifoldIdx < manifoldsCount; ++manifoldIdx)
 			{
-				CollisionManifold2D* manifold = manifolds[manifoldIdx];
-				FPVector2 normal = manifold->Normal;
-				FPVector2 tangent = GetTangent(normal);
-				for (int contactIdx = 0; contactIdx < manifold->ContactPointsCount; ++contactIdx)
-				{
-					ConstraintData* constraint = constraintsBuffer + manifold->ConstraintDataIndex + contactIdx;
-					ContactConstraint* contact = GetContactConstraint(constraint);
-					FPVector2 impulse = normal * contact->NormalImpulse + tangent * contact->TangentImpulse;
-					constraint->ImpulsesB.Linear = impulse;
-					constraint->ImpulsesB.Angular = Cross(contact->Data.Rb, impulse);
-					constraint->ImpulsesA.Linear = -impulse;
-					constraint->ImpulsesA.Angular = -Cross(contact->Data.Ra, impulse);
-					constraint->WasSolved = true;
-				}
-				manifold->Solved = true;
+				manifolds[manifoldIdx]->Solved = true;
 			}
-
-			for (ConstraintData* constraint = (ConstraintData*) island->JointConstraintHeadAdr;
-			     constraint != null;
-			     constraint = (ConstraintData*) constraint->NextInIslandAdr)
-			{
-				constraint->WasSolved = true;
-			}
-
-			island->VelocityConstraintsSolved = true;
 		}
 
 		// Tasks: joints and islands --------------------------------------------------------------------
@@ -759,7 +724,6 @@ namespace Quantum.Physics2D
 			Allocator allocator = frame.Context.Allocator;
 			FrameBase f = frame;
 
-			scene->_jointEntries.Reset();
 			scene->_jointConstraintData.Reset();
 
 			int firstDynamicIdx = scene->_staticComponentsCount + scene->_queriesCount - 1;
@@ -784,17 +748,11 @@ namespace Quantum.Physics2D
 						continue;
 					}
 
-					ConstraintData* constraint = scene->_jointConstraintData.GetNextEntry(allocator, out int constraintIdx);
+					ConstraintData* constraint = scene->_jointConstraintData.GetNextEntry(allocator, out int _);
 					*constraint = default;
-					if (entry->JointSolverDataIndex < 0)
-					{
-						entry->JointSolverDataIndex = constraintIdx;
-						scene->_jointEntries.Add(allocator, entry);
-					}
 
 					JointConstraint* jointConstraint = &constraint->JointCst;
 					jointConstraint->Type = joint->Type;
-					jointConstraint->UserTag = joint->UserTag;
 					jointConstraint->JointAdr = (long) joint;
 					jointConstraint->EntryAAdr = (long) entry;
 					jointConstraint->LocalAnchorA = joint->Anchor;
@@ -848,7 +806,7 @@ namespace Quantum.Physics2D
 					Entry2D* rootB = GetRootEntry(scene, manifolds[manifoldIdx]->GetEntryB(scene));
 					if (IsSolverBody(rootA->Body) && IsSolverBody(rootB->Body))
 					{
-						UnionIslands(parents, rootA->Index, rootB->Index);
+						UniteIslandNodes(parents, rootA->Index, rootB->Index);
 					}
 				}
 			}
@@ -860,7 +818,7 @@ namespace Quantum.Physics2D
 				Entry2D* entryB = GetJointEntryB(&joints[jointIdx].JointCst);
 				if (entryB != null && IsSolverBody(entryA->Body) && IsSolverBody(entryB->Body))
 				{
-					UnionIslands(parents, entryA->Index, entryB->Index);
+					UniteIslandNodes(parents, entryA->Index, entryB->Index);
 				}
 			}
 
@@ -871,7 +829,7 @@ namespace Quantum.Physics2D
 				if (entry->HasCompoundRoot == false && entry->Ignore == false && IsSolverBody(entry->Body) &&
 				    entry->Body->Status == PhysicsBodyStatus.Active)
 				{
-					awake[FindIsland(parents, entryIdx)] = 1;
+					awake[FindIslandRoot(parents, entryIdx)] = 1;
 				}
 			}
 
@@ -885,11 +843,11 @@ namespace Quantum.Physics2D
 					Entry2D* rootB = GetRootEntry(scene, manifolds[manifoldIdx]->GetEntryB(scene));
 					if (IsKinematicBody(rootA->Body) && IsSolverBody(rootB->Body) && rootB->Body->IsAwakenedByKinematics)
 					{
-						awake[FindIsland(parents, rootB->Index)] = 1;
+						awake[FindIslandRoot(parents, rootB->Index)] = 1;
 					}
 					else if (IsKinematicBody(rootB->Body) && IsSolverBody(rootA->Body) && rootA->Body->IsAwakenedByKinematics)
 					{
-						awake[FindIsland(parents, rootA->Index)] = 1;
+						awake[FindIslandRoot(parents, rootA->Index)] = 1;
 					}
 				}
 			}
@@ -903,7 +861,7 @@ namespace Quantum.Physics2D
 					continue;
 				}
 
-				int group = FindIsland(parents, entryIdx);
+				int group = FindIslandRoot(parents, entryIdx);
 				if (awake[group] == 0)
 				{
 					continue;
@@ -928,7 +886,7 @@ namespace Quantum.Physics2D
 					continue;
 				}
 
-				int islandIdx = islandIndices[FindIsland(parents, entryIdx)];
+				int islandIdx = islandIndices[FindIslandRoot(parents, entryIdx)];
 				if (islandIdx < 0)
 				{
 					continue;
@@ -1073,39 +1031,6 @@ namespace Quantum.Physics2D
 			Photon.Deterministic.Native.Utils.Copy(manifolds, ordered, sizeof(CollisionManifold2D*) * manifoldsCount);
 
 			allocator.Free(keys);
-		}
-
-		private static int FindIsland(int* parents, int index)
-		{
-			while (parents[index] != index)
-			{
-				parents[index] = parents[parents[index]];
-				index = parents[index];
-			}
-			return index;
-		}
-
-		/// <summary>
-		/// Joins two groups; the lower index stays the group's root, so the result does not depend
-		/// on the union order.
-		/// </summary>
-		private static void UnionIslands(int* parents, int a, int b)
-		{
-			a = FindIsland(parents, a);
-			b = FindIsland(parents, b);
-			if (a == b)
-			{
-				return;
-			}
-
-			if (a < b)
-			{
-				parents[b] = a;
-			}
-			else
-			{
-				parents[a] = b;
-			}
 		}
 
 		/// <summary>
@@ -1445,33 +1370,25 @@ namespace Quantum.Physics2D
 				Island2D* island = islands + islandIdx;
 				if (island->Ignore) continue;
 
-				bool solved = true;
 				for (ConstraintData* constraint = (ConstraintData*) island->JointConstraintHeadAdr;
 				     constraint != null;
 				     constraint = (ConstraintData*) constraint->NextInIslandAdr)
 				{
-					solved &= ComputeJointPositionCorrection(scene, constraint);
+					ComputeJointPositionCorrection(scene, constraint);
 				}
-				island->PositionConstraintsSolved = solved;
 			}
 		}
 
-		private static bool ComputeJointPositionCorrection(Scene2D* scene, ConstraintData* constraint)
+		private static void ComputeJointPositionCorrection(Scene2D* scene, ConstraintData* constraint)
 		{
 			constraint->ImpulsesA.Linear = default;
 			constraint->ImpulsesB.Linear = default;
 
-			if (constraint->IgnorePositionSolver)
-			{
-				return true;
-			}
-
 			JointConstraint* joint = &constraint->JointCst;
 			FP weightSum = joint->MassInverseA + joint->MassInverseB;
-			if (weightSum.RawValue <= 0)
+			if (constraint->IgnorePositionSolver || weightSum.RawValue <= 0)
 			{
-				constraint->WasSolved = true;
-				return true;
+				return;
 			}
 
 			FP allowance = scene->CachedSettings.PenetrationAllowance;
@@ -1505,23 +1422,20 @@ namespace Quantum.Physics2D
 
 				case JointType.SpringJoint:
 					constraint->SpringJointCst.SolvePositionConstraint(constraint, &constraint->SpringJointCst);
-					return true;
+					return;
 
 				default:
-					return true;
+					return;
 			}
 
 			if (FPMath.Abs(error.X) <= allowance && FPMath.Abs(error.Y) <= allowance)
 			{
-				constraint->WasSolved = true;
-				return true;
+				return;
 			}
 
-			constraint->WasSolved = false;
 			FPVector2 move = error * (correction / weightSum);
 			constraint->ImpulsesA.Linear = move * joint->MassInverseA;
 			constraint->ImpulsesB.Linear = -move * joint->MassInverseB;
-			return false;
 		}
 
 		/// <summary>

@@ -402,7 +402,6 @@ namespace Quantum.Physics2D
 			*entry = default;
 			entry->Index = entryIdx;
 			entry->StaticColliderIndex = staticIdx;
-			entry->JointSolverDataIndex = -1;
 			entry->Transform2D = &components->Transform;
 			entry->Transform2DVertical = &components->TransformVertical;
 			entry->Collider = &components->Collider;
@@ -424,10 +423,7 @@ namespace Quantum.Physics2D
 			ComputeAabb(entry, &entry->AABB);
 
 			InsertEndPoints(entry->AABB, entryIdx | Radix.EndPoint.STATIC_FLAG, ref scene->_mapPhysicsData, scene->_buckets.GetBuffer(),
-				out int minBucket, out int maxBucket);
-			entry->BucketStart = minBucket;
-			entry->BucketEnd = maxBucket + 1;
-			entry->BucketIncrement = 1;
+				out entry->BucketStart, out _);
 		}
 
 		private static Shape2D CreateStaticShape(ref MapStaticCollider2D collider, out bool valid)
@@ -486,8 +482,6 @@ namespace Quantum.Physics2D
 		{
 			FrameBase f = frame;
 			Allocator allocator = frame.Context.Allocator;
-			bool useVertical = scene->CachedSettings.UseVerticalTransform;
-			bool useJoints = scene->CachedSettings.UseJoints;
 			CCDSettings* ccd = &scene->CachedSettings.CCDSettings;
 
 			int firstDynamicIdx = scene->_entriesCount;
@@ -517,42 +511,19 @@ namespace Quantum.Physics2D
 					entry->Index = entryIdx;
 					entry->Ref = entity;
 					entry->StaticColliderIndex = -1;
-					entry->JointSolverDataIndex = -1;
-					entry->Transform2D = f.Unsafe.GetPointer<Transform2D>(entity);
 					entry->Collider = collider;
 					entry->Shape = &collider->Shape;
 					entry->Material = GetMaterialData(f, scene, collider->Material);
+					SetEntityComponents(f, scene, entry, entity);
 
-					if (useVertical && f.Unsafe.TryGetPointer(entity, out Transform2DVertical* vertical))
+					PhysicsBody2D* body = entry->Body;
+					if (ccd->AllowCCD && entry->HasDynamicBody && body->UseContinuousCollisionDetection && body->IsKinematic == false &&
+					    body->IsSleeping == false)
 					{
-						entry->Transform2DVertical = vertical;
-					}
-
-					if (f.Unsafe.TryGetPointer(entity, out PhysicsBody2D* body))
-					{
-						entry->Body = body;
-						entry->HasDynamicBody = body->Enabled;
-
-						if (ccd->AllowCCD && body->UseContinuousCollisionDetection && body->Enabled && body->IsKinematic == false &&
-						    body->IsSleeping == false)
-						{
-							FP velocitySqr = body->Velocity.SqrMagnitude;
-							FP angularSqr = body->AngularVelocity * body->AngularVelocity;
-							entry->UseCCD = velocitySqr.RawValue >= ccd->_linearVelocityThresholdSqr.RawValue ||
-							                angularSqr.RawValue >= ccd->_angularVelocityThresholdSqr.RawValue;
-						}
-					}
-
-					if (f.Unsafe.TryGetPointer(entity, out PhysicsCallbacks2D* callbacks))
-					{
-						entry->Callbacks = callbacks;
-						entry->HasDynamicTriggerCallbacks = (callbacks->Flags & DynamicTriggerCallbacks) != 0;
-						entry->HasStaticTriggerCallbacks = (callbacks->Flags & StaticTriggerCallbacks) != 0;
-					}
-
-					if (useJoints && f.Unsafe.TryGetPointer(entity, out PhysicsJoints2D* joints))
-					{
-						entry->Joints = joints;
+						FP velocitySqr = body->Velocity.SqrMagnitude;
+						FP angularSqr = body->AngularVelocity * body->AngularVelocity;
+						entry->UseCCD = velocitySqr.RawValue >= ccd->_linearVelocityThresholdSqr.RawValue ||
+						                angularSqr.RawValue >= ccd->_angularVelocityThresholdSqr.RawValue;
 					}
 
 					if (collider->Shape._type == Shape2DType.Compound && collider->Shape.Compound._count > 0)
@@ -582,6 +553,26 @@ namespace Quantum.Physics2D
 					}
 				}
 			}
+		}
+
+		/// <summary>
+		/// The entity's transforms, body, callbacks and joints (as far as the settings use them).
+		/// </summary>
+		private static void SetEntityComponents(FrameBase f, Scene2D* scene, Entry2D* entry, EntityRef entity)
+		{
+			entry->Transform2D = f.Unsafe.GetPointer<Transform2D>(entity);
+			entry->Transform2DVertical = scene->CachedSettings.UseVerticalTransform && f.Unsafe.TryGetPointer(entity, out Transform2DVertical* vertical) ? vertical : null;
+
+			PhysicsBody2D* body = f.Unsafe.TryGetPointer(entity, out PhysicsBody2D* bodyPtr) ? bodyPtr : null;
+			entry->Body = body;
+			entry->HasDynamicBody = body != null && body->Enabled;
+
+			PhysicsCallbacks2D* callbacks = f.Unsafe.TryGetPointer(entity, out PhysicsCallbacks2D* callbacksPtr) ? callbacksPtr : null;
+			entry->Callbacks = callbacks;
+			entry->HasDynamicTriggerCallbacks = callbacks != null && (callbacks->Flags & DynamicTriggerCallbacks) != 0;
+			entry->HasStaticTriggerCallbacks = callbacks != null && (callbacks->Flags & StaticTriggerCallbacks) != 0;
+
+			entry->Joints = scene->CachedSettings.UseJoints && f.Unsafe.TryGetPointer(entity, out PhysicsJoints2D* joints) ? joints : null;
 		}
 
 		// Shared helpers of the step tasks ------------------------------------------------------------
@@ -614,6 +605,17 @@ namespace Quantum.Physics2D
 				? new PolygonVertices(entry->Polygon.Vertices, entry->Polygon.VerticesCount)
 				: default;
 			Entry2D.ComputeEntryAabb(entry->Shape, &entry->Narrow, aabb, polygon, polygon.IsValid);
+		}
+
+		/// <summary>
+		/// Stretches the AABB over a move by motion.
+		/// </summary>
+		private static void ExtendAabb(IntAABB* aabb, FPVector2 motion)
+		{
+			if (motion.X.RawValue > 0) aabb->MaxX += (int) motion.X.RawValue;
+			else aabb->MinX += (int) motion.X.RawValue;
+			if (motion.Y.RawValue > 0) aabb->MaxY += (int) motion.Y.RawValue;
+			else aabb->MinY += (int) motion.Y.RawValue;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -777,17 +779,10 @@ namespace Quantum.Physics2D
 
 					if (entry->UsesCcd && entry->Body != null)
 					{
-						FPVector2 motion = entry->Body->Velocity * dt;
-						if (motion.X.RawValue > 0) entry->AABB.MaxX += (int) motion.X.RawValue;
-						else entry->AABB.MinX += (int) motion.X.RawValue;
-						if (motion.Y.RawValue > 0) entry->AABB.MaxY += (int) motion.Y.RawValue;
-						else entry->AABB.MinY += (int) motion.Y.RawValue;
+						ExtendAabb(&entry->AABB, entry->Body->Velocity * dt);
 					}
 
-					InsertEndPoints(entry->AABB, entry->Index, ref scene->_mapPhysicsData, buckets, out int minBucket, out int maxBucket);
-					entry->BucketStart = minBucket;
-					entry->BucketEnd = maxBucket + 1;
-					entry->BucketIncrement = 1;
+					InsertEndPoints(entry->AABB, entry->Index, ref scene->_mapPhysicsData, buckets, out entry->BucketStart, out _);
 				}
 			}
 		}
@@ -1103,11 +1098,11 @@ namespace Quantum.Physics2D
 
 			PhysicsMaterialData* materialA = a->Material;
 			PhysicsMaterialData* materialB = b->Material;
-			manifold->CombinedRestitution = CombineMaterialValue(materialA->Restitution, materialB->Restitution,
+			manifold->CombinedRestitution = CombineMaterial(materialA->Restitution, materialB->Restitution,
 				materialA->RestitutionCombineFunction, materialB->RestitutionCombineFunction);
-			manifold->CombinedStaticFriction = CombineMaterialValue(materialA->FrictionStatic, materialB->FrictionStatic,
+			manifold->CombinedStaticFriction = CombineMaterial(materialA->FrictionStatic, materialB->FrictionStatic,
 				materialA->FrictionCombineFunction, materialB->FrictionCombineFunction);
-			manifold->CombinedDynamicFriction = CombineMaterialValue(materialA->FrictionDynamic, materialB->FrictionDynamic,
+			manifold->CombinedDynamicFriction = CombineMaterial(materialA->FrictionDynamic, materialB->FrictionDynamic,
 				materialA->FrictionCombineFunction, materialB->FrictionCombineFunction);
 		}
 
@@ -1152,8 +1147,6 @@ namespace Quantum.Physics2D
 			FrameBase f = frame;
 			Entry2D* entries = scene->DynamicEntries;
 			int entriesCount = scene->DynamicEntriesCount;
-			bool useVertical = scene->CachedSettings.UseVerticalTransform;
-			bool useJoints = scene->CachedSettings.UseJoints;
 
 			TaskSlice* slices = stackalloc TaskSlice[frame.Context.TaskContext.SlicePerThreadMaxCount];
 			TaskSlicer slicer = frame.Context.TaskContext.SlicePerThread(&scene->_taskData.IndexerPostCallbacksUpdateEntries, entriesCount, slices);
@@ -1186,19 +1179,7 @@ namespace Quantum.Physics2D
 					{
 						entry->Shape = &collider->Shape;
 					}
-					entry->Transform2D = f.Unsafe.GetPointer<Transform2D>(entity);
-					entry->Transform2DVertical = useVertical && f.Unsafe.TryGetPointer(entity, out Transform2DVertical* vertical) ? vertical : null;
-
-					PhysicsBody2D* body = f.Unsafe.TryGetPointer(entity, out PhysicsBody2D* bodyPtr) ? bodyPtr : null;
-					entry->Body = body;
-					entry->HasDynamicBody = body != null && body->Enabled;
-
-					PhysicsCallbacks2D* callbacks = f.Unsafe.TryGetPointer(entity, out PhysicsCallbacks2D* callbacksPtr) ? callbacksPtr : null;
-					entry->Callbacks = callbacks;
-					entry->HasDynamicTriggerCallbacks = callbacks != null && (callbacks->Flags & DynamicTriggerCallbacks) != 0;
-					entry->HasStaticTriggerCallbacks = callbacks != null && (callbacks->Flags & StaticTriggerCallbacks) != 0;
-
-					entry->Joints = useJoints && f.Unsafe.TryGetPointer(entity, out PhysicsJoints2D* joints) ? joints : null;
+					SetEntityComponents(f, scene, entry, entity);
 				}
 			}
 		}
@@ -1376,38 +1357,6 @@ namespace Quantum.Physics2D
 					entry->Transform2D->Position += entry->Body->Velocity * (dt * entry->FirstTimeOfImpact);
 					ClampPositionUsableSpace(&entry->Transform2D->Position);
 				}
-			}
-		}
-
-		/// <summary>
-		/// Combines two material values. When the two materials name different combine functions,
-		/// the one with the higher priority wins: Max, then Multiply, then Min, then Average.
-		/// </summary>
-		private static FP CombineMaterialValue(FP a, FP b, PhysicsCombineFunction functionA, PhysicsCombineFunction functionB)
-		{
-			PhysicsCombineFunction function = GetCombinePriority(functionA) >= GetCombinePriority(functionB) ? functionA : functionB;
-			switch (function)
-			{
-				case PhysicsCombineFunction.Max:
-					return FPMath.Max(a, b);
-				case PhysicsCombineFunction.Min:
-					return FPMath.Min(a, b);
-				case PhysicsCombineFunction.Multiply:
-					return a * b;
-				default:
-					return (a + b) * FP._0_50;
-			}
-		}
-
-		private static int GetCombinePriority(PhysicsCombineFunction function)
-		{
-			switch (function)
-			{
-				case PhysicsCombineFunction.Max: return 4;
-				case PhysicsCombineFunction.Multiply: return 3;
-				case PhysicsCombineFunction.Min: return 2;
-				case PhysicsCombineFunction.Average: return 1;
-				default: return 0;
 			}
 		}
 

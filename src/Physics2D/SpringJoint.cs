@@ -69,19 +69,7 @@ namespace Quantum.Physics2D {
     public static unsafe void ComputeStiffness(FP frequency, FP dampingRatio, PhysicsBody2D* jointBody, PhysicsBody2D* connectedBody, out FP stiffness, out FP damping) {
       FP massA = jointBody != null && jointBody->IsKinematic == false ? jointBody->Mass : FP._0;
       FP massB = connectedBody != null && connectedBody->IsKinematic == false ? connectedBody->Mass : FP._0;
-
-      FP mass;
-      if (massA > FP._0 && massB > FP._0) {
-        mass = massA * massB / (massA + massB);
-      } else if (massA > FP._0) {
-        mass = massA;
-      } else {
-        mass = massB;
-      }
-
-      FP omega = FP.PiTimes2 * frequency;
-      stiffness = mass * omega * omega;
-      damping   = FP._2 * mass * dampingRatio * omega;
+      PhysicsCommon.ComputeSpringStiffness(frequency, dampingRatio, massA, massB, out stiffness, out damping);
     }
     
     /// <summary>

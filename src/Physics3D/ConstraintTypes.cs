@@ -31,8 +31,9 @@ namespace Quantum.Physics3D {
   }
 
   /// <summary>
-  /// The impulse a constraint applies to one of its bodies. Impulses of one body form a list
-  /// through NextAdr. 56 bytes: an 8-byte address, then the angular and linear parts (24 each).
+  /// The impulse a constraint applies to one of its bodies, or the accumulator of a solver body,
+  /// whose NextAdr counts the impulses added to it. 56 bytes: an 8-byte word, then the angular and
+  /// linear parts (24 each).
   /// </summary>
   [StructLayout(LayoutKind.Explicit, Size = EntrySolverImpulses.SIZE)]
   internal unsafe struct EntrySolverImpulses {
@@ -49,11 +50,11 @@ namespace Quantum.Physics3D {
   [StructLayout(LayoutKind.Explicit, Size = CollisionConstraintData.SIZE)]
   internal unsafe struct CollisionConstraintData {
     /// <summary>
-    /// 8+8+8+24+24 bytes, ending with Rb at 48.
+    /// The first 8 bytes are unused; the two masses at 8 and 16, then Ra and Rb (24 each) at 24
+    /// and 48.
     /// </summary>
     public const Int32 SIZE = 72;
 
-    [FieldOffset(0)]  public Int64     ManifoldAdr;
     [FieldOffset(8)]  public FP        NormalMass;
     [FieldOffset(16)] public FP        TangentMass;
     /// <summary>

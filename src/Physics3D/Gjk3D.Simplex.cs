@@ -1,4 +1,3 @@
-using Photon.Deterministic;
 using System.Runtime.CompilerServices;
 
 namespace Quantum.Physics3D

@@ -38,16 +38,14 @@ namespace Quantum.Physics3D {
 
   /// <summary>
   /// Header shared by every 3D joint constraint (distance, spring and hinge constraints embed it at
-  /// offset 0). It holds the two solver entries, the joint, the anchors and the cached mass
-  /// properties of both bodies: 8 + 3 * 8 + 4 * 24 + 2 * 8 + 2 * 12 + 8 = 176 bytes.
+  /// offset 0). It holds the two solver entries, the joint, the anchors and the inverse masses of
+  /// both bodies; the joint-specific fields of the constraints start at 176.
   /// </summary>
   [StructLayout(LayoutKind.Explicit, Size = JointConstraint.SIZE)]
   internal unsafe struct JointConstraint : IJointConstraint3D {
     public const Int32 SIZE = 176;
 
     [FieldOffset(0)]   public JointType3D Type;
-    [FieldOffset(2)]   private Int16      _padding0;
-    [FieldOffset(4)]   public Int32       UserTag;
 
     /// <summary>
     /// Address of the Entry3D that owns the joint.
@@ -75,13 +73,6 @@ namespace Quantum.Physics3D {
 
     [FieldOffset(128)] public FP          MassInverseA;
     [FieldOffset(136)] public FP          MassInverseB;
-    /// <summary>
-    /// Diagonal of the local inverse inertia tensor of each body, in the same raw form as
-    /// PhysicsBody3D stores it.
-    /// </summary>
-    [FieldOffset(144)] public FPVector3RawInt InertiaInverseA;
-    [FieldOffset(156)] public FPVector3RawInt InertiaInverseB;
-    [FieldOffset(168)] private Int64      _padding1;
   }
 
   /// <summary>

@@ -117,7 +117,7 @@ namespace Quantum.Physics3D
                 if (dist2.RawValue > 0)
                 {
                     var localNormal = FPVector3.Normalize(onBox - closest, out var distance);
-                    var normal      = ToWorldDirection(boxNarrow, localNormal);
+                    var normal      = NarrowData3D.rotateFromLocalToWorld(ref *boxNarrow, localNormal);
 
                     result->Penetration = capsuleRadius - distance;
                     result->Normal      = normal;
@@ -177,7 +177,7 @@ namespace Quantum.Physics3D
                     // the capsule moves along push to get out, so the box lies the other way
                     var localPush = default(FPVector3);
                     Set(ref localPush, axis, sign);
-                    var push = ToWorldDirection(boxNarrow, localPush);
+                    var push = NarrowData3D.rotateFromLocalToWorld(ref *boxNarrow, localPush);
 
                     result->Penetration = minDepth;
                     result->Normal      = -push;
@@ -207,14 +207,9 @@ namespace Quantum.Physics3D
                 return new FPVector3(FPVector3.Dot(box->RotatedRight, d), FPVector3.Dot(box->RotatedUp, d), FPVector3.Dot(box->RotatedForward, d));
             }
 
-            private static unsafe FPVector3 ToWorldDirection(NarrowData3D* box, FPVector3 v)
-            {
-                return box->RotatedRight * v.X + box->RotatedUp * v.Y + box->RotatedForward * v.Z;
-            }
-
             private static unsafe FPVector3 ToWorld(NarrowData3D* box, FPVector3 v)
             {
-                return box->Position + ToWorldDirection(box, v);
+                return box->Position + NarrowData3D.rotateFromLocalToWorld(ref *box, v);
             }
 
             private static FPVector3 Clamp(FPVector3 p, FPVector3 extents)

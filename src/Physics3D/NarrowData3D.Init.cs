@@ -1,5 +1,4 @@
 namespace Quantum.Physics3D {
-  using System;
   using System.Runtime.CompilerServices;
   using Photon.Deterministic;
 
@@ -57,31 +56,17 @@ namespace Quantum.Physics3D {
       InitEdges(ref narrow->BoxEdges, ref c0, ref c1, ref c2, ref c3, ref c4, ref c5, ref c6, ref c7);
       InitPlanes(ref narrow->BoxPlanes, ref e, FPVector3.Right, FPVector3.Up, FPVector3.Forward);
 
-      var right   = narrow->RotatedRight;
-      var up      = narrow->RotatedUp;
-      var forward = narrow->RotatedForward;
-
-      c0 = Rotate(ref right, ref up, ref forward, c0);
-      c1 = Rotate(ref right, ref up, ref forward, c1);
-      c2 = Rotate(ref right, ref up, ref forward, c2);
-      c3 = Rotate(ref right, ref up, ref forward, c3);
-      c4 = Rotate(ref right, ref up, ref forward, c4);
-      c5 = Rotate(ref right, ref up, ref forward, c5);
-      c6 = Rotate(ref right, ref up, ref forward, c6);
-      c7 = Rotate(ref right, ref up, ref forward, c7);
+      c0 = rotateFromLocalToWorld(ref *narrow, c0);
+      c1 = rotateFromLocalToWorld(ref *narrow, c1);
+      c2 = rotateFromLocalToWorld(ref *narrow, c2);
+      c3 = rotateFromLocalToWorld(ref *narrow, c3);
+      c4 = rotateFromLocalToWorld(ref *narrow, c4);
+      c5 = rotateFromLocalToWorld(ref *narrow, c5);
+      c6 = rotateFromLocalToWorld(ref *narrow, c6);
+      c7 = rotateFromLocalToWorld(ref *narrow, c7);
 
       InitEdges(ref narrow->BoxEdgesRotated, ref c0, ref c1, ref c2, ref c3, ref c4, ref c5, ref c6, ref c7);
-      InitPlanes(ref narrow->BoxPlanesRotated, ref e, right, up, forward);
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    static FPVector3 Rotate(ref FPVector3 right, ref FPVector3 up, ref FPVector3 forward, FPVector3 v) {
-      // columns of the rotation matrix times the local vector
-      FPVector3 r;
-      r.X.RawValue = (right.X.RawValue * v.X.RawValue + 32768L >> 16) + (up.X.RawValue * v.Y.RawValue + 32768L >> 16) + (forward.X.RawValue * v.Z.RawValue + 32768L >> 16);
-      r.Y.RawValue = (right.Y.RawValue * v.X.RawValue + 32768L >> 16) + (up.Y.RawValue * v.Y.RawValue + 32768L >> 16) + (forward.Y.RawValue * v.Z.RawValue + 32768L >> 16);
-      r.Z.RawValue = (right.Z.RawValue * v.X.RawValue + 32768L >> 16) + (up.Z.RawValue * v.Y.RawValue + 32768L >> 16) + (forward.Z.RawValue * v.Z.RawValue + 32768L >> 16);
-      return r;
+      InitPlanes(ref narrow->BoxPlanesRotated, ref e, narrow->RotatedRight, narrow->RotatedUp, narrow->RotatedForward);
     }
 
     static void InitEdges(ref CustomEdgesBox edges,

@@ -1,6 +1,5 @@
 namespace Quantum.Physics3D {
   using System;
-  using Photon.Deterministic;
 
   public unsafe partial class PhysicsEngine3D {
     /// <summary>

@@ -2,7 +2,6 @@ namespace Quantum.Physics3D {
   using System;
   using System.Threading;
   using Photon.Deterministic;
-  using Quantum.Core;
   using static PhysicsCommon;
 
   // The broad phase of the 3D step (see Scene3D.Step.cs for the end point flags and the lists).
@@ -19,8 +18,7 @@ namespace Quantum.Physics3D {
       var scene       = (Scene3D*)arg;
       var bucketCount = scene->_mapPhysicsData.BucketCount;
       var tls         = scene->GetTLS(frame.Thread);
-      var f           = (FrameBase)frame;
-      var state       = f._physicsStateInternal3D->MapStaticCollidersState.GetResolvedStaticColliderState(f.Heap);
+      var state       = GetStaticCollidersState(frame);
 
       var allocator = frame.Context.Allocator;
       tls->Static.ResetAndEnsureCapacity(allocator, Math.Max(1, scene->_entriesCount));

@@ -61,18 +61,11 @@ namespace Quantum.Physics3D {
       var allocator = frame.Context.Allocator;
 
       scene->_jointConstraintData.Reset();
-      scene->_jointEntries.Reset();
-
-      if (scene->CachedSettings.UseJoints == false) {
-        return;
-      }
 
       var entries  = scene->DynamicEntries;
       var dynamics = scene->DynamicEntriesCount;
       for (var i = 0; i < dynamics; ++i) {
         var entry = entries + i;
-        entry->JointSolverDataIndex = -1;
-
         if (entry->Joints == null || entry->HasCompoundRoot || entry->Ignore) {
           continue;
         }
@@ -100,24 +93,17 @@ namespace Quantum.Physics3D {
             continue;
           }
 
-          var cst = scene->_jointConstraintData.GetNextEntry(allocator, out var cstIndex);
+          var cst = scene->_jointConstraintData.GetNextEntry(allocator, out _);
           *cst = default;
           cst->HasDynamicBodyA = dynamicA;
           cst->HasDynamicBodyB = dynamicB;
 
           cst->JointCst.Type         = joint->Type;
-          cst->JointCst.UserTag      = joint->UserTag;
           cst->JointCst.EntryAAdr    = (long)entry;
           cst->JointCst.EntryBAdr    = (long)connected;
           cst->JointCst.JointAdr     = (long)joint;
           cst->JointCst.LocalAnchorA = joint->Anchor;
           cst->JointCst.LocalAnchorB = joint->ConnectedAnchor;
-
-          scene->_jointEntries.Add(allocator, entry);
-
-          if (entry->JointSolverDataIndex < 0) {
-            entry->JointSolverDataIndex = cstIndex;
-          }
         }
       }
     }
@@ -140,33 +126,6 @@ namespace Quantum.Physics3D {
       }
 
       return entry->Index - dynamicStart;
-    }
-
-    private static unsafe int FindIslandRoot(int* parents, int node) {
-      while (parents[node] != node) {
-        parents[node] = parents[parents[node]];
-        node = parents[node];
-      }
-      return node;
-    }
-
-    private static unsafe void UniteIslandNodes(int* parents, int a, int b) {
-      if (a < 0 || b < 0) {
-        return;
-      }
-
-      a = FindIslandRoot(parents, a);
-      b = FindIslandRoot(parents, b);
-      if (a == b) {
-        return;
-      }
-
-      // the lower node is the root, so the result does not depend on the order of the unions
-      if (a < b) {
-        parents[b] = a;
-      } else {
-        parents[a] = b;
-      }
     }
 
     /// <summary>

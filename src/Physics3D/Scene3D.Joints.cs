@@ -1,10 +1,8 @@
 namespace Quantum.Physics3D {
-  using System;
   using System.Runtime.CompilerServices;
   using Photon.Deterministic;
   using Quantum.Core;
   using Quantum.Task;
-  using static PhysicsCommon;
 
   // The 3D joint constraints. Entry A is the entity that has the joint, entry B its connected
   // entity (none: the connected anchor is a world position). Anchors are local to their entities.
@@ -54,13 +52,6 @@ namespace Quantum.Physics3D {
       }
     }
 
-    private static unsafe void GetJointVelocities(ConstraintData* cst, out FPVector3 vA, out FPVector3 wA, out FPVector3 vB, out FPVector3 wB) {
-      var entryA = (Entry3D*)cst->JointCst.EntryAAdr;
-      var entryB = (Entry3D*)cst->JointCst.EntryBAdr;
-      GetBodyVelocities(entryA, out vA, out wA);
-      GetBodyVelocities(entryB, out vB, out wB);
-    }
-
     private static unsafe void GetBodyVelocities(Entry3D* entry, out FPVector3 v, out FPVector3 w) {
       if (entry == null || entry->Body3D == null || entry->Body3D->Enabled == false) {
         v = default;
@@ -80,15 +71,8 @@ namespace Quantum.Physics3D {
       var ra = FPVector3.Cross(jc->Ra, dir);
       var rb = FPVector3.Cross(jc->Rb, dir);
       return jc->MassInverseA + jc->MassInverseB +
-             FPVector3.Dot(ra, MultiplyInertiaRef(ref inertiaA, ra)) +
-             FPVector3.Dot(rb, MultiplyInertiaRef(ref inertiaB, rb));
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private static unsafe FPVector3 MultiplyInertiaRef(ref FPMatrix3x3 m, FPVector3 v) {
-      fixed (FPMatrix3x3* p = &m) {
-        return MultiplyInertia(p, v);
-      }
+             FPVector3.Dot(ra, MultiplyInertia(ref inertiaA, ra)) +
+             FPVector3.Dot(rb, MultiplyInertia(ref inertiaB, rb));
     }
 
     /// <summary>
@@ -137,8 +121,6 @@ namespace Quantum.Physics3D {
 
       jc->MassInverseA = cst->HasDynamicBodyA ? GetInverseMass(entryA) : default;
       jc->MassInverseB = cst->HasDynamicBodyB ? GetInverseMass(entryB) : default;
-      jc->InertiaInverseA = cst->HasDynamicBodyA ? entryA->Body3D->_inertiaTensorInverse : default;
-      jc->InertiaInverseB = cst->HasDynamicBodyB ? entryB->Body3D->_inertiaTensorInverse : default;
 
       UpdateJointAnchors(cst, out var anchorA, out var anchorB);
 
@@ -201,11 +183,12 @@ namespace Quantum.Physics3D {
     /// The impulses of one joint from the current velocities, stored in the constraint; the joint
     /// is solved (no impulse) when it constrains nothing right now.
     /// </summary>
-    private static unsafe void ComputeJointImpulses(Scene3D* scene, ConstraintData* cst, FP dt) {
+    private static unsafe void ComputeJointImpulses(Scene3D* scene, ConstraintData* cst) {
       var useRotation = scene->CachedSettings.UseAngularVelocity;
       var jc          = &cst->JointCst;
       GetJointBodies(cst, useRotation, out var entryA, out var entryB, out var inertiaA, out var inertiaB);
-      GetJointVelocities(cst, out var vA, out var wA, out var vB, out var wB);
+      GetBodyVelocities(entryA, out var vA, out var wA);
+      GetBodyVelocities(entryB, out var vB, out var wB);
 
       var linear   = default(FPVector3);
       var angularA = default(FPVector3);
@@ -267,7 +250,6 @@ namespace Quantum.Physics3D {
       var scene       = (Scene3D*)arg;
       var joints      = scene->_jointConstraintData.GetBuffer();
       var jointsCount = scene->_jointConstraintData.Count;
-      var dt          = scene->_deltaTime;
 
       for (var i = 0; i < jointsCount; ++i) {
         var cst = joints + i;
@@ -275,7 +257,7 @@ namespace Quantum.Physics3D {
           continue;
         }
 
-        ComputeJointImpulses(scene, cst, dt);
+        ComputeJointImpulses(scene, cst);
       }
     }
 
@@ -419,7 +401,7 @@ namespace Quantum.Physics3D {
           transform->Position += linear * GetInverseMass(entry);
 
           if (useRotation && angular != FPVector3.Zero) {
-            var turn  = FreezeRotation(body, MultiplyInertia(&entry->WorldInertiaTensorInverse, angular));
+            var turn  = FreezeRotation(body, MultiplyInertia(ref entry->WorldInertiaTensorInverse, angular));
             var delta = FPQuaternion.CreateFromYawPitchRoll(turn.Y, turn.X, turn.Z);
 
             // the body turns about its center of mass
@@ -461,8 +443,6 @@ namespace Quantum.Physics3D {
       var rotationB = entryB != null ? entryB->Transform3D->Rotation : FPQuaternion.Identity;
 
       HingeAxisWorld = (rotationA * hinge->Axis).Normalized;
-      var connected = (FPVector3)hinge->_connectedAxisRawInt;
-      ConnectedAxisWorld = (rotationB * connected).Normalized;
 
       ConnectedOrthoCrossHinge1 = GetOrthogonalAxisNormalized(HingeAxisWorld);
       ConnectedOrthoCrossHinge2 = FPVector3.Cross(HingeAxisWorld, ConnectedOrthoCrossHinge1).Normalized;
@@ -471,13 +451,13 @@ namespace Quantum.Physics3D {
       var b1 = ConnectedOrthoCrossHinge1;
       var b2 = ConnectedOrthoCrossHinge2;
       var rotationJacobian = default(FPMatrix2x2);
-      rotationJacobian.M00 = FPVector3.Dot(b1, Multiply(ref inertia, b1));
-      rotationJacobian.M01 = FPVector3.Dot(b1, Multiply(ref inertia, b2));
-      rotationJacobian.M10 = FPVector3.Dot(b2, Multiply(ref inertia, b1));
-      rotationJacobian.M11 = FPVector3.Dot(b2, Multiply(ref inertia, b2));
+      rotationJacobian.M00 = FPVector3.Dot(b1, Scene3D.MultiplyInertia(ref inertia, b1));
+      rotationJacobian.M01 = FPVector3.Dot(b1, Scene3D.MultiplyInertia(ref inertia, b2));
+      rotationJacobian.M10 = FPVector3.Dot(b2, Scene3D.MultiplyInertia(ref inertia, b1));
+      rotationJacobian.M11 = FPVector3.Dot(b2, Scene3D.MultiplyInertia(ref inertia, b2));
       ComputeRotationJacobianInverse(ref rotationJacobian, out JacobianRotation);
 
-      ActiveInertiaInv = FPVector3.Dot(HingeAxisWorld, Multiply(ref inertia, HingeAxisWorld));
+      ActiveInertiaInv = FPVector3.Dot(HingeAxisWorld, Scene3D.MultiplyInertia(ref inertia, HingeAxisWorld));
 
       SolveMotor      = hinge->UseMotor && useRotation && ActiveInertiaInv.RawValue > 0 ? 1 : 0;
       MaxMotorImpulse = hinge->MaxMotorTorque.RawValue >= FP.UseableMax.RawValue / 2 ? FP.UseableMax : FPMath.Max(FP._0, hinge->MaxMotorTorque * dt);
@@ -513,7 +493,7 @@ namespace Quantum.Physics3D {
 
       // point
       var cdot   = vB + FPVector3.Cross(wB, rb) - vA - FPVector3.Cross(wA, ra);
-      var lambda = -Multiply(ref JacobianTranslation, cdot);
+      var lambda = -Scene3D.MultiplyInertia(ref JacobianTranslation, cdot);
       linear   = lambda;
       angularB = FPVector3.Cross(rb, lambda);
       angularA = -FPVector3.Cross(ra, lambda);
@@ -524,8 +504,8 @@ namespace Quantum.Physics3D {
 
       vB += lambda * jc->MassInverseB;
       vA -= lambda * jc->MassInverseA;
-      wB += Multiply(ref inertiaB, FPVector3.Cross(rb, lambda));
-      wA -= Multiply(ref inertiaA, FPVector3.Cross(ra, lambda));
+      wB += Scene3D.MultiplyInertia(ref inertiaB, FPVector3.Cross(rb, lambda));
+      wA -= Scene3D.MultiplyInertia(ref inertiaA, FPVector3.Cross(ra, lambda));
 
       // rotation off the hinge axis
       var b1 = ConnectedOrthoCrossHinge1;
@@ -581,7 +561,7 @@ namespace Quantum.Physics3D {
       var jc = &cst->JointCst;
       var error = anchorB - anchorA;
 
-      linear   = -Multiply(ref JacobianTranslation, error) * factor;
+      linear   = -Scene3D.MultiplyInertia(ref JacobianTranslation, error) * factor;
       angularB = FPVector3.Cross(jc->Rb, linear);
       angularA = -FPVector3.Cross(jc->Ra, linear);
 
@@ -605,7 +585,7 @@ namespace Quantum.Physics3D {
       var inertia = Add(ref inertiaA, ref inertiaB);
       var b1 = GetOrthogonalAxisNormalized(axisA);
       var b2 = FPVector3.Cross(axisA, b1).Normalized;
-      var scale = (FPVector3.Dot(b1, Multiply(ref inertia, b1)) + FPVector3.Dot(b2, Multiply(ref inertia, b2))) / 2;
+      var scale = (FPVector3.Dot(b1, Scene3D.MultiplyInertia(ref inertia, b1)) + FPVector3.Dot(b2, Scene3D.MultiplyInertia(ref inertia, b2))) / 2;
       if (scale.RawValue <= 0) {
         return;
       }
@@ -616,8 +596,8 @@ namespace Quantum.Physics3D {
     }
 
     private static void AddAngular(ref FPVector3 impulse, ref FPMatrix3x3 inertiaA, ref FPMatrix3x3 inertiaB, ref FPVector3 wA, ref FPVector3 wB, ref FPVector3 angularA, ref FPVector3 angularB) {
-      wB += Multiply(ref inertiaB, impulse);
-      wA -= Multiply(ref inertiaA, impulse);
+      wB += Scene3D.MultiplyInertia(ref inertiaB, impulse);
+      wA -= Scene3D.MultiplyInertia(ref inertiaA, impulse);
       angularB += impulse;
       angularA -= impulse;
     }
@@ -626,18 +606,12 @@ namespace Quantum.Physics3D {
     /// k -= [r] I [r], column by column: [r] v is r x v.
     /// </summary>
     private static void SubtractSkewInertia(ref FPMatrix3x3 k, FPVector3 r, ref FPMatrix3x3 inertia) {
-      var c0 = FPVector3.Cross(r, Multiply(ref inertia, FPVector3.Cross(r, FPVector3.Right)));
-      var c1 = FPVector3.Cross(r, Multiply(ref inertia, FPVector3.Cross(r, FPVector3.Up)));
-      var c2 = FPVector3.Cross(r, Multiply(ref inertia, FPVector3.Cross(r, FPVector3.Forward)));
+      var c0 = FPVector3.Cross(r, Scene3D.MultiplyInertia(ref inertia, FPVector3.Cross(r, FPVector3.Right)));
+      var c1 = FPVector3.Cross(r, Scene3D.MultiplyInertia(ref inertia, FPVector3.Cross(r, FPVector3.Up)));
+      var c2 = FPVector3.Cross(r, Scene3D.MultiplyInertia(ref inertia, FPVector3.Cross(r, FPVector3.Forward)));
       k.M00 -= c0.X; k.M10 -= c0.Y; k.M20 -= c0.Z;
       k.M01 -= c1.X; k.M11 -= c1.Y; k.M21 -= c1.Z;
       k.M02 -= c2.X; k.M12 -= c2.Y; k.M22 -= c2.Z;
-    }
-
-    private static FPVector3 Multiply(ref FPMatrix3x3 m, FPVector3 v) {
-      return new FPVector3(m.M00 * v.X + m.M01 * v.Y + m.M02 * v.Z,
-                           m.M10 * v.X + m.M11 * v.Y + m.M12 * v.Z,
-                           m.M20 * v.X + m.M21 * v.Y + m.M22 * v.Z);
     }
 
     private static FPMatrix3x3 Add(ref FPMatrix3x3 a, ref FPMatrix3x3 b) {

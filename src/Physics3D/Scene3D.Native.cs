@@ -2,7 +2,6 @@ namespace Quantum.Physics3D {
   using System;
   using System.Threading;
   using Photon.Deterministic;
-  using Quantum.Core;
   using Quantum.Task;
   using static PhysicsCommon;
 
@@ -39,8 +38,7 @@ namespace Quantum.Physics3D {
 
     private static unsafe void Task_BroadPhaseNative(FrameThreadSafe frame, int start, int count, void* arg) {
       var scene       = (Scene3D*)arg;
-      var f           = (FrameBase)frame;
-      var state       = f._physicsStateInternal3D->MapStaticCollidersState.GetResolvedStaticColliderState(f.Heap);
+      var state       = GetStaticCollidersState(frame);
       var mesh        = frame.Context.Physics3D._sceneMesh.DataNative;
       var bucketCount = scene->_mapPhysicsData.BucketCount;
       var taskData    = Physics3D.TaskDataBroadPhase.Create(&scene->CachedSettings, &scene->_mapPhysicsData, scene->GetTLS(frame.Thread), &state, &mesh,

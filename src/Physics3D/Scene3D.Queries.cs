@@ -105,12 +105,7 @@ namespace Quantum.Physics3D {
       queryEntry->StaticColliderIndex = -1;
       queryEntry->Narrow.Position     = start;
 
-      queryEntry->AABB.MinX = (Int32)Math.Min(start.X.RawValue, end.X.RawValue);
-      queryEntry->AABB.MaxX = (Int32)Math.Max(start.X.RawValue, end.X.RawValue);
-      queryEntry->AABB.MinY = (Int32)Math.Min(start.Y.RawValue, end.Y.RawValue);
-      queryEntry->AABB.MaxY = (Int32)Math.Max(start.Y.RawValue, end.Y.RawValue);
-      queryEntry->AABB.MinZ = (Int32)Math.Min(start.Z.RawValue, end.Z.RawValue);
-      queryEntry->AABB.MaxZ = (Int32)Math.Max(start.Z.RawValue, end.Z.RawValue);
+      SetSweptAabb(queryEntry, start, end, 0);
     }
 
     /// <summary>
@@ -125,16 +120,8 @@ namespace Quantum.Physics3D {
       queryEntry->Shape               = shape;
       queryEntry->StaticColliderIndex = -1;
 
-      var start  = queryEntry->Narrow.Position;
-      var end    = start + query->Parameters.ShapeCast.Translation;
-      var radius = shape->BroadRadius.RawValue;
-
-      queryEntry->AABB.MinX = (Int32)(Math.Min(start.X.RawValue, end.X.RawValue) - radius);
-      queryEntry->AABB.MaxX = (Int32)(Math.Max(start.X.RawValue, end.X.RawValue) + radius);
-      queryEntry->AABB.MinY = (Int32)(Math.Min(start.Y.RawValue, end.Y.RawValue) - radius);
-      queryEntry->AABB.MaxY = (Int32)(Math.Max(start.Y.RawValue, end.Y.RawValue) + radius);
-      queryEntry->AABB.MinZ = (Int32)(Math.Min(start.Z.RawValue, end.Z.RawValue) - radius);
-      queryEntry->AABB.MaxZ = (Int32)(Math.Max(start.Z.RawValue, end.Z.RawValue) + radius);
+      var start = queryEntry->Narrow.Position;
+      SetSweptAabb(queryEntry, start, start + query->Parameters.ShapeCast.Translation, shape->BroadRadius.RawValue);
     }
 
     /// <summary>
@@ -149,14 +136,19 @@ namespace Quantum.Physics3D {
       queryEntry->StaticColliderIndex = -1;
 
       var position = queryEntry->Narrow.Position;
-      var radius   = shape->BroadRadius.RawValue;
+      SetSweptAabb(queryEntry, position, position, shape->BroadRadius.RawValue);
+    }
 
-      queryEntry->AABB.MinX = (Int32)(position.X.RawValue - radius);
-      queryEntry->AABB.MaxX = (Int32)(position.X.RawValue + radius);
-      queryEntry->AABB.MinY = (Int32)(position.Y.RawValue - radius);
-      queryEntry->AABB.MaxY = (Int32)(position.Y.RawValue + radius);
-      queryEntry->AABB.MinZ = (Int32)(position.Z.RawValue - radius);
-      queryEntry->AABB.MaxZ = (Int32)(position.Z.RawValue + radius);
+    /// <summary>
+    /// The AABB of the segment from start to end, grown by radiusRaw on every side.
+    /// </summary>
+    private static unsafe void SetSweptAabb(Entry3D* entry, FPVector3 start, FPVector3 end, long radiusRaw) {
+      entry->AABB.MinX = (Int32)(Math.Min(start.X.RawValue, end.X.RawValue) - radiusRaw);
+      entry->AABB.MaxX = (Int32)(Math.Max(start.X.RawValue, end.X.RawValue) + radiusRaw);
+      entry->AABB.MinY = (Int32)(Math.Min(start.Y.RawValue, end.Y.RawValue) - radiusRaw);
+      entry->AABB.MaxY = (Int32)(Math.Max(start.Y.RawValue, end.Y.RawValue) + radiusRaw);
+      entry->AABB.MinZ = (Int32)(Math.Min(start.Z.RawValue, end.Z.RawValue) - radiusRaw);
+      entry->AABB.MaxZ = (Int32)(Math.Max(start.Z.RawValue, end.Z.RawValue) + radiusRaw);
     }
 
     /// <summary>
@@ -200,7 +192,7 @@ namespace Quantum.Physics3D {
             continue;
           }
 
-          if (PassesQueryFilter(&info, entry)) {
+          if (PassesQueryFilter(info.Query, info.staticCollidersState, entry)) {
             TestQueryEntry(ref info, entry, 0);
           }
         }
@@ -330,11 +322,6 @@ namespace Quantum.Physics3D {
     private static unsafe StaticCollidersState.Resolved GetStaticCollidersState(FrameThreadSafe frame) {
       var f = (FrameBase)frame;
       return f._physicsStateInternal3D->MapStaticCollidersState.GetResolvedStaticColliderState(f.Heap);
-    }
-
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private static unsafe bool PassesQueryFilter(QueryContextInfo3D* info, Entry3D* entry) {
-      return PassesQueryFilter(info->Query, info->staticCollidersState, entry);
     }
 
     /// <summary>
@@ -1223,7 +1210,7 @@ namespace Quantum.Physics3D {
               info.Tri       = info.SceneMesh.GetTriangle(info.TriIndex);
               TestQueryTriangle(ref info);
             }
-          } else if (candidate->Shape != null && (candidate->Shape->_type & (Shape3DType.Sphere | Shape3DType.Box | Shape3DType.Capsule)) != 0 && PassesQueryFilter(&info, candidate)) {
+          } else if (candidate->Shape != null && (candidate->Shape->_type & (Shape3DType.Sphere | Shape3DType.Box | Shape3DType.Capsule)) != 0 && PassesQueryFilter(info.Query, info.staticCollidersState, candidate)) {
             TestQueryEntry(ref info, candidate, candidate->HasCompoundRoot ? candidate->OffsetInCompound : 0);
           }
         }

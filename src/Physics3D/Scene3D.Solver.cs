@@ -3,7 +3,6 @@ namespace Quantum.Physics3D {
   using System.Runtime.CompilerServices;
   using System.Threading;
   using Photon.Deterministic;
-  using Quantum.Core;
   using Quantum.Task;
   using static PhysicsCommon;
 
@@ -33,12 +32,15 @@ namespace Quantum.Physics3D {
     // ---------------------------------------------------------------------------------------------
     // Helpers
 
+    /// <summary>
+    /// m times v, each product rounded; the joints use it for their other 3x3 matrices too.
+    /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private static unsafe FPVector3 MultiplyInertia(FPMatrix3x3* m, FPVector3 v) {
+    internal static FPVector3 MultiplyInertia(ref FPMatrix3x3 m, FPVector3 v) {
       FPVector3 r;
-      r.X.RawValue = (m->M00.RawValue * v.X.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m->M01.RawValue * v.Y.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m->M02.RawValue * v.Z.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS);
-      r.Y.RawValue = (m->M10.RawValue * v.X.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m->M11.RawValue * v.Y.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m->M12.RawValue * v.Z.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS);
-      r.Z.RawValue = (m->M20.RawValue * v.X.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m->M21.RawValue * v.Y.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m->M22.RawValue * v.Z.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS);
+      r.X.RawValue = (m.M00.RawValue * v.X.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m.M01.RawValue * v.Y.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m.M02.RawValue * v.Z.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS);
+      r.Y.RawValue = (m.M10.RawValue * v.X.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m.M11.RawValue * v.Y.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m.M12.RawValue * v.Z.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS);
+      r.Z.RawValue = (m.M20.RawValue * v.X.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m.M21.RawValue * v.Y.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS) + (m.M22.RawValue * v.Z.RawValue + FP._0_50.RawValue >> FP.FRACTIONAL_BITS);
       return r;
     }
 
@@ -71,20 +73,6 @@ namespace Quantum.Physics3D {
       return position;
     }
 
-    /// <summary>
-    /// Velocity of the point at offset <paramref name="r"/> from the center of mass; static
-    /// colliders and disabled bodies do not move.
-    /// </summary>
-    [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    private static unsafe FPVector3 GetPointVelocity(Entry3D* entry, FPVector3 r) {
-      var body = entry->Body3D;
-      if (entry->IsDynamic == false || body == null || body->Enabled == false) {
-        return default;
-      }
-
-      return body->Velocity + FPVector3.Cross(body->AngularVelocity, r);
-    }
-
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static unsafe FP GetInverseMass(Entry3D* entry) {
       return entry->HasDynamicBody ? FP.FromRaw(entry->Body3D->_massInverseRawInt) : default;
@@ -111,32 +99,10 @@ namespace Quantum.Physics3D {
       }
 
       if (useRotation) {
-        angularChange = FreezeRotation(entry->Body3D, MultiplyInertia(&entry->WorldInertiaTensorInverse, FPVector3.Cross(r, impulse)));
+        angularChange = FreezeRotation(entry->Body3D, MultiplyInertia(ref entry->WorldInertiaTensorInverse, FPVector3.Cross(r, impulse)));
       }
 
       return impulse * GetInverseMass(entry);
-    }
-
-    private static FP CombineMaterial(FP a, FP b, PhysicsCombineFunction functionA, PhysicsCombineFunction functionB) {
-      var function = GetCombinePriority(functionA) >= GetCombinePriority(functionB) ? functionA : functionB;
-      switch (function) {
-        case PhysicsCombineFunction.Max:      return FPMath.Max(a, b);
-        case PhysicsCombineFunction.Min:      return FPMath.Min(a, b);
-        case PhysicsCombineFunction.Multiply: return a * b;
-        default:                              return (a + b) / 2;
-      }
-    }
-
-    /// <summary>
-    /// When the two materials combine differently, Max wins over Multiply, over Min, over Average.
-    /// </summary>
-    private static int GetCombinePriority(PhysicsCombineFunction function) {
-      switch (function) {
-        case PhysicsCombineFunction.Max:      return 3;
-        case PhysicsCombineFunction.Multiply: return 2;
-        case PhysicsCombineFunction.Min:      return 1;
-        default:                              return 0;
-      }
     }
 
     // ---------------------------------------------------------------------------------------------
@@ -180,7 +146,6 @@ namespace Quantum.Physics3D {
       cst->HasDynamicBodyB = entryB->HasDynamicBody;
 
       var c = &cst->CollisionCst;
-      c->ManifoldAdr = (long)m;
       c->Ra          = point - GetCenterOfMass(entryA);
       c->Rb          = point - GetCenterOfMass(entryB);
 
@@ -199,21 +164,16 @@ namespace Quantum.Physics3D {
     }
 
     /// <summary>
-    /// Impulse of one contact constraint of a manifold at <paramref name="contactPoint"/>, from the
-    /// current velocities of the bodies. The impulses (linear and angular, per body) are stored in
+    /// Impulse of one contact constraint of a manifold at its contact point (the constraint's Ra
+    /// and Rb already hold <paramref name="contactPoint"/>), from the current velocities of the
+    /// bodies. The impulses (linear and angular, per body) are stored in
     /// the constraint for the aggregation and the velocity changes they cause are returned.
     /// <paramref name="solved"/> is cleared when the contact needs an impulse.
     /// </summary>
     private static unsafe AccumulatedImpulseCollection ComputeImpulse(Scene3D* scene, ConstraintData* cst, CollisionManifold3D* m, Entry3D* entryA, Entry3D* entryB, ref FPVector3 contactPoint, bool useRotation, ref QBoolean solved) {
       GetBodyVelocities(entryA, out var vA, out var wA);
       GetBodyVelocities(entryB, out var vB, out var wB);
-      return SolveContact(cst, m, entryA, entryB, vA, wA, vB, wB, useRotation, ref solved);
-    }
 
-    /// <summary>
-    /// The contact impulse for the given body velocities (see <see cref="ComputeImpulse"/>).
-    /// </summary>
-    private static unsafe AccumulatedImpulseCollection SolveContact(ConstraintData* cst, CollisionManifold3D* m, Entry3D* entryA, Entry3D* entryB, FPVector3 vA, FPVector3 wA, FPVector3 vB, FPVector3 wB, bool useRotation, ref QBoolean solved) {
       var result = default(AccumulatedImpulseCollection);
       var c      = &cst->CollisionCst;
       var normal = m->Normal;
@@ -459,7 +419,6 @@ namespace Quantum.Physics3D {
       var buckets     = scene->_buckets.GetBuffer();
       var useRotation = scene->CachedSettings.UseAngularVelocity;
       var iterations  = Math.Max(1, (int)scene->CachedSettings.SolverIterations);
-      var dt          = scene->_deltaTime;
 
       for (;;) {
         var islandIndex = indexer->IncrementPost();
@@ -502,7 +461,7 @@ namespace Quantum.Physics3D {
               continue;
             }
 
-            ComputeJointImpulses(scene, cst, dt);
+            ComputeJointImpulses(scene, cst);
             if (cst->WasSolved == false) {
               var entryA = (Entry3D*)cst->JointCst.EntryAAdr;
               var entryB = (Entry3D*)cst->JointCst.EntryBAdr;

@@ -1,6 +1,5 @@
 namespace Quantum.Physics3D {
   using System;
-  using System.Threading;
   using Photon.Deterministic;
   using Quantum.Core;
   using Quantum.Task;
@@ -34,7 +33,8 @@ namespace Quantum.Physics3D {
     private static FP RestitutionVelocityThreshold => FP._1;
 
     /// <summary>
-    /// Union-find parents and island indices of the dynamic entries, two ints per entry.
+    /// Union-find parents, island indices and wake flags of the dynamic entries, three ints per
+    /// entry.
     /// </summary>
     private UnsafeBuffer<int> _islandUnion;
 
@@ -278,8 +278,6 @@ namespace Quantum.Physics3D {
       HitCollectionsCount  = 0;
       _meshEntriesCount    = 0;
 
-      var defaultMaterial = frame.FindAsset<PhysicsMaterial>(context.PhysicsConfig.DefaultPhysicsMaterial.Id);
-
       for (var i = 0; i < colliders.Length; ++i) {
         ref var collider = ref colliders[i];
         var components = _staticComponents + i;
@@ -313,12 +311,7 @@ namespace Quantum.Physics3D {
             throw new InvalidOperationException($"Static collider {i} of map {map} has the unsupported shape type {collider.ShapeType}.");
         }
 
-        var material = collider.PhysicsMaterial.Id.IsValid ? frame.FindAsset<PhysicsMaterial>(collider.PhysicsMaterial.Id) : defaultMaterial;
-        if (material != null && material.MaterialData != null) {
-          components->Material = *material.MaterialData;
-        } else {
-          components->Material = _fallbackMaterialData;
-        }
+        components->Material = *GetMaterial((FrameThreadSafe)frame, context.Physics3D._scene3D, &components->Collider);
 
         var entry = GetNextEntry(allocator, out var index);
         Assert.Check(index == i, index, i);
@@ -556,7 +549,7 @@ namespace Quantum.Physics3D {
           if (settings->UseAngularVelocity) {
             var angular = body->Torque * dt + (FPVector3)body->_angularImpulse;
             if (angular != FPVector3.Zero) {
-              body->AngularVelocity += FreezeRotation(body, MultiplyInertia(&entry->WorldInertiaTensorInverse, angular));
+              body->AngularVelocity += FreezeRotation(body, MultiplyInertia(ref entry->WorldInertiaTensorInverse, angular));
             }
           }
 

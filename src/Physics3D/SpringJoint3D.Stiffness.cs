@@ -15,24 +15,7 @@ namespace Quantum.Physics3D
     {
       FP massA = jointBody != null && jointBody->IsKinematic == false ? jointBody->Mass : FP._0;
       FP massB = connectedBody != null && connectedBody->IsKinematic == false ? connectedBody->Mass : FP._0;
-
-      FP mass;
-      if (massA > FP._0 && massB > FP._0)
-      {
-        mass = massA * massB / (massA + massB);
-      }
-      else if (massA > FP._0)
-      {
-        mass = massA;
-      }
-      else
-      {
-        mass = massB;
-      }
-
-      FP omega = FP.PiTimes2 * frequency;
-      stiffness = mass * omega * omega;
-      damping   = FP._2 * mass * dampingRatio * omega;
+      PhysicsCommon.ComputeSpringStiffness(frequency, dampingRatio, massA, massB, out stiffness, out damping);
     }
   }
 }

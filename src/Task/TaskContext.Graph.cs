@@ -12,10 +12,6 @@ namespace Quantum.Task {
     /// that would close a cycle throws.
     /// </summary>
     public static void AddDependancy(TaskStruct* task, TaskStruct* parent) {
-      if (task == null || parent == null) {
-        throw new ArgumentNullException(task == null ? nameof(task) : nameof(parent));
-      }
-
       if (task == parent || HasDependency(parent, task->Id)) {
         throw new InvalidOperationException($"Task {task->Id} can not depend on task {parent->Id}: the graph would have a cycle");
       }
@@ -239,9 +235,6 @@ namespace Quantum.Task {
 
         TaskStruct** items  = stackalloc TaskStruct*[TaskStruct.MAX_TASKS];
         int*         queued = stackalloc int[TaskStruct.DEPS_WORD_COUNT];
-        for (var i = 0; i < TaskStruct.DEPS_WORD_COUNT; ++i) {
-          queued[i] = 0;
-        }
 
         var ready = new TaskRingBuffer(items, TaskStruct.MAX_TASKS);
 

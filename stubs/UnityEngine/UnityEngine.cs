@@ -17,9 +17,8 @@ namespace UnityEngine {
   public static class Debug {
   }
 
+  /// <summary>Implemented by the library; outside the engine nothing calls the callbacks.</summary>
   public interface ISerializationCallbackReceiver {
-    void OnBeforeSerialize();
-    void OnAfterDeserialize();
   }
 
   public abstract class PropertyAttribute : Attribute {
@@ -27,19 +26,15 @@ namespace UnityEngine {
   }
 
   public class HeaderAttribute : PropertyAttribute {
-    public readonly string header;
-    public HeaderAttribute(string header) { this.header = header; }
+    public HeaderAttribute(string header) { }
   }
 
   public class TooltipAttribute : PropertyAttribute {
-    public readonly string tooltip;
-    public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
+    public TooltipAttribute(string tooltip) { }
   }
 
   public class RangeAttribute : PropertyAttribute {
-    public readonly float min;
-    public readonly float max;
-    public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+    public RangeAttribute(float min, float max) { }
   }
 
   public class SpaceAttribute : PropertyAttribute {
