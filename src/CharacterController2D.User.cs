@@ -342,8 +342,7 @@ namespace Quantum {
     
           var dot = FPVector2.Dot(diff, normal);
           FPVector2 finalNormal;
-          // Computes mag as the depth of the shape inside the body radius: positive means the body
-          // overlaps the shape, negative means the shape is only inside the extent around it.
+          // Computes mag as signed clearance: negative means the body overlaps the shape.
           if (useManifoldNormalValue) {
             finalNormal = normal;
             mag = hit->OverlapPenetration - config.Extent;
@@ -351,7 +350,7 @@ namespace Quantum {
             finalNormal = FPVector2.Normalize(diff, out mag);
             // If the centre is behind the surface, the normal is flipped and the distance kept
             // positive, so the result is deeper overlap; otherwise it is the negated distance.
-            // Adding Radius then gives the depth relative to the body edge.
+            // Adding Radius then gives clearance relative to the body edge.
             if (dot < 0) {
               finalNormal.X = -finalNormal.X;
               finalNormal.Y = -finalNormal.Y;
@@ -362,14 +361,14 @@ namespace Quantum {
           }
           
           if (hit->IsTrigger) {
-            // Triggers fire only when they reach into the body radius, and never affect movement.
+            // Triggers fire only when not overlapping by this measure, and never affect movement.
             if (callback != null && mag >= 0) {
               callback.OnCharacterTrigger2D((FrameBase)frame, entity, *hit);
             }
           } else if (mag < 0) // Overlap?
           {
-            // A contact inside the extent (not touching the body) that is shallow enough to walk on
-            // marks grounded and ends the scan. A steep one only uses up the contact budget.
+            // An overlapping contact that is shallow enough to walk on marks grounded and ends the
+            // scan. A steep one only uses up the contact budget.
             if (movementPack.Grounded) // If already has a grounded overlap, use only that one and stop
               break;
             if (FPVector2.Angle(forward, finalNormal) <= config.MaxSlope) {

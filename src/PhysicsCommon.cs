@@ -899,12 +899,10 @@ namespace Quantum {
       }
 
       /// <summary>
-      /// The default is a 2-unit world centred on the origin with a single bucket,
+      /// The parameterless default is a 2-unit world centred on the origin with a single bucket,
       /// which keeps IsValid true and avoids a division by zero in GetBucketForPoint.
       /// </summary>
-      public static MapPhysicsData Default => new MapPhysicsData(isDefault: true);
-
-      private MapPhysicsData(bool isDefault) {
+      public MapPhysicsData() {
         CurrentMap = default;
         BucketCount          = 1;
         BucketSubdivisions   = 1;
@@ -1267,6 +1265,12 @@ namespace Quantum {
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         get => _stride;
       }
+
+      /// <summary>
+      /// A stride of 0 throws in the other constructor, so a parameterless new UnsafeBuffer()
+      /// always throws.
+      /// </summary>
+      public UnsafeBuffer() : this(0, null) { }
 
       public UnsafeBuffer(int stride, Photon.Deterministic.Native.Allocator allocator = null, int capacity = 0) {
         _padding = 0;

@@ -105,7 +105,7 @@ namespace Quantum.Physics2D
 			scene->_staticComponentsCapacity = staticsCapacity;
 
 			scene->_fallbackMaterialData = PhysicsMaterialData.GetDefaultPhysicsMaterialData();
-			scene->_mapPhysicsData = PhysicsCommon.MapPhysicsData.Default;
+			scene->_mapPhysicsData = new PhysicsCommon.MapPhysicsData();
 			scene->_buckets.Count = scene->_mapPhysicsData.BucketCount;
 
 			scene->_taskData.Allocate(allocator, config);

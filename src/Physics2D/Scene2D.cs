@@ -399,7 +399,7 @@ namespace Quantum.Physics2D
 			}
 			else
 			{
-				_mapPhysicsData = PhysicsCommon.MapPhysicsData.Default;
+				_mapPhysicsData = new PhysicsCommon.MapPhysicsData();
 			}
 			
 			// reallocate static colliders if needed
@@ -692,7 +692,7 @@ namespace Quantum.Physics2D
 
 			if (!_mapPhysicsData.IsValid)
             {
-                _mapPhysicsData = MapPhysicsData.Default;
+                _mapPhysicsData = new MapPhysicsData();
             }
 			
 			ResetScene(frame);
@@ -707,7 +707,7 @@ namespace Quantum.Physics2D
 
 			if (!_mapPhysicsData.IsValid)
 			{
-				_mapPhysicsData = MapPhysicsData.Default;
+				_mapPhysicsData = new MapPhysicsData();
 			}
 
 			Assert.Check(_mapPhysicsData.IsValid);

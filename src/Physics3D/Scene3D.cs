@@ -767,7 +767,7 @@ namespace Quantum.Physics3D {
       if (mapId.Id.IsValid) {
         _mapPhysicsData = new PhysicsCommon.MapPhysicsData(f.FindAsset<Map>(mapId));
       } else {
-        _mapPhysicsData = MapPhysicsData.Default;
+        _mapPhysicsData = new MapPhysicsData();
       }
 
       if (f._physicsStateInternal3D->MapStaticCollidersState.TrackedMap == mapId) {
@@ -1018,7 +1018,7 @@ namespace Quantum.Physics3D {
       _fallbackMaterialData = PhysicsMaterialData.GetDefaultPhysicsMaterialData();
 
       if (_mapPhysicsData.IsValid == false) {
-        _mapPhysicsData = MapPhysicsData.Default;
+        _mapPhysicsData = new MapPhysicsData();
       }
 
       ResetScene(frame);
@@ -1029,7 +1029,7 @@ namespace Quantum.Physics3D {
       CachedSettings         = *frame.PhysicsSceneSettings;
       _callbacksWereCalled = false;
       if (_mapPhysicsData.IsValid == false) {
-        _mapPhysicsData = MapPhysicsData.Default;
+        _mapPhysicsData = new MapPhysicsData();
       }
 
       // Not a huge deal if the map is null? But if the scene is working without one,
