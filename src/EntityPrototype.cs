@@ -35,7 +35,7 @@ namespace Quantum {
     /// A false result from Initialize only produces a trace log; loading carries on.
     /// </summary>
     public override void Loaded(IResourceManager resourceManager, Photon.Deterministic.Native.Allocator allocator) {
-      if (!Container.Initialize()) {
+      if (Container.Initialize()) {
         Log.Trace($"EntityPrototype {this} had unsorted components");
       }
     }

@@ -37,7 +37,7 @@ namespace Quantum.Tests {
       });
     }
 
-    static List<string> CaptureLog(Action action) {
+    internal static List<string> CaptureLog(Action action) {
       var messages = new List<string>();
       var sink     = Log.Sink;
       Log.Sink = (level, message) => { lock (messages) messages.Add(message); };
@@ -252,6 +252,29 @@ namespace Quantum.Tests {
       Assert.Throws<ArgumentOutOfRangeException>(() => f.Create(new AssetRef<EntityPrototype>(AssetGuid.NewGuid())));
       f.Destroy(other);
       Assert.Equal(SetResult.EntityDoesNotExist, f.Set(other, prototype));
+      f.Free();
+    }
+
+    [Fact]
+    public void LoadingAPrototypeTracesOnlyWhenItsComponentsWereUnsorted() {
+      var sorted   = AssetObject.Create<EntityPrototype>(p => p.Guid = AssetGuid.NewGuid());
+      var unsorted = AssetObject.Create<EntityPrototype>(p => p.Guid = AssetGuid.NewGuid());
+      using var game = new TestGame(assets: new AssetObject[] { sorted, unsorted });
+      var f = game.CreateFrame();
+      var pair = new ComponentPrototype[] { At(0, 0), new PhysicsBody2DPrototype() };
+      Array.Sort(pair, ComponentPrototypeSet.ComponentPrototypeComparer.Instance);
+      sorted.Container   = new ComponentPrototypeSet { Components = new[] { pair[0], pair[1] } };
+      unsorted.Container = new ComponentPrototypeSet { Components = new[] { pair[1], pair[0] } };
+
+      var level = Log.MinLevel;
+      Log.MinLevel = LogLevel.Trace;
+      try {
+        Assert.DoesNotContain(AssetTests.CaptureLog(() => f.FindAsset<EntityPrototype>(sorted.Guid)), m => m.Contains("had unsorted components"));
+        Assert.Contains(AssetTests.CaptureLog(() => f.FindAsset<EntityPrototype>(unsorted.Guid)), m => m.Contains("had unsorted components"));
+      } finally {
+        Log.MinLevel = level;
+      }
+      Assert.Equal(pair, unsorted.Container.Components);
       f.Free();
     }
 

@@ -146,6 +146,24 @@ namespace Quantum.Tests {
     }
 
     [Fact]
+    public void RaycastAndLinecastHitACapsuleWithoutDetailedInfo() {
+      using (var w = new World()) {
+        // upright capsule, its side at x = -3.5
+        var capsule = w.Collider(new FPVector2(-3, 2), Shape2D.CreateCapsule(FP._0_50, 1));
+        w.Step();
+
+        var hit = w.F.Physics2D.Raycast(new FPVector2(-6, 2), FPVector2.Right, 4);
+        Assert.Equal(capsule, hit.Value.Entity);
+        Near(FP._5 / 8, hit.Value.CastDistanceNormalized);
+        Assert.Equal(capsule, w.F.Physics2D.Raycast(new FPVector2(-6, 2), FPVector2.Right, 20).Value.Entity);
+
+        var all = w.F.Physics2D.LinecastAll(new FPVector2(-6, 2), new FPVector2(10, 2));
+        Assert.Equal(2, all.Count);
+        Assert.Contains(capsule, new[] { all[0].Entity, all[1].Entity });
+      }
+    }
+
+    [Fact]
     public void ShapeCastAndOverlapReturnEntityPointAndNormal() {
       using (var w = new World()) {
         var ball = w.Collider(new FPVector2(0, 3), Shape2D.CreateCircle(FP._0_50), dynamic: true);

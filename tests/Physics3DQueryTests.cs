@@ -368,6 +368,16 @@ namespace Quantum.Tests {
         Assert.True(physics.CheckOverlap(sphere, a.Position, capsule, &b, out _));
         Assert.False(physics.CheckOverlap(sphere, a.Position, sphere, new FPVector3(2, 0, 0), out _));
 
+        // a thin upright capsule (radius 0.25, extent 0.5) beside a unit box, in both orders
+        var thin = Shape3D.CreateCapsule(FP._0_25, FP._0_50).Capsule;
+        var near = new Transform3D { Position = new FPVector3(FP._0_50 + FP._0_20, 0, 0), Rotation = FPQuaternion.Identity };
+        var far  = new Transform3D { Position = new FPVector3(Three4 + FP._0_05, 0, 0), Rotation = FPQuaternion.Identity };
+        Assert.True(physics.CheckOverlap(thin, &a, box, &near, out result));
+        AssertNear(FP._0_05, result.Penetration);
+        Assert.True(physics.CheckOverlap(box, &near, thin, &a, out result));
+        AssertNear(FP._0_05, result.Penetration);
+        Assert.False(physics.CheckOverlap(thin, &a, box, &far, out _));
+
         // a hit of a query names the collider to check against again
         var floorHit = physics.Raycast(new FPVector3(0, 5, 0), FPVector3.Down, 10).Value;
         var low  = new Transform3D { Position = new FPVector3(0, FP._0_25, 0), Rotation = FPQuaternion.Identity };

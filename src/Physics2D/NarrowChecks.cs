@@ -2550,8 +2550,6 @@ namespace Quantum.Physics2D {
                         nearestIntersectPoint2D = start;
                         var nearestIntersectPoint2DDir = (localStart.X<0)?FPVector2.Left:FPVector2.Right;
                         nearestIntersectPoint2D2 = FPVector2.Rotate(nearestIntersectPoint2DDir, sin, cos);
-                    }  else  {
-                        return true;
                     }
                 }
 
@@ -2566,8 +2564,6 @@ namespace Quantum.Physics2D {
                         {
                             nearestIntersectPoint2D = start;
                             nearestIntersectPoint2D2 = (start- extentPoint1).Normalized;
-                        }  else  {
-                            return true;
                         }
                     }
                 }
@@ -2581,8 +2577,6 @@ namespace Quantum.Physics2D {
                         {
                             nearestIntersectPoint2D = start;
                             nearestIntersectPoint2D2 = (start- extentPoint2).Normalized;
-                        } else  {
-                            return true;
                         }
                     }
                 }
@@ -2600,8 +2594,6 @@ namespace Quantum.Physics2D {
                             nearestIntersectPoint2D =  FPVector2.Rotate(localPoint, sin, cos) + b->Narrow.Position;
                             distanceSquared = (nearestIntersectPoint2D - start).SqrMagnitude;
                             nearestIntersectPoint2D2 = FPVector2.Rotate(localNormal, sin, cos);
-                        }  else  {
-                            return true;
                         }
                     }
 
@@ -2618,8 +2610,6 @@ namespace Quantum.Physics2D {
                                 nearestIntersectPoint2D2 = nearestIntersectPoint2D - extentPoint1;
                                 nearestIntersectPoint2D2 = FPVector2.Normalize(nearestIntersectPoint2D2);
                             }
-                        }  else  {
-                            return true;
                         }
                     }
 
@@ -2636,8 +2626,6 @@ namespace Quantum.Physics2D {
                                 nearestIntersectPoint2D2 = nearestIntersectPoint2D - extentPoint2;
                                 nearestIntersectPoint2D2 = FPVector2.Normalize(nearestIntersectPoint2D2);
                             }
-                        }  else  {
-                            return true;
                         }
                     }
                 }

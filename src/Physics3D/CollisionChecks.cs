@@ -163,9 +163,9 @@ namespace Quantum.Physics3D
       var res = default(CollisionResultInfo3D);
       var col = false;
       if (isNative)
-        col = Scene3D.NativeCollision3DCapsuleBox(capsuleShape.Radius, capsuleShape.Extent, boxShape.Extents, &data2, &data, true, &res);
+        col = Scene3D.NativeCollision3DCapsuleBox(capsuleShape.Extent, capsuleShape.Radius, boxShape.Extents, &data2, &data, true, &res);
       else
-        col = Quantum.Physics3D.NarrowChecks.CapsuleBox.Check(capsuleShape.Radius, capsuleShape.Extent, boxShape.Extents, &data2, &data, true, &res);
+        col = Quantum.Physics3D.NarrowChecks.CapsuleBox.Check(capsuleShape.Extent, capsuleShape.Radius, boxShape.Extents, &data2, &data, true, &res);
 
       result = res;
       return col;
@@ -184,9 +184,9 @@ namespace Quantum.Physics3D
       var col = false;
 
       if (isNative)
-        col = Scene3D.NativeCollision3DCapsuleBox(capsuleShape.Radius, capsuleShape.Extent, boxShape.Extents, &data2, &data, true, &res);
+        col = Scene3D.NativeCollision3DCapsuleBox(capsuleShape.Extent, capsuleShape.Radius, boxShape.Extents, &data2, &data, true, &res);
       else
-        col = Quantum.Physics3D.NarrowChecks.CapsuleBox.Check(capsuleShape.Radius, capsuleShape.Extent, boxShape.Extents, &data2, &data, true, &res);
+        col = Quantum.Physics3D.NarrowChecks.CapsuleBox.Check(capsuleShape.Extent, capsuleShape.Radius, boxShape.Extents, &data2, &data, true, &res);
 
       res.Normal = -res.Normal;
       result = res;
