@@ -391,6 +391,46 @@ namespace Quantum.Tests {
     }
 
     [Fact]
+    public void ADictionaryIsReadRemovedIteratedAndSerialized() {
+      using var game = new TestGame();
+      var f = game.CreateFrame();
+      var items = f.AllocateDictionary<int, int>(out var itemsPtr);
+      for (var i = 1; i <= 5; ++i) {
+        items.Add(i, i * 10);
+      }
+      Assert.True(items.TryGetValue(3, out var value));
+      Assert.Equal(30, value);
+      Assert.True(items.Remove(2));
+      Assert.False(items.Remove(9));
+      Assert.False(items.ContainsKey(2));
+      Assert.False(items.TryGetValue(2, out _));
+
+      var expected = new[] { (1, 10), (3, 30), (4, 40), (5, 50) };
+      var pairs = new List<(int, int)>();
+      foreach (var pair in items) {
+        pairs.Add((pair.Key, pair.Value));
+      }
+      Assert.Equal(expected, pairs);
+
+      f.Set(f.Create(), new Inventory { Items = itemsPtr });
+      var writer = new FrameSerializer(DeterministicFrameSerializeMode.Serialize, f, 1024);
+      f.Serialize(writer);
+      var read = game.CreateFrame();
+      read.Serialize(new FrameSerializer(DeterministicFrameSerializeMode.Serialize, read, writer.ToArray()));
+      read.Filter<Inventory>().Next(out _, out var inventory);
+      var readItems = read.ResolveDictionary(inventory.Items);
+      pairs.Clear();
+      foreach (var pair in readItems) {
+        pairs.Add((pair.Key, pair.Value));
+      }
+      Assert.Equal(expected, pairs);
+      Assert.True(readItems.TryGetValue(5, out value));
+      Assert.Equal(50, value);
+      f.Free();
+      read.Free();
+    }
+
+    [Fact]
     public void ACopiedFrameHasEqualEntitiesAndComponents() {
       using var game = new TestGame();
       var from = game.CreateFrame(entityCapacity: 32);

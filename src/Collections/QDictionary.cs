@@ -1,5 +1,6 @@
 namespace Quantum.Collections {
   using System;
+  using System.Collections.Generic;
   using System.Runtime.CompilerServices;
   using Quantum.Allocator;
 
@@ -92,6 +93,30 @@ namespace Quantum.Collections {
     public V* ValuePtrUnsafe {
       [MethodImpl(MethodImplOptions.AggressiveInlining)]
       get { return (V*)(_current + _map->_valueOffset); }
+    }
+
+    /// <summary>
+    /// The key and value of the entry at _current.
+    /// </summary>
+    public KeyValuePair<K, V> Current {
+      get { return new KeyValuePair<K, V>(QHashCollection.GetKey<K>(&_map->_collection, (QHashCollection.Entry*)_current), *ValuePtrUnsafe); }
+    }
+
+    /// <summary>
+    /// Moves to the next used slot, in slot order; free slots are skipped.
+    /// </summary>
+    public bool MoveNext() {
+      var collection = &_map->_collection;
+      while (++_index < collection->UsedCount) {
+        var entry = QHashCollection.GetEntry(_heap, collection, _index);
+        if (entry->State == QHashCollection.EntryState.Used) {
+          _current = (byte*)entry;
+          return true;
+        }
+      }
+
+      _current = default;
+      return false;
     }
   }
 

@@ -97,6 +97,31 @@ namespace Quantum.Collections {
       *(V*)GetValue(entry) = value;
       return true;
     }
+
+    /// <summary>
+    /// Returns false, with value left at its default, when the key is not present.
+    /// </summary>
+    public bool TryGetValue(K key, out V value) {
+      var entry = QHashCollection.Find(_heap, &_map->_collection, key, (UInt32)key.GetHashCode());
+      if (entry == null) {
+        value = default;
+        return false;
+      }
+
+      value = *(V*)GetValue(entry);
+      return true;
+    }
+
+    public bool ContainsKey(K key) {
+      return QHashCollection.Find(_heap, &_map->_collection, key, (UInt32)key.GetHashCode()) != null;
+    }
+
+    /// <summary>
+    /// Returns false when the key is not present.
+    /// </summary>
+    public bool Remove(K key) {
+      return QHashCollection.Remove(_heap, &_map->_collection, key, (UInt32)key.GetHashCode());
+    }
   }
 
   unsafe public partial struct QEnumDictionary<K, V> {
@@ -112,6 +137,25 @@ namespace Quantum.Collections {
 
       *(V*)GetValue(entry) = value;
       return true;
+    }
+
+    public bool TryGetValue(K key, out V value) {
+      var entry = QHashCollection.Find(_heap, &_map->_collection, key, (UInt32)EnumEqualityComparer.GetHashCode(key));
+      if (entry == null) {
+        value = default;
+        return false;
+      }
+
+      value = *(V*)GetValue(entry);
+      return true;
+    }
+
+    public bool ContainsKey(K key) {
+      return QHashCollection.Find(_heap, &_map->_collection, key, (UInt32)EnumEqualityComparer.GetHashCode(key)) != null;
+    }
+
+    public bool Remove(K key) {
+      return QHashCollection.Remove(_heap, &_map->_collection, key, (UInt32)EnumEqualityComparer.GetHashCode(key));
     }
   }
 }
