@@ -32,7 +32,8 @@ namespace Quantum {
       return AssetObject.Create(initializer);
     }
     /// <summary>
-    /// A false result from Initialize only produces a trace log; loading carries on.
+    /// A true result from Initialize (the components had to be sorted) only produces a trace log;
+    /// loading carries on.
     /// </summary>
     public override void Loaded(IResourceManager resourceManager, Photon.Deterministic.Native.Allocator allocator) {
       if (Container.Initialize()) {
