@@ -1192,9 +1192,11 @@ namespace Quantum.Allocator {
         var total = ((Int64)group->_heapsCount * (Int64)group->_config.HEAP_SIZE + group->_config.HEAP_SIZE);
         if (total > Int32.MaxValue) {
           Log.Warn("Total frame heap memory size in bytes is very large: " + total + ". " +
-                         "Maximum supported size is uint.MaxValue (" + uint.MaxValue + ").");
+                         "Maximum supported size is int.MaxValue (" + Int32.MaxValue + ").");
+          throw new ArgumentOutOfRangeException("totalSize", total,
+            $"Total frame heap memory size in bytes must be smaller than or equal to int.MaxValue ({Int32.MaxValue}).");
         }
-        // Going above Int32.MaxValue only logs a warning, but the (Int32) cast in the
+        // Going above Int32.MaxValue is rejected above, since the (Int32) cast in the
         // AllocAndClear call below would truncate such a total.
         if (total > UInt32.MaxValue) {
           throw new ArgumentOutOfRangeException("totalSize", total,
