@@ -18,9 +18,11 @@ namespace Quantum.Core {
         throw new ArgumentNullException("Reader is null");
       }
       byte[] bytes = new byte[sizeof(int)];
-      // offset is a position inside the 4-byte buffer, not in the stream, so any offset above 0
-      // overruns it.
-      var read = reader.Read(bytes, offset, sizeof(int));
+      // offset moves the stream position before reading; the buffer is always filled from index 0.
+      if (offset != 0) {
+        reader.BaseStream.Seek(offset, SeekOrigin.Current);
+      }
+      var read = reader.Read(bytes, 0, sizeof(int));
 
       // A short read throws instead of returning a partial value.
       if (read != sizeof(int)) {
@@ -47,14 +49,16 @@ namespace Quantum.Core {
         throw new Exception("Stream is not readable");
       }
 
-      // Checks that 4 bytes remain past Position plus offset, although offset then indexes the
-      // buffer as above.
+      // Checks that 4 bytes remain past Position plus offset.
       if (stream.Position + offset > stream.Length - 4) {
         throw new Exception("End of stream, cannot read 4 bytes.");
       }
 
       byte[] bytes = new byte[sizeof(int)];
-      var read = stream.Read(bytes, offset, sizeof(int));
+      if (offset != 0) {
+        stream.Seek(offset, SeekOrigin.Current);
+      }
+      var read = stream.Read(bytes, 0, sizeof(int));
 
       if (read != sizeof(int)) {
         throw new Exception($"Failed to read {sizeof(int)} bytes (bytesRead {read})");
