@@ -528,11 +528,12 @@ namespace Quantum {
       AssetEnumerator GetEnumerator() => new AssetEnumerator(_db._head.ByGuid);
 
       public AssetObject[] ToArray() {
-        // The array is sized from the Head read here, while GetEnumerator reads _head again. If a
-        // writer swaps the Head in between, the two counts can differ.
-        var assetArray = new AssetObject[_db._head.ByGuid.Count];
+        // The array is sized and filled from the same Head, read once here, so a concurrent swap
+        // cannot make the two counts differ.
+        var byGuid     = _db._head.ByGuid;
+        var assetArray = new AssetObject[byGuid.Count];
         var i = 0;
-        using (var iterator = GetEnumerator()) {
+        using (var iterator = new AssetEnumerator(byGuid)) {
           while (iterator.MoveNext()) {
             assetArray[i++] = iterator.Current;
           }
