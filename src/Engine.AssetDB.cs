@@ -8,12 +8,10 @@ namespace Quantum {
         public long Value;
         
         /// <summary>
-        /// Writes the stored 64 bits directly into the storage of a T.
+        /// Reads a T directly from the start of the stored 64 bits.
         /// </summary>
         public static unsafe implicit operator T(QEnum64<T> value) {
-            T result;
-            *(long*)&result = value.Value;
-            return result;
+            return *(T*)&value.Value;
         }
         
         /// <summary>
