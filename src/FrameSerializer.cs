@@ -220,6 +220,7 @@ namespace Quantum
       }
 
       if (Writing) {
+        _mapping.ResolveKey(key);
         return _frame.Heap.Void(ptr);
       }
       else {
