@@ -2490,8 +2490,8 @@ namespace Quantum.Physics2D {
                 if (computeDetailedInfo) {
                   // The edge normal is the perpendicular of the direction, flipped to face against
                   // the cast.
-                  hit.Normal.X.RawValue = -pRestrainVector.Y.RawValue;
-                  hit.Normal.Y.RawValue = pRestrainVector.X.RawValue;
+                  hit.Normal.X.RawValue = -pCheckDirection.Y.RawValue;
+                  hit.Normal.Y.RawValue = pCheckDirection.X.RawValue;
 
                   var x = ((end.X.RawValue - start.X.RawValue) * hit.Normal.X.RawValue + FP._0_50.RawValue) >> FP._16;
                   var y = ((end.Y.RawValue - start.Y.RawValue) * hit.Normal.Y.RawValue + FP._0_50.RawValue) >> FP._16;
@@ -2911,6 +2911,10 @@ namespace Quantum.Physics2D {
           if (cast.RawValue < 66) {
             cStart = (closestStartIndex + 1) % polygon->VerticesCount;
             cEnd = closestEndIndex;
+
+            if (cEnd < cStart) {
+              cEnd += polygon->VerticesCount;
+            }
 
             var pen = CalculatePenetrationOnPolygonHalf(polygon, cStart, cEnd, ref closestStartNormal, ref closestEndNormal, ref edgeLocalXAxis, out var normp);
             if (pen < result->Penetration) {
