@@ -2082,7 +2082,6 @@ namespace Quantum.Physics2D
 		Bucket* buckets               = scene->_buckets.GetBuffer();
 		Bucket* bucket                = buckets;
 		int     bucketCount           = scene->_mapPhysicsData.BucketCount;
-		bool    needsNormalMass       = scene->CachedSettings.SolverType == PhysicsCommon.ConstraintsSolverType.LegacyGaussSeidel;
 		
 		Assert.Check(scene->_collisionSolverManifolds.Count == 0);
 		Assert.Check(scene->_collisionSolverData.Count == 0);
@@ -2099,8 +2098,8 @@ namespace Quantum.Physics2D
 		scene->_collisionSolverManifolds.Reset();
 		scene->_collisionSolverManifolds.EnsureCapacity(frame.Context.Allocator, totalManifolds);
 
-		// Legacy Gauss-Seidel reserves three slots per manifold; the other solver reserves two.
-		int capacityMultiplier = needsNormalMass ? 3 : 2;
+		// Both solvers reserve three slots per manifold, the most a manifold can use below.
+		int capacityMultiplier = 3;
 		scene->_collisionSolverData.Reset();
 		scene->_collisionSolverData.EnsureCapacity(frame.Context.Allocator, totalManifolds * capacityMultiplier);
 
