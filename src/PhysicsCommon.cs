@@ -454,14 +454,14 @@ namespace Quantum {
 
       public void CopyFrom(Photon.Deterministic.Native.Allocator allocator, ActiveEntryList* from)
       {
-        // Only the first Count slots are copied. When the source is empty no allocation happens,
+        // Only the first Count entries are copied. When the source is empty no allocation happens,
         // so this list may keep its old buffers while its counts become zero.
         if (from->Count > 0) {
-          ResetAndEnsureCapacity(allocator, from->Count);
+          ResetAndEnsureCapacity(allocator, from->Capacity);
           Photon.Deterministic.Native.Utils.Copy(Entries, from->Entries, sizeof(ActiveEntry) * from->Count);
-          // IndexLookup is indexed by entry Index, not by position, so copying only Count ints
-          // covers it only while every Index is below from->Count.
-          Photon.Deterministic.Native.Utils.Copy(IndexLookup, from->IndexLookup, sizeof(int) * from->Count);
+          // IndexLookup is indexed by entry Index, not by position, so the whole source capacity
+          // is copied to cover every Index.
+          Photon.Deterministic.Native.Utils.Copy(IndexLookup, from->IndexLookup, sizeof(int) * from->Capacity);
         }
         Count = from->Count;
         CountUnsorted = from->CountUnsorted;
