@@ -221,7 +221,7 @@ namespace Quantum
 				switch (_type) {
 				case Shape2DType.Circle:
 					Int64 rad = Circle.Radius.RawValue;
-					// Normalization is needed only for circles, since the support point is
+					// Normalization is needed only for circles and capsules, since the support point is
 					// direction times radius. A zero direction is left unscaled and yields the
 					// centre.
 					if (!skipNormalize) { 
@@ -249,7 +249,8 @@ namespace Quantum
 					if (dotUp.RawValue == 0) { localSupp = Capsule.Extent * localDir; }
 					// The support is the cap centre at ±Extent on Y, plus Radius times the
 					// direction. A direction with zero Y component takes the Down cap.
-					localSupp = dotUp > 0 ? Capsule.Extent * FPVector2.Up + Capsule.Radius * localDir : Capsule.Extent * FPVector2.Down + Capsule.Radius * localDir;
+					var capDir = skipNormalize ? localDir : localDir.Normalized;
+					localSupp = dotUp > 0 ? Capsule.Extent * FPVector2.Up + Capsule.Radius * capDir : Capsule.Extent * FPVector2.Down + Capsule.Radius * capDir;
 					break;
 				case Shape2DType.Polygon:
 					localSupp = FPVector2.CalculatePolygonLocalSupport(f.FindAsset<PolygonCollider>(Polygon._assetRef.Id).Vertices, ref localDir);
@@ -367,7 +368,7 @@ namespace Quantum
 				case Shape2DType.Polygon:
 					return FPVector2.CalculatePolygonArea(frame.FindAsset<PolygonCollider>(Polygon.AssetRef).Vertices);
 				case Shape2DType.Capsule:
-					return Capsule.Radius * Capsule.Radius * FP.Pi + Capsule.Radius * Capsule.Extent * 2;
+					return Capsule.Radius * Capsule.Radius * FP.Pi + Capsule.Radius * Capsule.Extent * 4;
 				case Shape2DType.Edge:
 					// Multiplying by 6554 and shifting by 15 is about ×0.2, so an edge gets a
 					// small non-zero area and does not vanish from the compound weighting.
