@@ -213,10 +213,12 @@ namespace Quantum
 						}
 						if (broad > _broadRadius.RawValue) { _broadRadius.RawValue = broad; }
 					}
-					// This assumes a non-zero total area when _count > 0. Otherwise it divides by
+					// If the areas total zero, the centroid stays zero rather than dividing by
 					// zero.
-					_centroid.X.RawValue = (weightedCenter.X.RawValue << 16) / _area.RawValue;
-					_centroid.Y.RawValue = (weightedCenter.Y.RawValue << 16) / _area.RawValue;
+					if (_area.RawValue != 0) {
+						_centroid.X.RawValue = (weightedCenter.X.RawValue << 16) / _area.RawValue;
+						_centroid.Y.RawValue = (weightedCenter.Y.RawValue << 16) / _area.RawValue;
+					}
 				}
 			}
 			#endregion
@@ -245,6 +247,7 @@ namespace Quantum
 						_count        = 0;
 						_capacity     = 0;
 						_broadRadius  = FP._0;
+						_area         = FP._0;
 						_centroid     = FPVector2.Zero;
 					}
 				}
