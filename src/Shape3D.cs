@@ -587,11 +587,13 @@ namespace Quantum {
             }
           }
 
-          // Dividing the volume-weighted sum by the total volume gives the centroid. This divides
-          // by zero when every child has zero volume.
-          _centroid.X.RawValue = (c0.X.RawValue << 16) / _volume.RawValue;
-          _centroid.Y.RawValue = (c0.Y.RawValue << 16) / _volume.RawValue;
-          _centroid.Z.RawValue = (c0.Z.RawValue << 16) / _volume.RawValue;
+          // Dividing the volume-weighted sum by the total volume gives the centroid. When every
+          // child has zero volume, the centroid stays zero rather than dividing by zero.
+          if (_volume.RawValue != 0) {
+            _centroid.X.RawValue = (c0.X.RawValue << 16) / _volume.RawValue;
+            _centroid.Y.RawValue = (c0.Y.RawValue << 16) / _volume.RawValue;
+            _centroid.Z.RawValue = (c0.Z.RawValue << 16) / _volume.RawValue;
+          }
         }
       }
 
@@ -621,6 +623,7 @@ namespace Quantum {
             _count = 0;
             _capacity = 0;
             _broadRadius = default;
+            _volume = default;
             _centroid = default;
           }
         }
