@@ -137,6 +137,10 @@ namespace Quantum.Tests {
         Near(new FPVector2(5, 5), wall.Value.Point);
         Near(FPVector2.Left, wall.Value.Normal);
 
+        // An edge longer than one unit still gives a unit normal.
+        w.Collider(new FPVector2(-6, 2), Shape2D.CreateEdge(2));
+        Near(FPVector2.Up, w.F.Physics2D.Raycast(new FPVector2(-6, 10), FPVector2.Down, 20, options: Detailed).Value.Normal);
+
         w.F.Physics2D.SetStaticColliderEnabled(1, false);
         Assert.False(w.F.Physics2D.Linecast(new FPVector2(0, 5), new FPVector2(10, 5)).HasValue);
 

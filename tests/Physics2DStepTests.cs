@@ -139,6 +139,18 @@ namespace Quantum.Tests {
         AssertNear(0, transform->Rotation, F(0.01));
         Assert.True(scene.Body(box)->Velocity.Magnitude < F(0.05), $"at rest, velocity {scene.Body(box)->Velocity}");
       }
+
+      // A yard of stacked crates: every manifold has two contact points, so the solver holds
+      // three constraints for each.
+      using (var scene = new PhysicsScene()) {
+        for (var column = 0; column < 28; ++column) {
+          for (var row = 0; row < 26; ++row) {
+            scene.Add(new FPVector2(F(-9.5 + 0.7 * column), F(0.29 + 0.59 * row)), Shape2D.CreateBox(new FPVector2(F(0.3), F(0.3))), PhysicsBody2D.CreateDynamic(1));
+          }
+        }
+
+        scene.Step();
+      }
     }
 
     [Fact]
