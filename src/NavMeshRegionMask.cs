@@ -4,7 +4,7 @@ namespace Quantum {
 
   /// <summary>
   /// Set operations of the region mask. Bit n of the mask stands for region n: block n / 64, bit
-  /// n % 64. The layout and the ByteStream serializer are in NavMesh.2.cs.
+  /// n % 64. The layout and the ByteStream serializer are in NavMesh.Elements.cs.
   /// </summary>
   public unsafe partial struct NavMeshRegionMask {
 
