@@ -151,10 +151,10 @@ namespace Quantum {
             // 2^32 divided by the raw square root yields the reciprocal length in 16.16; e.g. a
             // squared length of raw 262144 (4.0) has root raw 131072 (2.0), giving raw 32768
             // (0.5).
-            sqrMagnitude = 4294967296L / FPMath.SqrtRaw(sqrMagnitude);
-            result.X.RawValue = (result.X.RawValue * sqrMagnitude + 32768L) >> 16;
-            result.Y.RawValue = (result.Y.RawValue * sqrMagnitude + 32768L) >> 16;
-            result.Z.RawValue = (result.Z.RawValue * sqrMagnitude + 32768L) >> 16;
+            long inverseMagnitude = 4294967296L / FPMath.SqrtRaw(sqrMagnitude);
+            result.X.RawValue = (result.X.RawValue * inverseMagnitude + 32768L) >> 16;
+            result.Y.RawValue = (result.Y.RawValue * inverseMagnitude + 32768L) >> 16;
+            result.Z.RawValue = (result.Z.RawValue * inverseMagnitude + 32768L) >> 16;
           }
         }
       }

@@ -248,17 +248,18 @@ namespace Quantum
     /// <returns><code>true</code> if a triangle within range is found; <code>false</code> if no triangle is found within range.</returns>
     public bool FindClosestTriangle(FPVector3 sourcePosition, FP radius, NavMeshRegionMask regionMask, out int triangle, out FPVector3 closestPosition, MailboxSet8 mailbox = null)
     {
-      // a is only a scratch output of ClosestDistanceToTriangle; b receives the closest point.
-      FPVector3 a = default;
-      FPVector3 b = default;
+      // barycentric is only a scratch output of ClosestDistanceToTriangle; closestPoint receives
+      // the closest point.
+      FPVector3 barycentric = default;
+      FPVector3 closestPoint = default;
       triangle = -1;
       closestPosition = default;
       mailbox?.StartSearch();
-      // rationSqr tracks the best planar distance found and ySqr the best vertical gap. Both start
-      // at the maximum so any hit replaces them, and a containing triangle sets rationSqr to 0 so
-      // later outside candidates cannot beat it.
-      long rationSqr = FP.UseableMax.RawValue;
-      long ySqr = FP.UseableMax.RawValue;
+      // closestDistance tracks the best 3D distance found and closestHeightDelta the best vertical
+      // gap. Both start at the maximum so any hit replaces them, and a containing triangle sets
+      // closestDistance to 0 so later outside candidates cannot beat it.
+      long closestDistance = FP.UseableMax.RawValue;
+      long closestHeightDelta = FP.UseableMax.RawValue;
 
       // Get grid position for the source position and calculate number of maximum rings we need to iterate
       CalculateNodeGridPosition(sourcePosition.X, sourcePosition.Z, out int center_x, out int center_y);
@@ -320,13 +321,13 @@ namespace Quantum
                 // With radius 0 any containing triangle is accepted, keeping the one vertically
                 // closest. With a positive radius, the height gap must also be within radius. This
                 // lets stacked floors be told apart.
-                if ((radius.RawValue == 0 && dy < ySqr) || (dy <= radius.RawValue && dy < ySqr))
+                if ((radius.RawValue == 0 && dy < closestHeightDelta) || (dy <= radius.RawValue && dy < closestHeightDelta))
                 {
                   triangle = triangleIndex;
                   // A containing triangle counts as distance zero. Any non-containing candidate
                   // found later can no longer replace it.
-                  rationSqr = 0;
-                  ySqr = dy;
+                  closestDistance = 0;
+                  closestHeightDelta = dy;
                   closestPosition = sourcePosition;
                   closestPosition.Y.RawValue = newHeight;
                 }
@@ -335,12 +336,12 @@ namespace Quantum
               {
                 // The distance is measured in 3D to the triangle, and only when a radius is given.
                 // With radius 0 only containing triangles are found.
-                FP dist = FPCollision.ClosestDistanceToTriangle(sourcePosition, v0, v1, v2, ref b, ref a);
-                if (dist.RawValue < rationSqr)
+                FP dist = FPCollision.ClosestDistanceToTriangle(sourcePosition, v0, v1, v2, ref closestPoint, ref barycentric);
+                if (dist.RawValue < closestDistance)
                 {
                   triangle = triangleIndex;
-                  rationSqr = dist.RawValue;
-                  closestPosition = b;
+                  closestDistance = dist.RawValue;
+                  closestPosition = closestPoint;
                 }
               }
             }
@@ -556,7 +557,7 @@ namespace Quantum
 
       // Cost is only compared when considerCost is set. Walking into a triangle of a different
       // cost then counts as blocked.
-      long startingArea = Triangles[triangleStart].Cost.RawValue;
+      long startingCost = Triangles[triangleStart].Cost.RawValue;
       int triangleIndex = triangleStart;
       int lastTriangleIndex = -1;
       // This caps the walk at 1000 triangle steps, in case portal tests bounce between triangles.
@@ -573,7 +574,7 @@ namespace Quantum
             continue;
 
           // Check if the found neighbor has the same cost (optionally)
-          if (considerCost && Triangles[portal.Neighbor].Cost.RawValue != startingArea)
+          if (considerCost && Triangles[portal.Neighbor].Cost.RawValue != startingCost)
             continue;
 
           // Skip last triangle if it is the currently evaluated triangle

@@ -259,12 +259,12 @@ namespace Quantum {
 
         // This is the squared distance in 16.16 fixed point. Each product is rounded and shifted
         // back by 16 bits; for example, a raw 2.0 (131072) squared gives 262144, which is raw 4.0.
-        long distSqrt = ((v.X.RawValue * v.X.RawValue + 0x8000) >> 16)
+        long distSqr = ((v.X.RawValue * v.X.RawValue + 0x8000) >> 16)
                       + ((v.Y.RawValue * v.Y.RawValue + 0x8000) >> 16)
                       + ((v.Z.RawValue * v.Z.RawValue + 0x8000) >> 16);
 
         // We only want to update the navmesh id instead of re-calculating the waypoints
-        if (distSqrt <= f.FindAsset<NavMeshAgentConfig>(_configId).StoppingDistanceSqrRaw) {
+        if (distSqr <= f.FindAsset<NavMeshAgentConfig>(_configId).StoppingDistanceSqrRaw) {
           _navMeshID = navMesh.Guid;
           return;
         }

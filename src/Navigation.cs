@@ -2533,16 +2533,16 @@ namespace Quantum
                 val = (pt.Z.RawValue - v0.Z.RawValue) * (v1.Z.RawValue - v0.Z.RawValue) + FP._0_50.RawValue >> 16;
                 // t is the projection ratio, clamped to the range from 0 to 1 in raw units of
                 // 65536. For example, a point halfway along gives 32768.
-                var num3 = Math.Max(0L, Math.Min(65536L, (num + val << 16) / num2));
-                if (num3 == 65536L)
+                var t = Math.Max(0L, Math.Min(65536L, (num + val << 16) / num2));
+                if (t == 65536L)
                 {
                     return v1;
                 }
 
                 FPVector3 result;
-                result.X.RawValue = v0.X.RawValue + (num3 * (v1.X.RawValue - v0.X.RawValue) + FP._0_50.RawValue >> 16);
+                result.X.RawValue = v0.X.RawValue + (t * (v1.X.RawValue - v0.X.RawValue) + FP._0_50.RawValue >> 16);
                 result.Y.RawValue = 0L;
-                result.Z.RawValue = v0.Z.RawValue + (num3 * (v1.Z.RawValue - v0.Z.RawValue) + FP._0_50.RawValue >> 16);
+                result.Z.RawValue = v0.Z.RawValue + (t * (v1.Z.RawValue - v0.Z.RawValue) + FP._0_50.RawValue >> 16);
                 return result;
             }
 
@@ -2811,14 +2811,14 @@ namespace Quantum
 
                 // Start and end are clamped to the navmesh grid minus one unit on each side. For
                 // example, a grid of 10 nodes of size 4 gives a range from -19 to 19 in X.
-                int val = -(_navmesh.GridSizeX * _navmesh.GridNodeSize / 2 - 1 << 16);
-                int val2 = _navmesh.GridSizeX * _navmesh.GridNodeSize / 2 - 1 << 16;
-                int val3 = -(_navmesh.GridSizeY * _navmesh.GridNodeSize / 2 - 1 << 16);
-                int val4 = _navmesh.GridSizeY * _navmesh.GridNodeSize / 2 - 1 << 16;
-                start.X.RawValue = FPMath.Clamp(start.X.RawValue, val, val2);
-                start.Z.RawValue = FPMath.Clamp(start.Z.RawValue, val3, val4);
-                end.X.RawValue = FPMath.Clamp(end.X.RawValue, val, val2);
-                end.Z.RawValue = FPMath.Clamp(end.Z.RawValue, val3, val4);
+                int minX = -(_navmesh.GridSizeX * _navmesh.GridNodeSize / 2 - 1 << 16);
+                int maxX = _navmesh.GridSizeX * _navmesh.GridNodeSize / 2 - 1 << 16;
+                int minZ = -(_navmesh.GridSizeY * _navmesh.GridNodeSize / 2 - 1 << 16);
+                int maxZ = _navmesh.GridSizeY * _navmesh.GridNodeSize / 2 - 1 << 16;
+                start.X.RawValue = FPMath.Clamp(start.X.RawValue, minX, maxX);
+                start.Z.RawValue = FPMath.Clamp(start.Z.RawValue, minZ, maxZ);
+                end.X.RawValue = FPMath.Clamp(end.X.RawValue, minX, maxX);
+                end.Z.RawValue = FPMath.Clamp(end.Z.RawValue, minZ, maxZ);
 
                 pop_end = false;
                 find_done = false;
@@ -2987,7 +2987,7 @@ namespace Quantum
 
                 for (int i = 1; i < _rawPathSize - 1; ++i)
                 {
-                    var funnelIndex = i + 1;
+                    var nextRawIndex = i + 1;
                     var neighbours = _navmesh.Triangles[_rawPath[i].Index].Neighbors;
                     for (int nc = 0; nc < neighbours.Length; nc++)
                     {
@@ -3026,7 +3026,7 @@ namespace Quantum
                         // The portal is the shared edge from the current triangle to the next one
                         // on the raw path. If no neighbour matches, no portal is added for that
                         // step.
-                        if (neighbours[nc].Neighbor == _rawPath[funnelIndex].Index)
+                        if (neighbours[nc].Neighbor == _rawPath[nextRawIndex].Index)
                         {
                             var left = neighbours[nc].LeftVertex;
                             var right = neighbours[nc].RightVertex;
