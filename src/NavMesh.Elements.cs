@@ -117,7 +117,6 @@ namespace Quantum {
       int normalCount = 0;
       for (int i = 0; i < navmesh.Vertices[vertexIndex].Borders.Length; ++i) {
         int borderIndex = navmesh.Vertices[vertexIndex].Borders[i];
-        NavMeshRegionMask borderRegion = navmesh.Borders[borderIndex].Regions;
 
         if (navmesh.IsBorderActive(borderIndex, regionMask)) {
           FPVector3 normal = navmesh.Borders[borderIndex].Normal;
@@ -303,7 +302,7 @@ namespace Quantum {
         Int32* ptr = (Int32*)b;
         // Writes the two UInt64 blocks as four Int32 halves, so the loop count must stay
         // BLOCK_COUNT * 2.
-        for (var i = 0; i < 4; ++i) {
+        for (var i = 0; i < BLOCK_COUNT * 2; ++i) {
           ptr[i] = stream.Serialize(write, ptr[i], true);
         }
       }

@@ -342,8 +342,8 @@ namespace Quantum {
       if (_waypointCapacity == 0) return default;
       var positions = (FPVector3*)f.Heap.Void(_waypoints);
       return new WaypointList {
-        Links = (short*)((byte*)positions + _waypointCapacity * 24 + _waypointCapacity),
-        Flags = (byte*)positions + _waypointCapacity * 24,
+        Links = (short*)((byte*)positions + _waypointCapacity * FPVector3.SIZE + _waypointCapacity),
+        Flags = (byte*)positions + _waypointCapacity * FPVector3.SIZE,
         Points = positions,
         Capacity = _waypointCapacity,
         Count = _waypointCount
@@ -365,7 +365,7 @@ namespace Quantum {
         }
         if (_waypointCapacity > 0) {
           var flagsSize = _waypointCapacity;
-          var pointsSize = _waypointCapacity * 24;
+          var pointsSize = _waypointCapacity * FPVector3.SIZE;
           var linksSize = _waypointCapacity * sizeof(short);
           _waypoints = f.Heap.AllocateAndClearPtr(pointsSize + flagsSize + linksSize);
         }

@@ -17,7 +17,7 @@ namespace Quantum
     {
         #region Private Constants
 
-        private const long Epsilon = 66L; // FP.EN4;
+        private const long Epsilon = 66L; // FP.EN3;
         private const long FP_0_25 = 16384L; // FP._0_25
         private const long FP_0_50 = 32768L; // FP._0_50;
         private const long FP_0_75 = 49152L; // FP._0_75;
