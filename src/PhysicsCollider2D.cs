@@ -109,11 +109,11 @@ namespace Quantum {
     }
 
     internal static void OnRemoved(FrameBase f, EntityRef entity, void* component) {
-      var filter = (PhysicsCollider2D*)component;
+      var collider = (PhysicsCollider2D*)component;
       // Only compound shapes own heap memory. Other shape types need no cleanup on removal.
-      if (filter->Shape._type == Shape2DType.Compound) {
-        Assert.Check(filter->Shape.Compound.IsPersistent);
-        filter->Shape.Compound.FreePersistent(f, true);
+      if (collider->Shape._type == Shape2DType.Compound) {
+        Assert.Check(collider->Shape.Compound.IsPersistent);
+        collider->Shape.Compound.FreePersistent(f, true);
       }
     }
   }

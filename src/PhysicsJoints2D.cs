@@ -108,10 +108,10 @@ namespace Quantum {
       --_count;
       if (index < _count) {
         var buffer = (byte*)f.Heap.Void(_jointsBuffer);
-        var collidersOffset = index * sizeof(Joint);
+        var jointOffset = index * sizeof(Joint);
         // Moves the tail down by one joint. Bytes moved = (new count × joint size) − offset, which
         // is exactly the joints after index.
-        Photon.Deterministic.Native.Utils.Move(buffer + collidersOffset, buffer + collidersOffset + sizeof(Joint), (_count * sizeof(Joint) - collidersOffset));
+        Photon.Deterministic.Native.Utils.Move(buffer + jointOffset, buffer + jointOffset + sizeof(Joint), (_count * sizeof(Joint) - jointOffset));
       }
     }
 
@@ -209,14 +209,14 @@ namespace Quantum {
     /// Frees the buffer and zeroes the fields, so a reused component starts out empty.
     /// </summary>
     internal static void OnRemoved(FrameBase f, EntityRef entity, void* component) {
-      var collider = (PhysicsJoints2D*)component;
-      if (collider->_jointsBuffer != default) {
-        f.Heap.Free(collider->_jointsBuffer);
-        collider->_jointsBuffer = default;
+      var joints = (PhysicsJoints2D*)component;
+      if (joints->_jointsBuffer != default) {
+        f.Heap.Free(joints->_jointsBuffer);
+        joints->_jointsBuffer = default;
       }
 
-      collider->_capacity = 0;
-      collider->_count    = 0;
+      joints->_capacity = 0;
+      joints->_count    = 0;
     }
 
     /// <summary>

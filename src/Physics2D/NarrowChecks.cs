@@ -1474,11 +1474,11 @@ namespace Quantum.Physics2D {
       /// to +extent.
       /// </summary>
       public static unsafe Boolean Check(FP capsuleRadius, FP capsuleExtent, NarrowData2D* capsuleNarrow, FP edgeExtent, NarrowData2D* edgeNarrow, Boolean detailed, CollisionResultInfo2D* result) {
-        var boxPos = edgeNarrow->Position;
+        var edgePos = edgeNarrow->Position;
 
         var capsulePos = capsuleNarrow->Position;
 
-        capsulePos -= boxPos;
+        capsulePos -= edgePos;
 
         var staticRotation = FPMath.Atan2(edgeNarrow->RotSin, edgeNarrow->RotCos);
         capsulePos = FPVector2.Rotate(capsulePos, -staticRotation);
@@ -1551,8 +1551,8 @@ namespace Quantum.Physics2D {
           FPVector2 cp = closestA - normal * capsuleRadius;
 
           // Get into world space
-          var closestWorld = boxPos + FPVector2.Rotate(closestA, staticRotation);
-          var w = boxPos + FPVector2.Rotate(cp, staticRotation);
+          var closestWorld = edgePos + FPVector2.Rotate(closestA, staticRotation);
+          var w = edgePos + FPVector2.Rotate(cp, staticRotation);
           normal = (w - closestWorld).Normalized;
 
           CollisionResultInfo2D.AddContactPoint(result, w);
@@ -1942,7 +1942,7 @@ namespace Quantum.Physics2D {
         }
 
         long dot2;
-        long radius;
+        long radiusSqr;
 
         //Compute v2 region
         {
@@ -1953,12 +1953,12 @@ namespace Quantum.Physics2D {
 
           dot2 = ((cVal * eVal + FP._0_50.RawValue) >> FP._16) + ((dVal * fVal + FP._0_50.RawValue) >> FP._16);
 
-          radius = (((circleRadius.RawValue * circleRadius.RawValue) + FP._0_50.RawValue) >> FP._16);
+          radiusSqr = (((circleRadius.RawValue * circleRadius.RawValue) + FP._0_50.RawValue) >> FP._16);
         }
 
         // Closest to v1
         if (dot1 <= 0) {
-          if (FPVector2.DistanceSquared(center, v1).RawValue > radius) {
+          if (FPVector2.DistanceSquared(center, v1).RawValue > radiusSqr) {
             return false;
           }
 
@@ -1985,7 +1985,7 @@ namespace Quantum.Physics2D {
 
           return true;
         } else if (dot2 <= 0) {
-          if (FPVector2.DistanceSquared(center, v2).RawValue > radius) {
+          if (FPVector2.DistanceSquared(center, v2).RawValue > radiusSqr) {
             return false;
           }
 
@@ -2283,11 +2283,11 @@ namespace Quantum.Physics2D {
 
             var pos = b->Narrow.Position;
 
-            var following = bShape->Box._extents;
+            var max = bShape->Box._extents;
 
             var min = new FPVector2();
-            min.X.RawValue = -following.X.RawValue;
-            min.Y.RawValue = -following.Y.RawValue;
+            min.X.RawValue = -max.X.RawValue;
+            min.Y.RawValue = -max.Y.RawValue;
 
             var linePos = new FPVector2();
             linePos.X.RawValue = start.X.RawValue - pos.X.RawValue;
@@ -2307,7 +2307,7 @@ namespace Quantum.Physics2D {
 
             // Box cast reuses the slab test in box space; the point and normal are rotated back
             // forward.
-            if (NarrowChecks.LineBoxLocalSpace(ref localStart, ref localEnd, ref min, ref following, out var localPoint, out var localNormal, out hit.CastDistanceNormalized, detectOverlapsAtCastOrigin)) {
+            if (NarrowChecks.LineBoxLocalSpace(ref localStart, ref localEnd, ref min, ref max, out var localPoint, out var localNormal, out hit.CastDistanceNormalized, detectOverlapsAtCastOrigin)) {
               hit._staticColliderIndex = b->StaticColliderIndex;
               if (hit._staticColliderIndex < 0) {
                 hit._entity = b->Ref;
@@ -2938,7 +2938,7 @@ namespace Quantum.Physics2D {
       /// </summary>
       private static unsafe FP CalculatePenetrationOnPolygonHalf(NarrowChecks.PolygonPolygon.Polygon* polygon, int initVertex, int endVertexUnclamped, ref FPVector2 cp1, ref FPVector2 cp2, ref FPVector2 edgeNormal, out FPVector2 avgNormal) {
         Assert.Check(endVertexUnclamped >= initVertex);
-        FP minimum = FP._0;
+        FP maximum = FP._0;
 
         var previousIndex = initVertex > 0 ? initVertex - 1 : polygon->VerticesCount - 1;
         avgNormal = polygon->Normals[previousIndex] * (polygon->Vertices[initVertex] - cp1).Magnitude;
@@ -2951,13 +2951,13 @@ namespace Quantum.Physics2D {
           avgNormal = avgNormal + polygon->Normals[ind] * (cp - cp3).Magnitude;
           var dot = FPMath.Abs(FPVector2.Dot(cp - cp1, edgeNormal));
 
-          if (dot > minimum) {
-            minimum = dot;
+          if (dot > maximum) {
+            maximum = dot;
           }
         }
 
         avgNormal = avgNormal.Normalized;
-        return minimum;
+        return maximum;
       }
     }
 
@@ -3186,15 +3186,15 @@ namespace Quantum.Physics2D {
       private static unsafe void FindIncidentFace(FPVector2* v, Polygon* refPoly, Polygon* incPoly, Int32 referenceIndex) {
         Assert.Check(referenceIndex < refPoly->NormalsCount);
 
-        var normsIncPtr = refPoly->Normals;
-        var normsPtr = incPoly->Normals;
+        var refNormals = refPoly->Normals;
+        var incNormals = incPoly->Normals;
 
         var verticesPtr = incPoly->Vertices;
 
         var sin = incPoly->RotSin.RawValue;
         var cos = incPoly->RotCos.RawValue;
 
-        var referenceNormal = normsIncPtr[referenceIndex];
+        var referenceNormal = refNormals[referenceIndex];
         var ax = referenceNormal;
 
         ax.X.RawValue = ((referenceNormal.X.RawValue * refPoly->RotCos.RawValue + FP._0_50.RawValue) >> FP._16) - ((referenceNormal.Y.RawValue * refPoly->RotSin.RawValue + FP._0_50.RawValue) >> FP._16);
@@ -3209,7 +3209,7 @@ namespace Quantum.Physics2D {
         var minDot = FP.MaxValue.RawValue;
 
         for (int i = incPoly->VerticesCount - 1; i >= 0; --i) {
-          var normal = normsPtr[i];
+          var normal = incNormals[i];
 
           var dot = ((ax.X.RawValue * normal.X.RawValue + FP._0_50.RawValue) >> FP._16) + ((ax.Y.RawValue * normal.Y.RawValue + FP._0_50.RawValue) >> FP._16);
           if (dot < minDot) {

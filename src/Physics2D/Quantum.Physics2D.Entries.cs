@@ -373,8 +373,8 @@ namespace Quantum.Physics2D {
         }
 
         // angular damping (Body)
-        var iffr = FP._1.RawValue - (dt.RawValue * Body->AngularDrag.RawValue + 32768L >> 16);
-        Body->AngularVelocity.RawValue = (Body->AngularVelocity.RawValue * iffr + 32768L >> 16);
+        var angdamp = FP._1.RawValue - (dt.RawValue * Body->AngularDrag.RawValue + 32768L >> 16);
+        Body->AngularVelocity.RawValue = (Body->AngularVelocity.RawValue * angdamp + 32768L >> 16);
       }
 
       // linear damping (Body)
@@ -487,11 +487,11 @@ namespace Quantum.Physics2D {
             else {
               // The unoptimised path uses a square of side twice BroadRadius around the position,
               // which is looser but needs no vertex pass.
-              var broadSqRad = shape->BroadRadius.RawValue;
-              aabb->MinX = (Int32) (pos.X.RawValue - broadSqRad);
-              aabb->MaxX = (Int32) (pos.X.RawValue + broadSqRad);
-              aabb->MinY = (Int32) (pos.Y.RawValue - broadSqRad);
-              aabb->MaxY = (Int32) (pos.Y.RawValue + broadSqRad);
+              var broadRadius = shape->BroadRadius.RawValue;
+              aabb->MinX = (Int32) (pos.X.RawValue - broadRadius);
+              aabb->MaxX = (Int32) (pos.X.RawValue + broadRadius);
+              aabb->MinY = (Int32) (pos.Y.RawValue - broadRadius);
+              aabb->MaxY = (Int32) (pos.Y.RawValue + broadRadius);
             }
 
             break;
@@ -516,11 +516,11 @@ namespace Quantum.Physics2D {
         }
 
         default: {
-          var broadSqRad = shape->BroadRadius.RawValue;
-          aabb->MinX = (Int32)(pos.X.RawValue - broadSqRad);
-          aabb->MaxX = (Int32)(pos.X.RawValue + broadSqRad);
-          aabb->MinY = (Int32)(pos.Y.RawValue - broadSqRad);
-          aabb->MaxY = (Int32)(pos.Y.RawValue + broadSqRad);
+          var broadRadius = shape->BroadRadius.RawValue;
+          aabb->MinX = (Int32)(pos.X.RawValue - broadRadius);
+          aabb->MaxX = (Int32)(pos.X.RawValue + broadRadius);
+          aabb->MinY = (Int32)(pos.Y.RawValue - broadRadius);
+          aabb->MaxY = (Int32)(pos.Y.RawValue + broadRadius);
           break;
         }
       }

@@ -561,11 +561,11 @@ namespace Quantum.Physics2D
 					HingeJointConstraint* hinge = &constraint->HingeJointCst;
 					FPVector2 ra = joint->Ra;
 					FPVector2 rb = joint->Rb;
-					FP mass = a.MassInverse + b.MassInverse;
-					hinge->K.M00 = mass + a.InertiaInverse * ra.Y * ra.Y + b.InertiaInverse * rb.Y * rb.Y;
+					FP massInverse = a.MassInverse + b.MassInverse;
+					hinge->K.M00 = massInverse + a.InertiaInverse * ra.Y * ra.Y + b.InertiaInverse * rb.Y * rb.Y;
 					hinge->K.M01 = -a.InertiaInverse * ra.X * ra.Y - b.InertiaInverse * rb.X * rb.Y;
 					hinge->K.M10 = hinge->K.M01;
-					hinge->K.M11 = mass + a.InertiaInverse * ra.X * ra.X + b.InertiaInverse * rb.X * rb.X;
+					hinge->K.M11 = massInverse + a.InertiaInverse * ra.X * ra.X + b.InertiaInverse * rb.X * rb.X;
 					hinge->ActiveInertiaInv = a.InertiaInverse + b.InertiaInverse;
 
 					bool canTurn = hinge->ActiveInertiaInv.RawValue > 0;

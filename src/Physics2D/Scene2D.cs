@@ -448,11 +448,11 @@ namespace Quantum.Physics2D
 			{
 				// offsetInCompound is relative to the root, and a valid child must point back to
 				// that root.
-				int compoundRootIdx = entryIdx + offsetInCompound;
+				int childIdx = entryIdx + offsetInCompound;
 				Assert.Check(EntryIndexIsValid(entryIdx));
-				Assert.Check(EntryIndexIsValid(compoundRootIdx));
+				Assert.Check(EntryIndexIsValid(childIdx));
 				
-				Entry2D* entry = GetEntry(compoundRootIdx);
+				Entry2D* entry = GetEntry(childIdx);
 				Assert.Check(entry->CompoundRootIndex == entryIdx, entry->CompoundRootIndex, entryIdx);
 				
 				return entry;
@@ -465,13 +465,13 @@ namespace Quantum.Physics2D
 		{
 			if (UnsafeHashMap.TryGetValue(_dynamicEntityRefToEntryIndex, entity, out int entryIdx))
 			{
-				int compoundRootIdx = entryIdx + offsetInCompound;
-				if (EntryIndexIsValid(compoundRootIdx) == false)
+				int childIdx = entryIdx + offsetInCompound;
+				if (EntryIndexIsValid(childIdx) == false)
 				{
 					entry = null;
 					return false;
 				}
-				entry = GetEntry(compoundRootIdx);
+				entry = GetEntry(childIdx);
 				
 				// Besides the Ref and root checks, the entry after the root must also exist.
 				return entry->Ref == entity && entry->CompoundRootIndex == entryIdx && EntryIndexIsValid(entryIdx + 1);
@@ -2514,12 +2514,12 @@ namespace Quantum.Physics2D
 			// Frozen rotation skips the angular part entirely.
 			if (useRotation && (body->Config & PhysicsBody2D.ConfigFlags.FreezeRotation) == 0)
 			{
-				FP rotationalInertia;
+				FP angularImpulse;
 				// This is the 2D cross product cv × im in fixed point, which gives the angular
 				// impulse about the body.
-				rotationalInertia.RawValue = ((cv.X.RawValue * im.Y.RawValue + 32768) >> 16) - ((cv.Y.RawValue * im.X.RawValue + 32768) >> 16);
+				angularImpulse.RawValue = ((cv.X.RawValue * im.Y.RawValue + 32768) >> 16) - ((cv.Y.RawValue * im.X.RawValue + 32768) >> 16);
 				
-				AngularVelocity.RawValue += (body->InertiaInverse.RawValue * rotationalInertia.RawValue + 32768) >> 16;
+				AngularVelocity.RawValue += (body->InertiaInverse.RawValue * angularImpulse.RawValue + 32768) >> 16;
 			}
 		}
 	}
