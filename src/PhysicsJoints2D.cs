@@ -281,8 +281,7 @@ namespace Quantum {
             throw new ArgumentOutOfRangeException($"The current index {_curIndex} is outside the valid range [0, {_count}). ");
           }
 
-          var ret = _buffer + _curIndex;
-          return ret;
+          return _buffer + _curIndex;
         }
       }
 

@@ -215,7 +215,7 @@ namespace Quantum.Physics2D {
 						relativePos.Y.RawValue = (enPoint.Y.RawValue - edEdPoint.Y.RawValue);
 						// Dot product with the axis with each term rounded separately; a positive
 						// result means the points are apart along the axis.
-						sep.RawValue = ((relativePos.X.RawValue * _separationAxis.X.RawValue + ((Int64)1L << 15)) >> 16) + ((relativePos.Y.RawValue * _separationAxis.Y.RawValue + ((Int64)1L << 15)) >> 16);
+						sep.RawValue = ((relativePos.X.RawValue * _separationAxis.X.RawValue + (1L << 15)) >> 16) + ((relativePos.Y.RawValue * _separationAxis.Y.RawValue + (1L << 15)) >> 16);
 				} else {
 						Assert.Check(_closestFeatures == ClosestFeatures.PointEdge);
 						FPVector2 toEdge;
@@ -275,7 +275,7 @@ namespace Quantum.Physics2D {
 						FPVector2 axis;
 						axis.X.RawValue = edPoint.X.RawValue - enPoint.X.RawValue;
 						axis.Y.RawValue = edPoint.Y.RawValue - enPoint.Y.RawValue;
-						sep.RawValue = ((axis.X.RawValue * toEdge.X.RawValue + ((Int64)1L << 15)) >> 16) + ((axis.Y.RawValue * toEdge.Y.RawValue + ((Int64)1L << 15)) >> 16);
+						sep.RawValue = ((axis.X.RawValue * toEdge.X.RawValue + (1L << 15)) >> 16) + ((axis.Y.RawValue * toEdge.Y.RawValue + (1L << 15)) >> 16);
 				}
 				
 				return sep;
@@ -336,7 +336,7 @@ namespace Quantum.Physics2D {
 				relativePos.X.RawValue = enPoint.X.RawValue - edPoint.X.RawValue;
 				relativePos.Y.RawValue = enPoint.Y.RawValue - edPoint.Y.RawValue;
 				FP sep;
-				sep.RawValue = ((relativePos.X.RawValue * axis.X.RawValue + ((Int64)1L << 15)) >> 16) + ((relativePos.Y.RawValue * axis.Y.RawValue + ((Int64)1L << 15)) >> 16);
+				sep.RawValue = ((relativePos.X.RawValue * axis.X.RawValue + (1L << 15)) >> 16) + ((relativePos.Y.RawValue * axis.Y.RawValue + (1L << 15)) >> 16);
 				return sep;
 			}
 		}

@@ -260,7 +260,7 @@ namespace Quantum.Physics2D {
       var near = FP.MinValue;
       var far = FP.MaxValue;
       // Raw value of 1.0 in the 16.16 format, used to build unit face normals.
-      var rawV = 65536;
+      var rawV = FP._1.RawValue;
       for (var i = 0; i < 4; ++i) {
         if (p[i].RawValue == 0) {
           // Ray is parallel to slab. No hit if origin not within slab
@@ -350,7 +350,7 @@ namespace Quantum.Physics2D {
         // Room for four contacts, but FindContactPoint stops at two. The buffer is zeroed because
         // contactSize starts at 0 and the flipped and point slots are read back later.
         var pSource = stackalloc Byte[4 * sizeof(LocalsContact)];
-        var contacts = (Byte*) pSource;
+        var contacts = pSource;
 
         for (int i = 0; i < 4 * sizeof(LocalsContact); i++) {
           contacts[i] = 0;
@@ -900,7 +900,7 @@ namespace Quantum.Physics2D {
 
           // The bound 66 raw is about 0.001. An interval ending before the segment starts,
           // allowing a small tolerance, is a miss.
-          if (minNorm > maxNorm || maxNorm < 66) {
+          if (minNorm > maxNorm || maxNorm < FP.EN3.RawValue) {
             return false;
           }
         }
@@ -926,7 +926,7 @@ namespace Quantum.Physics2D {
             maxNorm = tmax;
           }
 
-          if (minNorm > maxNorm || maxNorm < 66) {
+          if (minNorm > maxNorm || maxNorm < FP.EN3.RawValue) {
             return false;
           }
         }
@@ -938,7 +938,7 @@ namespace Quantum.Physics2D {
         }
 
         Assert.Check(minNorm <= FP._1.RawValue);
-        Assert.Check(maxNorm >= 66);  // Precision constant
+        Assert.Check(maxNorm >= FP.EN3.RawValue);  // Precision constant
 
         if (detailed == false) {
           return true;
@@ -1711,7 +1711,7 @@ namespace Quantum.Physics2D {
 
           // 66 raw, about 0.001, is treated as coincident centers, where dividing by dist would
           // blow up.
-          if (dist <= 66) {
+          if (dist <= FP.EN3.RawValue) {
             // centers coincide, pick a fixed normal
             result->Penetration = radiusA;
             result->Normal.X.RawValue = FP._1.RawValue;
@@ -1898,7 +1898,7 @@ namespace Quantum.Physics2D {
 
         // A separation below about 0.001 means the center is inside the polygon. The face normal
         // is used and penetration is the full radius.
-        if (separation < 66) {
+        if (separation < FP.EN3.RawValue) {
 
           if (detailed) {
             var n = normals[indexA];
@@ -2363,7 +2363,7 @@ namespace Quantum.Physics2D {
             // Polygon cast by clipping the parametric segment against each edge plane
             // (Cyrus–Beck). Fractions are 16.16 raw in 0..1.
             var enterFraction = 0L;
-            var exitFraction = 65536L; // 1f
+            var exitFraction = FP._1.RawValue; // 1f
             var closest = 0;
             var closestDistance = FP.UseableMin.RawValue;
             var planeClosest = -1;
@@ -2847,8 +2847,7 @@ namespace Quantum.Physics2D {
 
           CollisionResultInfo2D.AddContactPoint(result, pointChoice);
 
-          var tNormal = result->Normal;
-          result->Normal = FPVector2.Rotate(tNormal, polygon->RotSin, polygon->RotCos);
+          result->Normal = FPVector2.Rotate(result->Normal, polygon->RotSin, polygon->RotCos);
 
           Assert.Check(result->ContactPointsCount > 0);
 
@@ -2890,7 +2889,7 @@ namespace Quantum.Physics2D {
           result->Penetration = FP.MaxValue;
 
           // startFacing
-          if (cast.RawValue > -66) {
+          if (cast.RawValue > -FP.EN3.RawValue) {
             cEnd = closestEndClippedIndex;
             cStart = closestStartIndex;
 
@@ -2908,7 +2907,7 @@ namespace Quantum.Physics2D {
           }
 
           // endFacing
-          if (cast.RawValue < 66) {
+          if (cast.RawValue < FP.EN3.RawValue) {
             cStart = (closestStartIndex + 1) % polygon->VerticesCount;
             cEnd = closestEndIndex;
 

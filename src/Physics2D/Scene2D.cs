@@ -872,8 +872,7 @@ namespace Quantum.Physics2D
 		}
 		
 		index = _queriesCount++;
-		var result = _queries + index;
-		return result;
+		return _queries + index;
 	}
 	
 	internal static int GetPhysicsQueryVersion(FrameThreadSafe frame)
@@ -2117,7 +2116,7 @@ namespace Quantum.Physics2D
             
 			for (int manifoldIdx = 0; manifoldIdx < bucket->SolverManifoldsBuffer.Count; manifoldIdx++)
 			{
-				CollisionManifold2D* manifoldBufferCopy = ((CollisionManifold2D**) bucket->SolverManifolds)[manifoldIdx];
+				CollisionManifold2D* manifoldBufferCopy = bucket->SolverManifolds[manifoldIdx];
 				Assert.Check(manifoldBufferCopy->Ignore == false);
 				// Each manifold gets one constraint slot. With more than one contact it also gets
 				// one slot per contact, so a 2-contact manifold uses 3 slots and a 1-contact
@@ -2137,7 +2136,6 @@ namespace Quantum.Physics2D
 	private static void EnsurePerceivedMassInverseRawIsWithinRange(PhysicsSceneSettings* settings, Entry2D* entryA, Entry2D* entryB, ref long perceivedMassInverseRaw, bool isNormalMass)
 	{
 		long min = settings->MinContactInverseMass.RawValue;
-		long prev = perceivedMassInverseRaw;
 		perceivedMassInverseRaw = Math.Clamp(perceivedMassInverseRaw, min, 2147483647L);
 	}
 		

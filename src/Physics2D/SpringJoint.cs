@@ -77,7 +77,7 @@ namespace Quantum.Physics2D {
     /// </summary>
     public override int GetHashCode() {
       unchecked {
-        var hashCode = (Int32) 17;
+        var hashCode = 17;
         hashCode = (hashCode * 31) + Anchor.GetHashCode();
         hashCode = (hashCode * 31) + ConnectedAnchor.GetHashCode();
         hashCode = (hashCode * 31) + ConnectedEntity.GetHashCode();
