@@ -33,7 +33,7 @@ namespace Quantum
     /// </summary>
     public TriangleCollisionIterator MeshTriangleCollisions;
 
-    internal CollisionInfo3D(CollisionManifold3D* manifold, Entry3D* entryA, Entry3D* entryB, TriangleMesh sceneMesh = null, Map map = null, Boolean isStatic = false, Boolean invertedEntries = false, Boolean isMesh = false, CollisionManifold3D* manifold2Ds = null)
+    internal CollisionInfo3D(CollisionManifold3D* manifold, Entry3D* entryA, Entry3D* entryB, TriangleMesh sceneMesh = null, Map map = null, Boolean isStatic = false, Boolean invertedEntries = false, Boolean isMesh = false, CollisionManifold3D* triManifolds = null)
     {
       // Entry A and B must match the manifold's own order, because the inverse flag swaps roles
       // relative to that order.
@@ -50,8 +50,8 @@ namespace Quantum
       _isMesh = isMesh;
       // Both iterators share the root manifold; the triangle iterator is left default for non-mesh
       // collisions, so its members must not be used then.
-      ContactPoints = new ContactPointIterator3D(manifold, invertedEntries, isMesh, manifold2Ds);
-      MeshTriangleCollisions = isMesh ? new TriangleCollisionIterator(_sceneMesh, manifold, manifold2Ds) : default(TriangleCollisionIterator);
+      ContactPoints = new ContactPointIterator3D(manifold, invertedEntries, isMesh, triManifolds);
+      MeshTriangleCollisions = isMesh ? new TriangleCollisionIterator(_sceneMesh, manifold, triManifolds) : default(TriangleCollisionIterator);
     }
 
     /// <summary>

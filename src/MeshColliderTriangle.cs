@@ -431,11 +431,11 @@ namespace Quantum
             FPVector3 edgeCA = vertexA - vertexC;
             FPVector3 dirAB = FPVector3.Normalize(edgeAB, out FP lengthEdgeAB);
             FPVector3 dirBC = FPVector3.Normalize(edgeBC, out FP lengthEdgeBC);
-            FPVector3 dirBA = FPVector3.Normalize(edgeCA, out FP lengthEdgeCA);
+            FPVector3 dirCA = FPVector3.Normalize(edgeCA, out FP lengthEdgeCA);
             // Normal is the normalized cross product dirAB x dirCA, which points opposite to AB x
             // AC. A degenerate triangle with a zero-length edge or collinear vertices yields a
             // zero normal, and RayIntersectsTriangle then never reports a hit.
-            FPVector3 normal; normal.X = ((dirAB.Y * dirBA.Z) - (dirAB.Z * dirBA.Y)); normal.Y = ((dirAB.Z * dirBA.X) - (dirAB.X * dirBA.Z)); normal.Z = ((dirAB.X * dirBA.Y) - (dirAB.Y * dirBA.X)); normal = normal.Normalized;
+            FPVector3 normal; normal.X = ((dirAB.Y * dirCA.Z) - (dirAB.Z * dirCA.Y)); normal.Y = ((dirAB.Z * dirCA.X) - (dirAB.X * dirCA.Z)); normal.Z = ((dirAB.X * dirCA.Y) - (dirAB.Y * dirCA.X)); normal = normal.Normalized;
             FPVector3 inverseNormal = -normal;
             FPVector3 center = (vertexA + vertexB + vertexC) / 3;
             FPVector3 centerToA = vertexA - center;
@@ -452,7 +452,7 @@ namespace Quantum
                 RawEdgeCA           = edgeCA;
                 RawDirectionAB      = dirAB;
                 RawDirectionBC      = dirBC;
-                RawDirectionCA      = dirBA;
+                RawDirectionCA      = dirCA;
                 RawNormal           = normal;
                 RawInverseNormal    = inverseNormal;
                 RawCenter           = center;

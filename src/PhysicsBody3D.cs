@@ -362,12 +362,12 @@ namespace Quantum {
 
         // Inverse mass widened to 32.32 so dividing by the 16.16 factor yields a 16.16 inverse
         // inertia per axis.
-        Int64 mass = (Int64)_massInverseRawInt << FP.FRACTIONAL_BITS;
+        Int64 massInverseWide = (Int64)_massInverseRawInt << FP.FRACTIONAL_BITS;
         // A non-positive factor gives no rotation about that axis instead of dividing by zero or
         // flipping sign.
-        _inertiaTensorInverse.RawIntX = (Int32)(inertiaTensorFactor.X.RawValue <= 0 ? 0 : mass / inertiaTensorFactor.X.RawValue);
-        _inertiaTensorInverse.RawIntY = (Int32)(inertiaTensorFactor.Y.RawValue <= 0 ? 0 : mass / inertiaTensorFactor.Y.RawValue);
-        _inertiaTensorInverse.RawIntZ = (Int32)(inertiaTensorFactor.Z.RawValue <= 0 ? 0 : mass / inertiaTensorFactor.Z.RawValue);
+        _inertiaTensorInverse.RawIntX = (Int32)(inertiaTensorFactor.X.RawValue <= 0 ? 0 : massInverseWide / inertiaTensorFactor.X.RawValue);
+        _inertiaTensorInverse.RawIntY = (Int32)(inertiaTensorFactor.Y.RawValue <= 0 ? 0 : massInverseWide / inertiaTensorFactor.Y.RawValue);
+        _inertiaTensorInverse.RawIntZ = (Int32)(inertiaTensorFactor.Z.RawValue <= 0 ? 0 : massInverseWide / inertiaTensorFactor.Z.RawValue);
       }
     }
 

@@ -3350,17 +3350,17 @@ namespace Quantum.Physics3D
                 // Each edge is tried in turn. A non-null result means the projection was outside
                 // that edge and decides the answer. Null means it was inside, so the next edge is
                 // checked.
-                var cvHostage = CheckForVertex(tri, ref pointOnPlane, ref tri->RawA, ref tri->RawB, ref tri->RawDirectionAB, tri->RawLengthEdgeAB, ref center, rRaw, out nearestPoint);
-                if (cvHostage != null)
-                    return (Boolean) cvHostage;
+                var edgeResult = CheckForVertex(tri, ref pointOnPlane, ref tri->RawA, ref tri->RawB, ref tri->RawDirectionAB, tri->RawLengthEdgeAB, ref center, rRaw, out nearestPoint);
+                if (edgeResult != null)
+                    return (Boolean) edgeResult;
 
-                cvHostage = CheckForVertex(tri, ref pointOnPlane, ref tri->RawB, ref tri->RawC, ref tri->RawDirectionBC, tri->RawLengthEdgeBC, ref center, rRaw, out nearestPoint);
-                if (cvHostage != null)
-                    return (Boolean) cvHostage;
+                edgeResult = CheckForVertex(tri, ref pointOnPlane, ref tri->RawB, ref tri->RawC, ref tri->RawDirectionBC, tri->RawLengthEdgeBC, ref center, rRaw, out nearestPoint);
+                if (edgeResult != null)
+                    return (Boolean) edgeResult;
 
-                cvHostage = CheckForVertex(tri, ref pointOnPlane, ref tri->RawC, ref tri->RawA, ref tri->RawDirectionCA, tri->RawLengthEdgeCA, ref center, rRaw, out nearestPoint);
-                if (cvHostage != null)
-                    return (Boolean) cvHostage;
+                edgeResult = CheckForVertex(tri, ref pointOnPlane, ref tri->RawC, ref tri->RawA, ref tri->RawDirectionCA, tri->RawLengthEdgeCA, ref center, rRaw, out nearestPoint);
+                if (edgeResult != null)
+                    return (Boolean) edgeResult;
 
                 // Inside all three edges: the projection is the nearest point, and the plane
                 // distance was already within the radius.

@@ -6,8 +6,6 @@ namespace Quantum.Physics3D {
   using Quantum.Collections;
   using Photon.Deterministic;
   using Quantum.Core;
-  using STICKY = System.Runtime.InteropServices.StructLayoutAttribute;
-  using FIELD = System.Runtime.InteropServices.FieldOffsetAttribute;
 
   [StructLayoutAttribute(LayoutKind.Explicit)]
   unsafe partial struct NarrowData3D {

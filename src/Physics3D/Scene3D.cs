@@ -1354,15 +1354,15 @@ namespace Quantum.Physics3D {
       for (; totalCells > 0; --totalCells) {
         if (info.SceneMesh.TryGetTriangles(cx, cy, cz, out var tris, out var count)) {
           for (int i = 0; i < count; ++i) {
-            var x = tris[i];
+            var triIdx = tris[i];
             // The per-thread mailbox stamp skips triangles already visited by this query, since
             // one triangle can be listed in many cells.
-            if (mail[x] == current) {
+            if (mail[triIdx] == current) {
               continue;
             }
 
-            mail[x]          = current;
-            var tri = info.SceneMesh.GetTriangle(x);
+            mail[triIdx]          = current;
+            var tri = info.SceneMesh.GetTriangle(triIdx);
             // Triangles of disabled static colliders are skipped before any layer or trigger test.
             if (info.staticCollidersState->IsStaticColliderEnabled(tri->StaticDataIndex) == false) {
               continue;
@@ -1380,7 +1380,7 @@ namespace Quantum.Physics3D {
 
             info.MeshEntry = meshEntry;
             info.Tri = tri;
-            info.TriIndex = x;
+            info.TriIndex = triIdx;
             triDelegate(ref info);
           }
         }
@@ -1835,14 +1835,14 @@ namespace Quantum.Physics3D {
             if (info.SceneMesh.TryGetTriangles(x, y, z, out var tris, out var count) == false) continue;
 
             for (int i = 0; i < count; ++i) {
-              var triPos = tris[i];
-              if (mail[triPos] == current) {
+              var triIdx = tris[i];
+              if (mail[triIdx] == current) {
                 continue;
               }
 
-              mail[triPos]    = current;
+              mail[triIdx]    = current;
 
-              var tri = info.SceneMesh.GetTriangle(triPos);
+              var tri = info.SceneMesh.GetTriangle(triIdx);
  
               if (info.staticCollidersState->IsStaticColliderEnabled(tri->StaticDataIndex) == false) {
                 continue;
@@ -1871,7 +1871,7 @@ namespace Quantum.Physics3D {
 
               info.MeshEntry = meshEntry;
               info.Tri = tri;
-              info.TriIndex = triPos;
+              info.TriIndex = triIdx;
               triDelegate(ref info);
             }
 
@@ -2069,17 +2069,17 @@ namespace Quantum.Physics3D {
       for (var i = 0; i < activeCount; ++i) {
         var e = entries[i];
         var ei  = e.Index;
-        var entryB = _queries + ei;
+        var query = _queries + ei;
 
-        var entryB2 = _entries + entryB->EntryIndex;
-        if ((entryB->LayerMask & (1 << (entryA->Collider3D)->Layer)) == 0) {
+        var queryEntry = _entries + query->EntryIndex;
+        if ((query->LayerMask & (1 << (entryA->Collider3D)->Layer)) == 0) {
           continue;
-        } else if (!isStart && (entryB2->BucketIncrement == 1 ? entryB2->BucketStart != bucket : entryB2->BucketEnd != bucket)) {
+        } else if (!isStart && (queryEntry->BucketIncrement == 1 ? queryEntry->BucketStart != bucket : queryEntry->BucketEnd != bucket)) {
           continue;
         }
         if (emin > e.Max || emax < e.Min) continue;
 
-        if (entryA->AABB.MinY > entryB2->AABB.MaxY || entryB2->AABB.MinY > entryA->AABB.MaxY) {
+        if (entryA->AABB.MinY > queryEntry->AABB.MaxY || queryEntry->AABB.MinY > entryA->AABB.MaxY) {
           continue;
         }
 
@@ -2888,7 +2888,7 @@ namespace Quantum.Physics3D {
         return;
       }
 
-      var collision = new CollisionInfo3D(manifold, entryA, entryB, sceneMesh, map, isStatic: true, invertedEntries: false, isMesh: true, manifold2Ds: triManifolds);
+      var collision = new CollisionInfo3D(manifold, entryA, entryB, sceneMesh, map, isStatic: true, invertedEntries: false, isMesh: true, triManifolds: triManifolds);
 
       var hadEnter  = (cb->Flags & (CallbackFlags.OnStaticCollisionEnter | CallbackFlags.OnStaticCollisionExit)) != 0;
       var isActive  = false;
