@@ -203,8 +203,7 @@ namespace Quantum {
             return default;
         }
 
-        var finalPos = LocalTransform.Position + LocalTransform.Rotation * localOffset;
-        return finalPos;
+        return LocalTransform.Position + LocalTransform.Rotation * localOffset;
       }
     }
 

@@ -160,12 +160,12 @@ namespace Quantum {
         // The AABB values are divided by CellSize and then shifted right by 16 bits. For example,
         // MinX 655360 with CellSize 2 gives 327680 >> 16 = 5. The division uses long to avoid int
         // overflow.
-        bounds.MinX = (int)((long)aabb.MinX / CellSize >> CELL_TRIANGLE_MAX_BITS);
-        bounds.MinY = (int)((long)aabb.MinY / CellSize >> CELL_TRIANGLE_MAX_BITS);
-        bounds.MinZ = (int)((long)aabb.MinZ / CellSize >> CELL_TRIANGLE_MAX_BITS);
-        bounds.MaxX = (int)((long)aabb.MaxX / CellSize >> CELL_TRIANGLE_MAX_BITS);
-        bounds.MaxY = (int)((long)aabb.MaxY / CellSize >> CELL_TRIANGLE_MAX_BITS);
-        bounds.MaxZ = (int)((long)aabb.MaxZ / CellSize >> CELL_TRIANGLE_MAX_BITS);
+        bounds.MinX = (int)((long)aabb.MinX / CellSize >> FP.FRACTIONAL_BITS);
+        bounds.MinY = (int)((long)aabb.MinY / CellSize >> FP.FRACTIONAL_BITS);
+        bounds.MinZ = (int)((long)aabb.MinZ / CellSize >> FP.FRACTIONAL_BITS);
+        bounds.MaxX = (int)((long)aabb.MaxX / CellSize >> FP.FRACTIONAL_BITS);
+        bounds.MaxY = (int)((long)aabb.MaxY / CellSize >> FP.FRACTIONAL_BITS);
+        bounds.MaxZ = (int)((long)aabb.MaxZ / CellSize >> FP.FRACTIONAL_BITS);
         // The range is clamped to the mesh Bounds, so callers never iterate cells outside the
         // populated grid.
         if(bounds.MinX < Bounds.MinX) bounds.MinX = Bounds.MinX;

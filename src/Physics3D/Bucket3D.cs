@@ -173,8 +173,7 @@ namespace Quantum.Physics3D
 
     public QueryManifold3D* GetNextQueryManifold(Photon.Deterministic.Native.Allocator allocator, out int index)
     {
-      var ptr = QueryManifoldsBuffer.GetNextEntry(allocator, out index);
-      return ptr;
+      return QueryManifoldsBuffer.GetNextEntry(allocator, out index);
     }
 
     /// <summary>

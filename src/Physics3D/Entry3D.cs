@@ -272,10 +272,9 @@ namespace Quantum.Physics3D {
             rcMass += transform->Position - entry->Narrow.Position;
 
 
-            FPVector3 rcm = rcMass;
-            if (rcm != FPVector3.Zero) {
-              deltaSupport = spinRotation * rcm;
-              deltaSupport = rcm - deltaSupport;
+            if (rcMass != FPVector3.Zero) {
+              deltaSupport = spinRotation * rcMass;
+              deltaSupport = rcMass - deltaSupport;
             }
 
             FPVector3 newSupport = spinRotation * rotatedLocalUp;

@@ -1272,7 +1272,7 @@ namespace Quantum.Physics3D {
       UInt64* mail = info.CurrentTls->TrianglesMailboxes.GetBuffer();
 
       // tOp is 1/CellSize in 16.16 raw units, so multiplying a raw coordinate by it and shifting
-      // gives the position in cell units; e.g. CellSize 2.0 (raw 131072) gives tOp 0.
+      // gives the position in cell units; e.g. CellSize 2 gives tOp 32768 (0.5).
       var tOp = 65536L / info.SceneMesh.CellSize;
 
       var qStartIndexOp     = default(FPVector3);
@@ -3282,7 +3282,6 @@ namespace Quantum.Physics3D {
 
     private static unsafe void EnsurePerceivedMassInverseRawIsWithinRange(PhysicsSceneSettings* settings, Entry3D* entryA, Entry3D* entryB, ref long perceivedMassInverseRaw, bool isNormalMass) {
       var min = settings->MinContactInverseMass.RawValue;
-      var npm = perceivedMassInverseRaw;
       // The inverse mass is clamped from below by the scene minimum and from above by int.MaxValue
       // so later raw multiplies stay in range.
       perceivedMassInverseRaw = Math.Clamp(perceivedMassInverseRaw, min, int.MaxValue);
