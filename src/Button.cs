@@ -99,11 +99,9 @@ namespace Quantum {
       // frames come back as 1. Full mode writes and reads the three ints in the same fixed order.
       if (serializer.InputMode) {
         if (serializer.Writing) {
-          var _ = *ptr;
-          serializer.Stream.WriteBoolean(_);
+          serializer.Stream.WriteBoolean(*ptr);
         } else {
-          var _ = (Button)serializer.Stream.ReadBoolean();
-          *ptr = _;
+          *ptr = serializer.Stream.ReadBoolean();
         }
       } else {
         if (serializer.Writing) {

@@ -50,36 +50,36 @@ namespace Quantum {
       // appear in all eight buffers. For example, with counts 500, 40 and 900, the 40-entry buffer
       // is walked and each candidate is checked against the rest.
       ComponentBlockIterator primaryCull = new ComponentBlockIterator(_t0);
-      int maxCount =  _t0->Count;
+      int minCount =  _t0->Count;
       // Strict less-than keeps the earlier type on a tie, so equal counts cull by the
       // lowest-numbered type.
-      if (_t1->Count < maxCount) {
+      if (_t1->Count < minCount) {
         primaryCull =  new ComponentBlockIterator(_t1);
-        maxCount =  _t1->Count;
+        minCount =  _t1->Count;
       }
-      if (_t2->Count < maxCount) {
+      if (_t2->Count < minCount) {
         primaryCull =  new ComponentBlockIterator(_t2);
-        maxCount =  _t2->Count;
+        minCount =  _t2->Count;
       }
-      if (_t3->Count < maxCount) {
+      if (_t3->Count < minCount) {
         primaryCull =  new ComponentBlockIterator(_t3);
-        maxCount =  _t3->Count;
+        minCount =  _t3->Count;
       }
-      if (_t4->Count < maxCount) {
+      if (_t4->Count < minCount) {
         primaryCull =  new ComponentBlockIterator(_t4);
-        maxCount =  _t4->Count;
+        minCount =  _t4->Count;
       }
-      if (_t5->Count < maxCount) {
+      if (_t5->Count < minCount) {
         primaryCull =  new ComponentBlockIterator(_t5);
-        maxCount =  _t5->Count;
+        minCount =  _t5->Count;
       }
-      if (_t6->Count < maxCount) {
+      if (_t6->Count < minCount) {
         primaryCull =  new ComponentBlockIterator(_t6);
-        maxCount =  _t6->Count;
+        minCount =  _t6->Count;
       }
-      if (_t7->Count < maxCount) {
+      if (_t7->Count < minCount) {
         primaryCull =  new ComponentBlockIterator(_t7);
-        maxCount =  _t7->Count;
+        minCount =  _t7->Count;
       }
       _state = new ComponentFilterState(f, with, any, without, primaryCull);
     }

@@ -657,12 +657,12 @@ namespace Quantum {
       var attrPtr = field.GetCustomAttributes(typeof(PtrAttribute), false);
       if (attrPtr.Length == 1) {
         var attrPtr2 = attrPtr[0] as PtrAttribute;
-        var liveData = new ReflectStructBuffer();
-        liveData.Type = attrPtr2.Type;
-        liveData.IsSingle = true;
+        var buffer = new ReflectStructBuffer();
+        buffer.Type = attrPtr2.Type;
+        buffer.IsSingle = true;
         // A single struct behind a Ptr is a one-element buffer with no count field.
-        liveData.Count = 1;
-        return liveData;
+        buffer.Count = 1;
+        return buffer;
       }
 
       var attrArray = field.GetCustomAttributes(typeof(FixedArrayAttribute), false);

@@ -173,33 +173,33 @@ namespace Quantum.Task {
     public TaskSlicer SlicePerThread(AtomicInt* arrayIndexer, int arrayCount, TaskSlice* slices) {
       // Two slices per thread to balance uneven work, but a single slice when only one thread
       // exists.
-      var taskCount = ThreadCount == 1 ? 1 : ThreadCount * 2;
+      var sliceCount = ThreadCount == 1 ? 1 : ThreadCount * 2;
 
       // Example: 4 threads and 19 items give 8 slices of 2 with 3 left over. Slices 0-2 hold 3
       // items and slices 3-7 hold 2: [0,3), [3,6), [6,9), [9,11) and so on up to 19.
-      var sliceSize = arrayCount / taskCount;
-      var leftover = arrayCount % taskCount;
+      var sliceSize = arrayCount / sliceCount;
+      var leftover = arrayCount % sliceCount;
 
       // With fewer items than slices, each slice gets one item and the slice count drops to the
       // item count, so zero items yield no slices. The slices buffer must hold up to
       // SlicePerThreadMaxCount entries.
       if (sliceSize == 0) {
-        taskCount = leftover;
+        sliceCount = leftover;
         for (var i = 0; i < leftover; i++) {
           slices[i].StartInclusive = i;
           slices[i].EndExclusive = (i + 1); //only go to the number we need.
         }
       } else {
         var start = 0;
-        for (var i = 0; i < taskCount; i++) {
-          var extra = i < leftover ? sliceSize + 1 : sliceSize;
+        for (var i = 0; i < sliceCount; i++) {
+          var count = i < leftover ? sliceSize + 1 : sliceSize;
           slices[i].StartInclusive = start;
-          slices[i].EndExclusive = start + extra;
-          start += extra;
+          slices[i].EndExclusive = start + count;
+          start += count;
         }
       }
 
-      return new TaskSlicer(arrayIndexer, slices, taskCount);
+      return new TaskSlicer(arrayIndexer, slices, sliceCount);
     }
 
     public void BeginFrame(FrameBase frame) {
