@@ -66,7 +66,7 @@ namespace Quantum {
         var headerSize = (sizeof(int) * 3) + (dict.Count * (sizeof(int) * 4));
 
         // all triangle data
-        var trianglesSize = source.Capacity * 44;
+        var trianglesSize = source.Capacity * TriangleCCW.SERIALIZED_SIZE;
 
         return headerSize + trianglesSize;
       }

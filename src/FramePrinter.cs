@@ -381,7 +381,7 @@ namespace Quantum {
       if (rf.Collection is ReflectFixedArray rfa) {
         AddLine(rf.Name + ": ");
         ScopeBegin();
-        var liveData = (byte*)p + rf.Offset;
+        var liveData = p + rf.Offset;
         var size = MemoryLayoutVerifier.Platform.SizeOf(rfa.Type);
         var rs = GetReflectStruct(rfa.Type);
         if (rs.Printer == null) {
@@ -398,7 +398,7 @@ namespace Quantum {
       if (rf.Collection is ReflectFixedBuffer rfb2) {
         AddLine(rf.Name + ": ");
         ScopeBegin();
-        var liveData = (byte*)p + rf.Offset;
+        var liveData = p + rf.Offset;
         var size = MemoryLayoutVerifier.Platform.SizeOf(rfb2.Type);
         var rs = GetReflectStruct(rfb2.Type);
         if (rs.Printer == null) {

@@ -55,11 +55,10 @@ namespace Quantum
 
     public static unsafe ComponentPrototypeRef ConvertTypedPrototypeReference<T>(ComponentPrototypeRef prototypeRef, in PrototypeMaterializationContext context) where T : unmanaged, IComponent
     {
-      ComponentPrototypeRef componentPrototypeRef = prototypeRef;
-      Assert.Check(componentPrototypeRef.IsValid == false ||
-                   componentPrototypeRef.ComponentType.Is<T>(),
+      Assert.Check(prototypeRef.IsValid == false ||
+                   prototypeRef.ComponentType.Is<T>(),
                    $"Invalid component ref ({0})", context.EntityPrototypeRef);
-      return componentPrototypeRef;
+      return prototypeRef;
     }
 
     /// <summary>

@@ -52,42 +52,42 @@ namespace Quantum {
       Register(typeof(PhysicsCollider2D), PhysicsCollider2D.SIZE);
       Register(typeof(PhysicsCollider3D), PhysicsCollider3D.SIZE);
 
-      Register(typeof(EntityRef), 8);
-      Register(typeof(ComponentReference), 16);
-      Register(typeof(AssetRef), 8);
+      Register(typeof(EntityRef), EntityRef.SIZE);
+      Register(typeof(ComponentReference), ComponentReference.SIZE);
+      Register(typeof(AssetRef), AssetRef.SIZE);
 
       Register(typeof(Shape2DType), 1);
       Register(typeof(Shape3DType), 1);
 
-      Register(typeof(Shape2D), 72);
-      Register(typeof(Shape2D.BoxShape), 24);
-      Register(typeof(Shape2D.CircleShape), 8);
-      Register(typeof(Shape2D.PolygonShape), 32);
-      Register(typeof(Shape2D.EdgeShape), 8);
-      Register(typeof(Shape2D.CapsuleShape), 24);
-      Register(typeof(Shape2D.CompoundShape2D), 64);
+      Register(typeof(Shape2D), Shape2D.SIZE);
+      Register(typeof(Shape2D.BoxShape), Shape2D.BoxShape.SIZE);
+      Register(typeof(Shape2D.CircleShape), Shape2D.CircleShape.SIZE);
+      Register(typeof(Shape2D.PolygonShape), Shape2D.PolygonShape.SIZE);
+      Register(typeof(Shape2D.EdgeShape), Shape2D.EdgeShape.SIZE);
+      Register(typeof(Shape2D.CapsuleShape), Shape2D.CapsuleShape.SIZE);
+      Register(typeof(Shape2D.CompoundShape2D), Shape2D.CompoundShape2D.SIZE);
 
-      Register(typeof(Shape3D), 104);
-      Register(typeof(Shape3D.BoxShape), 32);
-      Register(typeof(Shape3D.SphereShape), 8);
-      Register(typeof(Shape3D.MeshShape), 16);
-      Register(typeof(Shape3D.TerrainShape), 16);
-      Register(typeof(Shape3D.CapsuleShape), 24);
-      Register(typeof(Shape3D.CompoundShape3D), 96);
+      Register(typeof(Shape3D), Shape3D.SIZE);
+      Register(typeof(Shape3D.BoxShape), Shape3D.BoxShape.SIZE);
+      Register(typeof(Shape3D.SphereShape), Shape3D.SphereShape.SIZE);
+      Register(typeof(Shape3D.MeshShape), Shape3D.MeshShape.SIZE);
+      Register(typeof(Shape3D.TerrainShape), Shape3D.TerrainShape.SIZE);
+      Register(typeof(Shape3D.CapsuleShape), Shape3D.CapsuleShape.SIZE);
+      Register(typeof(Shape3D.CompoundShape3D), Shape3D.CompoundShape3D.SIZE);
 
-      Register(typeof(Physics2D.Joint), 88);
+      Register(typeof(Physics2D.Joint), Physics2D.Joint.SIZE);
       Register(typeof(Physics2D.JointType), 2);
-      Register(typeof(Physics2D.SpringJoint), 64);
-      Register(typeof(Physics2D.DistanceJoint), 56);
-      Register(typeof(Physics2D.HingeJoint), 80);
+      Register(typeof(Physics2D.SpringJoint), Physics2D.SpringJoint.SIZE);
+      Register(typeof(Physics2D.DistanceJoint), Physics2D.DistanceJoint.SIZE);
+      Register(typeof(Physics2D.HingeJoint), Physics2D.HingeJoint.SIZE);
 
-      Register(typeof(Physics3D.Joint3D), 144);
+      Register(typeof(Physics3D.Joint3D), Physics3D.Joint3D.SIZE);
       Register(typeof(Physics3D.JointType3D), 2);
-      Register(typeof(Physics3D.SpringJoint3D), 80);
-      Register(typeof(Physics3D.DistanceJoint3D), 72);
-      Register(typeof(Physics3D.HingeJoint3D), 136);
+      Register(typeof(Physics3D.SpringJoint3D), Physics3D.SpringJoint3D.SIZE);
+      Register(typeof(Physics3D.DistanceJoint3D), Physics3D.DistanceJoint3D.SIZE);
+      Register(typeof(Physics3D.HingeJoint3D), Physics3D.HingeJoint3D.SIZE);
 
-      Register(typeof(QBoolean), 4);
+      Register(typeof(QBoolean), QBoolean.SIZE);
 
       // Subsystem registrations run after the built-ins, so they cannot change the sizes above.
       Allocator.Heap.RegisterInternalTypes(this);

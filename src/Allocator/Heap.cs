@@ -454,11 +454,11 @@ namespace Quantum.Allocator {
     }
 
     internal static void RegisterInternalTypes(TypeRegistry typeRegistry) {
-      typeRegistry.Register(typeof(Bin),     LOB_TABLE_DEFAULT_CAPACITY);
-      typeRegistry.Register(typeof(Data),    WORD_SIZE);
-      typeRegistry.Register(typeof(Page),    WORD_SIZE * 20 / 4);
-      typeRegistry.Register(typeof(Block),   WORD_SIZE/2);
-      typeRegistry.Register(typeof(AllocationTracker), WORD_SIZE);
+      typeRegistry.Register(typeof(Bin),     Bin.SIZE);
+      typeRegistry.Register(typeof(Data),    Data.SIZE);
+      typeRegistry.Register(typeof(Page),    Page.SIZE);
+      typeRegistry.Register(typeof(Block),   Block.SIZE);
+      typeRegistry.Register(typeof(AllocationTracker), AllocationTracker.SIZE);
       typeRegistry.Register(typeof(FrameMetaData), WORD_SIZE * 20 / 4);
       typeRegistry.Register(typeof(FrameMetaData.QHashCollectionList), Heap.LOB_TABLE_DEFAULT_CAPACITY);
     }
@@ -875,8 +875,7 @@ namespace Quantum.Allocator {
           }
         }
 
-        Ptr* result = (Ptr*)f.Heap.Void(_trackAllocPtr);
-        return result;
+        return (Ptr*)f.Heap.Void(_trackAllocPtr);
       }
 
       public void Dispose(FrameBase f) {

@@ -28,8 +28,7 @@ namespace Quantum.Collections {
       Assert.Check(stride > 0);
       serializer.Stream.Serialize(ref buffer->Length);
       if (serializer.Stream.Reading) {
-        QBuffer* qbuffer = buffer;
-        qbuffer->Stride = stride;
+        buffer->Stride = stride;
       }
     }
 

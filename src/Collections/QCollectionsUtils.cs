@@ -86,13 +86,13 @@ namespace Quantum.Collections {
     /// laid out from them.
     /// </summary>
     internal static void RegisterTypes(TypeRegistry typeRegistry) {
-      typeRegistry.Register(typeof(PhysicsSceneSettings), 288);
+      typeRegistry.Register(typeof(PhysicsSceneSettings), PhysicsSceneSettings.SIZE);
 
       // Dynamic collections
-      typeRegistry.Register(typeof(QListInternal), 16);
+      typeRegistry.Register(typeof(QListInternal), QListInternal.SIZE);
       typeRegistry.Register(typeof(QBuffer), QBuffer.SIZE);
       typeRegistry.Register(typeof(QDictionaryInternal), QDictionaryInternal.SIZE);
-      typeRegistry.Register(typeof(QHashCollection), 32);
+      typeRegistry.Register(typeof(QHashCollection), QHashCollection.SIZE);
       typeRegistry.Register(typeof(QHashCollection.Entry), 12);
       typeRegistry.Register(typeof(QHashCollection.EntryState), 4);
     }

@@ -473,7 +473,7 @@ namespace Quantum.Core
         }
 
         if (_ComponentSignalsOnAdded[typeId] != null) {
-          _ComponentSignalsOnAdded[typeId]((EntityRef)entity, _componentBuffers[typeId].GetDataPointer(entity));
+          _ComponentSignalsOnAdded[typeId](entity, _componentBuffers[typeId].GetDataPointer(entity));
         }
       }
 
@@ -508,7 +508,7 @@ namespace Quantum.Core
         }
 
         if (_ComponentSignalsOnAdded[componentIndex] != null) {
-          _ComponentSignalsOnAdded[componentIndex]((EntityRef)entity, _componentBuffers[componentIndex].GetDataPointer(entity));
+          _ComponentSignalsOnAdded[componentIndex](entity, _componentBuffers[componentIndex].GetDataPointer(entity));
         }
       }
 
@@ -1069,7 +1069,7 @@ namespace Quantum.Core
 
     private void ComponentRemoveSignals(EntityRef entity, Int32 componentIndex) {
       if (_ComponentSignalsOnRemoved[componentIndex] != null) {
-        _ComponentSignalsOnRemoved[componentIndex]((EntityRef)entity, _componentBuffers[componentIndex].GetDataPointer(entity));
+        _ComponentSignalsOnRemoved[componentIndex](entity, _componentBuffers[componentIndex].GetDataPointer(entity));
       }
       if (ComponentTypeId.Callbacks[componentIndex].OnRemoved != null) {
         ComponentTypeId.Callbacks[componentIndex].OnRemoved(this, entity, _componentBuffers[componentIndex].GetDataPointer(entity));
@@ -2436,7 +2436,7 @@ namespace Quantum.Core
         if ((info->Flags & EntityFlags.NotCullable) == 0) {
           // Entities flagged NotCullable are never marked. The culling tasks call this from several
           // threads, so the word is updated atomically.
-          System.Threading.Interlocked.Or(ref _culled[entityRef.Index / CULLED_WORD_BIT_SIZE], (long)(1L << (entityRef.Index % CULLED_WORD_BIT_SIZE)));
+          System.Threading.Interlocked.Or(ref _culled[entityRef.Index / CULLED_WORD_BIT_SIZE], (1L << (entityRef.Index % CULLED_WORD_BIT_SIZE)));
         }
       }
     }
@@ -2445,7 +2445,7 @@ namespace Quantum.Core
     {
       if (Exists(entityRef)) {
         // Bit layout: word Index/64, bit Index%64. Example: index 130 is word 2, bit 2.
-        return (_culled[entityRef.Index / CULLED_WORD_BIT_SIZE] & (long)(1L << (entityRef.Index % CULLED_WORD_BIT_SIZE))) != 0;
+        return (_culled[entityRef.Index / CULLED_WORD_BIT_SIZE] & (1L << (entityRef.Index % CULLED_WORD_BIT_SIZE))) != 0;
       } else return true;
     }
 
@@ -2460,7 +2460,7 @@ namespace Quantum.Core
       } else {
         info->Flags |= EntityFlags.NotCullable;
         // Marking an entity as not cullable also clears a bit already set in this frame.
-        _culled[entityRef.Index / CULLED_WORD_BIT_SIZE] &= (long)~(1L << (entityRef.Index % CULLED_WORD_BIT_SIZE));
+        _culled[entityRef.Index / CULLED_WORD_BIT_SIZE] &= ~(1L << (entityRef.Index % CULLED_WORD_BIT_SIZE));
       }
     }
 
