@@ -1197,10 +1197,6 @@ namespace Quantum.Allocator {
         }
         // Going above Int32.MaxValue is rejected above, since the (Int32) cast in the
         // AllocAndClear call below would truncate such a total.
-        if (total > UInt32.MaxValue) {
-          throw new ArgumentOutOfRangeException("totalSize", total,
-            $"Total frame heap memory size in bytes must be smaller than or equal to uint.MaxValue ({uint.MaxValue}).");
-        }
 
         var bins = Bins.Default();
 
