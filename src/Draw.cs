@@ -162,29 +162,32 @@ namespace Quantum {
             break;
 
           case Shape2DType.Polygon: {
-              // Polygon vertices come from the asset's runtime buffer, not from center or
-              // rotation; nothing is drawn when the asset is missing or its runtime data is not
-              // valid.
+              // Polygon vertices come from the asset's runtime buffer and are turned by the
+              // rotation and moved to center; nothing is drawn when the asset is missing or its
+              // runtime data is not valid.
               var data = f.FindAsset<PolygonCollider>(shape.Polygon.AssetRef.Id);
               if (!data.IsNull() && data.RuntimeData.IsValid) {
                 var verts = data.RuntimeData.VerticesBuffer;
+                var rot   = rotation ?? FP._0;
                 for (int i = 0; i < data.Vertices.Length; ++i) {
                   // The modulo wraps the last vertex back to the first, closing the outline.
-                  Line(verts[i], verts[(i + 1) % data.Vertices.Length], color);
+                  Line(center + FPVector2.Rotate(verts[i], rot), center + FPVector2.Rotate(verts[(i + 1) % data.Vertices.Length], rot), color);
                 }
               }
             }
             break;
 
           case Shape2DType.Box:
-            Rectangle(center, shape.Box.Extents, rotation ?? FP._0, color, wire);
+            // Box extents are half sizes; the rectangle takes the full size.
+            Rectangle(center, shape.Box.Extents * 2, rotation ?? FP._0, color, wire);
             break;
 
           case Shape2DType.Edge: {
               var rot = rotation ?? FP._0;
-              // Edges are drawn as a flat rectangle along their local X axis, given the edge extent
-              // as its size (like a box gives its extents); the rotation turns the rectangle.
-              var size = FPVector2.Right * shape.Edge.Extent;
+              // Edges are drawn as a flat rectangle along their local X axis, twice the edge extent
+              // long (the extent is half the length, like a box's extents); the rotation turns the
+              // rectangle.
+              var size = FPVector2.Right * shape.Edge.Extent * 2;
               Rectangle(center, size, rot, color, wire);
             }
             break;
@@ -193,9 +196,9 @@ namespace Quantum {
               if (shape.Compound.GetShapes(f, out var shapes, out var count)) {
                 for (int i = 0; i < count; ++i) {
                   var child = shapes[i];
-                  // Each child is offset by its own centroid and gets the parent rotation, then
-                  // applies its own local transform in the recursive call.
-                  Shape(f, ref child, center + child.Centroid, rotation, color, wire);
+                  // Each child gets the parent center and rotation, then applies its own local
+                  // transform in the recursive call.
+                  Shape(f, ref child, center, rotation, color, wire);
                 }
               }
             }
@@ -340,8 +343,8 @@ namespace Quantum {
     [Conditional("DEBUG")]
     public static void Rectangle(FPVector3 center, FPVector2 size, FPQuaternion rotation, ColorRGBA? color = null, bool wire = false) {
       if (_drawRectangle == null) return;
-      // Size.XYY repeats the Y component into Z, so a size (2,3) becomes (2,3,3).
-      _drawRectangle(new DebugRectangle { Center = center, Size = size.XYY, Rotation = rotation, Color = color ?? ColorRGBA.Cyan, Wire = wire });
+      // The rectangle is flat in its local XY plane, so a size (2,3) becomes (2,3,0).
+      _drawRectangle(new DebugRectangle { Center = center, Size = new FPVector3(size.X, size.Y, 0), Rotation = rotation, Color = color ?? ColorRGBA.Cyan, Wire = wire });
     }
 
     //! Draws a 3d quad.

@@ -48,14 +48,15 @@ namespace Quantum {
             case (int)WrapMode.Clamp:
               time = 0;
               break;
-            case (int)WrapMode.Loop:
+            case (int)WrapMode.PingPong:
               // Absolute value without branching, then the raw & 65535 keeps the fractional part
-              // of a 16.16 fixed-point value; -0.25 becomes 0.25.
+              // of a 16.16 fixed-point value; -0.25 becomes 0.25, mirrored about the start.
               time.RawValue = ((time.RawValue + (time.RawValue >> 63)) ^ (time.RawValue >> 63)) & 65535L;
               break;
-            case (int)WrapMode.PingPong:
+            case (int)WrapMode.Loop:
               time.RawValue = ((time.RawValue + (time.RawValue >> 63)) ^ (time.RawValue >> 63)) & 65535L;
-              // Mirrors the fraction, so 0.25 becomes 0.75, while an exact 0 stays 0.
+              // Wraps the fraction back from the end, so -0.25 becomes 0.75, while an exact 0
+              // stays 0.
               time.RawValue = time.RawValue == 0 ? time.RawValue : (65536L - time.RawValue);
               break;
           }

@@ -14,9 +14,9 @@ namespace Quantum {
         public bool IsValid => Value > 0;
 
         /// <summary>
-        /// An invalid timer reports 0 rather than null.
+        /// An invalid timer reports null, as RemainingFrames does.
         /// </summary>
-        public int? TargetFrame => IsValid ? Value : 0;
+        public int? TargetFrame => IsValid ? (int?)Value : null;
 
         public bool IsExpired(Core.FrameBase frame) {
             // A timer with a value of 0 or less never expires; only a positive target frame

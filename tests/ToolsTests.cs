@@ -115,7 +115,19 @@ namespace Quantum.Tests {
       Assert.False(unset.IsExpired(f));
       Assert.True(unset.IsExpiredOrNotValid(f));
       Assert.Null(unset.RemainingTime(f));
+      Assert.Null(unset.TargetFrame);
       f.Free();
+    }
+
+    [Fact]
+    public void AnimationCurveWrapsTimesBeforeItsStart() {
+      var curve = new FPAnimationCurve { Samples = new FP[] { 0, 1, 2, 3, 4 }, StartTime = 0, EndTime = 1 };
+      var before = -FP._0_25;
+      Assert.Equal(FP._0, curve.Evaluate(before));
+      curve.PreWrapMode = (int)FPAnimationCurve.WrapMode.Loop;
+      Assert.Equal(FP._3, curve.Evaluate(before));
+      curve.PreWrapMode = (int)FPAnimationCurve.WrapMode.PingPong;
+      Assert.Equal(FP._1, curve.Evaluate(before));
     }
 
     [Fact]
@@ -125,7 +137,10 @@ namespace Quantum.Tests {
       var rects   = new List<Draw.DebugRectangle>();
       var boxes   = new List<Draw.DebugBox>();
       var cleared = 0;
-      using var game = new TestGame();
+      var bar = AssetObject.Create<PolygonCollider>();
+      bar.Guid     = AssetGuid.NewGuid();
+      bar.Vertices = new[] { new FPVector2(-2, -1), new FPVector2(2, -1), new FPVector2(2, 1), new FPVector2(-2, 1) };
+      using var game = new TestGame(assets: bar);
       var f = game.CreateFrame();
       Draw.Init(r => { }, lines.Add, circles.Add, s => { }, rects.Add, boxes.Add, c => { }, () => cleared++);
       try {
@@ -138,15 +153,24 @@ namespace Quantum.Tests {
         compound.Compound.AddShape(f, ref box);
         compound.Compound.AddShape(f, ref circle);
         Draw.Shape(f, ref compound, FPVector2.Zero, color: ColorRGBA.Yellow);
-        Assert.Equal(new FPVector3(1, 0, 2), rects.Single().Size);
+        Assert.Equal(new FPVector3(2, 0, 4), rects.Single().Size);
         Assert.Equal(2, circles.Count);
-        Assert.Equal(ColorRGBA.Yellow, circles[1].Color);
+        Assert.Equal((new FPVector3(1, 0, 0), ColorRGBA.Yellow), (circles[1].Center, circles[1].Color));
         compound.Compound.FreePersistent(f);
 
         // an edge keeps its length whatever its rotation
         var edge = Shape2D.CreateEdge(2);
         Draw.Shape(f, ref edge, FPVector2.Zero, FP.Pi);
-        Assert.Equal(new FPVector3(2, 0, 0), rects[1].Size);
+        Assert.Equal(new FPVector3(4, 0, 0), rects[1].Size);
+        Draw.Rectangle(FPVector3.Zero, new FPVector2(2, 3), FPQuaternion.Identity);
+        Assert.Equal(new FPVector3(2, 3, 0), rects[2].Size);
+
+        // a polygon's outline is drawn around its center, turned by the rotation
+        var polygon = Shape2D.CreatePolygon(f.FindAsset<PolygonCollider>(bar.Guid));
+        Draw.Shape(f, ref polygon, new FPVector2(5, 0), FP.Pi / 2);
+        var corners = lines.Select(l => (FPMath.RoundToInt(l.Start.X), FPMath.RoundToInt(l.Start.Z))).OrderBy(c => c);
+        Assert.Equal(new[] { (4, -2), (4, 2), (6, -2), (6, 2) }, corners);
+        lines.Clear();
 
         var box3D = Shape3D.CreateBox(new FPVector3(1, 2, 3));
         Draw.Shape(f, ref box3D, new FPVector3(1, 1, 1), wire: true);
