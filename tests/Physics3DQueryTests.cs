@@ -144,6 +144,10 @@ namespace Quantum.Tests {
         var other = physics.Linecast(new FPVector3(0, 1, -10), new FPVector3(0, 1, 10), LAYER_OTHER).Value;
         Assert.Equal(sphere, other.Entity);
         Assert.Null(physics.Raycast(new FPVector3(0, 5, 0), FPVector3.Down, 10, LAYER_OTHER));
+
+        // a capsule's hit point is set without the detailed info too
+        s.Add(new FPVector3(-2, 1, 0), Shape3D.CreateCapsule(FP._0_50, FP._0_50));
+        AssertNear(-FP._0_50, physics.Linecast(new FPVector3(-2, 1, -10), new FPVector3(-2, 1, 10)).Value.Point.Z);
       }
     }
 

@@ -2693,14 +2693,15 @@ namespace Quantum.Physics3D
                             hit.ShapeUserTag = s->UserTag;
                             hit.IsTrigger    = b->Collider3D->IsTrigger;
 
+                            // The hit point is start when the cast began overlapping.
+                            if(hit.CastDistanceNormalized == 0)
+                                hit.Point = start;
+                            else
+                                hit.Point = coord;
+
                             if (computeNormal)
                             {
-                                // The normal points from the axis point towards the hit, using
-                                // start when the cast began overlapping.
-                                if(hit.CastDistanceNormalized == 0)
-                                    hit.Point = start;
-                                else
-                                    hit.Point = coord;
+                                // The normal points from the axis point towards the hit.
                                 hit.Normal = (hit.Point - segmentClosestPointOnCapsuleOrientation).Normalized;
                             }
                             return true;
