@@ -485,16 +485,16 @@ namespace Quantum {
 
 
       TriangleReference* buffer = StaticColliderReferences.GetBuffer();
-      // A default reference means the collider is not currently in the mesh. Enabling an
-      // already-enabled collider therefore does nothing.
-      if (buffer[index] == default) {
+      // A collider beyond the references or with a default reference is not currently in the
+      // mesh. Enabling an already-enabled collider therefore does nothing.
+      if (index >= StaticColliderReferences.Capacity || buffer[index] == default) {
 
         if  (index >= StaticColliderReferences.Capacity) {
           Assert.Check(StaticColliderReferences.Capacity > 0);
         
-          // The buffer grows to the next power of two at or above the index, and Count tracks
-          // Capacity so every slot is addressable.
-          buffer = StaticColliderReferences.EnsureCapacity(_context.Allocator, Utils.GetNextPowerOfTwo(index));
+          // The buffer grows to the next power of two above the index, so the slot at index
+          // exists, and Count tracks Capacity so every slot is addressable.
+          buffer = StaticColliderReferences.EnsureCapacity(_context.Allocator, Utils.GetNextPowerOfTwo(index + 1));
           _data.StaticColliderReferences.Count = StaticColliderReferences.Capacity;
         }
 
