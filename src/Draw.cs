@@ -168,10 +168,10 @@ namespace Quantum {
               var data = f.FindAsset<PolygonCollider>(shape.Polygon.AssetRef.Id);
               if (!data.IsNull() && data.RuntimeData.IsValid) {
                 var verts = data.RuntimeData.VerticesBuffer;
-                var rot   = rotation ?? FP._0;
+                FPMath.SinCos(rotation ?? FP._0, out var sin, out var cos);
                 for (int i = 0; i < data.Vertices.Length; ++i) {
                   // The modulo wraps the last vertex back to the first, closing the outline.
-                  Line(center + FPVector2.Rotate(verts[i], rot), center + FPVector2.Rotate(verts[(i + 1) % data.Vertices.Length], rot), color);
+                  Line(center + FPVector2.Rotate(verts[i], sin, cos), center + FPVector2.Rotate(verts[(i + 1) % data.Vertices.Length], sin, cos), color);
                 }
               }
             }
